@@ -1,0 +1,243 @@
+using Avalonia.Controls;
+using App.Core;
+using App.Icons;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using JallaNex.Decompiler.Service.Contract.Dto;
+
+namespace App.Shell;
+
+public partial class MainWindow
+{
+    // ------------------------------------------------------------------
+    //  Document opening / shutdown
+    // ------------------------------------------------------------------
+    private async Task OpenFileAsync(string path)
+    {
+        await InitializeAsync2();
+        ClearStatusTrace();
+        StatusText = Localizer.A("status.analysing", System.IO.Path.GetFileName(path));
+        AppendOutput(Localizer.A("log.open", path));
+        var response = await decompilerService.OpenDocumentAsync(new() { Path = path });
+        ShowDiagnostics(response.Diagnostics);
+        // The service reports failure with a non-empty Error rather than an exception; the tree,
+        // views and welcome text are reset so nothing from an earlier document stays usable.
+        if (response.Error != "")
+        {
+            NodeTree.ItemsSource   = null;
+            StatusText             = Localizer.A("status.open.failed", response.Error);
+            ShowWelcome("' " + response.Message + "\n");
+            UpdateViewAvailability(null);
+            AppendOutput(Localizer.A("log.open.refused", response.Error, response.Message));
+            return;
+        }
+        currentFilePath = response.DocumentId;
+        // The full path is the key for stored options; if it cannot be resolved the path is used
+        // as given, so an odd path still opens.
+        try   { searchText = System.IO.Path.GetFullPath(path); }
+        catch { searchText = path; }
+        optionStore?.A(searchText, System.IO.Path.GetFileName(searchText));
+        AddRecent(path);
+        // Each tool is enabled only when its capability name appears in the response, so a
+        // document of another code kind shows just what the service can do for it.
+        isLoaded                    = response.Capabilities.Contains("vbp-export");
+        OpenFileMenuItem.IsEnabled  = isLoaded;
+        isRefreshing                = response.Capabilities.Contains("rename");
+        UpdateSegmentControlsEnabled();
+        isExpanded                  = response.Capabilities.Contains("xrefs");
+        UpdateToolbarEnabled();
+        isSearching                 = response.Capabilities.Contains("symbol-list");
+        isSyncing                   = response.Capabilities.Contains("search");
+        emptyPaths                  = response.SymbolKinds ?? Array.Empty<string>();
+        isDirty                     = response.Capabilities.Contains("address-lookup");
+        isClosing                   = response.Capabilities.Contains("object-browser");
+        isNavigating                = response.Capabilities.Contains("control-flow");
+        isAnalyzing                 = response.Capabilities.Contains("call-graph");
+        isExporting                 = response.Capabilities.Contains("hex");
+        isShowingDialog             = response.Capabilities.Contains("designer-layout");
+        isFiltering                 = response.Capabilities.Contains("resources");
+        ApiBrowserPanel.A();
+        isSelecting                 = response.Capabilities.Contains("library-finder");
+        ZoomInMenuItem.IsEnabled    = isSelecting;
+        isWaitingForInput           = response.Capabilities.Contains("binary-patch");
+        ObjectBrowserPanel.A(isWaitingForInput);
+        ObjectBrowserPanel.A();
+        UpdateFindButtonEnabled();
+        // The hex panel loads only when the "hex" capability is present; otherwise it is cleared
+        // so it shows nothing from a previous file.
+        if (isExporting)
+            await SearchPanel.ais(response.DocumentId, response.DisplayName, isDirty, isWaitingForInput);
+        else
+            SearchPanel.B();
+        ResetZoomMenuItem.IsEnabled = isSearching;
+        CopyMenuItem.IsEnabled      = isSyncing;
+        ToolsMenu.IsEnabled         = isDirty;
+        FindMenuItem.IsEnabled      = isClosing;
+        UpdateMenuEnabled();
+        ClearNavigationHistory();
+        ResetAnalyzerView();
+
+        var root = new TreeNodeDto
+        {
+            Id          = response.RootNodeId,
+            Kind        = "project",
+            Name        = response.DisplayName,
+            NameOrigin  = "binary",
+            HasChildren = true,
+            Views       = response.RootViews
+        };
+        // The root is built locally from the open response; its children are fetched through
+        // FetchTreeNodesAsync, and the list is awaited before expanding so the child count logged
+        // below is already filled.
+        var rootVm = new TreeNode(root, FetchTreeNodesAsync);
+        currentDocument = rootVm;
+        NodeTree.ItemsSource = new List<TreeNode> { rootVm };
+        await rootVm.a();
+        rootVm.IsExpanded = true;
+        StatusText = Localizer.A("status.opened", response.DisplayName, response.CodeKind);
+        AppendOutput(Localizer.A("log.opened", response.CodeKind, rootVm.Children.Count));
+        ShowWelcome(Localizer.A("open.pick.method", response.DisplayName));
+
+        // A startup view or node is applied once, after the tree exists, then cleared so later
+        // opens do not repeat it.
+        if (!string.IsNullOrEmpty(InitialView))
+        {
+            selectedView = requestedView = InitialView;
+            SyncViewChecks();
+            AppendOutput(Localizer.A("log.view.initial", selectedView));
+            InitialView = null;
+        }
+        if (!string.IsNullOrEmpty(InitialNodeId))
+        {
+            // The root needs no lookup; any other node is resolved by walking down from the root,
+            // which can fail when the id is absent.
+            bool reached = InitialNodeId == response.RootNodeId
+                ? SelectTreeNode(rootVm)
+                : await ResolveNodeAsync(rootVm, InitialNodeId);
+            AppendOutput(Localizer.A(reached ? "log.node.reached" : "log.node.missing", InitialNodeId));
+            InitialNodeId = null;
+        }
+    }
+
+    private async Task OpenRecentAsync(string path)
+    {
+        // A recent entry whose file is gone is dropped from the list and the menu rebuilt before
+        // telling the user, so the stale entry does not appear again.
+        if (!RecentStore.B(path))  // مُحذوف/مُحرَّك: بلّغ واستبعد من القائمة
+        {
+            recentStore2.a(path);
+            recentStore2.C();
+            RebuildRecentMenu();
+            AppendOutput(Localizer.A("log.recent.gone", path));
+            await NoticeDialog.ShowNotice(this, Localizer.RecentMissingTitle, Localizer.RecentMissingBody + "\n\n" + path);
+            return;
+        }
+        await RunCommandAsync(path);
+    }
+
+    // ------------------------------------------------------------------
+    //  Rename / duplicate
+    // ------------------------------------------------------------------
+    private async Task RenameSelectedAsync(int offset, int length)
+    {
+        if (currentFilePath == null || workspace == null) return;
+        if (!isRefreshing)
+        {
+            await NoticeDialog.ShowNotice(this,
+                Localizer.A("notice.rename.unavailable.title"),
+                Localizer.A("notice.rename.unavailable.body"));
+            return;
+        }
+        // Renaming needs the segment map of the rendered code; without complete segments the caret
+        // cannot be tied to a symbol.
+        if (app == null || !app.SegmentsComplete)
+        {
+            await NoticeDialog.ShowNotice(this,
+                Localizer.A("notice.rename.noentity.title"),
+                Localizer.A("notice.rename.noentity.body"));
+            return;
+        }
+        // Retries one character shorter so a caret or selection ending just past a symbol still
+        // finds the segment before it; a zero length becomes -1 on the retry.
+        var seg = FindSegmentAt(offset, length)
+                  ?? FindSegmentAt(offset, length - 1);
+        if (seg == null || seg.SymbolId.Length == 0)
+        {
+            // The clicked word is taken only when a segment exists and its line is inside the
+            // rendered lines; otherwise the refusal messages get null.
+            string word = seg != null && seg.Line < app.Lines.Length
+                ? app.Lines[seg.Line].Substring(seg.Start, seg.Length) : null;
+            await NoticeDialog.ShowNotice(this,
+                RefusalMessages.GetTitle(word, null),
+                RefusalMessages.GetBody(word, null));
+            AppendOutput(RefusalMessages.GetLog(word, null));
+            return;
+        }
+        await PromptConfirmationAsync(seg.SymbolId, this);
+    }
+
+    /// <summary>يطلب تفاصيل الرمز لتبني النافذة قائمة خياراته، ثم يستدعي الخادوم بما اختاره المستخدم.</summary>
+    private async Task<bool> PromptConfirmationAsync(string symbolId, Avalonia.Controls.Window owner)
+    {
+        if (currentFilePath == null || string.IsNullOrEmpty(symbolId)) return false;
+        var info = await decompilerService.GetSymbolAsync(new SymbolInfoRequest
+        {
+            DocumentId = currentFilePath,
+            SymbolId   = symbolId
+        });
+        if (info.Error != "")
+        {
+            await NoticeDialog.ShowNotice(owner, Localizer.A("notice.symbol.notfound"), info.Message);
+            AppendOutput(Localizer.A("log.symbol.notfound", info.Error, info.Message));
+            return false;
+        }
+        AppendOutput(Localizer.A("log.rename.info", info.Kind, info.Name, info.DefaultName, info.Suggestions.Length));
+        // The document id is captured now so the rename callback targets the document open when
+        // the dialog was shown.
+        var documentId = currentFilePath;
+        var win = new RenameDialog(info,
+            info.OwnerName.Length > 0 ? info.OwnerName : workspace?.Name ?? "",   // فارغ من الخادوم ⟹ العقدة المحدَّدة
+            newName => decompilerService.RenameSymbolAsync(new RenameSymbolRequest { DocumentId = documentId, SymbolId = symbolId, NewName = newName }));
+        var done = await win.ShowDialog<bool>(owner);
+        if (!done) return false;
+        AppendOutput(Localizer.A("log.rename.done", info.Kind, info.Name, win.Result));
+        // After a rename the tree, the document and the stored state are reloaded in this order so
+        // the new name shows everywhere.
+        if (currentDocument != null) await currentDocument.b();
+        await ReloadDocumentAsync();
+        if (recentStore != null) await recentStore.a();
+        return true;
+    }
+
+    private async Task RefreshViewAsync()
+    {
+        if (currentFilePath == null || workspace == null) return;
+        var node = workspace;
+        var view = selectedView;
+        // Cancels any render still in flight so only the latest selection's output reaches the
+        // view; the new source is stored before awaiting so later calls can cancel it in turn.
+        cancellationSource?.Cancel();
+        var cts = new CancellationTokenSource();
+        cancellationSource = cts;
+        historyPosition = selectedIndex;
+        // Falls back to the raw view id when the contract has no label for it.
+        var label = contractViews.FirstOrDefault(v => v.Id == view)?.Label ?? view;
+        RenderStatusText = node.Name + " — " + label + "…";
+        ShowBusy(node.Name, label);
+        try
+        {
+            await ExecuteAnalysisAsync(node, view, label, cts);
+        }
+        finally
+        {
+            // Hides the busy state only when no other render is pending and no newer refresh has
+            // replaced this token; otherwise a stale refresh would hide the indicator of the one
+            // still running.
+            if (pendingCount == 0 && cancellationSource == cts)
+                HideBusy();
+        }
+    }
+}

@@ -1,0 +1,725 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using JallaNex.Decompiler.Service.Contract;
+using JallaNex.Decompiler.Service.Contract.Dto;
+using App.Core;
+using App.Icons;
+using Bookmarks;
+using b;
+using c;
+
+namespace App.Shell;
+
+public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusReporter, IAddressNavigator, ISearchable, IFolderHost
+{
+    private bool isInitializing = true;
+    private readonly SegmentColorizer segmentColorizer = new SegmentColorizer();
+    private readonly ElementGenerator segmentGenerator = new ElementGenerator();
+    private readonly List<ViewItem> contractViews = new List<ViewItem>();
+    private readonly List<ViewFamilyGroup> viewGroups = new List<ViewFamilyGroup>();
+    private readonly Dictionary<string, MenuItem> viewMenuItems = new Dictionary<string, MenuItem>();
+    private string selectedView = "source";
+    private string requestedView = "source";
+    private string lastHeadingKey = "";
+    private string lastHeadingValue = "";
+    private string[] emptyPaths = Array.Empty<string>();
+    private readonly List<NodeLocation> openedDocuments = new List<NodeLocation>();
+    private BookmarkManager sessionStore = new BookmarkManager(BookmarkManager.DefaultStorePath);
+    private int lastSelectedIndex = -1;
+    private string searchText = "";
+    private int pendingIndex = -1;
+    private List<FileEntry> recentFiles = new List<FileEntry>();
+    private RecentStore recentStore2 = new RecentStore(RecentStore.DefaultStorePath);
+    private LanguageFile languageStore2 = new LanguageFile(LanguageFile.DefaultStorePath);
+    private SettingsStore settingsStore2 = new SettingsStore(SettingsStore.DefaultStorePath);
+    private RenderOptions renderPreferences = new RenderOptions();
+    private int optionsIndent = -1;
+    private int busyCount = -1;
+    private EngineSettings engine = new EngineSettings(false, "https://engine.service.example");
+    private string engineDescription = "";
+    private readonly List<string> statusLog = new List<string>();
+    private readonly RefusalState gestureHistory = new RefusalState();
+
+    public MainWindow()
+    {
+        InitializeComponent(true);
+        decompilerService = new EngineSettings(true, "https://engine.service.example").CreateService(null, null);
+        Title = Localizer.A("title.product", new object[] { Localizer.A("title.tier.free") });
+        isInitializing = false;
+        CodeEditor.TextArea.TextView.LineTransformers.Add(segmentColorizer);
+        CodeEditor.TextArea.TextView.ElementGenerators.Add(segmentGenerator);
+        LeftSidebar.A(decompilerService, this);
+        SymbolListPanel.A(decompilerService, this);
+        SearchPanel.ais(decompilerService, this);
+        ObjectBrowserPanel.A(decompilerService);
+        ApiBrowserPanel.A(decompilerService);
+        ApiBrowserPanel.A(OnSessionUpdated);
+        ApiBrowserPanel.B(OnOpenedAsync);
+        ObjectBrowserPanel.A(OnSessionChanged);
+        ObjectBrowserPanel.B(OnFormLoaded);
+        SearchPanel.ais(OnSessionChanged);
+        SearchPanel.B(OnFormClosing);
+        BuildViewMenu();
+        UpdateViewAvailability(null);
+        // Tunnel routing lets the window see pointer presses before the editor handles them.
+        CodeEditor.AddHandler(InputElement.PointerPressedEvent, OnEditorPointerPressed, RoutingStrategies.Tunnel, false);
+        engineInfo = new BookmarkMargin();
+        engineInfo.AddLineClicked(OnLineSelected);
+        // Index 0 puts the bookmark margin left of any other margin.
+        CodeEditor.TextArea.LeftMargins.Insert(0, engineInfo);
+        BindKey(Key.O, KeyModifiers.Control, RaiseOpenClick);
+        BindKey(Key.F2, KeyModifiers.None, RaiseSaveClick);
+        BindKey(Key.F12, KeyModifiers.Shift, RaiseExportClick);
+        BindKey(Key.S, KeyModifiers.Control | KeyModifiers.Shift, RaisePatchClick);
+        BindKey(Key.F, KeyModifiers.Control | KeyModifiers.Shift, RaiseRenameClick);
+        BindKey(Key.G, KeyModifiers.Control, RaiseAnalyzeClick);
+        BindKey(Key.B, KeyModifiers.Control | KeyModifiers.Shift, RaiseSearchClick);
+        BindKey(Key.P, KeyModifiers.Control | KeyModifiers.Shift, RaiseOptionsClick);
+        BindKey(Key.G, KeyModifiers.Control | KeyModifiers.Shift, RaiseObjectBrowserClick);
+        BindKey(Key.H, KeyModifiers.Control | KeyModifiers.Shift, RaiseApiBrowserClick);
+        BindKey(Key.I, KeyModifiers.Control, RaiseLibraryFinderClick);
+        BindKey(Key.K, KeyModifiers.Control, RaiseProgramFinderClick);
+        BindKey(Key.L, KeyModifiers.Control, RaiseSymbolListClick);
+        BindKey(Key.F2, KeyModifiers.Control, RaiseGotoAddressClick);
+        BindKey(Key.F8, KeyModifiers.None, RaiseShowBytesClick);
+        BindKey(Key.F8, KeyModifiers.Shift, RaiseControlFlowClick);
+        BindKey(Key.F2, KeyModifiers.Control | KeyModifiers.Shift, RaiseCallGraphClick);
+        BindKey(Key.A, KeyModifiers.Control | KeyModifiers.Shift, RaiseToggleBookmarkClick);
+        // Alt+Left is bound to "next" and Alt+Right to "previous" bookmark.
+        BindKey(Key.Left, KeyModifiers.Alt, RaiseNextBookmarkClick);
+        BindKey(Key.Right, KeyModifiers.Alt, RaisePreviousBookmarkClick);
+        KeyDown += OnPreviewKeyDown;
+        ResetDocumentView();
+        ResetAnalyzerView();
+        Language2.A(OnLanguageChanged);
+        Closed += OnWindowClosed;
+        Opened += OnActivatedAsync;
+    }
+
+    private static ViewKind? ParseViewKind(string text)
+    {
+        switch (text.ToLowerInvariant())
+        {
+            case "shape":
+                return ViewKind.Shape;
+            case "ir":
+                return ViewKind.Ir;
+            case "vb":
+            case "vb6":
+                return ViewKind.VisualBasic;
+            case "asm":
+            case "disassembly":
+                return ViewKind.Disassembly;
+            default:
+                return null;
+        }
+    }
+
+    private static CallDirection? ParseCallDirection(string text)
+    {
+        // A null text is treated as empty and gives null; ParseViewKind has no such guard and
+        // throws on null.
+        switch ((text ?? "").ToLowerInvariant())
+        {
+            case "callers":
+            case "appelants":
+                return CallDirection.Callers;
+            case "callees":
+            case "appeles":
+            // Both the accented and unaccented French spellings are accepted.
+            case "appelés":
+                return CallDirection.Callees;
+            case "both":
+            case "deux":
+                return CallDirection.Both;
+            default:
+                return null;
+        }
+    }
+
+    private void BindKey(Key key, KeyModifiers modifiers, Action action)
+    {
+        KeyBindings.Add(new KeyBinding
+        {
+            Gesture = new KeyGesture(key, modifiers),
+            Command = new RelayCommand(action, null)
+        });
+    }
+
+    private void BuildViewMenu()
+    {
+        foreach (string viewId in ViewIds.All)
+        {
+            contractViews.Add(new ViewItem(viewId));
+        }
+        contractViews.Add(new ViewItem("client:designer-surface", "designer.tab", "client:surface"));
+        contractViews.Add(new ViewItem("client:graph", "cfg.tab", "client:shape"));
+        contractViews.Add(new ViewItem("client:hex", "hex.tab", "client:bytes"));
+        contractViews.Add(new ViewItem("client:resources", "resource.tab", "client:resource"));
+        viewGroups.AddRange(ViewFamilyGroup.GroupByFamily(contractViews));
+        foreach (ViewFamilyGroup group in viewGroups)
+        {
+            // A separator goes before each family group except the first.
+            if (!group.IsFirst)
+            {
+                LanguageMenu.Items.Add(new Separator());
+            }
+            foreach (ViewItem view in group.Views)
+            {
+                // The id is copied into a local so each click handler selects its own view.
+                string viewId = view.Id;
+                MenuItem item = new MenuItem
+                {
+                    Header = view.Label,
+                    ToggleType = MenuItemToggleType.Radio,
+                    GroupName = "view",
+                    IsChecked = viewId == selectedView
+                };
+                item.Click += (_, _) => SelectView(viewId);
+                viewMenuItems[viewId] = item;
+                LanguageMenu.Items.Add(item);
+            }
+        }
+        ItemsHost.ItemsSource = viewGroups;
+        SyncViewChecks();
+    }
+
+    private void SyncViewChecks()
+    {
+        foreach (ViewItem view in contractViews)
+        {
+            view.IsSelected = view.Id == selectedView;
+        }
+        foreach (KeyValuePair<string, MenuItem> entry in viewMenuItems)
+        {
+            entry.Value.IsChecked = entry.Key == selectedView;
+        }
+    }
+
+    private void UpdateViewAvailability(TreeNode node)
+    {
+        // With no node, every contract view is unavailable and the "no node" title is shown.
+        string[] views = node?.Views ?? Array.Empty<string>();
+        foreach (ViewItem view in contractViews)
+        {
+            // Views listed by the engine are available only when the node names them; client views
+            // are decided locally by IsViewAvailable.
+            view.IsAvailable = view.IsContractView ? views.Contains(view.Id) : IsViewAvailable(view.Id, node);
+        }
+        foreach (ViewFamilyGroup group in viewGroups)
+        {
+            group.UpdateAnyAvailable();
+        }
+        foreach (ViewItem view in contractViews)
+        {
+            if (viewMenuItems.TryGetValue(view.Id, out MenuItem item))
+            {
+                // Unavailable views stay in the menu so they can still be picked, but are dimmed
+                // to 0.6 opacity and labelled as not served.
+                item.Header = view.IsAvailable ? view.Label : view.Label + "   " + Localizer.A("view.notserved");
+                item.Opacity = view.IsAvailable ? 1d : 0.6;
+            }
+        }
+        bool anyAvailable = contractViews.Any(view => view.IsAvailable);
+        // The title text only appears when no view at all is available for the node.
+        TitleText.IsVisible = !anyAvailable;
+        TitleText.Text = node == null
+            ? Localizer.A("view.none.nonode")
+            : Localizer.A("view.none.node", new object[] { node.Name });
+    }
+
+    private bool IsViewAvailable(string viewId, TreeNode node)
+    {
+        // No client view is offered before a file is open.
+        if (currentFilePath == null)
+        {
+            return false;
+        }
+        if (viewId == "client:graph")
+        {
+            // Under this flag the graph view is offered for any procedure node, without the
+            // tree-node check below.
+            if (isNavigating && NodeKinds.IsProcedure(node?.Kind ?? ""))
+            {
+                return true;
+            }
+            return IsTreeNodeEnabled(node);
+        }
+        if (viewId == "client:hex")
+        {
+            return isExporting && SearchPanel.TotalSize > 0L;
+        }
+        if (viewId == "client:resources")
+        {
+            return isFiltering && (node?.Kind == "resources" || node?.Kind == "resource");
+        }
+        if (viewId == "client:designer-surface")
+        {
+            return isShowingDialog && node != null && node.Views.Contains("designer");
+        }
+        return false;
+    }
+
+    private bool IsTreeNodeEnabled(TreeNode node)
+    {
+        string kind = node?.Kind ?? "";
+        if (NodeKinds.IsProcedure(kind))
+        {
+            return isExpanded;
+        }
+        if (kind == "project")
+        {
+            return isAnalyzing;
+        }
+        // Container nodes only count as enabled when they have children to show.
+        if (kind == "form" || kind == "class" || kind == "module" || kind == "usercontrol")
+        {
+            return isAnalyzing && (node?.HasChildren ?? false);
+        }
+        return false;
+    }
+
+    private bool CanRunOnNode(TreeNode node)
+    {
+        if (!NodeKinds.IsProcedure(node?.Kind ?? ""))
+        {
+            return false;
+        }
+        if (!isNavigating)
+        {
+            return false;
+        }
+        // Returns true for a procedure node only while navigating, and then only when not ready or
+        // when the tree node itself is not enabled.
+        return !isReady || !IsTreeNodeEnabled(node);
+    }
+
+    private void ShowControlFlow(bool show)
+    {
+        ShowSurface(show ? "client:control-flow" : "");
+    }
+
+    private void ShowSurface(string surface)
+    {
+        // Exactly one panel ends up visible: an unknown or empty surface id matches none of the
+        // five flags, so the code editor is the fallback.
+        bool controlFlow = surface == "client:control-flow";
+        bool callGraph = surface == "client:call-graph";
+        bool hex = surface == "client:hex";
+        bool designer = surface == "client:designer-surface";
+        bool resources = surface == "client:resources";
+        bool editor = !controlFlow && !callGraph && !hex && !designer && !resources;
+        // All hides run before any show, so two panels are never visible at the same moment while
+        // switching.
+        if (!controlFlow)
+        {
+            LeftSidebar.IsVisible = false;
+        }
+        if (!callGraph)
+        {
+            SymbolListPanel.IsVisible = false;
+        }
+        if (!hex)
+        {
+            SearchPanel.IsVisible = false;
+        }
+        if (!designer)
+        {
+            ObjectBrowserPanel.IsVisible = false;
+        }
+        if (!resources)
+        {
+            ApiBrowserPanel.IsVisible = false;
+        }
+        if (!editor)
+        {
+            CodeEditor.IsVisible = false;
+        }
+        if (controlFlow)
+        {
+            LeftSidebar.IsVisible = true;
+        }
+        if (callGraph)
+        {
+            SymbolListPanel.IsVisible = true;
+        }
+        if (hex)
+        {
+            SearchPanel.IsVisible = true;
+        }
+        if (designer)
+        {
+            ObjectBrowserPanel.IsVisible = true;
+        }
+        if (resources)
+        {
+            ApiBrowserPanel.IsVisible = true;
+        }
+        if (editor)
+        {
+            CodeEditor.IsVisible = true;
+        }
+    }
+
+    private void ResetDocumentView()
+    {
+        // Both heading fields are cleared so that the next ScrollToHeading call always scrolls,
+        // even for the heading shown before.
+        lastHeadingKey = "";
+        lastHeadingValue = "";
+        ShowWelcome(Localizer.A("welcome.body"));
+        CodeEditor.ScrollToHome();
+    }
+
+    private void ShowWelcome(string text)
+    {
+        ShowControlFlow(false);
+        // Segments are cleared before the text is replaced, so old colouring and inline elements
+        // are not applied to the welcome text.
+        segmentColorizer.SetSegments(null);
+        segmentGenerator.A((CodeSegmentDto[])null);
+        CodeEditor.Text = text;
+    }
+
+    private void ScrollToHeading(string key, string value)
+    {
+        // Scrolling to the top only happens when the heading changes, so re-showing the same
+        // heading keeps the reader's scroll position.
+        if (lastHeadingKey == key && lastHeadingValue == value)
+        {
+            return;
+        }
+        lastHeadingKey = key;
+        lastHeadingValue = value;
+        CodeEditor.ScrollToHome();
+    }
+
+    private bool SelectTreeNode(TreeNode node)
+    {
+        NodeTree.SelectedItem = node;
+        return true;
+    }
+
+    private void ConfigureEngine()
+    {
+        // An empty or null path falls back to the default settings location.
+        settingsStore2 = new SettingsStore(string.IsNullOrEmpty(SettingsStorePath) ? SettingsStore.DefaultStorePath : SettingsStorePath);
+        settingsStore2.Load();
+        renderPreferences = RenderOptions.FromIni(settingsStore2);
+        global::Bookmarks.ColorPalette.Apply(ColorSettings.GetColorScheme(settingsStore2));
+        engine = EngineOverride ?? EngineSettings.FromSettings(settingsStore2);
+        // A refusal message takes precedence over logging the override; both use the override
+        // fields set before this runs.
+        if (!string.IsNullOrEmpty(EngineOverrideRefusal))
+        {
+            AppendOutput(Localizer.A(EngineOverrideRefusal, new object[] { EngineOverrideDetail ?? "" }));
+        }
+        else if (EngineOverride != null)
+        {
+            AppendOutput(EngineOverride.IsRemote
+                ? Localizer.A("log.engine.arg.remote", new object[] { EngineOverride.Url })
+                : Localizer.A("log.engine.arg.local"));
+        }
+        // A local service is only created when licence keys are present; a remote engine keeps the
+        // service built in the constructor.
+        if (!engine.IsRemote && EngineSettings.HasPublicKeys(ClesDeLicence))
+        {
+            // The old service is kept until the panels have been rebound to the new one, and only
+            // then disposed, so no panel is left holding a disposed service.
+            IDecompilerService previousService = decompilerService;
+            decompilerService = engine.CreateService(GetLicenceToken, ClesDeLicence);
+            // This sets the flag back to true after the constructor cleared it, so MoteurCourant
+            // reports false for its first item once a local service is in use.
+            isInitializing = true;
+            BindViewSources();
+            (previousService as IDisposable)?.Dispose();
+        }
+    }
+
+    private void CheckLicence()
+    {
+        // Without public keys no licence check runs and the product is treated as unrestricted.
+        if (!EngineSettings.HasPublicKeys(ClesDeLicence))
+        {
+            AppendOutput(Localizer.A("log.licence.unrestricted"));
+            return;
+        }
+        AppendOutput(Localizer.A(global::App.Core.D.A(Licence.Status)));
+        ShowLicenceStatus();
+    }
+
+    private void BindViewSources()
+    {
+        LeftSidebar.A(decompilerService, this);
+        SymbolListPanel.A(decompilerService, this);
+        SearchPanel.ais(decompilerService, this);
+        ObjectBrowserPanel.A(decompilerService);
+        ApiBrowserPanel.A(decompilerService);
+    }
+
+    internal (bool, string, string) MoteurCourant => (!isInitializing, engine.Url, engineDescription);
+
+    private DocumentSource OpenSource(string injectedPath, string section)
+    {
+        // A given path overrides the settings file section, so language and recent lists can be
+        // read from a separate file.
+        if (!string.IsNullOrEmpty(injectedPath))
+        {
+            DocumentSource source = new FileLineStore(injectedPath);
+            return source;
+        }
+        return settingsStore2.GetSectionStore(section);
+    }
+
+    internal LayoutState OptionsWindowForTests => layoutState;
+
+    internal RenderOptions RenderPreferencesForTests => renderPreferences;
+
+    private void LoadLanguage()
+    {
+        languageStore2 = new LanguageFile(OpenSource(LanguageStorePath, "general"));
+        // A language given at start-up takes precedence over the stored one.
+        string language = !string.IsNullOrEmpty(InitialLanguage) ? InitialLanguage : languageStore2.ReadLanguage();
+        // An empty language name leaves the current language unchanged, though the menu is still
+        // built.
+        if (language.Length != 0)
+        {
+            Language2.a(language);
+        }
+        BuildLanguageMenu();
+    }
+
+    private void BuildLanguageMenu()
+    {
+        EnglishMenuItem.Items.Clear();
+        foreach (Language2 available in Language2.Available)
+        {
+            string language = available.Language;
+            MenuItem item = new MenuItem
+            {
+                Header = available.DisplayName,
+                ToggleType = MenuItemToggleType.Radio,
+                GroupName = "language",
+                IsChecked = language == Language2.Current.Language
+            };
+            item.Click += (_, _) => ApplyLanguage(language);
+            EnglishMenuItem.Items.Add(item);
+        }
+        EnglishMenuItem.Items.Add(new Separator());
+        EnglishMenuItem.Items.Add(new MenuItem
+        {
+            Header = Localizer.A("language.note"),
+            IsEnabled = false,
+            MaxWidth = 420d
+        });
+    }
+
+    private void ApplyLanguage(string language)
+    {
+        // When the language cannot be applied, nothing is saved or logged.
+        if (!Language2.a(language))
+        {
+            return;
+        }
+        string error = languageStore2.WriteLanguage(language);
+        // A failed save is logged but the language still stays applied for this session.
+        if (error.Length != 0)
+        {
+            AppendOutput(Localizer.A("log.language.savefailed", new object[] { error }));
+        }
+        AppendOutput(Localizer.A("log.language", new object[] { Language2.Current.DisplayName }));
+    }
+
+    private void OnLanguageChanged(Language2 language)
+    {
+        // Language changes may be raised from a worker thread; the handler re-posts itself to the
+        // UI thread because menus and panels may only be touched there.
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            Dispatcher.UIThread.Post(() => OnLanguageChanged(language), default(DispatcherPriority));
+            return;
+        }
+        BuildLanguageMenu();
+        RebuildRecentMenu();
+        foreach (ViewFamilyGroup group in viewGroups)
+        {
+            group.RefreshAll();
+        }
+        SearchPanel.G();
+        ObjectBrowserPanel.B();
+        UpdateViewAvailability(workspace);
+        SyncViewChecks();
+        // The welcome text is only refreshed when no file and no workspace are open, so a language
+        // switch never wipes a loaded document.
+        if (currentFilePath == null && workspace == null)
+        {
+            ResetDocumentView();
+            StatusText = Localizer.A("status.ready");
+        }
+        if (recentFiles.Count == 0)
+        {
+            ResetAnalyzerView();
+        }
+    }
+
+    private void LoadRecent()
+    {
+        recentStore2 = new RecentStore(OpenSource(RecentStorePath, "recent"));
+        recentStore2.a();
+        RebuildRecentMenu();
+    }
+
+    private void AddRecent(string path)
+    {
+        recentStore2.A(path);
+        string error = recentStore2.C();
+        if (error.Length != 0)
+        {
+            AppendOutput(Localizer.A("log.recent.savefailed", new object[] { error }));
+        }
+        RebuildRecentMenu();
+    }
+
+    private void RebuildRecentMenu()
+    {
+        IReadOnlyList<RecentItem> recentItems = recentStore2.A();
+        FileMenu.Items.Clear();
+        // The recent menu is hidden when empty; the clear and purge items are only added when
+        // there is at least one entry.
+        FileMenu.IsVisible = recentItems.Count > 0;
+        FileMenu.Header = Localizer.RecentMenuHeader;
+        if (recentItems.Count == 0)
+        {
+            return;
+        }
+        // Entries are numbered from 1 in store order.
+        int number = 1;
+        int missing = 0;
+        foreach (RecentItem recent in recentItems)
+        {
+            if (!recent.Exists)
+            {
+                missing++;
+            }
+            string path = recent.Path;
+            MenuItem item = new MenuItem
+            {
+                Header = recent.A(number++),
+                Opacity = recent.Exists ? 1d : 0.6
+            };
+            // The path is copied into a local so each handler opens its own entry rather than the
+            // last one in the loop.
+            item.Click += async (_, _) => await OpenFileAsync(path);
+            FileMenu.Items.Add(item);
+        }
+        FileMenu.Items.Add(new Separator());
+        MenuItem purgeItem = new MenuItem
+        {
+            Header = Localizer.RecentPurge,
+            IsEnabled = missing > 0
+        };
+        purgeItem.Click += OnPurgeRecentClicked;
+        FileMenu.Items.Add(purgeItem);
+        MenuItem clearItem = new MenuItem
+        {
+            Header = Localizer.RecentClear
+        };
+        clearItem.Click += OnClearRecentClicked;
+        FileMenu.Items.Add(clearItem);
+    }
+
+    private void OnViewMenuClicked(object sender, RoutedEventArgs e)
+    {
+        if (sender is Control control && control.Tag is string viewId)
+        {
+            SelectView(viewId);
+        }
+    }
+
+    private void SelectView(string viewId)
+    {
+        // Both fields take the chosen id; the menu checks are synced before the refresh so the
+        // radio state follows the click at once.
+        selectedView = requestedView = viewId;
+        SyncViewChecks();
+        RefreshViewAsync();
+    }
+
+    private void ShowBusy(string view, string node)
+    {
+        SearchHeader.Text = Localizer.A("busy.view", new object[] { view, node });
+        ObjectBrowserHeader.Text = Localizer.A("busy.hint");
+        SearchBorder.IsVisible = true;
+    }
+
+    private void HideBusy()
+    {
+        SearchBorder.IsVisible = false;
+    }
+
+    public bool IsViewBusy => SearchBorder.IsVisible;
+
+    public IReadOnlyList<string> StatusTrace => statusLog;
+
+    public void ClearStatusTrace()
+    {
+        statusLog.Clear();
+    }
+
+    public void SetStatus(string text)
+    {
+        StatusText = text;
+    }
+
+    public int CompletedGestures
+    {
+        get => retryCount;
+        private set => retryCount = value;
+    }
+
+    private string StatusText
+    {
+        set
+        {
+            AppendStatus(value);
+            // Each status set bumps selectedIndex; RenderStatusText compares historyPosition
+            // against it to drop render updates that belong to an older status.
+            selectedIndex++;
+        }
+    }
+
+    private string RenderStatusText
+    {
+        set
+        {
+            // A render status is only written when nothing is pending and it belongs to the latest
+            // status set.
+            if (pendingCount == 0 && historyPosition == selectedIndex)
+            {
+                AppendStatus(value);
+            }
+        }
+    }
+
+    private void AppendStatus(string text)
+    {
+        StatusText2.Text = text;
+        statusLog.Add(text ?? "");
+        // The trace keeps at most the 200 newest entries, dropping the oldest first; a null status
+        // is stored as an empty string.
+        if (statusLog.Count > 200)
+        {
+            statusLog.RemoveAt(0);
+        }
+    }
+
+    private AddressResolverScope CreateTraceScope()
+    {
+        return new AddressResolverScope(this);
+    }
+}

@@ -1,0 +1,197 @@
+using System;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using JallaNex.Decompiler.Service.Contract;
+using JallaNex.Decompiler.Service.Contract.Dto;
+using App.Core;
+using App.Icons;
+using Bookmarks;
+
+namespace App.Shell
+{
+    public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.IStatusReporter, IAddressNavigator, ISearchable, IFolderHost
+    {
+        /// <summary>
+        /// An async void handler, so failures are caught here; an exception escaping would not
+        /// reach any awaiting caller. Each failure is logged with its type name and message and the
+        /// full text is shown in a notice.
+        /// </summary>
+        private async void RevealLocation(int line, int column)
+        {
+            try
+            {
+                await this.RevealLocationAsync(line, column);
+            }
+            catch (Exception ex)
+            {
+                this.AppendOutput(Localizer.A("log.rename.failed", new object[] { ex.GetType().Name, ex.Message }));
+                await NoticeDialog.ShowNotice(this, Localizer.A("notice.rename.failed"), ex.ToString());
+            }
+        }
+        private async Task OpenApiBrowserAsync(string typeName, string memberName)
+        {
+            if (!this.isStartupComplete)
+            {
+                await NoticeDialog.ShowNotice(this, Localizer.ApiBrowserUnavailableTitle, Localizer.A("notice.apibrowser.unavailable.body", new object[] { "api-browser" }));
+                return;
+            }
+            // If a browser is already open it is reused: activated, then the type is selected and
+            // the member set as search text, each only when non-empty.
+            if (this.settingsStore != null)
+            {
+                this.settingsStore.Activate();
+                if (!string.IsNullOrEmpty(typeName))
+                {
+                    await this.settingsStore.SelectEntryByIdAsync(typeName);
+                }
+                if (!string.IsNullOrEmpty(memberName))
+                {
+                    this.settingsStore.SetSearchText(memberName);
+                }
+                return;
+            }
+            // Only one browser is kept; its Closed handler clears settingsStore so the next call
+            // opens a new window instead of activating a closed one.
+            ApiBrowserWindow browser = new ApiBrowserWindow(this.decompilerService, typeName, memberName);
+            this.settingsStore = browser;
+            browser.Closed += (sender, e) => this.settingsStore = null;
+            browser.Show(this);
+            this.AppendOutput(Localizer.A("log.apibrowser.opened"));
+        }
+        /// <summary>
+        /// Checks run in order and stop at the first failure: no document, then the required flags,
+        /// then a selected item with an address.
+        /// </summary>
+        private async Task ShowBytesAsync()
+        {
+            using (this.CreateTraceScope())
+            {
+                if (this.currentFilePath == null)
+                {
+                    await NoticeDialog.ShowNotice(this, Localizer.A("notice.nodocument.title"), Localizer.A("notice.bytes.nodoc.body"));
+                }
+                else if (!this.isExporting || !this.isDirty)
+                {
+                    // Continues only when both isExporting and isDirty are set.
+                    await NoticeDialog.ShowNotice(this, Localizer.A("notice.bytes.unavailable.title"), Localizer.A("notice.bytes.unavailable.body", new object[] { "hex", "address-lookup" }));
+                }
+                else if (this.workspace?.Address == null)
+                {
+                    await NoticeDialog.ShowNotice(this, Localizer.A("notice.bytes.noaddress.title"), Localizer.A("notice.bytes.noaddress.body", new object[] { this.workspace?.Name ?? "" }));
+                }
+                else
+                {
+                    ulong address = this.workspace.Address.Value;
+                    ResolveAddressResponse resolveAddressResponse = await this.decompilerService.ResolveAddressAsync(new ResolveAddressRequest
+                    {
+                        DocumentId = this.currentFilePath,
+                        Address = address
+                    });
+                    // Any non-empty Error means the service refused the address; the service
+                    // Message goes to both the log and the status bar, and the hex view is left as
+                    // it was.
+                    if (resolveAddressResponse.Error != "")
+                    {
+                        this.AppendOutput(Localizer.A("log.address.refused", new object[] { address.ToString("X8"), resolveAddressResponse.Error, resolveAddressResponse.Message }));
+                        this.StatusText = resolveAddressResponse.Message;
+                    }
+                    else if (!resolveAddressResponse.FileOffset.HasValue)
+                    {
+                        this.AppendOutput(Localizer.A("log.bytes.nooffset", new object[] { address.ToString("X8"), resolveAddressResponse.Message }));
+                        this.StatusText = Localizer.A("status.bytes.nooffset", new object[] { address.ToString("X8") });
+                    }
+                    else
+                    {
+                        // Both fields are set before SyncViewChecks and RefreshViewAsync, so the
+                        // hex view is current before the search panel moves to the offset.
+                        this.selectedView = this.requestedView = "client:hex";
+                        this.SyncViewChecks();
+                        await this.RefreshViewAsync();
+                        await this.SearchPanel.ais(resolveAddressResponse.FileOffset.Value);
+                        this.StatusText = Localizer.A("status.bytes.reached", new object[] { this.workspace.Name, address.ToString("X8"), resolveAddressResponse.FileOffset.Value.ToString("X8"), resolveAddressResponse.SectionName });
+                        this.AppendOutput(Localizer.A("log.bytes.reached", new object[] { this.workspace.Name, address.ToString("X8"), resolveAddressResponse.FileOffset.Value.ToString("X8"), resolveAddressResponse.SectionName }));
+                    }
+                }
+            }
+        }
+        private async Task ShowCallGraphAsync()
+        {
+            if (this.currentFilePath == null)
+            {
+                await NoticeDialog.ShowNotice(this, Localizer.CallGraphNoDocumentTitle, Localizer.CallGraphNoDocumentBody);
+                return;
+            }
+            // The call graph needs at least one of isExpanded or isAnalyzing.
+            if (!this.isExpanded && !this.isAnalyzing)
+            {
+                await NoticeDialog.ShowNotice(this, Localizer.CallGraphUnavailableTitle, Localizer.A("notice.callgraph.unavailable.body", new object[] { "xrefs" }));
+                return;
+            }
+            if (!this.IsTreeNodeEnabled(this.workspace))
+            {
+                await NoticeDialog.ShowNotice(this, Localizer.CallGraphNoProcedureTitle, Localizer.CallGraphNoProcedureBody);
+                return;
+            }
+            // This flag, true here and false in ShowControlFlowAsync, is the only difference
+            // between the two actions before the shared "client:graph" view is refreshed.
+            this.isReady = true;
+            this.selectedView = this.requestedView = "client:graph";
+            this.SyncViewChecks();
+            await this.RefreshViewAsync();
+            this.AppendOutput(Localizer.A("log.callgraph.shown", new object[] { this.FindOwningGroupName(this.workspace), this.workspace.Name }));
+        }
+        private async Task ShowControlFlowAsync()
+        {
+            if (this.currentFilePath == null)
+            {
+                await NoticeDialog.ShowNotice(this, Localizer.A("notice.nodocument.title"), Localizer.A("notice.controlflow.nodoc.body"));
+                return;
+            }
+            if (!this.isNavigating)
+            {
+                await NoticeDialog.ShowNotice(this, Localizer.A("notice.controlflow.unavailable.title"), Localizer.A("notice.controlflow.unavailable.body", new object[] { "control-flow" }));
+                return;
+            }
+            // The control flow view needs a selected node whose Kind is a procedure; a null
+            // selection gets the same notice.
+            if (this.workspace == null || !NodeKinds.IsProcedure(this.workspace.Kind))
+            {
+                await NoticeDialog.ShowNotice(this, Localizer.GraphNoProcedureTitle, Localizer.GraphNoProcedureBody);
+                return;
+            }
+            // Cleared so the shared "client:graph" view renders control flow rather than the call
+            // graph.
+            this.isReady = false;
+            this.selectedView = this.requestedView = "client:graph";
+            this.SyncViewChecks();
+            await this.RefreshViewAsync();
+            this.AppendOutput(Localizer.A("log.controlflow.shown", new object[] { this.workspace.Name }));
+        }
+        private async Task LookupAsync(string target)
+        {
+            if (this.currentFilePath == null)
+            {
+                await NoticeDialog.ShowNotice(this, Localizer.A("notice.nodocument.title"), Localizer.A("notice.goto.nodoc.body"));
+                return;
+            }
+            if (!this.isDirty)
+            {
+                await NoticeDialog.ShowNotice(this, Localizer.A("notice.goto.unavailable.title"), Localizer.A("notice.goto.unavailable.body", new object[] { "address-lookup" }));
+                return;
+            }
+            SearchDialog dialog = new SearchDialog(this.decompilerService, this.currentFilePath, target);
+            // The search box is focused only once the dialog has opened and only when a target was
+            // given.
+            if (!string.IsNullOrEmpty(target))
+            {
+                dialog.Opened += (sender, e) => dialog.FocusSearch();
+            }
+            // An address is applied only when the dialog returns true and also has a non-null
+            // Result; cancelling does nothing.
+            if (await dialog.ShowDialog<bool>(this) && (object)dialog.Result != null)
+            {
+                await this.ApplyResolvedAddressAsync(dialog.Result);
+            }
+        }
+    }
+}

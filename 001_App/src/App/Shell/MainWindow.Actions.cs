@@ -1,0 +1,283 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using App.Core;
+using App.Icons;
+using Avalonia.Controls;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using AvaloniaEdit.Document;
+using AvaloniaEdit.Editing;
+using Bookmarks;
+using JallaNex.Decompiler.Service.Contract;
+using JallaNex.Decompiler.Service.Contract.Dto;
+
+namespace App.Shell;
+
+public partial class MainWindow : Window, global::c.IDocumentHost, ILicenceAware, global::b.IStatusReporter, IAddressNavigator, ISearchable, IFolderHost
+{
+    internal async Task AnalyzeCaretAsync()
+    {
+        if (currentFilePath == null)
+        {
+            return;
+        }
+        if (!isExpanded)
+        {
+            await NoticeDialog.ShowNotice(this, Localizer.A("notice.xrefs.unavailable.title"), Localizer.A("notice.xrefs.unavailable.body"));
+            return;
+        }
+        if (this.app != null && this.app.SegmentsComplete)
+        {
+            Caret caret = this.CodeEditor.TextArea.Caret;
+            // Looks up the segment at the caret, then one column to the left, so a caret just past
+            // the end of a symbol still hits it. Caret line and column are 1-based, while segment
+            // lookup is 0-based.
+            CodeSegmentDto? codeSegmentDto = (this.FindSegmentAt(caret.Line - 1, caret.Column - 1) ?? this.FindSegmentAt(caret.Line - 1, caret.Column - 2));
+            if (codeSegmentDto != null && codeSegmentDto.SymbolId.Length != 0)
+            {
+                await FindReferencesAsync(new GetReferencesRequest
+                {
+                    DocumentId = currentFilePath,
+                    SymbolId = codeSegmentDto.SymbolId
+                });
+                return;
+            }
+        }
+        if (this.workspace != null && NodeKinds.IsProcedure(this.workspace.Kind))
+        {
+            await FindReferencesAsync(new GetReferencesRequest
+            {
+                DocumentId = currentFilePath,
+                NodeId = this.workspace.Id
+            });
+            return;
+        }
+        await NoticeDialog.ShowNotice(this, Localizer.A("notice.analyze.nothing.title"), Localizer.A("notice.analyze.nothing.body"));
+    }
+
+    private async Task NavigateToSymbolAsync(string symbolSpec)
+    {
+        if (currentFilePath == null || this.currentDocument == null)
+        {
+            return;
+        }
+        string[] array = symbolSpec.Split(':');
+        string resolvedName = array[0];
+        // A line and column are read only when the spec has at least three colon-separated parts,
+        // as in "Module1.Foo:12:4". Otherwise both stay -1 and references are listed instead of
+        // moving the caret.
+        int num = ((array.Length >= 3 && int.TryParse(array[1], out var result)) ? result : (-1));
+        int num2 = ((array.Length >= 3 && int.TryParse(array[2], out var result2)) ? result2 : (-1));
+        // The scope is the text before the first dot, and the member is everything after it. For
+        // "Form1.Cmd.Click" the scope is "Form1" and the member is "Cmd.Click". Without a dot the
+        // scope is empty.
+        string scope = ((!resolvedName.Contains('.')) ? "" : resolvedName.Substring(0, resolvedName.IndexOf('.')));
+        string member = (resolvedName.Contains('.') ? resolvedName.Substring(resolvedName.IndexOf('.') + 1) : resolvedName);
+        TreeNode? foundNode = await ResolveMemberAsync(this.currentDocument, scope, member, null);
+        if (foundNode == null)
+        {
+            AppendOutput(Localizer.A("log.analyze.notfound", resolvedName));
+            return;
+        }
+        this.NodeTree.SelectedItem = foundNode;
+        this.workspace = foundNode;
+        UpdateViewAvailability(foundNode);
+        // The document must be reloaded for the new node before the caret is placed, because line
+        // numbers refer to the reloaded text.
+        await ReloadDocumentAsync();
+        if (num >= 0)
+        {
+            // The line number is 0-based here and 1-based in GetLineByNumber, so it has to be less
+            // than LineCount. The column is clamped to the line length, so an overlong column
+            // lands at the end of the line.
+            if (num < this.CodeEditor.Document.LineCount)
+            {
+                DocumentLine lineByNumber = this.CodeEditor.Document.GetLineByNumber(num + 1);
+                this.CodeEditor.CaretOffset = lineByNumber.Offset + Math.Min(num2, lineByNumber.Length);
+            }
+            await LoadSessionAsync();
+        }
+        else
+        {
+            await FindReferencesAsync(new GetReferencesRequest
+            {
+                DocumentId = currentFilePath,
+                NodeId = foundNode.Id
+            });
+        }
+    }
+
+    private async Task FindSymbolReferencesAsync(string symbolId)
+    {
+        if (currentFilePath != null && !string.IsNullOrEmpty(symbolId))
+        {
+            Activate();
+            await FindReferencesAsync(new GetReferencesRequest
+            {
+                DocumentId = currentFilePath,
+                SymbolId = symbolId
+            });
+        }
+    }
+
+    private async Task<(string, ulong)> ResolveCaretProcedureAsync()
+    {
+        // Only a disassembly view that is visible and marked dirty can yield an address. Every
+        // other case falls back to ("procedure", 0).
+        if (!this.isDirty || currentFilePath == null || this.selectedView != "disassembly" || !this.CodeEditor.IsVisible)
+        {
+            return ("procedure", 0ul);
+        }
+        DocumentLine lineByNumber;
+        string text;
+        try
+        {
+            lineByNumber = this.CodeEditor.Document.GetLineByNumber(this.CodeEditor.TextArea.Caret.Line);
+            text = this.CodeEditor.Document.GetText(lineByNumber);
+        }
+        catch (Exception)
+        {
+            return ("procedure", 0ul);
+        }
+        // The first space-delimited token of the line is sent for resolving. For "00401A2C push
+        // ebp" that is "00401A2C".
+        int num = text.IndexOf(' ');
+        string text2 = ((num < 0) ? text : text.Substring(0, num)).Trim();
+        if (text2.Length == 0)
+        {
+            return ("procedure", 0ul);
+        }
+        ResolveAddressResponse resolveAddressResponse = await this.decompilerService.ResolveAddressAsync(new ResolveAddressRequest
+        {
+            DocumentId = currentFilePath,
+            Text = text2
+        });
+        // Only a result with no error whose target is "method" counts. Any other target falls back
+        // to procedure mode.
+        if (resolveAddressResponse.Error != "" || resolveAddressResponse.Target != "method")
+        {
+            return ("procedure", 0ul);
+        }
+        return ("address", resolveAddressResponse.Address);
+    }
+
+    private async Task ApplyOptionsAsync(EditorOptions? options)
+    {
+        if (options == null)
+        {
+            return;
+        }
+        // Both changes are detected before the new values overwrite the current settings, since
+        // the comparison needs the old state.
+        bool renderChanged = !options.Render.A(this.renderPreferences);
+        // A change between local and remote always counts as an engine change. The URL is
+        // compared, ignoring case, only when the new engine is remote.
+        bool engineChanged = options.Engine.IsRemote != this.engine.IsRemote || (options.Engine.IsRemote && !string.Equals(options.Engine.Url, this.engine.Url, StringComparison.OrdinalIgnoreCase));
+        this.renderPreferences = options.Render;
+        this.renderPreferences.a(this.settingsStore2);
+        ColorSettings.SetColorOverrides(this.settingsStore2, options.Colors);
+        options.Engine.a(this.settingsStore2);
+        // A non-empty result means saving the settings failed. This is logged, but the options are
+        // still applied.
+        string text = this.settingsStore2.B();
+        if (text.Length != 0)
+        {
+            AppendOutput(Localizer.A("log.options.savefailed", text));
+        }
+        ColorPalette.Apply(ColorSettings.GetColorScheme(this.settingsStore2));
+        this.CodeEditor.TextArea.TextView.Redraw();
+        if (!string.Equals(options.Language, Language2.Current.Language, StringComparison.OrdinalIgnoreCase))
+        {
+            LanguageChange languageChange = new LanguageChange
+            {
+                aut = this,
+                auu = options.Language
+            };
+            // The language switch is posted to the UI thread to run later, not applied inline
+            // while the options are being handled.
+            Dispatcher.UIThread.Post(languageChange.A);
+        }
+        AppendOutput(Localizer.A("log.options.applied", this.renderPreferences.IndentSize, Localizer.A(this.renderPreferences.ReconstructWith ? "options.on" : "options.off")));
+        // An engine switch takes precedence over a render-only reload, so at most one of the two
+        // runs.
+        if (engineChanged)
+        {
+            await SwitchEngineAsync(options.Engine);
+        }
+        else if (renderChanged)
+        {
+            await ReloadDocumentAsync();
+        }
+    }
+
+    private async Task<IReadOnlyList<SymbolListItem>> BuildSymbolScopesAsync()
+    {
+        List<SymbolListItem> items = new List<SymbolListItem>();
+        items.Add(new SymbolListItem("root", Localizer.A("symlist.scope.all", GetDocumentTitle())));
+        if (currentFilePath != null && this.currentDocument != null)
+        {
+            // The children are copied before iterating, because loading a node with a() can change
+            // the collections.
+            foreach (TreeNode item in this.currentDocument.Children.ToList())
+            {
+                if (NodeKinds.IsFormat(item.Kind))
+                {
+                    continue;
+                }
+                await item.a();
+                foreach (TreeNode item2 in item.Children.ToList())
+                {
+                    string kind = item2.Kind;
+                    // Only forms, classes, modules and user controls become scopes. Each one is
+                    // labelled with its parent's name.
+                    if (kind == "form" || kind == "class" || kind == "module" || kind == "usercontrol")
+                    {
+                        items.Add(new SymbolListItem(item2.Id, Localizer.A("symlist.scope.item", item.Name, item2.Name)));
+                    }
+                }
+            }
+        }
+        return items;
+    }
+
+    private async Task<string?> ChooseSaveFolderAsync()
+    {
+        // An injected chooser, when set, replaces the platform picker.
+        if (SaveFolderChooser != null)
+        {
+            return await SaveFolderChooser();
+        }
+        IReadOnlyList<IStorageFolder> storageFolders = await this.StorageProvider!.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        {
+            Title = Localizer.A("resource.saveall.title"),
+            AllowMultiple = false
+        });
+        // Returns null when the picker is cancelled, because no folder is returned.
+        return storageFolders.FirstOrDefault()?.Path.LocalPath;
+    }
+
+    private async Task<string?> ChooseSaveTargetAsync(string fileName)
+    {
+        if (SaveTargetChooser != null)
+        {
+            return await SaveTargetChooser(fileName);
+        }
+        IStorageFile? storageFile = await this.StorageProvider!.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = Localizer.A("formimage.save.title"),
+            SuggestedFileName = fileName,
+            DefaultExtension = "png",
+            ShowOverwritePrompt = true,
+            FileTypeChoices = new FilePickerFileType[1]
+            {
+                new FilePickerFileType(Localizer.A("formimage.filter"))
+                {
+                    Patterns = new string[1] { "*.png" }
+                }
+            }
+        });
+        return storageFile?.Path.LocalPath;
+    }
+}

@@ -1,0 +1,265 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using AvaloniaEdit.Document;
+using App.Core;
+using App.Icons;
+using Bookmarks;
+using JallaNex.Decompiler.Service.Contract;
+using JallaNex.Decompiler.Service.Contract.Dto;
+
+namespace App.Shell;
+
+public partial class MainWindow : Window
+{
+	private async Task<string?> ChooseResourceSaveTargetAsync(string fileName)
+	{
+		if (SaveTargetChooser != null)
+		{
+			return await SaveTargetChooser(fileName);
+		}
+		IStorageProvider storageProvider = StorageProvider;
+		IStorageFile? file = await storageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+		{
+			Title = Localizer.A("resource.save.title"),
+			SuggestedFileName = fileName,
+			DefaultExtension = Path.GetExtension(fileName).TrimStart('.'),
+			ShowOverwritePrompt = true,
+			FileTypeChoices = new FilePickerFileType[1]
+			{
+				new FilePickerFileType(Localizer.A("dlg.open.filter.all"))
+				{
+					Patterns = new string[1] { "*" }
+				}
+			}
+		});
+		return file?.Path.LocalPath;
+	}
+
+	private async Task<string?> ChoosePatchSaveTargetAsync(string fileName)
+	{
+		if (SaveTargetChooser != null)
+		{
+			return await SaveTargetChooser(fileName);
+		}
+		IStorageProvider storageProvider = StorageProvider;
+		IStorageFile? file = await storageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+		{
+			Title = Localizer.A("patch.save.title"),
+			SuggestedFileName = fileName,
+			DefaultExtension = Path.GetExtension(fileName).TrimStart('.'),
+			ShowOverwritePrompt = true,
+			FileTypeChoices = new FilePickerFileType[2]
+			{
+				new FilePickerFileType(Localizer.A("dlg.open.filter.vb6"))
+				{
+					Patterns = new string[3] { "*.exe", "*.dll", "*.ocx" }
+				},
+				new FilePickerFileType(Localizer.A("dlg.open.filter.all"))
+				{
+					Patterns = new string[1] { "*" }
+				}
+			}
+		});
+		return file?.Path.LocalPath;
+	}
+
+	private async Task CloseDocumentAsync()
+	{
+		// Each store is closed and then set to null, so closing a second time does nothing.
+		recentStore?.Close();
+		recentStore = null;
+		bookmarkStore?.Close();
+		bookmarkStore = null;
+		autoSaveService?.Close();
+		autoSaveService = null;
+		LeftSidebar.A();
+		SymbolListPanel.b();
+		SearchPanel.B();
+		ObjectBrowserPanel.A();
+		ApiBrowserPanel.A();
+		ShowSurface("");
+		searchText = "";
+		engineInfo?.A(Array.Empty<int>(), Array.Empty<int>());
+		optionStore?.A("", "");
+		// The path is cleared before the awaited close, so code that runs meanwhile already sees
+		// no open document.
+		if (currentFilePath != null)
+		{
+			string documentId = currentFilePath;
+			currentFilePath = null;
+			await decompilerService.CloseDocumentAsync(new CloseDocumentRequest
+			{
+				DocumentId = documentId
+			});
+			AppendOutput(Localizer.A("log.closed"));
+		}
+	}
+
+	/// <summary>
+	/// Depth-first search for a procedure named searchName; expands each ancestor on the way back
+	/// so the hit is visible. Returns null when nothing matches.
+	/// </summary>
+	private async Task<TreeNode?> ResolveMemberAsync(TreeNode node, string? groupName, string searchName, string scopeName)
+	{
+		await node.a();
+		bool isMemberGroup = NodeKinds.IsMemberGroup(node.Kind);
+		string currentScope = isMemberGroup ? (groupName ?? "") : node.Name;
+		// Iterates over a copy of the children, since the collection may change while the awaits
+		// run.
+		foreach (TreeNode child in node.Children.ToList())
+		{
+			// Inside a member group a child also matches by its prefixed name, e.g. group
+			// "Command1" with child "Click" matches "Command1_Click".
+			bool nameMatches = child.Name == searchName || (isMemberGroup && node.Name + "_" + child.Name == searchName);
+			// An empty scopeName accepts a match in any scope.
+			if (NodeKinds.IsProcedure(child.Kind) && nameMatches && (scopeName.Length == 0 || currentScope == scopeName))
+			{
+				node.IsExpanded = true;
+				return child;
+			}
+			// Format nodes are never searched, even when they have children.
+			if (child.HasChildren && !NodeKinds.IsFormat(child.Kind))
+			{
+				// The arguments are passed in a different order than the parameters (scopeName as
+				// groupName, currentScope as scopeName), so the scope checked one level down is
+				// the one computed here.
+				TreeNode? found = await ResolveMemberAsync(child, scopeName, searchName, currentScope);
+				if (found != null)
+				{
+					node.IsExpanded = true;
+					child.IsExpanded = true;
+					return found;
+				}
+			}
+		}
+		return null;
+	}
+
+	private async Task ResolveAddressAsync(ulong address)
+	{
+		using (CreateTraceScope())
+		{
+			if (currentFilePath == null)
+			{
+				return;
+			}
+			Activate();
+			ResolveAddressResponse result = await decompilerService.ResolveAddressAsync(new ResolveAddressRequest
+			{
+				DocumentId = currentFilePath,
+				Address = address
+			});
+			// Any non-empty error means the service refused the address; the message goes to both
+			// the log and the status bar, and nothing is navigated.
+			if (result.Error != "")
+			{
+				AppendOutput(Localizer.A("log.address.refused", address.ToString("X8"), result.Error, result.Message));
+				StatusText = result.Message;
+				return;
+			}
+			// An empty node id means the address lies outside every known node.
+			if (result.NodeId.Length == 0)
+			{
+				AppendOutput(Localizer.A("log.address.outside", address.ToString("X8"), result.Target, result.Message));
+				StatusText = result.Message;
+				return;
+			}
+			await ApplyResolvedAddressAsync(result);
+		}
+	}
+
+	private async Task ApplyResolvedAddressAsync(ResolveAddressResponse response)
+	{
+		NavigationContext context = new NavigationContext
+		{
+			Owner = this,
+			Response = response
+		};
+		using (CreateTraceScope())
+		{
+			if (currentDocument == null || response.NodeId.Length == 0)
+			{
+				return;
+			}
+			// Loads the target node only when it is not already the one in the workspace.
+			bool notFound = workspace?.Id != response.NodeId;
+			if (notFound)
+			{
+				notFound = !await ResolveNodeAsync(currentDocument, response.NodeId);
+			}
+			if (notFound)
+			{
+				AppendOutput(Localizer.A("log.node.notintree", response.NodeId));
+				return;
+			}
+			// The requested view is adopted only if the workspace offers it; otherwise the current
+			// view is kept.
+			if (response.View.Length != 0 && selectedView != response.View && workspace != null && workspace.Views.Contains(response.View))
+			{
+				selectedView = (requestedView = response.View);
+				SyncViewChecks();
+			}
+			await ReloadDocumentAsync();
+			// Line is zero-based while AvaloniaEdit line numbers start at 1, so line 0 maps to
+			// GetLineByNumber(1). Out-of-range lines, including -1, leave the caret where it is.
+			if (response.Line >= 0 && response.Line < CodeEditor.Document.LineCount)
+			{
+				DocumentLine lineByNumber = CodeEditor.Document.GetLineByNumber(response.Line + 1);
+				CodeEditor.CaretOffset = lineByNumber.Offset;
+				CodeEditor.Select(lineByNumber.Offset, lineByNumber.Length);
+				// Posted so it runs after the editor has handled the new selection.
+				Dispatcher.UIThread.Post(context.Run);
+				StatusText = Localizer.A("status.address.reached", response.Address.ToString("X8"), response.NodeName, response.Line + 1);
+			}
+			else
+			{
+				StatusText = Localizer.A("status.address.nocaret", response.Address.ToString("X8"), response.NodeName);
+			}
+			AppendOutput(Localizer.A("log.address.reached", response.Address.ToString("X8"), response.NodeName, response.Offset, response.View, (response.Line >= 0) ? Localizer.A("log.address.line", response.Line + 1) : Localizer.A("log.address.nocaret")));
+			PushNavigationHistory();
+		}
+	}
+
+	private async Task ToggleBookmarkAsync(Bookmark? bookmark)
+	{
+		using (CreateTraceScope())
+		{
+			if (bookmark == null || currentFilePath == null || currentDocument == null)
+			{
+				return;
+			}
+			Activate();
+			// When the document is dirty, an address-anchored bookmark is found again through its
+			// address rather than its stored node id.
+			if (bookmark.Anchor == "address" && isDirty)
+			{
+				await ResolveAddressAsync(bookmark.Address);
+				ApplyBookmarkDecorations();
+				return;
+			}
+			bool notFound = workspace?.Id != bookmark.NodeId;
+			if (notFound)
+			{
+				notFound = !await ResolveNodeAsync(currentDocument, bookmark.NodeId);
+			}
+			if (notFound)
+			{
+				AppendOutput(Localizer.A("log.bookmark.unresolved", bookmark.Label, bookmark.NodeId));
+				StatusText = Localizer.A("status.bookmark.unresolved", bookmark.Label);
+				return;
+			}
+			if (bookmark.View.Length != 0 && selectedView != bookmark.View && workspace != null && workspace.Views.Contains(bookmark.View))
+			{
+				selectedView = (requestedView = bookmark.View);
+				SyncViewChecks();
+			}
+			await ReloadDocumentAsync();
+			PushNavigationHistory();
+		}
+	}
+}
