@@ -2,8 +2,10 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using JallaNex.Decompiler.Service.Contract.Access;
-using JallaNex.Licence;
-using JallaNex.Licence.Contract;
+using Licensing;
+using LicenceTokenVerifier = Licensing.LicenceVerifier;
+using LicenceVerification = Licensing.TokenResult;
+using LicenceFailure = Licensing.TokenFailure;
 
 namespace JallaNex.Decompiler.Service.AspNetCore
 {
@@ -80,7 +82,7 @@ namespace JallaNex.Decompiler.Service.AspNetCore
                 return AccessVerdict.Allow();
 
             string poste = context.Header(Remote.RemoteOperations.DeviceHeader) ?? "";
-            if (!FormeEmpreinte.EstValide(poste)) return AccessVerdict.Allow();
+            if (!PosteHash.IsValidHash(poste)) return AccessVerdict.Allow();
             string id = jeton.LicenceId ?? "";
             if (id.Length == 0) return AccessVerdict.Allow();
 

@@ -8,6 +8,18 @@ namespace JallaNex.Decompiler.Service.Contract.Dto
 		public string LibraryId { get; set; } = "";
 	}
 
+	public sealed class BrowsableLibraryDto
+	{
+		public string Id { get; set; } = "";
+		public string Name { get; set; } = "";
+		public string Kind { get; set; } = "";	// LibraryKinds
+		public string Description { get; set; } = "";
+		public string Location { get; set; } = "";
+		public bool Available { get; set; }
+		public bool ClassesLoaded { get; set; }
+		public BrowsableClassDto[] Classes { get; set; } = Array.Empty<BrowsableClassDto>();
+	}
+
 	public sealed class BrowsableClassDto
 	{
 		public string Name { get; set; } = "";
@@ -65,5 +77,30 @@ namespace JallaNex.Decompiler.Service.Contract.Dto
 		/// </summary>
 		public string ReturnType { get; set; } = "";	// empty for subs
 		public string Notes { get; set; } = "";
+	}
+
+	public sealed class ApiParamDto
+	{
+		public string Declaration { get; set; } = "";
+		public CodeSegmentDto[] DeclarationSegments { get; set; } = Array.Empty<CodeSegmentDto>();
+	}
+
+	public sealed class ApiCatalogDto
+	{
+		public string Id { get; set; } = "";
+		public string Name { get; set; } = "";
+		public string Description { get; set; } = "";
+		public string Source { get; set; } = "";
+		public bool Available { get; set; }
+		public string Unavailable { get; set; } = "";	// why the catalog is not available
+		public ApiEntryDto[] Entries { get; set; } = Array.Empty<ApiEntryDto>();
+	}
+
+	public sealed class BrowseApiResponse
+	{
+		public string Error { get; set; } = "";	// wire error code, empty on success
+		public string Message { get; set; } = "";
+		public ApiCatalogDto[] Catalogs { get; set; } = Array.Empty<ApiCatalogDto>();
+		public DiagnosticDto[] Diagnostics { get; set; } = Array.Empty<DiagnosticDto>();
 	}
 }

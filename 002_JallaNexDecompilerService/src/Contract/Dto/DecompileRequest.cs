@@ -41,6 +41,17 @@ namespace JallaNex.Decompiler.Service.Contract.Dto
 		public bool Preview { get; set; }				// bounded render for interactive UI
 	}
 
+	public sealed class DecompileResponse
+	{
+		public string Error { get; set; } = "";	// wire error code, empty on success
+		public string Message { get; set; } = "";
+		/// <summary>
+		/// Null on error.
+		/// </summary>
+		public CodeDto? Code { get; set; }
+		public DiagnosticDto[] Diagnostics { get; set; } = Array.Empty<DiagnosticDto>();
+	}
+
 	public sealed class CodeDto
 	{
 		public string[] Lines { get; set; } = Array.Empty<string>();
@@ -71,5 +82,16 @@ namespace JallaNex.Decompiler.Service.Contract.Dto
 		public string SymbolId { get; set; } = "";		// encoded symbol id; empty for plain text
 		[System.Text.Json.Serialization.JsonPropertyName("n")]
 		public string TargetNodeId { get; set; } = "";
+	}
+
+	public sealed class CodeSegmentDto
+	{
+		public int Line { get; set; }		// 0-based
+		public int Start { get; set; }
+		public int Length { get; set; }
+		public string Role { get; set; } = "plain";
+		public string SymbolId { get; set; } = "";		// empty for text with no symbol
+		public string TargetNodeId { get; set; } = "";
+		public ulong Address { get; set; }
 	}
 }

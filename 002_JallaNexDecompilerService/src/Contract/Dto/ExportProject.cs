@@ -25,4 +25,11 @@ namespace JallaNex.Decompiler.Service.Contract.Dto
 		public ExportedFileDto[] Files { get; set; } = System.Array.Empty<ExportedFileDto>();
 		public DiagnosticDto[] Diagnostics { get; set; } = System.Array.Empty<DiagnosticDto>();
 	}
+
+	public sealed class ExportedFileDto
+	{
+		public string RelativePath { get; set; } = "";	// '/'-separated
+		public string[] Lines { get; set; } = System.Array.Empty<string>();
+		public byte[]? Binary { get; set; }	// null for a text file, written from Lines
+	}
 }

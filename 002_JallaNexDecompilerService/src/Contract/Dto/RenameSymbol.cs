@@ -8,6 +8,20 @@ namespace JallaNex.Decompiler.Service.Contract.Dto
 		public string SymbolId { get; set; } = "";
 	}
 
+	public sealed class SymbolInfoResponse
+	{
+		public string Error { get; set; } = "";	// wire error code, empty on success
+		public string Message { get; set; } = "";
+		public string Kind { get; set; } = "";
+		public string Name { get; set; } = "";
+		public string DefaultName { get; set; } = "";		// the originally loaded name
+		public bool UserRenamed { get; set; }
+		public string OwnerName { get; set; } = "";
+		public string OwnerNodeId { get; set; } = "";
+		public NameSuggestionDto[] Suggestions { get; set; } = System.Array.Empty<NameSuggestionDto>();
+		public DiagnosticDto[] Diagnostics { get; set; } = System.Array.Empty<DiagnosticDto>();
+	}
+
 	public sealed class RenameSymbolRequest
 	{
 		public string DocumentId { get; set; } = "";
@@ -37,5 +51,12 @@ namespace JallaNex.Decompiler.Service.Contract.Dto
 		/// </summary>
 		public NameSuggestionDto[] Suggestions { get; set; } = System.Array.Empty<NameSuggestionDto>();
 		public DiagnosticDto[] Diagnostics { get; set; } = System.Array.Empty<DiagnosticDto>();
+	}
+
+	public sealed class NameSuggestionDto
+	{
+		public string Name { get; set; } = "";
+		public string Origin { get; set; } = "";
+		public int Priority { get; set; }
 	}
 }

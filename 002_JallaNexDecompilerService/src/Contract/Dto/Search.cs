@@ -37,6 +37,22 @@ namespace JallaNex.Decompiler.Service.Contract.Dto
 		public bool? Complete { get; set; }	// null: coverage unknown
 	}
 
+	public sealed class SearchHitDto
+	{
+		public string Area { get; set; } = "";		// SearchAreas
+		public string NodeId { get; set; } = "";
+		public string NodeName { get; set; } = "";
+		public string ObjectName { get; set; } = "";
+		public string ViewId { get; set; } = "";		// ViewIds
+		/// <summary>
+		/// -1 in Line means no line; 0 is the first line.
+		/// </summary>
+		public int Line { get; set; } = -1;
+		public int Column { get; set; }
+		public int Length { get; set; }
+		public string Text { get; set; } = "";
+	}
+
 	public sealed class SearchResponse
 	{
 		public string Error { get; set; } = "";	// wire error code, empty on success

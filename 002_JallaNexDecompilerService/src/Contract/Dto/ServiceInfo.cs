@@ -9,6 +9,16 @@ namespace JallaNex.Decompiler.Service.Contract.Dto
 		public string[] Capabilities { get; set; } = Array.Empty<string>();
 	}
 
+	public sealed class OpenDocumentRequest
+	{
+		public string Path { get; set; } = "";
+		/// <summary>
+		/// Null when the document is named by Path.
+		/// </summary>
+		public byte[]? Content { get; set; }
+		public string FileName { get; set; } = "";	// name sent with Content
+	}
+
 	/// <summary>
 	/// Clients should test Error before reading the other fields; on failure they keep their
 	/// defaults.

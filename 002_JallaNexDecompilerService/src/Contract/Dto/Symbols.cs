@@ -41,6 +41,36 @@ namespace JallaNex.Decompiler.Service.Contract.Dto
 		public string[] UnidentifiedSpellings { get; set; } = System.Array.Empty<string>();
 	}
 
+	public sealed class ReferenceDto
+	{
+		public string Kind { get; set; } = "";	// ReferenceKinds
+		public string NodeId { get; set; } = "";
+		public string NodeName { get; set; } = "";
+		public string ObjectName { get; set; } = "";
+		/// <summary>
+		/// -1 when the reference has no text position; Address locates it then.
+		/// </summary>
+		public int Line { get; set; } = -1;
+		public int Column { get; set; }
+		public ulong Address { get; set; }
+		public string Text { get; set; } = "";
+	}
+
+	public sealed class GetReferencesResponse
+	{
+		public string Error { get; set; } = "";	// wire error code, empty on success
+		public string Message { get; set; } = "";
+		public string SymbolId { get; set; } = "";
+		public string Kind { get; set; } = "";
+		public string OwnerNodeId { get; set; } = "";
+		/// <summary>
+		/// Never null, not even on a refusal, because clients read it without a check.
+		/// </summary>
+		public ReferenceCoverageDto Coverage { get; set; } = new ReferenceCoverageDto();
+		public ReferenceDto[] References { get; set; } = Array.Empty<ReferenceDto>();
+		public DiagnosticDto[] Diagnostics { get; set; } = Array.Empty<DiagnosticDto>();
+	}
+
 	public sealed class ListSymbolsRequest
 	{
 		public string DocumentId { get; set; } = "";
