@@ -73,13 +73,13 @@ public partial class ApiBrowserWindow : Window
 
 	private async Task LoadCatalogs()
 	{
-		Summary.Text = Localizer.Get("api.loading.inventory");
+		Summary.Text = Localizer.Translate("api.loading.inventory");
 		// Any non-empty Error counts as failure; the picker then stays empty and _ready stays
 		// false.
 		BrowseApiResponse response = await _service!.BrowseApiAsync(new BrowseApiRequest());
 		if (response.Error != "")
 		{
-			Summary.Text = Localizer.Get("api.failed.inventory", response.Error, response.Message);
+			Summary.Text = Localizer.Translate("api.failed.inventory", response.Error, response.Message);
 			return;
 		}
 
@@ -138,9 +138,9 @@ public partial class ApiBrowserWindow : Window
 			Groups.ItemsSource = null;
 			Entries.ItemsSource = null;
 			ShowDetail(null);
-			GroupsHeader.Text = Localizer.Get("api.groups");
-			EntriesHeader.Text = Localizer.Get("api.entries");
-			Summary.Text = Localizer.Get("api.catalog.unavailable", dto.Name, dto.Unavailable);
+			GroupsHeader.Text = Localizer.Translate("api.groups");
+			EntriesHeader.Text = Localizer.Translate("api.entries");
+			Summary.Text = Localizer.Translate("api.catalog.unavailable", dto.Name, dto.Unavailable);
 			return;
 		}
 		ApiEntryDto[] entries;
@@ -148,13 +148,13 @@ public partial class ApiBrowserWindow : Window
 		// service again.
 		if (!_inventory.TryGetValue(dto.Id, out entries!))
 		{
-			Summary.Text = Localizer.Get("api.loading.catalog", dto.Name);
+			Summary.Text = Localizer.Translate("api.loading.catalog", dto.Name);
 			Groups.ItemsSource = null;
 			Entries.ItemsSource = null;
 			BrowseApiResponse detail = await _service!.BrowseApiAsync(new BrowseApiRequest { CatalogId = dto.Id });
 			if (detail.Error != "")
 			{
-				Summary.Text = Localizer.Get("api.failed.catalog", detail.Error, detail.Message);
+				Summary.Text = Localizer.Translate("api.failed.catalog", detail.Error, detail.Message);
 				return;
 			}
 			// The detail response is matched by id; if the service returns no matching catalog the
@@ -185,7 +185,7 @@ public partial class ApiBrowserWindow : Window
 	/// <summary>Label of the group item that shows all entries.</summary>
 	private static string AllGroups
 	{
-		get { return Localizer.Get("api.allgroups"); }
+		get { return Localizer.Translate("api.allgroups"); }
 	}
 
 	/// <summary>Rebuilds the group pane from the text-filtered entries.</summary>
@@ -209,7 +209,7 @@ public partial class ApiBrowserWindow : Window
 		// all groups.
 		Groups.SelectedItem = groupOptions.Contains(selectedGroup) ? selectedGroup : AllGroups;
 		// Minus one for the "all groups" item, which is always first.
-		GroupsHeader.Text = Localizer.Get("api.groups.count", groupOptions.Count - 1);
+		GroupsHeader.Text = Localizer.Translate("api.groups.count", groupOptions.Count - 1);
 		Summary.Text = BuildSummaryLine(_catalog, _loaded.Count, textFiltered.Count, typed.Length != 0);
 		ApplyGroupFilter(textFiltered);
 	}
@@ -239,7 +239,7 @@ public partial class ApiBrowserWindow : Window
 		Entries.ItemsSource = groupFiltered;
 		// The "filtered" suffix is added whenever the shown count differs from the catalog total,
 		// e.g. 12 of 340.
-		EntriesHeader.Text = Localizer.Get("api.entries.count", groupFiltered.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + (groupFiltered.Count != _loaded.Count ? Localizer.Get("api.entries.filtered", _loaded.Count) : ""));
+		EntriesHeader.Text = Localizer.Translate("api.entries.count", groupFiltered.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + (groupFiltered.Count != _loaded.Count ? Localizer.Translate("api.entries.filtered", _loaded.Count) : ""));
 		if (groupFiltered.Count > 0)
 		{
 			// Selecting the first entry raises OnEntrySelectionChanged, which fills the detail
@@ -262,9 +262,9 @@ public partial class ApiBrowserWindow : Window
 			return "";
 		}
 		string entryLine = filtered
-			? Localizer.Get("api.summary.filtered", visible, total)
-			: Localizer.Get("api.summary", total);
-		return Localizer.Get("api.summary.line", entryLine, catalog.Description, catalog.Source);
+			? Localizer.Translate("api.summary.filtered", visible, total)
+			: Localizer.Translate("api.summary", total);
+		return Localizer.Translate("api.summary.line", entryLine, catalog.Description, catalog.Source);
 	}
 
 	private void OnEntrySelectionChanged(object? sender, SelectionChangedEventArgs e)
@@ -281,7 +281,7 @@ public partial class ApiBrowserWindow : Window
 		{
 			SegmentTextBuilder.FillTextBlock(Declaration, "", null, ColorPalette.Current, 0);
 			Notes.Text = "";
-			Selected.Text = Localizer.Get("api.selected.none");
+			Selected.Text = Localizer.Translate("api.selected.none");
 			return;
 		}
 
@@ -291,7 +291,7 @@ public partial class ApiBrowserWindow : Window
 		if (dto.Params.Length > 0)
 		{
 			var hint = new TextBlock();
-			hint.Text = Localizer.Get("api.arguments", dto.Params.Length);
+			hint.Text = Localizer.Translate("api.arguments", dto.Params.Length);
 			hint.Foreground = Brushes.Gray;
 			hint.Margin = new Thickness(0, 4, 0, 2);
 			Arguments.Children.Add(hint);
@@ -310,7 +310,7 @@ public partial class ApiBrowserWindow : Window
 		Notes.Text = dto.Notes;
 		Selected.Text = dto.Name
 			+ (dto.Group.Length != 0 ? "  ·  " + dto.Group : "")
-			+ (dto.ReturnType.Length != 0 ? Localizer.Get("api.selected.returns", dto.ReturnType) : "");
+			+ (dto.ReturnType.Length != 0 ? Localizer.Translate("api.selected.returns", dto.ReturnType) : "");
 	}
 
 	/// <summary>

@@ -199,7 +199,7 @@ public sealed class BookmarkManager
         // The list is cleared before reading, so a reload replaces all edits that have not been
         // saved.
         bookmarks.Clear();
-        foreach (var line in sink.ReadLines())
+        foreach (var line in sink.GetEntries())
         {
             var record = Deserialize(line);
             // When duplicates appear, the first line wins. Later lines with the same path, node,
@@ -220,7 +220,7 @@ public sealed class BookmarkManager
             lines.Add(Serialize(mark));
         }
         // The whole set is rewritten each time. The return value is whatever the sink reports.
-        return sink.WriteLines(lines);
+        return sink.ResolveEntries(lines);
     }
 
     /// <summary>Одна запись одной строкой.</summary>

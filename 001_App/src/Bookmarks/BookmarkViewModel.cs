@@ -23,7 +23,7 @@ public sealed class BookmarkViewModel
 
     public string Note => Bookmark.Note;
 
-    public string StateText => (Bookmark.Enabled ? Localizer.Text("bookmark.state.on") : Localizer.Text("bookmark.state.off"));
+    public string StateText => (Bookmark.Enabled ? Localizer.Translate("bookmark.state.on") : Localizer.Translate("bookmark.state.off"));
 
     /// <summary>
     /// Enabled bookmarks use the teal brush, disabled ones grey. A new brush is created on every

@@ -134,7 +134,7 @@ public sealed class BrowserItem {
 
             // The offset is formatted as uppercase hex with no prefix or padding, so an offset of
             // 28 reads as "1C".
-            return Localizer.Get(VTableInherited ? "browser.vtable.inherited" : "browser.vtable.own", Member.VTableOffset.ToString("X"));
+            return Localizer.Translate(VTableInherited ? "browser.vtable.inherited" : "browser.vtable.own", Member.VTableOffset.ToString("X"));
         }
     }
 
@@ -160,25 +160,25 @@ public sealed class BrowserItem {
 
     public static string KindLabel(string kind) {
         switch (kind) {
-            case "class": return Localizer.Get("browsable.class");
-            case "module": return Localizer.Get("browsable.module");
-            case "form": return Localizer.Get("browsable.form");
-            case "usercontrol": return Localizer.Get("browsable.usercontrol");
-            case "interface": return Localizer.Get("browsable.interface");
-            case "coclass": return Localizer.Get("browsable.coclass");
-            case "enum": return Localizer.Get("browsable.enum");
-            case "usertype": return Localizer.Get("browsable.usertype");
-            case "globals": return Localizer.Get("browsable.globals");
-            case "method": return Localizer.Get("browsable.method");
+            case "class": return Localizer.Translate("browsable.class");
+            case "module": return Localizer.Translate("browsable.module");
+            case "form": return Localizer.Translate("browsable.form");
+            case "usercontrol": return Localizer.Translate("browsable.usercontrol");
+            case "interface": return Localizer.Translate("browsable.interface");
+            case "coclass": return Localizer.Translate("browsable.coclass");
+            case "enum": return Localizer.Translate("browsable.enum");
+            case "usertype": return Localizer.Translate("browsable.usertype");
+            case "globals": return Localizer.Translate("browsable.globals");
+            case "method": return Localizer.Translate("browsable.method");
             // The three property kinds keep fixed labels instead of going through the Localizer,
             // so they read the same in every language.
             case "property-get": return "Property Get";
             case "property-let": return "Property Let";
             case "property-set": return "Property Set";
-            case "event": return Localizer.Get("browsable.event");
-            case "constant": return Localizer.Get("browsable.constant");
-            case "enum-member": return Localizer.Get("browsable.enummember");
-            case "variable": return Localizer.Get("browsable.variable");
+            case "event": return Localizer.Translate("browsable.event");
+            case "constant": return Localizer.Translate("browsable.constant");
+            case "enum-member": return Localizer.Translate("browsable.enummember");
+            case "variable": return Localizer.Translate("browsable.variable");
         }
 
         // An unknown kind falls back to its raw string, so a new kind still shows a label instead
@@ -234,7 +234,7 @@ public sealed class LibraryItem {
     public string Label {
         // The unavailable suffix is added straight after the name, with no separator, so any
         // spacing has to be part of the localized text.
-        get { return Dto.Name + (Available ? "" : Localizer.Get("browser.library.unavailable")); }
+        get { return Dto.Name + (Available ? "" : Localizer.Translate("browser.library.unavailable")); }
     }
 
     /// <summary>
@@ -408,15 +408,15 @@ public static class CallGraphNotes {
         string directionText;
         switch (direction) {
             case CallDirection.Callers:
-                directionText = Localizer.Get("calls.note.direction.callers");
+                directionText = Localizer.Translate("calls.note.direction.callers");
                 break;
 
             case CallDirection.Callees:
-                directionText = Localizer.Get("calls.note.direction.callees");
+                directionText = Localizer.Translate("calls.note.direction.callees");
                 break;
 
             default:
-                directionText = Localizer.Get("calls.note.direction.both");
+                directionText = Localizer.Translate("calls.note.direction.both");
                 break;
         }
 
@@ -424,29 +424,29 @@ public static class CallGraphNotes {
 
         // Each part ends with a space so the next localized sentence does not run into it; the
         // last parts get no space, so their strings must carry their own spacing.
-        note.Append(Localizer.Get("calls.note.head", graph.Nodes.Count, graph.Edges.Count, directionText, depth, graph.Lookups)).Append(' ');
+        note.Append(Localizer.Translate("calls.note.head", graph.Nodes.Count, graph.Edges.Count, directionText, depth, graph.Lookups)).Append(' ');
         // Focus rows are left out of the count because they are the starting point, not a row the
         // user could expand.
         int unexpanded = graph.Nodes.Count((node) => !node.Expanded && !node.IsFocus);
         if (unexpanded > 0) {
             // Rows left unexpanded are named rather than hidden.
-            note.Append(Localizer.Get("calls.note.unexpanded", unexpanded)).Append(' ');
+            note.Append(Localizer.Translate("calls.note.unexpanded", unexpanded)).Append(' ');
         }
 
         if (graph.Truncated) {
-            note.Append(Localizer.Get("calls.note.truncated")).Append(' ');
+            note.Append(Localizer.Translate("calls.note.truncated")).Append(' ');
         }
 
         // Only the exact mode string "rendered-call-sites" picks the p-code limits text; an empty
         // or any other mode gets the general limits.
-        note.Append(Localizer.Get(renderMode == "rendered-call-sites" ? "calls.note.limits.pcode" : "calls.note.limits"));
+        note.Append(Localizer.Translate(renderMode == "rendered-call-sites" ? "calls.note.limits.pcode" : "calls.note.limits"));
         // A zero or negative count adds no indirect-call sentence.
         if (indirectCount > 0) {
-            note.Append(Localizer.Get("calls.note.indirect", indirectCount));
+            note.Append(Localizer.Translate("calls.note.indirect", indirectCount));
         }
 
         // This closing sentence is always added, whatever the direction.
-        note.Append(Localizer.Get("calls.note.callees"));
+        note.Append(Localizer.Translate("calls.note.callees"));
         return note.ToString();
     }
 }

@@ -1,10 +1,13 @@
 namespace Bookmarks;
 
 /// <summary>
-/// Default is the zero value, so an unassigned CallDirection reads as Default.
+/// Both is the zero value, so an unassigned CallDirection reads as Both. NodeExpander names the
+/// same walks Incoming (callers) and Outgoing (callees).
 /// </summary>
 public enum CallDirection {
-  Default,
-  Fallback,
-  Custom
+  Both,
+  Callers,
+  Callees,
+  Incoming = Callers,
+  Outgoing = Callees
 }

@@ -69,18 +69,18 @@ public static class CallGraphLayout
         List<CallGraphEdge> edges = [.. from CallGraphEdgeDto edge in response.Edges
                        where nodeIds.Contains(edge.From) && nodeIds.Contains(edge.To)
                        select new CallGraphEdge(edge.From, edge.To, edge.Calls)];
-        return new CallGraph([.. nodes.OrderBy(static n => n.Depth).ThenBy(static n => n.Display, System.StringComparer.Ordinal)], edges, false);
+        return new CallGraph([.. nodes.OrderBy(static n => n.Depth).ThenBy(static n => n.Display, System.StringComparer.Ordinal)], edges, false, 0);
     }
 
     private static string GetBadge(CallGraphNodeDto node)
     {
         return node.Kind == "method"
-            ? Localizer.Get("calls.badge.procedure")
+            ? Localizer.Translate("calls.badge.procedure")
             : node.External
-                ? Localizer.Get("calls.badge.neighbour", FormatCount(node.Procedures))
+                ? Localizer.Translate("calls.badge.neighbour", FormatCount(node.Procedures))
                 : node.InternalCalls <= 0
-                    ? Localizer.Get("calls.badge.object", FormatCount(node.Procedures))
-                    : Localizer.Get("calls.badge.object.internal", FormatCount(node.Procedures), FormatCount(node.InternalCalls));
+                    ? Localizer.Translate("calls.badge.object", FormatCount(node.Procedures))
+                    : Localizer.Translate("calls.badge.object.internal", FormatCount(node.Procedures), FormatCount(node.InternalCalls));
     }
 
     private static string FormatCount(int value)

@@ -98,10 +98,10 @@ public sealed class CallGraphView : Control
         {
             var box = new PlacedNode { Node = node, Title = node.Display };
             box.Subtitle = node.Badge.Length > 0 ? node.Badge
-                : node.IsFocus ? Localizer.Text("calls.badge.focus")
-                : Localizer.Text(node.Depth < 0 ? "calls.badge.caller"
+                : node.IsFocus ? Localizer.Translate("calls.badge.focus")
+                : Localizer.Translate(node.Depth < 0 ? "calls.badge.caller"
                     : "calls.badge.callee", Math.Abs(node.Depth).ToString(CultureInfo.InvariantCulture))
-                    + (node.Expanded ? "" : Localizer.Text("calls.badge.edge"));
+                    + (node.Expanded ? "" : Localizer.Translate("calls.badge.edge"));
             // Both lines are measured at TitleSize, and the title is measured in SemiBold. The
             // subtitle is drawn at 11, so its box is a little wider than the text needs.
             var width = Math.Max(WidthOf(box.Title, font, true),

@@ -257,13 +257,13 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
             case ViewKind.Assembly:
             case ViewKind.PCode:
                 if (rawSlices == null)
-                    return ClipLines(new[] { Localizer.Get(blockMode == ViewKind.Assembly ? "cfg.canvas.noasm" : "cfg.canvas.nopcode") });
+                    return ClipLines(new[] { Localizer.Translate(blockMode == ViewKind.Assembly ? "cfg.canvas.noasm" : "cfg.canvas.nopcode") });
                 if (!rawSlices.TryGetValue(block.Id, out var slice))
-                    return ClipLines(new[] { Localizer.Get(blockMode == ViewKind.Assembly ? "cfg.canvas.noslice" : "cfg.canvas.noslice.pcode") });
+                    return ClipLines(new[] { Localizer.Translate(blockMode == ViewKind.Assembly ? "cfg.canvas.noslice" : "cfg.canvas.noslice.pcode") });
                 return ClipLines(slice);
             case ViewKind.VisualBasic:
                 var lines = new List<string>(block.Lines);
-                string? terminator = graph != null ? FlowText.RenderTerminator(graph, block, Localizer.Get("cfg.vb.returns")) : null;
+                string? terminator = graph != null ? FlowText.RenderTerminator(graph, block, Localizer.Translate("cfg.vb.returns")) : null;
                 if (terminator != null)
                     lines.Add(terminator);
                 return ClipLines(lines);
@@ -282,14 +282,14 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
             return lines.Select(Truncate).ToArray();
 
         var head = lines.Take(13).Select(Truncate).ToList();
-        head.Add("… " + Localizer.Get("cfg.canvas.more", new object[] { lines.Count - 13 }));
+        head.Add("… " + Localizer.Translate("cfg.canvas.more", new object[] { lines.Count - 13 }));
         return head.ToArray();
     }
 
     private static string[] SummarizeInstructions(ControlFlowBlockDto block)
     {
         if (block.Lines.Length != 0)
-            return new[] { Localizer.Get("cfg.block.instructions", new object[] { block.Lines.Length }) };
+            return new[] { Localizer.Translate("cfg.block.instructions", new object[] { block.Lines.Length }) };
         return Array.Empty<string>();
     }
 

@@ -15,7 +15,7 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
         var dashPen = new Pen(_CFGcode, 1.0, new DashStyle([4, 4], 0));
         dc.DrawLine(dashPen, new Point(26, unreachableSeparatorY), new Point(extent.Width - 26, unreachableSeparatorY));
 
-        var lbl = new FormattedText(Localizer.Get("cfg.canvas.unreachable"), global::System.Globalization.CultureInfo.CurrentCulture,
+        var lbl = new FormattedText(Localizer.Translate("cfg.canvas.unreachable"), global::System.Globalization.CultureInfo.CurrentCulture,
             FlowDirection.LeftToRight, tf, 11, _CFGcode);
         dc.DrawText(lbl, new Point(26, unreachableSeparatorY + 4));
     }

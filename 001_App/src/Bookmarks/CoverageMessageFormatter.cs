@@ -20,23 +20,23 @@ namespace Bookmarks
 				{
 					// The first count is the total, so 3 indirect and 2 import call sites report
 					// 5.
-					return language.A("coverage.callers", coverage.IndirectCallSites + coverage.ImportCallSites, coverage.IndirectCallSites, coverage.ImportCallSites, coverage.ScannedCodeBytes, coverage.CodeBytes, ((coverage.Unidentified > 0) ? language.A("coverage.callers.unidentified", coverage.Unidentified) : ""));
+					return language.Translate("coverage.callers", coverage.IndirectCallSites + coverage.ImportCallSites, coverage.IndirectCallSites, coverage.ImportCallSites, coverage.ScannedCodeBytes, coverage.CodeBytes, ((coverage.Unidentified > 0) ? language.Translate("coverage.callers.unidentified", coverage.Unidentified) : ""));
 				}
-				return language.A("coverage.callers.pcode", coverage.CallersScanned, (coverage.Unidentified > 0) ? language.A("coverage.callers.unidentified", coverage.Unidentified) : "");
+				return language.Translate("coverage.callers.pcode", coverage.CallersScanned, (coverage.Unidentified > 0) ? language.Translate("coverage.callers.unidentified", coverage.Unidentified) : "");
 			}
 			if (coverage.Method == "declaring-object" || coverage.Method == "whole-document")
 			{
-				string text = ((!(coverage.Method == "declaring-object")) ? language.A("coverage.scope.document", coverage.CallersScanned) : language.A("coverage.scope.declaring", coverage.CallersScanned));
-				return ((coverage.Unidentified > 0) ? language.A("coverage.module.incomplete", coverage.Unidentified, DescribeUnidentifiedSpellings(coverage, language)) : language.A("coverage.module.unknown")) + " " + language.A("coverage.module.tail", text);
+				string text = ((!(coverage.Method == "declaring-object")) ? language.Translate("coverage.scope.document", coverage.CallersScanned) : language.Translate("coverage.scope.declaring", coverage.CallersScanned));
+				return ((coverage.Unidentified > 0) ? language.Translate("coverage.module.incomplete", coverage.Unidentified, DescribeUnidentifiedSpellings(coverage, language)) : language.Translate("coverage.module.unknown")) + " " + language.Translate("coverage.module.tail", text);
 			}
 			bool? complete = coverage.Complete;
 			// A null Complete counts as unknown, not incomplete; only an explicit false reports
 			// the unidentified count.
 			if (!(complete == false))
 			{
-				return language.A("coverage.local.unknown");
+				return language.Translate("coverage.local.unknown");
 			}
-			return language.A("coverage.local.incomplete", coverage.Unidentified, DescribeUnidentifiedSpellings(coverage, language));
+			return language.Translate("coverage.local.incomplete", coverage.Unidentified, DescribeUnidentifiedSpellings(coverage, language));
 		}
 
 		private static string DescribeUnidentifiedSpellings(ReferenceCoverageDto coverage, Language2 language)
@@ -44,9 +44,9 @@ namespace Bookmarks
 			// A null or empty list gets the "written unknown" wording rather than an empty join.
 			if (coverage.UnidentifiedSpellings != null && coverage.UnidentifiedSpellings.Length != 0)
 			{
-				return language.A("coverage.written.known", string.Join(language.A("coverage.written.separator"), coverage.UnidentifiedSpellings));
+				return language.Translate("coverage.written.known", string.Join(language.Translate("coverage.written.separator"), coverage.UnidentifiedSpellings));
 			}
-			return language.A("coverage.written.unknown");
+			return language.Translate("coverage.written.unknown");
 		}
 	}
 }

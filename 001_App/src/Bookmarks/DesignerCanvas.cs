@@ -266,7 +266,7 @@ public sealed class DesignerCanvas : Control
         }
         else
         {
-            AddBandRow(root, Localizer.A("designer.band.surface"), WarningBrush);
+            AddBandRow(root, Localizer.Translate("designer.band.surface"), WarningBrush);
         }
 
         for (int i = 1; i < dto.Controls.Length; i++)
@@ -275,7 +275,7 @@ public sealed class DesignerCanvas : Control
             if (next.Nature == "non-visual")
             {
                 string anchored = next.Anchor is not null
-                    ? Localizer.A("designer.band.anchor", next.Anchor.Left, next.Anchor.Top)
+                    ? Localizer.Translate("designer.band.anchor", next.Anchor.Left, next.Anchor.Top)
                     : next.GeometryNote;
                 AddBandRow(next, anchored, NonVisualBrush);
                 continue;
@@ -297,7 +297,7 @@ public sealed class DesignerCanvas : Control
             // container went to the band, or is a line, lands in the band too.
             if (!origin.TryGetValue(next.ParentId, out Point parentAt))
             {
-                AddBandRow(next, Localizer.A("designer.band.nocontainer"), WarningBrush);
+                AddBandRow(next, Localizer.Translate("designer.band.nocontainer"), WarningBrush);
                 continue;
             }
 
@@ -923,7 +923,7 @@ public sealed class DesignerCanvas : Control
         context.DrawLine(separator, new Point(Gutter, bandTop), new Point(extent.Width - Gutter, bandTop));
         context.DrawText(
             new FormattedText(
-                Localizer.A("designer.band.title", bandRows.Count),
+                Localizer.Translate("designer.band.title", bandRows.Count),
                 CultureInfo.CurrentCulture,
                 FlowDirection.LeftToRight,
                 new Typeface(mono.FontFamily, FontStyle.Normal, FontWeight.SemiBold),

@@ -25,7 +25,7 @@ namespace Bookmarks
         public SearchDialog(IDecompilerService decompiler, string documentId, string initial = null)
         {
             InitializeComponent();
-            Title = Localizer.T("goto.title");
+            Title = Localizer.Translate("goto.title");
             _decompiler = decompiler;
             _documentId = documentId;
             if (!string.IsNullOrEmpty(initial)) Address.Text = initial;
@@ -84,7 +84,7 @@ namespace Bookmarks
             // Every Error other than the empty string, null included, is shown as a refusal.
             if (resolved.Error != "")
             {
-                ResultTitle.Text = Localizer.T("goto.refused", resolved.Error);
+                ResultTitle.Text = Localizer.Translate("goto.refused", resolved.Error);
                 ResultTitle.Foreground = Brushes.Salmon;
                 ResultText.Text = resolved.Message;
                 return resolved;
@@ -96,12 +96,12 @@ namespace Bookmarks
                 case "method":
                     // The address shows as eight uppercase hex digits, so 255 becomes 000000FF.
                     // The object prefix appears only when ObjectName is non-empty.
-                    ResultTitle.Text = Localizer.T("goto.found", resolved.Address.ToString("X8", CultureInfo.InvariantCulture),
+                    ResultTitle.Text = Localizer.Translate("goto.found", resolved.Address.ToString("X8", CultureInfo.InvariantCulture),
                         resolved.ObjectName.Length == 0 ? "" : resolved.ObjectName + ".", resolved.NodeName, resolved.Offset);
                     // A negative Line selects the no-caret message.
                     ResultText.Text = resolved.NodeId.Length == 0
                         ? FormatDiagnostics(resolved)
-                        : Localizer.T(resolved.Line >= 0 ? "goto.found.line" : "goto.found.nocaret") + FormatDiagnostics(resolved);
+                        : Localizer.Translate(resolved.Line >= 0 ? "goto.found.line" : "goto.found.nocaret") + FormatDiagnostics(resolved);
                     // Go is enabled only for a method that has a node to navigate to.
                     if (resolved.NodeId.Length != 0)
                     {
@@ -111,12 +111,12 @@ namespace Bookmarks
                     break;
 
                 case "outside-methods":
-                    ResultTitle.Text = Localizer.T("goto.outside", resolved.Address.ToString("X8", CultureInfo.InvariantCulture));
+                    ResultTitle.Text = Localizer.Translate("goto.outside", resolved.Address.ToString("X8", CultureInfo.InvariantCulture));
                     ResultText.Text = resolved.Message;
                     break;
 
                 default:
-                    ResultTitle.Text = Localizer.T("goto.unmapped", resolved.Address.ToString("X8", CultureInfo.InvariantCulture));
+                    ResultTitle.Text = Localizer.Translate("goto.unmapped", resolved.Address.ToString("X8", CultureInfo.InvariantCulture));
                     ResultText.Text = resolved.Message;
                     break;
             }

@@ -240,11 +240,11 @@ public static class SliceNotes
         // The note is "complete" only when no block lacked an address. Otherwise it reports how
         // many lacked one.
         var resume = result.Pcode
-            ? Localizer.Text("slices.note.pcode", result.BlocksWithAddress, result.DisassemblyLines)
-            : Localizer.Text("slices.note", result.BlocksWithAddress, result.DisassemblyLines);
+            ? Localizer.Translate("slices.note.pcode", result.BlocksWithAddress, result.DisassemblyLines)
+            : Localizer.Translate("slices.note", result.BlocksWithAddress, result.DisassemblyLines);
         return resume
             + " " + (result.BlocksWithoutAddress == 0
-                ? (result.Pcode ? Localizer.Text("slices.note.complete.pcode") : Localizer.Text("slices.note.complete"))
-                : (result.Pcode ? Localizer.Text("slices.note.partial.pcode", result.BlocksWithoutAddress) : Localizer.Text("slices.note.partial", result.BlocksWithoutAddress)));
+                ? (result.Pcode ? Localizer.Translate("slices.note.complete.pcode") : Localizer.Translate("slices.note.complete"))
+                : (result.Pcode ? Localizer.Translate("slices.note.partial.pcode", result.BlocksWithoutAddress) : Localizer.Translate("slices.note.partial", result.BlocksWithoutAddress)));
     }
 }

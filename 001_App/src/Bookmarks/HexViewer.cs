@@ -18,6 +18,21 @@ public sealed class HexRow
     public string AsciiText = "";
 }
 
+/// <summary>
+/// One byte cell of a row: the value shown (pending edit or original), the original value, and the
+/// format-map region and field that cover it (-1 when none).
+/// </summary>
+public sealed class HexByte
+{
+    public long Offset;
+    public string HexText = "";
+    public string OriginalHexText = "";
+    public bool IsPending;
+    public char AsciiChar;
+    public int RegionIndex = -1;
+    public int FieldIndex = -1;
+}
+
 public sealed class HexViewControl : Control
 {
     public const int BytesPerRow = 16;

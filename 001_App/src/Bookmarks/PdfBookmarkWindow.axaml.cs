@@ -65,12 +65,12 @@ public partial class BookmarkWindow : Window
         _rows = rows;
         List.ItemsSource = _rows;
 
-        Title.Text = global::App.Icons.Localizer.Get("bookmark.list.title",
-            _documentName.Length == 0 ? global::App.Icons.Localizer.Get("document.unnamed") : _documentName, _rows.Count);
+        Title.Text = global::App.Icons.Localizer.Translate("bookmark.list.title",
+            _documentName.Length == 0 ? global::App.Icons.Localizer.Translate("document.unnamed") : _documentName, _rows.Count);
         // The no-document message takes precedence over the empty-list message.
-        Note.Text = _documentPath.Length == 0 ? global::App.Icons.Localizer.Get("bookmark.list.nodocument")
-            : _rows.Count == 0 ? global::App.Icons.Localizer.Get("bookmark.list.empty")
-            : global::App.Icons.Localizer.Get("bookmark.list.hint");
+        Note.Text = _documentPath.Length == 0 ? global::App.Icons.Localizer.Translate("bookmark.list.nodocument")
+            : _rows.Count == 0 ? global::App.Icons.Localizer.Translate("bookmark.list.empty")
+            : global::App.Icons.Localizer.Translate("bookmark.list.hint");
         // Clearing the selection above does not always raise SelectionChanged, so the buttons are
         // re-evaluated here and end up disabled after a refresh.
         ApplySelection();
@@ -111,7 +111,7 @@ public partial class BookmarkWindow : Window
         if (bookmark == null)
             return;
 
-        await _listener.PersistAsync(bookmark);
+        await _listener.SubmitAsync(bookmark);
     }
 
     private void ToggleButton_Click(object? sender, RoutedEventArgs e)
@@ -121,7 +121,7 @@ public partial class BookmarkWindow : Window
             return;
 
         bookmark.Enabled = !bookmark.Enabled;
-        _listener.Persist();
+        _listener.Reset();
         // Re-selecting the toggled bookmark keeps the note box and buttons on it. After a delete
         // the selection is simply left empty.
         RefreshKeepingSelection(bookmark);
@@ -134,7 +134,7 @@ public partial class BookmarkWindow : Window
             return;
 
         _store.Remove(bookmark);
-        _listener.Persist();
+        _listener.Reset();
         RefreshRows();
     }
 
@@ -163,7 +163,7 @@ public partial class BookmarkWindow : Window
         // Line breaks become spaces so the note stays one line. For example, "a\r\nb " becomes "a
         // b". An empty result is stored as an empty note.
         bookmark.Note = (NoteBox.Text ?? "").Replace("\r", " ").Replace("\n", " ").Trim();
-        _listener.Persist();
+        _listener.Reset();
         RefreshKeepingSelection(bookmark);
     }
 
@@ -187,12 +187,12 @@ public partial class BookmarkWindow : Window
     /// </summary>
     private sealed class NullBookmarkSaver : IAddressNavigator
     {
-        public System.Threading.Tasks.Task PersistAsync(Bookmark bookmark)
+        public System.Threading.Tasks.Task SubmitAsync(Bookmark bookmark)
         {
             return System.Threading.Tasks.Task.CompletedTask;
         }
 
-        public void Persist()
+        public void Reset()
         {
         }
     }

@@ -11,7 +11,7 @@ using App.Shell;
 
 namespace Bookmarks;
 
-public class ReFormerApp : Avalonia.Application
+public partial class ReFormerApp : Avalonia.Application
 {
     /// <summary>
     /// Count of UI-thread exceptions the dispatcher swallowed; it is written through Interlocked

@@ -91,20 +91,20 @@ public sealed class SettingsStore
         }
 
         // Each old file is copied only when it has lines, so no empty sections are created.
-        var contenu = new FileLineStore(Path.Combine(dossier, "recent.txt")).Load();
+        var contenu = new FileLineStore(Path.Combine(dossier, "recent.txt")).GetEntries();
         if (contenu.Count > 0)
         {
             GetSection(RecentSection).AddRange(contenu);
         }
 
-        contenu = new FileLineStore(Path.Combine(dossier, "bookmarks.txt")).Load();
+        contenu = new FileLineStore(Path.Combine(dossier, "bookmarks.txt")).GetEntries();
         if (contenu.Count > 0)
         {
             GetSection(BookmarksSection).AddRange(contenu);
         }
 
         // Only the first non-blank line not starting with '#' of the old language file is kept.
-        var langue = new FileLineStore(Path.Combine(dossier, "language.txt")).Load();
+        var langue = new FileLineStore(Path.Combine(dossier, "language.txt")).GetEntries();
         foreach (var ligne in langue)
         {
             var coupee = (ligne ?? "").Trim();
@@ -149,7 +149,7 @@ public sealed class SettingsStore
             sortie.Add("[" + nom + "]");
             sortie.AddRange(lignes);
         }
-        return new FileLineStore(StorePath).Save(sortie);
+        return new FileLineStore(StorePath).ResolveEntries(sortie);
     }
 
     public DocumentSource GetSectionStore(string nom) => new SectionStore(this, nom);
@@ -275,13 +275,13 @@ public sealed class SettingsStore
 
         public string Location => _reglages.StorePath + " [" + _nom + "]";
 
-        public IReadOnlyList<string> Load()
+        public IReadOnlyList<string> GetEntries()
         {
             if (!_reglages._charge_) { _reglages.Load(); }
             return _reglages.GetSection(_nom).ToArray();
         }
 
-        public string Save(IReadOnlyList<string> lines)
+        public string ResolveEntries(IReadOnlyList<string> lines)
         {
             if (!_reglages._charge_) { _reglages.Load(); }
             var cible = _reglages.GetSection(_nom);

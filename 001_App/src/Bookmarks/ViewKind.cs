@@ -1,13 +1,17 @@
 namespace Bookmarks;
 
 /// <summary>
-/// Unknown is the zero value; implicit numbering shifts if members are inserted.
+/// How ControlFlowCanvas fills its blocks. Pseudocode is the zero value and the canvas default; the
+/// --cfg-render words (shape, ir, asm) name the same modes as Shape, Ir and Disassembly.
 /// </summary>
 public enum ViewKind
 {
-  Unknown,
-  Pending,
-  Active,
-  Completed,
-  Failed
+  Pseudocode,
+  Summary,
+  Assembly,
+  PCode,
+  VisualBasic,
+  Shape = Summary,
+  Ir = Pseudocode,
+  Disassembly = Assembly
 }

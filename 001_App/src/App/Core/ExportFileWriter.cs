@@ -26,9 +26,9 @@ internal static class ExportFileWriter
 
   // Writes both text and binary files. It only ever creates files: if anything it would produce already exists it
   // writes nothing and lists the blocking paths.
-  public static N WriteExport(ExportedFileDto[] files, string folder)
+  public static ExportResult WriteExport(ExportedFileDto[] files, string folder)
   {
-    N result = new();
+    ExportResult result = new();
     if (files == null || files.Length == 0) return result;
 
     List<(ExportedFileDto File, string Dest)> targets = new(files.Length);
@@ -79,7 +79,7 @@ internal static class ExportFileWriter
     language ??= Language2.Current;
     bytes = System.Array.Empty<byte>();
     Encoding? encoding = ExportFileWriter.Vb6Encoding;
-    if (encoding == null) { why = language.A("export.write.nopage"); return false; }
+    if (encoding == null) { why = language.Translate("export.write.nopage"); return false; }
     try
     {
       bytes = encoding.GetBytes(text);
@@ -107,6 +107,16 @@ internal static class ExportFileWriter
     if (lineEnd < 0) lineEnd = System.Math.Min(text.Length, lineStart + 120);
     string excerpt = text.Substring(lineStart, System.Math.Max(0, System.Math.Min(lineEnd - lineStart, 160)));
 
-    return language.A("export.write.unencodable", character.ToString(), ((int)character).ToString("X4"), line.ToString(System.Globalization.CultureInfo.InvariantCulture), excerpt);
+    return language.Translate("export.write.unencodable", character.ToString(), ((int)character).ToString("X4"), line.ToString(System.Globalization.CultureInfo.InvariantCulture), excerpt);
   }
+}
+
+/// <summary>What <see cref="ExportFileWriter.WriteExport"/> did: the existing paths that blocked it, the reason it
+/// stopped, how many files it wrote and whether the whole export was written.</summary>
+internal sealed class ExportResult
+{
+  public List<string> Blocked { get; } = new();
+  public string? Failure { get; set; }
+  public int FileCount { get; set; }
+  public bool Written { get; set; }
 }

@@ -10,7 +10,7 @@ using App.Icons;
 using Bookmarks;
 using JallaNex.Decompiler.Service.Contract;
 using JallaNex.Decompiler.Service.Contract.Dto;
-using b;
+using Sessions;
 
 namespace App.Core;
 
@@ -50,8 +50,8 @@ public partial class HexEditor : UserControl
     public HexEditor()
     {
         InitializeComponent();
-        Canvas.FileOffsetRequested += OnOffsetRequested;
-        Canvas.OffsetClicked += OnAttached;
+        Canvas.OffsetClicked += OnOffsetRequested;
+        Canvas.VisibleRowsChanged += OnAttached;
         Bar.Scroll += OnScrolled;
         // Registered for the tunnel phase so the wheel scrolls the row window before child
         // controls see it. Events already handled are ignored.
@@ -124,10 +124,10 @@ public partial class HexEditor : UserControl
             // Two licence error codes get their own localized text. Any other error shows the
             // service's message.
             Note.Text = map.Error == "licence_on_other_device"
-                ? Localizer.Get("licence.autreposte.body")
-                : map.Error == "licence_required" ? Localizer.Get("hex.format.licence") : map.Message;
+                ? Localizer.Translate("licence.autreposte.body")
+                : map.Error == "licence_required" ? Localizer.Translate("hex.format.licence") : map.Message;
         }
-        Size.Text = Localizer.Get("hex.size", new object[] { _totalSize, _totalSize.ToString("X", CultureInfo.InvariantCulture) });
+        Size.Text = Localizer.Translate("hex.size", new object[] { _totalSize, _totalSize.ToString("X", CultureInfo.InvariantCulture) });
         Bar.Value = 0;
         ShowNoSelection();
         await RefreshWindowAsync();
@@ -162,7 +162,7 @@ public partial class HexEditor : UserControl
             ShowEmpty();
             return;
         }
-        Size.Text = Localizer.Get("hex.size", new object[] { _totalSize, _totalSize.ToString("X", CultureInfo.InvariantCulture) });
+        Size.Text = Localizer.Translate("hex.size", new object[] { _totalSize, _totalSize.ToString("X", CultureInfo.InvariantCulture) });
         if (_selectedOffset >= 0)
         {
             ShowSelection(_selectedOffset);
@@ -305,7 +305,7 @@ public partial class HexEditor : UserControl
             text = text.Substring(0, text.Length - 1);
         if (!long.TryParse(text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long offset))
         {
-            Selection.Text = Localizer.Get("hex.goto.refused", new object[] { GotoBox.Text ?? "" });
+            Selection.Text = Localizer.Translate("hex.goto.refused", new object[] { GotoBox.Text ?? "" });
             SelectionDetail.Text = "";
             FollowButton.IsEnabled = false;
             return;
@@ -340,7 +340,7 @@ public partial class HexEditor : UserControl
     {
         var target = _codeTarget;
         if (_navigation == null || target == null || target.NodeId.Length == 0) return;
-        await _navigation.NavigateAsync(target.Address);
+        await _navigation.HandleId(target.Address);
     }
 
     // ------------------------------------------------------------------ selection
@@ -353,12 +353,12 @@ public partial class HexEditor : UserControl
         // again only when the new byte's field carries a target offset.
         _followOffset = -1;
         FollowButton.IsEnabled = false;
-        string head = Localizer.Get("hex.at", new object[] { offset.ToString("X8", CultureInfo.InvariantCulture), offset });
+        string head = Localizer.Translate("hex.at", new object[] { offset.ToString("X8", CultureInfo.InvariantCulture), offset });
         string va = DescribeVirtualAddress(offset);
         if (va.Length != 0) head = head + "   " + va;
         if (_book.TryGetEdit(offset, out var edit))
         {
-            head = head + "   " + Localizer.Get("hex.pending.at", new object[]
+            head = head + "   " + Localizer.Translate("hex.pending.at", new object[]
             {
                 edit.Original.ToString("X2", CultureInfo.InvariantCulture),
                 edit.Value.ToString("X2", CultureInfo.InvariantCulture)
@@ -372,25 +372,25 @@ public partial class HexEditor : UserControl
         if (cell == null || cell.RegionIndex < 0)
         {
             Selection.Text = head;
-            SelectionDetail.Text = Localizer.Get("hex.uncovered");
+            SelectionDetail.Text = Localizer.Translate("hex.uncovered");
             return;
         }
         var region = Canvas.Regions[cell.RegionIndex];
-        Selection.Text = head + "   —   " + region.Title + Localizer.Get("hex.region.span", new object[]
+        Selection.Text = head + "   —   " + region.Title + Localizer.Translate("hex.region.span", new object[]
         {
             region.Offset.ToString("X8", CultureInfo.InvariantCulture), region.Length, offset - region.Offset
         });
         if (cell.FieldIndex < 0)
         {
-            SelectionDetail.Text = region.Note.Length != 0 ? region.Note : Localizer.Get("hex.nofield");
+            SelectionDetail.Text = region.Note.Length != 0 ? region.Note : Localizer.Translate("hex.nofield");
             return;
         }
         var field = region.Fields[cell.FieldIndex];
         string detail = field.Name + " : " + field.Type + " [" + field.Length.ToString(CultureInfo.InvariantCulture) + "]   ";
-        detail += field.Decoded ? "= " + field.Value : Localizer.Get("hex.undecoded");
+        detail += field.Decoded ? "= " + field.Value : Localizer.Translate("hex.undecoded");
         if (field.TargetOffset.HasValue)
         {
-            detail = detail + "   " + Localizer.Get("hex.points.to", new object[]
+            detail = detail + "   " + Localizer.Translate("hex.points.to", new object[]
             {
                 field.TargetTitle, field.TargetOffset.Value.ToString("X8", CultureInfo.InvariantCulture)
             });
@@ -411,7 +411,7 @@ public partial class HexEditor : UserControl
                 // example, a section at file offset 0x400 with Va 0x401000 maps offset 0x410 to
                 // 0x401010.
                 ulong va = section.Va + (ulong)(offset - section.Offset);
-                return Localizer.Get("hex.va", new object[] { va.ToString("X8", CultureInfo.InvariantCulture), section.Name });
+                return Localizer.Translate("hex.va", new object[] { va.ToString("X8", CultureInfo.InvariantCulture), section.Name });
             }
         }
         return "";
@@ -421,13 +421,13 @@ public partial class HexEditor : UserControl
     {
         Title.Text = "";
         Size.Text = "";
-        Note.Text = Localizer.Get("hex.nodocument");
+        Note.Text = Localizer.Translate("hex.nodocument");
         ShowNoSelection();
     }
 
     private void ShowNoSelection()
     {
-        Selection.Text = Localizer.Get("hex.hint");
+        Selection.Text = Localizer.Translate("hex.hint");
         SelectionDetail.Text = "";
         FollowButton.IsEnabled = false;
         CodeButton.IsEnabled = false;
@@ -438,12 +438,12 @@ public partial class HexEditor : UserControl
     {
         var legend = new List<LabeledBrush>
         {
-            new LabeledBrush("project", Localizer.Get("hex.kind.project")),
-            new LabeledBrush("object", Localizer.Get("hex.kind.object")),
-            new LabeledBrush("form", Localizer.Get("hex.kind.form")),
-            new LabeledBrush("control", Localizer.Get("hex.kind.control")),
-            new LabeledBrush("reference", Localizer.Get("hex.kind.reference")),
-            new LabeledBrush("pe", Localizer.Get("hex.kind.pe")),
+            new LabeledBrush("project", Localizer.Translate("hex.kind.project")),
+            new LabeledBrush("object", Localizer.Translate("hex.kind.object")),
+            new LabeledBrush("form", Localizer.Translate("hex.kind.form")),
+            new LabeledBrush("control", Localizer.Translate("hex.kind.control")),
+            new LabeledBrush("reference", Localizer.Translate("hex.kind.reference")),
+            new LabeledBrush("pe", Localizer.Translate("hex.kind.pe")),
         };
         Legend.ItemsSource = legend;
     }
@@ -486,8 +486,8 @@ public partial class HexEditor : UserControl
         IReadOnlyList<string> changes = _book.DescribeChanges();
         PendingList.Text = string.Join("\n", changes);
         PendingHeader.Text = _book.Count == 0
-            ? Localizer.Get("hex.pending.none")
-            : Localizer.Get("hex.pending.count", new object[] { _book.Count, changes.Count });
+            ? Localizer.Translate("hex.pending.none")
+            : Localizer.Translate("hex.pending.count", new object[] { _book.Count, changes.Count });
         SaveButton.IsEnabled = _book.Count > 0;
         ClearButton.IsEnabled = _book.Count > 0;
         UpdateEditControls();
@@ -510,7 +510,7 @@ public partial class HexEditor : UserControl
         // 0x1000-byte file would end at 0x1002.
         if (offset + values.Length > _totalSize)
         {
-            SelectionDetail.Text = Localizer.Get("hex.edit.past.end", new object[]
+            SelectionDetail.Text = Localizer.Translate("hex.edit.past.end", new object[]
             {
                 values.Length, offset.ToString("X", CultureInfo.InvariantCulture), _totalSize
             });

@@ -35,7 +35,7 @@ public sealed class LanguageFile
 
     public string ReadLanguage()
     {
-        foreach (string rawLine in source.A())
+        foreach (string rawLine in source.GetEntries())
         {
             string line = (rawLine ?? "").Trim();
 
@@ -63,7 +63,7 @@ public sealed class LanguageFile
         List<string> lines = new List<string>();
         bool written = false;
 
-        foreach (string rawLine in source.A())
+        foreach (string rawLine in source.GetEntries())
         {
             string line = (rawLine ?? "").Trim();
             int separator = line.IndexOf('=');
@@ -88,6 +88,6 @@ public sealed class LanguageFile
         if (!written)
             lines.Add("language=" + value);
 
-        return source.A(lines);
+        return source.ResolveEntries(lines);
     }
 }

@@ -23,7 +23,7 @@ internal static class LanguageResources
         // Subscribes only once, so repeated Apply calls do not stack change handlers.
         if (!subscribed)
         {
-            Language2.A(delegate(Language2 language) { LanguageResources.Refresh(); });
+            Language2.Subscribe(delegate(Language2 language) { LanguageResources.Refresh(); });
             subscribed = true;
         }
 
@@ -49,7 +49,7 @@ internal static class LanguageResources
         // Overwrites keys in place and never removes any, so keys absent from the new language
         // keep their old text.
         foreach (string key in current.Keys)
-            dictionary[key] = current.A(key);
+            dictionary[key] = current.Translate(key);
     }
 
     public static IResourceDictionary Published

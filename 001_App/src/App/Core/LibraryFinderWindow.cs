@@ -14,7 +14,7 @@ using JallaNex.Decompiler.Service.Contract;
 using JallaNex.Decompiler.Service.Contract.Dto;
 namespace App.Core
 {
-    public class LibraryFinderWindow : Window
+    public partial class LibraryFinderWindow : Window
     {
         private readonly IDecompilerService decompilerService;
         private readonly string documentId;
@@ -27,9 +27,9 @@ namespace App.Core
             this.InitializeComponent(true);
             this.decompilerService = decompilerService;
             this.documentId = documentId;
-            Title = Localizer.Get("libfinder.title", documentName);
-            coverageText.Text = Localizer.Get("libfinder.running");
-            selectedText.Text = Localizer.Get("libfinder.selected.none");
+            Title = Localizer.Translate("libfinder.title", documentName);
+            Coverage.Text = Localizer.Translate("libfinder.running");
+            Selected.Text = Localizer.Translate("libfinder.selected.none");
             KeyDown += new EventHandler<Avalonia.Input.KeyEventArgs>(OnWindowKeyDown);
             Opened += new EventHandler(OnWindowOpened);
         }
@@ -43,10 +43,10 @@ namespace App.Core
             {
                 Rows = Array.Empty<FoundLibraryItem>();
                 CoverageDto = null;
-                libraryList.ItemsSource = null;
-                coverageText.Text = Localizer.Get("libfinder.failed", FindLibrariesResponse.Error, FindLibrariesResponse.Message);
-                probedText.Text = "";
-                partialText.Text = "";
+                List.ItemsSource = null;
+                Coverage.Text = Localizer.Translate("libfinder.failed", FindLibrariesResponse.Error, FindLibrariesResponse.Message);
+                Probed.Text = "";
+                Partial.Text = "";
             }
             else
             {
@@ -58,13 +58,13 @@ namespace App.Core
                 }
                 Rows = items;
                 CoverageDto = FindLibrariesResponse.Coverage;
-                libraryList.ItemsSource = items;
+                List.ItemsSource = items;
                 // The argument order Total, Present, Missing, NotProbed must match the
                 // placeholders of the "libfinder.coverage" entry.
-                coverageText.Text = Localizer.Get("libfinder.coverage", FindLibrariesResponse.Coverage.Total, FindLibrariesResponse.Coverage.Present, FindLibrariesResponse.Coverage.Missing, FindLibrariesResponse.Coverage.NotProbed);
+                Coverage.Text = Localizer.Translate("libfinder.coverage", FindLibrariesResponse.Coverage.Total, FindLibrariesResponse.Coverage.Present, FindLibrariesResponse.Coverage.Missing, FindLibrariesResponse.Coverage.NotProbed);
                 // An empty directory list shows a dedicated "none" message instead of a blank
                 // joined string.
-                probedText.Text = ((FindLibrariesResponse.Coverage.ProbedDirectories.Length != 0) ? Localizer.Get("libfinder.probed", string.Join("   ·   ", FindLibrariesResponse.Coverage.ProbedDirectories)) : Localizer.Get("libfinder.probed.none"));
+                Probed.Text = ((FindLibrariesResponse.Coverage.ProbedDirectories.Length != 0) ? Localizer.Translate("libfinder.probed", string.Join("   ·   ", FindLibrariesResponse.Coverage.ProbedDirectories)) : Localizer.Translate("libfinder.probed.none"));
                 List<string> messages = new List<string>();
                 DiagnosticDto[] Diagnostics = FindLibrariesResponse.Diagnostics;
                 foreach (DiagnosticDto DiagnosticDto in Diagnostics)
@@ -73,37 +73,23 @@ namespace App.Core
                 }
                 // Diagnostic messages are shown on one line, and no diagnostics leave the text
                 // empty.
-                partialText.Text = string.Join("  ", messages);
+                Partial.Text = string.Join("  ", messages);
             }
         }
         private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // A cleared or null selection, such as after a failed load, falls back to the "none"
             // text.
-            if (!(((SelectingItemsControl)libraryList).SelectedItem is FoundLibraryItem item))
+            if (!(((SelectingItemsControl)List).SelectedItem is FoundLibraryItem item))
             {
-                selectedText.Text = Localizer.Get("libfinder.selected.none");
+                Selected.Text = Localizer.Translate("libfinder.selected.none");
             }
             else
             {
                 // The separator and Detail are added only when Detail is non-empty, so a row with
                 // only a Note shows no trailing dash.
-                selectedText.Text = ((item.Detail.Length != 0) ? (item.Note + "   —   " + item.Detail) : item.Note);
+                Selected.Text = ((item.Detail.Length != 0) ? (item.Note + "   —   " + item.Detail) : item.Note);
             }
-        }
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
-            INameScope nameScope = NameScopeExtensions.FindNameScope((ILogical)this);
-            coverageText = nameScope?.Find<TextBlock>("Coverage");
-            probedText = nameScope?.Find<TextBlock>("Probed");
-            partialText = nameScope?.Find<TextBlock>("Partial");
-            selectedText = nameScope?.Find<TextBlock>("Selected");
-            libraryList = nameScope?.Find<ListBox>("List");
         }
         private void OnWindowKeyDown(object sender, Avalonia.Input.KeyEventArgs e)
         {
@@ -120,10 +106,5 @@ namespace App.Core
         {
             await LoadLibrariesAsync();
         }
-        internal TextBlock coverageText;
-        internal TextBlock probedText;
-        internal TextBlock partialText;
-        internal TextBlock selectedText;
-        internal ListBox libraryList;
     }
 }

@@ -9,13 +9,13 @@ public static class NatureNames
         // unknown label.
         return kind switch
         {
-            "method"  => catalog.A("nature.method"),
-            "param"   => catalog.A("nature.param"),
-            "local"   => catalog.A("nature.local"),
-            "static"  => catalog.A("nature.static"),
-            "field"   => catalog.A("nature.field"),
-            "global"  => catalog.A("nature.global"),
-            _         => catalog.A("nature.unknown"),
+            "method"  => catalog.Translate("nature.method"),
+            "param"   => catalog.Translate("nature.param"),
+            "local"   => catalog.Translate("nature.local"),
+            "static"  => catalog.Translate("nature.static"),
+            "field"   => catalog.Translate("nature.field"),
+            "global"  => catalog.Translate("nature.global"),
+            _         => catalog.Translate("nature.unknown"),
         };
     }
 }

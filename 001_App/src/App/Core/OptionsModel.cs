@@ -254,16 +254,16 @@ namespace App.Core
                 // "1.0" MB. Decimals follow the current culture, so the separator may be a comma.
                 if (Bytes < mb)
                     return Bytes < 1024
-                        ? Localizer.A("resource.size.b", Bytes.ToString(CultureInfo.CurrentCulture))
-                        : Localizer.A("resource.size.kb", (Bytes / 1024.0).ToString("0.0", CultureInfo.CurrentCulture));
-                return Localizer.A("resource.size.mb", (Bytes / (double)mb).ToString("0.0", CultureInfo.CurrentCulture));
+                        ? Localizer.Translate("resource.size.b", Bytes.ToString(CultureInfo.CurrentCulture))
+                        : Localizer.Translate("resource.size.kb", (Bytes / 1024.0).ToString("0.0", CultureInfo.CurrentCulture));
+                return Localizer.Translate("resource.size.mb", (Bytes / (double)mb).ToString("0.0", CultureInfo.CurrentCulture));
             }
         }
 
         /// <summary>The LCID, or the neutral token when no language is set.</summary>
         public string LanguageText => LanguageId != 0
             ? "LCID " + LanguageId.ToString(CultureInfo.InvariantCulture)
-            : Localizer.A("resource.lang.neutral");
+            : Localizer.Translate("resource.lang.neutral");
 
         public string RenderText
         {
@@ -271,9 +271,9 @@ namespace App.Core
             {
                 switch (RenderKind)
                 {
-                    case "image": return Localizer.A("resource.kind.image");
-                    case "text": return Localizer.A("resource.kind.text");
-                    case "bytes": return Localizer.A("resource.kind.bytes");
+                    case "image": return Localizer.Translate("resource.kind.image");
+                    case "text": return Localizer.Translate("resource.kind.text");
+                    case "bytes": return Localizer.Translate("resource.kind.bytes");
                     // Kinds other than the three known ones are shown untranslated, exactly as the
                     // DTO gave them.
                     default: return RenderKind;

@@ -38,7 +38,7 @@ internal static class Program
         var output = new StringBuilder();
         void AppendLine(string text = "") => output.Append(text).Append('\n');
 
-        using var gated = PathHelpers.A();
+        using var gated = PathHelpers.OpenDecompilerService();
         var service = (IDecompilerService)gated;
 
         var info = await service.GetInfoAsync();

@@ -57,7 +57,7 @@ internal static class RenameWorkflow
         // Ecrire.
         void Dire(string Texte = "") => Sortie.Append(Texte).Append('\n');
 
-        using GatedDecompilerService Service = PathHelpers.Open();
+        using GatedDecompilerService Service = PathHelpers.OpenDecompilerService();
 
         ServiceInfo Capacites = await Service.GetInfoAsync();
         Dire(

@@ -14,7 +14,7 @@ using JallaNex.Decompiler.Service.Contract.Dto;
 
 namespace App.Core
 {
-    public class ResourceView : UserControl
+    public partial class ResourceView : UserControl
     {
         private IDecompilerService? decompiler;
         private CancellationTokenSource? loadCancellation;
@@ -27,26 +27,6 @@ namespace App.Core
         // Images at least this large are shown at their natural size.
         private const int      ScaleThreshold = 128;
 
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-        internal TextBlock titleText = null!;
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-        internal TextBlock metaText = null!;
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-        internal Button saveButton = null!;
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-        internal Button saveAllButton = null!;
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-        internal TextBlock noteText = null!;
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-        internal DockPanel inventoryHost = null!;
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-        internal ListBox itemList = null!;
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-        internal ScrollViewer imageHost = null!;
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-        internal Image pictureImage = null!;
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-        internal TextBox bodyBox = null!;
 
         public ResourceView()
         {
@@ -71,16 +51,16 @@ namespace App.Core
 
         public ResourceCoverageDto? Coverage { get; private set; }
 
-        public bool PictureRendered => pictureImage.IsVisible && pictureImage.Source is not null;
+        public bool PictureRendered => Picture.IsVisible && Picture.Source is not null;
 
         public PixelSize PictureSize { get; private set; }
 
-        public string BodyText => bodyBox.Text ?? "";
+        public string BodyText => Body.Text ?? "";
 
         // The host enables its Save commands from this.
-        public bool CanSave => saveButton.IsVisible;
+        public bool CanSave => SaveButton.IsVisible;
 
-        public bool CanSaveAll => saveAllButton.IsVisible;
+        public bool CanSaveAll => SaveAllButton.IsVisible;
 
         public string SelectedResourceId => Content is null ? "" : nodeId;
 
@@ -127,10 +107,10 @@ namespace App.Core
                 Rows = Array.Empty<ResourceEntry>();
                 Content = null;
                 Coverage = null;
-                itemList.ItemsSource = null;
-                titleText.Text = node ?? "";
-                metaText.Text = "";
-                noteText.Text = Localizer.Text("resource.failed", response.Error, response.Message);
+                List.ItemsSource = null;
+                Title.Text = node ?? "";
+                Meta.Text = "";
+                Note.Text = Localizer.Translate("resource.failed", response.Error, response.Message);
                 ShowPart(null);
                 return;
             }
@@ -163,36 +143,36 @@ namespace App.Core
             Rows = Array.Empty<ResourceEntry>();
             Content = null;
             Coverage = null;
-            itemList.ItemsSource = null;
+            List.ItemsSource = null;
             ShowIdle();
         }
 
         private void ShowIdle()
         {
-            titleText.Text = Localizer.Text("resource.idle.title");
-            metaText.Text = "";
-            noteText.Text = Localizer.Text("resource.idle");
-            itemList.ItemsSource = null;
+            Title.Text = Localizer.Translate("resource.idle.title");
+            Meta.Text = "";
+            Note.Text = Localizer.Translate("resource.idle");
+            List.ItemsSource = null;
             ShowPart(null);
         }
 
         private void ShowInventory(string title, IReadOnlyList<ResourceEntry> rows, ResourceCoverageDto? coverage)
         {
-            titleText.Text = title;
-            metaText.Text = coverage is null
+            Title.Text = title;
+            Meta.Text = coverage is null
                 ? ""
-                : Localizer.Text(
+                : Localizer.Translate(
                     "resource.summary",
                     coverage.Total,
                     coverage.Images,
                     coverage.Texts,
                     coverage.Raw,
                     coverage.TotalBytes.ToString("N0", System.Globalization.CultureInfo.CurrentCulture));
-            noteText.Text = coverage is not null && coverage.Unreadable > 0
-                ? Localizer.Text("resource.unreadable", coverage.Unreadable)
-                : Localizer.Text("resource.inventory.hint");
-            itemList.ItemsSource = rows;
-            ShowPart(inventoryHost);
+            Note.Text = coverage is not null && coverage.Unreadable > 0
+                ? Localizer.Translate("resource.unreadable", coverage.Unreadable)
+                : Localizer.Translate("resource.inventory.hint");
+            List.ItemsSource = rows;
+            ShowPart(InventoryHost);
         }
 
         private void ShowContent(IReadOnlyList<ResourceEntry> rows, ResourceContentDto content)
@@ -207,15 +187,15 @@ namespace App.Core
                 }
             }
 
-            titleText.Text = selected is null ? "" : (selected.TypeName + " " + selected.Label).TrimEnd();
-            metaText.Text = selected is null
+            Title.Text = selected is null ? "" : (selected.TypeName + " " + selected.Label).TrimEnd();
+            Meta.Text = selected is null
                 ? ""
-                : Localizer.Text(
+                : Localizer.Translate(
                     "resource.meta",
                     content.TotalBytes.ToString("N0", System.Globalization.CultureInfo.CurrentCulture),
                     selected.LanguageText,
                     selected.RenderText);
-            noteText.Text = content.Note;
+            Note.Text = content.Note;
 
             if (content.RenderKind == "image" && content.Image is not null && content.Image.Decoded)
             {
@@ -225,41 +205,41 @@ namespace App.Core
                     // The natural pixel size, not the scaled one.
                     PictureSize = new PixelSize(content.Image.Width, content.Image.Height);
                     int scale = GetScale(content.Image.Width, content.Image.Height);
-                    pictureImage.Source = bitmap;
-                    pictureImage.Width = content.Image.Width * scale;
-                    pictureImage.Height = content.Image.Height * scale;
-                    metaText.Text += "   " + (scale == 1
-                        ? Localizer.Text("resource.image.natural", content.Image.Width, content.Image.Height)
-                        : Localizer.Text("resource.image.shown", content.Image.Width, content.Image.Height, scale));
-                    ShowPart(imageHost);
+                    Picture.Source = bitmap;
+                    Picture.Width = content.Image.Width * scale;
+                    Picture.Height = content.Image.Height * scale;
+                    Meta.Text += "   " + (scale == 1
+                        ? Localizer.Translate("resource.image.natural", content.Image.Width, content.Image.Height)
+                        : Localizer.Translate("resource.image.shown", content.Image.Width, content.Image.Height, scale));
+                    ShowPart(ImageHost);
                     return;
                 }
 
-                noteText.Text = content.Note + "  " + Localizer.Text("resource.image.norender");
+                Note.Text = content.Note + "  " + Localizer.Translate("resource.image.norender");
             }
 
             PictureSize = default;
-            pictureImage.Source = null;
+            Picture.Source = null;
             if ((content.RenderKind == "text") && content.TextLines.Length > 0)
             {
-                bodyBox.Text = string.Join(Environment.NewLine, content.TextLines);
-                ShowPart(bodyBox);
+                Body.Text = string.Join(Environment.NewLine, content.TextLines);
+                ShowPart(Body);
             }
             else
             {
-                bodyBox.Text = FormatHexDump(content.Bytes);
-                ShowPart(bodyBox);
+                Body.Text = FormatHexDump(content.Bytes);
+                ShowPart(Body);
             }
         }
 
         // Only the active part is visible.
         private void ShowPart(Control? active)
         {
-            inventoryHost.IsVisible = ReferenceEquals(active, inventoryHost);
-            imageHost.IsVisible = ReferenceEquals(active, imageHost);
-            bodyBox.IsVisible = ReferenceEquals(active, bodyBox);
-            saveButton.IsVisible = Content is not null && active is not null && !ReferenceEquals(active, inventoryHost);
-            saveAllButton.IsVisible = Rows.Count > 0;
+            InventoryHost.IsVisible = ReferenceEquals(active, InventoryHost);
+            ImageHost.IsVisible = ReferenceEquals(active, ImageHost);
+            Body.IsVisible = ReferenceEquals(active, Body);
+            SaveButton.IsVisible = Content is not null && active is not null && !ReferenceEquals(active, InventoryHost);
+            SaveAllButton.IsVisible = Rows.Count > 0;
         }
 
         private static int GetScale(int width, int height)
@@ -351,28 +331,5 @@ namespace App.Core
 
             return text.ToString();
         }
-
-        #region XAML
-
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-        [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
-            var nameScope = Avalonia.Controls.NameScopeExtensions.FindNameScope(this);
-            titleText = nameScope?.Find<Avalonia.Controls.TextBlock>("Title")!;
-            metaText = nameScope?.Find<Avalonia.Controls.TextBlock>("Meta")!;
-            saveButton = nameScope?.Find<Avalonia.Controls.Button>("SaveButton")!;
-            saveAllButton = nameScope?.Find<Avalonia.Controls.Button>("SaveAllButton")!;
-            noteText = nameScope?.Find<Avalonia.Controls.TextBlock>("Note")!;
-            inventoryHost = nameScope?.Find<Avalonia.Controls.DockPanel>("InventoryHost")!;
-            itemList = nameScope?.Find<Avalonia.Controls.ListBox>("List")!;
-            imageHost = nameScope?.Find<Avalonia.Controls.ScrollViewer>("ImageHost")!;
-            pictureImage = nameScope?.Find<Avalonia.Controls.Image>("Picture")!;
-            bodyBox = nameScope?.Find<Avalonia.Controls.TextBox>("Body")!;
-        }
-
-        #endregion
     }
 }

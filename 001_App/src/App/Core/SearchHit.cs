@@ -52,8 +52,8 @@ namespace App.Core
         /// Only "designer" and "code" are localized; any other area shows its raw value.
         /// </summary>
         public string AreaText =>
-            Area == "designer" ? Localizer.Get("search.area.designer") :
-            Area == "code" ? Localizer.Get("search.area.code") : Area;
+            Area == "designer" ? Localizer.Translate("search.area.designer") :
+            Area == "code" ? Localizer.Translate("search.area.code") : Area;
 
         /// <summary>
         /// Code hits get the method icon; every other area, including unknown ones, gets the form

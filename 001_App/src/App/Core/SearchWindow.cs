@@ -27,8 +27,8 @@ public partial class SearchWindow : Window
         _decompiler = decompiler;
         _navigator = navigator;
         _documentId = documentId;
-        Title = Localizer.Get("search.title.document", documentName);
-        Coverage.Text = Localizer.Get("search.idle");
+        Title = Localizer.Translate("search.title.document", documentName);
+        Coverage.Text = Localizer.Translate("search.idle");
         KeyDown += OnKeyDown;
         // Option and text handlers refresh only while this flag is set.
         _queryChanged = true;
@@ -74,12 +74,12 @@ public partial class SearchWindow : Window
         // distinguishable from "no results".
         if (!hasScope)
         {
-            Coverage.Text = Localizer.Get("search.noarea");
+            Coverage.Text = Localizer.Translate("search.noarea");
             return;
         }
 
         if (!hasQuery)
-            Coverage.Text = Localizer.Get("search.idle");
+            Coverage.Text = Localizer.Translate("search.idle");
     }
 
     private void OnRun(object? sender, RoutedEventArgs e) => _ = RunSearchAsync();
@@ -94,7 +94,7 @@ public partial class SearchWindow : Window
         if (InCode.IsChecked == true)
             areas.Add("code");
 
-        Coverage.Text = Localizer.Get("search.running");
+        Coverage.Text = Localizer.Translate("search.running");
         List.ItemsSource = null;
         // The list is cleared before the await so hits from an earlier query never stay visible
         // while a new search is running.
@@ -112,7 +112,7 @@ public partial class SearchWindow : Window
         {
             _coverage = null;
             List.ItemsSource = new List<SearchHit>();
-            Coverage.Text = Localizer.Get("search.failed", response.Error, response.Message);
+            Coverage.Text = Localizer.Translate("search.failed", response.Error, response.Message);
             UpdateNavigation();
             return;
         }
@@ -136,20 +136,20 @@ public partial class SearchWindow : Window
 
     private static string BuildCoverageText(SearchCoverageDto coverage)
     {
-        var part1 = Localizer.Get("search.count", coverage.Hits);
-        var part2 = Localizer.Get("search.scanned", coverage.LinesScanned, coverage.DesignersScanned, coverage.ProceduresScanned);
+        var part1 = Localizer.Translate("search.count", coverage.Hits);
+        var part2 = Localizer.Translate("search.scanned", coverage.LinesScanned, coverage.DesignersScanned, coverage.ProceduresScanned);
         // Complete is tri-state: true, false and null each map to their own text, so "unknown" is
         // never reported as complete.
-        var completeness = Localizer.Get(
+        var completeness = Localizer.Translate(
             coverage.Complete == true ? "completeness.yes"
             : coverage.Complete == false ? "completeness.no"
             : "completeness.unknown");
         // A reached result limit takes precedence over unlocated procedures; only one of the two
         // notes is shown, or neither.
         var tail = coverage.LimitReached
-            ? Localizer.Get("search.truncated", coverage.MaxResults)
-            : (coverage.ProceduresUnlocated > 0 ? Localizer.Get("search.unlocated", coverage.ProceduresUnlocated) : "");
-        return Localizer.Get("search.coverage", part1, part2, completeness, tail);
+            ? Localizer.Translate("search.truncated", coverage.MaxResults)
+            : (coverage.ProceduresUnlocated > 0 ? Localizer.Translate("search.unlocated", coverage.ProceduresUnlocated) : "");
+        return Localizer.Translate("search.coverage", part1, part2, completeness, tail);
     }
 
     private void OnSelectionChanged(object? sender, SelectionChangedEventArgs e) => UpdateNavigation();
@@ -159,8 +159,8 @@ public partial class SearchWindow : Window
         var hit = List.SelectedItem as SearchHit;
         GoButton.IsEnabled = hit != null;
         Selected.Text = hit == null
-            ? Localizer.Get("search.selected.none")
-            : Localizer.Get("search.selected", hit.NodeName, hit.AreaText, hit.LineText);
+            ? Localizer.Translate("search.selected.none")
+            : Localizer.Translate("search.selected", hit.NodeName, hit.AreaText, hit.LineText);
     }
 
     /// <summary>
@@ -177,11 +177,11 @@ public partial class SearchWindow : Window
         if (List.SelectedItem is not SearchHit row) return;
         try
         {
-            await _navigator.NavigateAsync(row);
+            await _navigator.HandleRequest(row);
         }
         catch (Exception exception)
         {
-            await NoticeDialog.ShowNotice(this, Localizer.Get("notice.navigation.failed"), exception.ToString());
+            await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.navigation.failed"), exception.ToString());
         }
     }
 

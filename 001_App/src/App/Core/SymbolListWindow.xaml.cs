@@ -6,7 +6,7 @@ using App.Icons;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using c;
+using Prompts;
 using Dtos = JallaNex.Decompiler.Service.Contract.Dto;
 
 namespace App.Core;
@@ -38,7 +38,7 @@ public partial class SymbolListWindow : Window
         _allowRename = allowRename;
         _allowHandlerManager = allowHandlerManager;
 
-        Title = Localizer.T("symlist.title.document", documentName);
+        Title = Localizer.Translate("symlist.title.document", documentName);
         ScopePicker.ItemsSource = scopes;
         ScopePicker.SelectedIndex = 0;
         KindPicker.ItemsSource = BuildKindChoices(availableKinds);
@@ -63,11 +63,11 @@ public partial class SymbolListWindow : Window
         };
         // The empty kind means "All" and is always first; with a null or empty list of kinds it is
         // the only choice.
-        var choices = new List<KindChoice> { new("", Localizer.T("symlist.all")) };
+        var choices = new List<KindChoice> { new("", Localizer.Translate("symlist.all")) };
         foreach (var (kind, key) in builtIn)
         {
             if (available is not null && available.Contains(kind, StringComparer.Ordinal))
-                choices.Add(new KindChoice(kind, Localizer.T(key)));
+                choices.Add(new KindChoice(kind, Localizer.Translate(key)));
         }
         return choices;
     }
@@ -127,7 +127,7 @@ public partial class SymbolListWindow : Window
 
         // Clearing the list while the call runs keeps the buttons from acting on rows of the
         // previous scope or kind.
-        Coverage.Text = Localizer.T("symlist.loading");
+        Coverage.Text = Localizer.Translate("symlist.loading");
         List.ItemsSource = null;
         var list = await _daemon.ListSymbolsAsync(new JallaNex.Decompiler.Service.Contract.Dto.ListSymbolsRequest
         {
@@ -143,7 +143,7 @@ public partial class SymbolListWindow : Window
             // than overwriting it.
             _lastCoverage = null;
             _lastDiagnostics = list.Diagnostics ?? Array.Empty<Dtos.DiagnosticDto>();
-            Coverage.Text = Localizer.T("symlist.failed", list.Error, list.Message);
+            Coverage.Text = Localizer.Translate("symlist.failed", list.Error, list.Message);
             ApplyFilter();
             return;
         }
@@ -180,21 +180,21 @@ public partial class SymbolListWindow : Window
             // With a filter, the count reads as shown out of total, such as 3 of 40; without one,
             // only the total is shown.
             var counts = text.Length == 0
-                ? Localizer.T("symlist.count", _rows.Count)
-                : Localizer.T("symlist.count.filtered", filtered.Count, _rows.Count);
-            var scopeText = c.Scope == "document" ? Localizer.T("symlist.scope.document", c.ScopeName)
-                          : c.Scope == "object" ? Localizer.T("symlist.scope.object", c.ScopeName)
-                          : Localizer.T("symlist.scope.procedure", c.ScopeName);
+                ? Localizer.Translate("symlist.count", _rows.Count)
+                : Localizer.Translate("symlist.count.filtered", filtered.Count, _rows.Count);
+            var scopeText = c.Scope == "document" ? Localizer.Translate("symlist.scope.document", c.ScopeName)
+                          : c.Scope == "object" ? Localizer.Translate("symlist.scope.object", c.ScopeName)
+                          : Localizer.Translate("symlist.scope.procedure", c.ScopeName);
             // The failed count is added only when nonzero; the unlocated count likewise adds text
             // only when nonzero.
-            var scanned = Localizer.T("symlist.scanned", c.ProceduresScanned)
-                + (c.ProceduresFailed > 0 ? Localizer.T("symlist.scanned.failed", c.ProceduresFailed) : "");
-            var unlocated = c.ProceduresUnlocated > 0 ? Localizer.T("symlist.unlocated", c.ProceduresUnlocated) : "";
+            var scanned = Localizer.Translate("symlist.scanned", c.ProceduresScanned)
+                + (c.ProceduresFailed > 0 ? Localizer.Translate("symlist.scanned.failed", c.ProceduresFailed) : "");
+            var unlocated = c.ProceduresUnlocated > 0 ? Localizer.Translate("symlist.unlocated", c.ProceduresUnlocated) : "";
             // Complete is three-valued, and null is shown as unknown rather than incomplete.
-            var verdict = c.Complete == true ? Localizer.T("symlist.verdict.complete")
-                          : c.Complete == false ? Localizer.T("symlist.verdict.incomplete")
-                          : Localizer.T("symlist.verdict.unknown");
-            Coverage.Text = Localizer.T("symlist.coverage", counts, scopeText, scanned, verdict, unlocated);
+            var verdict = c.Complete == true ? Localizer.Translate("symlist.verdict.complete")
+                          : c.Complete == false ? Localizer.Translate("symlist.verdict.incomplete")
+                          : Localizer.Translate("symlist.verdict.unknown");
+            Coverage.Text = Localizer.Translate("symlist.coverage", counts, scopeText, scanned, verdict, unlocated);
         }
         // The tooltip is removed when there are no diagnostics; otherwise each one is shown as
         // "code — message", separated by blank lines.
@@ -214,9 +214,9 @@ public partial class SymbolListWindow : Window
         // Rename needs both the window's permission and the row's own permission.
         RenameButton.IsEnabled = row is not null && _allowRename && row.CanRename;
         Selected.Text = row is null
-            ? Localizer.T("symlist.selected.none")
-            : Localizer.T("symlist.selected", row.KindText, row.Name, row.ScopeText, row.Location,
-                     row.CanRename ? "" : Localizer.T("symlist.selected.notrenamable"));
+            ? Localizer.Translate("symlist.selected.none")
+            : Localizer.Translate("symlist.selected", row.KindText, row.Name, row.ScopeText, row.Location,
+                     row.CanRename ? "" : Localizer.Translate("symlist.selected.notrenamable"));
     }
 
     /// <summary>
@@ -228,15 +228,15 @@ public partial class SymbolListWindow : Window
     private async void GoButton_Click(object? sender, RoutedEventArgs e)
     {
         if (List.SelectedItem is not SymbolEntryViewModel row || row.OwnerNodeId.Length == 0) return;
-        try { await _controller.NavigateToAsync(row.OwnerNodeId); }
-        catch (Exception ex) { await NoticeDialog.ShowNotice(this, Localizer.T("notice.navigation.failed"), ex.ToString()); }
+        try { await _controller.SendText(row.OwnerNodeId); }
+        catch (Exception ex) { await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.navigation.failed"), ex.ToString()); }
     }
 
     private async void AnalyzeButton_Click(object? sender, RoutedEventArgs e)
     {
         if (List.SelectedItem is not SymbolEntryViewModel row) return;
-        try { await _controller.HandlerManagerAsync(row.SymbolId); }
-        catch (Exception ex) { await NoticeDialog.ShowNotice(this, Localizer.T("notice.analyze.failed"), ex.ToString()); }
+        try { await _controller.Notify(row.SymbolId); }
+        catch (Exception ex) { await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.analyze.failed"), ex.ToString()); }
     }
 
     private async void RenameButton_Click(object? sender, RoutedEventArgs e)
@@ -244,11 +244,11 @@ public partial class SymbolListWindow : Window
         if (List.SelectedItem is not SymbolEntryViewModel row || !row.CanRename) return;
         try
         {
-            var applied = await _controller.RenameAsync(row.SymbolId, this);
+            var applied = await _controller.ConfirmAsync(row.SymbolId, this);
             // The list is reloaded only when the rename was applied, so the new name shows.
             if (applied) await LoadSymbolsAsync();
         }
-        catch (Exception ex) { await NoticeDialog.ShowNotice(this, Localizer.T("notice.rename.failed"), ex.ToString()); }
+        catch (Exception ex) { await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.rename.failed"), ex.ToString()); }
     }
 
     private void OnKeyDown(object? sender, KeyEventArgs e)

@@ -12,6 +12,6 @@ internal static class EngineFactory
     /// </summary>
     public static JallaNex.Decompiler.Service.Contract.IDecompilerService GetRemoteService()
     {
-        throw new System.InvalidOperationException(Localizer.A("engine.remote.required"));
+        throw new System.InvalidOperationException(Localizer.Translate("engine.remote.required"));
     }
 }

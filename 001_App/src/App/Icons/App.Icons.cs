@@ -383,7 +383,7 @@ namespace App.Icons
         /// An empty key shows the raw id; otherwise the localized text is fetched on each read, so
         /// NotifyLabelChanged is enough to refresh it after a language change.
         /// </summary>
-        public string Label => labelKey.Length == 0 ? Id : Localizer.A(labelKey);
+        public string Label => labelKey.Length == 0 ? Id : Localizer.Translate(labelKey);
         public void NotifyLabelChanged() => OnPropertyChanged(nameof(Label));
         public string Family => family;
 
@@ -544,13 +544,13 @@ namespace App.Icons
         {
             return familyName switch
             {
-                "code" => Localizer.A("view.group.code"),
-                "format" => Localizer.A("view.group.format"),
+                "code" => Localizer.Translate("view.group.code"),
+                "format" => Localizer.Translate("view.group.format"),
                 "client:shape" => Localizer.GraphGroupLabel,
-                "client:bytes" => Localizer.A("hex.group"),
-                "client:surface" => Localizer.A("designer.group"),
-                "client:resource" => Localizer.A("resource.group"),
-                "" => Localizer.A("view.group.unclassified"),
+                "client:bytes" => Localizer.Translate("hex.group"),
+                "client:surface" => Localizer.Translate("designer.group"),
+                "client:resource" => Localizer.Translate("resource.group"),
+                "" => Localizer.Translate("view.group.unclassified"),
                 _ => familyName,
             };
         }
@@ -560,12 +560,12 @@ namespace App.Icons
             return familyName switch
             {
                 "client:shape" => Localizer.GraphGroupExplanation,
-                "client:bytes" => Localizer.A("hex.group.explain"),
-                "client:surface" => Localizer.A("designer.group.explain"),
-                "client:resource" => Localizer.A("resource.group.explain"),
-                "code" => Localizer.A("view.group.code.explain"),
-                "format" => Localizer.A("view.group.format.explain"),
-                _ => Localizer.A("view.group.unknown.explain"),
+                "client:bytes" => Localizer.Translate("hex.group.explain"),
+                "client:surface" => Localizer.Translate("designer.group.explain"),
+                "client:resource" => Localizer.Translate("resource.group.explain"),
+                "code" => Localizer.Translate("view.group.code.explain"),
+                "format" => Localizer.Translate("view.group.format.explain"),
+                _ => Localizer.Translate("view.group.unknown.explain"),
             };
         }
 

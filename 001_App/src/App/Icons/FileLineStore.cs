@@ -20,7 +20,7 @@ public sealed class FileLineStore : DocumentSource
     /// <summary>
     /// A missing or unreadable file yields an empty list instead of an exception.
     /// </summary>
-    public IReadOnlyList<string> Load()
+    public IReadOnlyList<string> GetEntries()
     {
         try
         {
@@ -40,7 +40,7 @@ public sealed class FileLineStore : DocumentSource
     /// Returns "" on success and "Type — message" on failure; it never throws. Writes UTF-8 without
     /// a BOM and creates the folder first.
     /// </summary>
-    public string Save(IReadOnlyList<string> lines)
+    public string ResolveEntries(IReadOnlyList<string> lines)
     {
         try
         {

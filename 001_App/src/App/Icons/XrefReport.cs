@@ -35,7 +35,7 @@ internal static class XrefReport
         // A fixed '\n' makes the file bytes the same on every platform.
         void Line(string text = "") => output.Append(text).Append('\n');
 
-        using var service = PathHelpers.A();
+        using var service = PathHelpers.OpenDecompilerService();
 
         var info = await service.GetInfoAsync(CancellationToken.None);
         Line($"contrat {info.ContractVersion} — moteur {info.EngineVersion}");

@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Bookmarks;
+using JallaNex.Decompiler.Service.Contract;
 using JallaNex.Decompiler.Service.Contract.Dto;
 
 namespace App.Shell;
@@ -17,10 +19,10 @@ public partial class MainWindow
     // ------------------------------------------------------------------
     private async Task OpenFileAsync(string path)
     {
-        await InitializeAsync2();
+        await CloseDocumentAsync();
         ClearStatusTrace();
-        StatusText = Localizer.A("status.analysing", System.IO.Path.GetFileName(path));
-        AppendOutput(Localizer.A("log.open", path));
+        StatusText = Localizer.Translate("status.analysing", System.IO.Path.GetFileName(path));
+        AppendOutput(Localizer.Translate("log.open", path));
         var response = await decompilerService.OpenDocumentAsync(new() { Path = path });
         ShowDiagnostics(response.Diagnostics);
         // The service reports failure with a non-empty Error rather than an exception; the tree,
@@ -28,10 +30,10 @@ public partial class MainWindow
         if (response.Error != "")
         {
             NodeTree.ItemsSource   = null;
-            StatusText             = Localizer.A("status.open.failed", response.Error);
+            StatusText             = Localizer.Translate("status.open.failed", response.Error);
             ShowWelcome("' " + response.Message + "\n");
             UpdateViewAvailability(null);
-            AppendOutput(Localizer.A("log.open.refused", response.Error, response.Message));
+            AppendOutput(Localizer.Translate("log.open.refused", response.Error, response.Message));
             return;
         }
         currentFilePath = response.DocumentId;
@@ -39,7 +41,7 @@ public partial class MainWindow
         // as given, so an odd path still opens.
         try   { searchText = System.IO.Path.GetFullPath(path); }
         catch { searchText = path; }
-        optionStore?.A(searchText, System.IO.Path.GetFileName(searchText));
+        optionStore?.SetDocument(searchText, System.IO.Path.GetFileName(searchText));
         AddRecent(path);
         // Each tool is enabled only when its capability name appears in the response, so a
         // document of another code kind shows just what the service can do for it.
@@ -59,19 +61,19 @@ public partial class MainWindow
         isExporting                 = response.Capabilities.Contains("hex");
         isShowingDialog             = response.Capabilities.Contains("designer-layout");
         isFiltering                 = response.Capabilities.Contains("resources");
-        ApiBrowserPanel.A();
+        ApiBrowserPanel.Reset();
         isSelecting                 = response.Capabilities.Contains("library-finder");
         ZoomInMenuItem.IsEnabled    = isSelecting;
         isWaitingForInput           = response.Capabilities.Contains("binary-patch");
-        ObjectBrowserPanel.A(isWaitingForInput);
-        ObjectBrowserPanel.A();
+        ObjectBrowserPanel.SetEnabled(isWaitingForInput);
+        ObjectBrowserPanel.Reset();
         UpdateFindButtonEnabled();
         // The hex panel loads only when the "hex" capability is present; otherwise it is cleared
         // so it shows nothing from a previous file.
         if (isExporting)
-            await SearchPanel.ais(response.DocumentId, response.DisplayName, isDirty, isWaitingForInput);
+            await SearchPanel.LoadDocumentAsync(response.DocumentId, response.DisplayName, isDirty, isWaitingForInput);
         else
-            SearchPanel.B();
+            SearchPanel.ResetDocument();
         ResetZoomMenuItem.IsEnabled = isSearching;
         CopyMenuItem.IsEnabled      = isSyncing;
         ToolsMenu.IsEnabled         = isDirty;
@@ -90,16 +92,16 @@ public partial class MainWindow
             Views       = response.RootViews
         };
         // The root is built locally from the open response; its children are fetched through
-        // FetchTreeNodesAsync, and the list is awaited before expanding so the child count logged
+        // GetChildrenAsync, and the list is awaited before expanding so the child count logged
         // below is already filled.
-        var rootVm = new TreeNode(root, FetchTreeNodesAsync);
+        var rootVm = new TreeNode(root, GetChildrenAsync);
         currentDocument = rootVm;
         NodeTree.ItemsSource = new List<TreeNode> { rootVm };
-        await rootVm.a();
+        await rootVm.LoadChildrenAsync();
         rootVm.IsExpanded = true;
-        StatusText = Localizer.A("status.opened", response.DisplayName, response.CodeKind);
-        AppendOutput(Localizer.A("log.opened", response.CodeKind, rootVm.Children.Count));
-        ShowWelcome(Localizer.A("open.pick.method", response.DisplayName));
+        StatusText = Localizer.Translate("status.opened", response.DisplayName, response.CodeKind);
+        AppendOutput(Localizer.Translate("log.opened", response.CodeKind, rootVm.Children.Count));
+        ShowWelcome(Localizer.Translate("open.pick.method", response.DisplayName));
 
         // A startup view or node is applied once, after the tree exists, then cleared so later
         // opens do not repeat it.
@@ -107,7 +109,7 @@ public partial class MainWindow
         {
             selectedView = requestedView = InitialView;
             SyncViewChecks();
-            AppendOutput(Localizer.A("log.view.initial", selectedView));
+            AppendOutput(Localizer.Translate("log.view.initial", selectedView));
             InitialView = null;
         }
         if (!string.IsNullOrEmpty(InitialNodeId))
@@ -117,7 +119,7 @@ public partial class MainWindow
             bool reached = InitialNodeId == response.RootNodeId
                 ? SelectTreeNode(rootVm)
                 : await ResolveNodeAsync(rootVm, InitialNodeId);
-            AppendOutput(Localizer.A(reached ? "log.node.reached" : "log.node.missing", InitialNodeId));
+            AppendOutput(Localizer.Translate(reached ? "log.node.reached" : "log.node.missing", InitialNodeId));
             InitialNodeId = null;
         }
     }
@@ -126,16 +128,16 @@ public partial class MainWindow
     {
         // A recent entry whose file is gone is dropped from the list and the menu rebuilt before
         // telling the user, so the stale entry does not appear again.
-        if (!RecentStore.B(path))  // مُحذوف/مُحرَّك: بلّغ واستبعد من القائمة
+        if (!RecentStore.Exists(path))  // مُحذوف/مُحرَّك: بلّغ واستبعد من القائمة
         {
-            recentStore2.a(path);
-            recentStore2.C();
+            recentStore2.Remove(path);
+            recentStore2.Save();
             RebuildRecentMenu();
-            AppendOutput(Localizer.A("log.recent.gone", path));
+            AppendOutput(Localizer.Translate("log.recent.gone", path));
             await NoticeDialog.ShowNotice(this, Localizer.RecentMissingTitle, Localizer.RecentMissingBody + "\n\n" + path);
             return;
         }
-        await RunCommandAsync(path);
+        await OpenFileAsync(path);
     }
 
     // ------------------------------------------------------------------
@@ -147,17 +149,17 @@ public partial class MainWindow
         if (!isRefreshing)
         {
             await NoticeDialog.ShowNotice(this,
-                Localizer.A("notice.rename.unavailable.title"),
-                Localizer.A("notice.rename.unavailable.body"));
+                Localizer.Translate("notice.rename.unavailable.title"),
+                Localizer.Translate("notice.rename.unavailable.body"));
             return;
         }
         // Renaming needs the segment map of the rendered code; without complete segments the caret
         // cannot be tied to a symbol.
-        if (app == null || !app.SegmentsComplete)
+        if (currentCode == null || !currentCode.SegmentsComplete)
         {
             await NoticeDialog.ShowNotice(this,
-                Localizer.A("notice.rename.noentity.title"),
-                Localizer.A("notice.rename.noentity.body"));
+                Localizer.Translate("notice.rename.noentity.title"),
+                Localizer.Translate("notice.rename.noentity.body"));
             return;
         }
         // Retries one character shorter so a caret or selection ending just past a symbol still
@@ -168,8 +170,8 @@ public partial class MainWindow
         {
             // The clicked word is taken only when a segment exists and its line is inside the
             // rendered lines; otherwise the refusal messages get null.
-            string word = seg != null && seg.Line < app.Lines.Length
-                ? app.Lines[seg.Line].Substring(seg.Start, seg.Length) : null;
+            string word = seg != null && seg.Line < currentCode.Lines.Length
+                ? currentCode.Lines[seg.Line].Substring(seg.Start, seg.Length) : null;
             await NoticeDialog.ShowNotice(this,
                 RefusalMessages.GetTitle(word, null),
                 RefusalMessages.GetBody(word, null));
@@ -190,11 +192,11 @@ public partial class MainWindow
         });
         if (info.Error != "")
         {
-            await NoticeDialog.ShowNotice(owner, Localizer.A("notice.symbol.notfound"), info.Message);
-            AppendOutput(Localizer.A("log.symbol.notfound", info.Error, info.Message));
+            await NoticeDialog.ShowNotice(owner, Localizer.Translate("notice.symbol.notfound"), info.Message);
+            AppendOutput(Localizer.Translate("log.symbol.notfound", info.Error, info.Message));
             return false;
         }
-        AppendOutput(Localizer.A("log.rename.info", info.Kind, info.Name, info.DefaultName, info.Suggestions.Length));
+        AppendOutput(Localizer.Translate("log.rename.info", info.Kind, info.Name, info.DefaultName, info.Suggestions.Length));
         // The document id is captured now so the rename callback targets the document open when
         // the dialog was shown.
         var documentId = currentFilePath;
@@ -203,12 +205,12 @@ public partial class MainWindow
             newName => decompilerService.RenameSymbolAsync(new RenameSymbolRequest { DocumentId = documentId, SymbolId = symbolId, NewName = newName }));
         var done = await win.ShowDialog<bool>(owner);
         if (!done) return false;
-        AppendOutput(Localizer.A("log.rename.done", info.Kind, info.Name, win.Result));
+        AppendOutput(Localizer.Translate("log.rename.done", info.Kind, info.Name, win.Result));
         // After a rename the tree, the document and the stored state are reloaded in this order so
         // the new name shows everywhere.
-        if (currentDocument != null) await currentDocument.b();
-        await ReloadDocumentAsync();
-        if (recentStore != null) await recentStore.a();
+        if (currentDocument != null) await currentDocument.ReloadAsync();
+        await RefreshViewAsync();
+        if (recentStore != null) await recentStore.LoadSymbolsAsync();
         return true;
     }
 
@@ -238,6 +240,117 @@ public partial class MainWindow
             // still running.
             if (pendingCount == 0 && cancellationSource == cts)
                 HideBusy();
+        }
+    }
+
+    /// <summary>
+    /// Renders the node in the view: a contract view through the engine into the editor, a
+    /// client view in its panel.
+    /// </summary>
+    private async Task ExecuteAnalysisAsync(TreeNode node, string view, string label, CancellationTokenSource cancellation)
+    {
+        string documentId = currentFilePath!;
+        switch (view)
+        {
+            case ClientViewKinds.Graph:
+                // One view shows either the control flow of a procedure or the call graph.
+                bool controlFlow = CanRunOnNode(node);
+                ShowSurface(controlFlow ? ClientViewKinds.ControlFlow : ClientViewKinds.CallGraph);
+                if (controlFlow)
+                    await LeftSidebar.LoadAsync(documentId, node.Id, node.Name);
+                else
+                    await SymbolListPanel.LoadAsync(documentId, node.Id, node.Name);
+                return;
+            case ClientViewKinds.Hex:
+                ShowSurface(view);
+                if (node.Address.HasValue)
+                    await RunNodeAsync(node, cancellation);
+                else
+                    await StartNodeAsync(node, cancellation);
+                return;
+            case ClientViewKinds.DesignerSurface:
+                ShowSurface(view);
+                await ObjectBrowserPanel.LoadAsync(documentId, node.Id, renderPreferences.CodePage);
+                return;
+            case ClientViewKinds.Resources:
+                ShowSurface(view);
+                await ApiBrowserPanel.LoadAsync(documentId, node.Id, node.Name, node.Kind);
+                return;
+        }
+        ShowSurface("");
+        var response = await decompilerService.DecompileAsync(new DecompileRequest
+        {
+            DocumentId = documentId,
+            NodeId = node.Id,
+            View = view,
+            Options = renderPreferences.ToFullDto()
+        }, cancellation.Token);
+        // A newer render replaced this one while the engine worked: its result is dropped.
+        if (cancellationSource != cancellation)
+            return;
+        ShowDiagnostics(response.Diagnostics);
+        if (response.Error != "" || response.Code is null)
+        {
+            currentCode = null;
+            UpdateSegmentControlsEnabled();
+            ApplyLicenceState(IsLicenceBlockReason(response.Error), false, response.Message);
+            ShowWelcome(WrapCommentText(response.Message, 100));
+            AppendOutput(Localizer.Translate("log.view.refused", node.Name, label, response.Error, response.Message));
+            return;
+        }
+        var code = response.Code;
+        // Fragments, when asked for, carry the text and the segments in one table.
+        if (code.Fragments.Length > 0)
+        {
+            code.Lines = CodeFragments.Compose(code.Fragments);
+            code.Segments = CodeFragments.ToSegments(code.Fragments);
+        }
+        currentCode = code;
+        ApplyLicenceState(false, false, "");
+        segmentColorizer.SetSegments(code.Segments);
+        segmentGenerator.SetSegments(code.Segments);
+        CodeEditor.Text = string.Join("\n", code.Lines);
+        ScrollToHeading(node.Id, view);
+        UpdateSegmentControlsEnabled();
+        ApplyBookmarkDecorations();
+        RenderStatusText = node.Name + " — " + label;
+    }
+
+    /// <summary>Lists the references (or the callers of a procedure) in the analyzer tab.</summary>
+    private async Task FindReferencesAsync(GetReferencesRequest request)
+    {
+        using (CreateTraceScope())
+        {
+            var response = await decompilerService.GetReferencesAsync(request);
+            ShowDiagnostics(response.Diagnostics);
+            ResetAnalyzerView();
+            MainTabs.SelectedItem = CodeTab;
+            if (response.Error != "")
+            {
+                ApplyLicenceState(IsLicenceBlockReason(response.Error), false, response.Message);
+                CodeHeader.Text = Localizer.Translate("analyzer.refused.title");
+                ListHeader.Text = response.Message;
+                AppendOutput(Localizer.Translate("log.references.refused", response.Error, response.Message));
+                return;
+            }
+            foreach (var reference in response.References)
+            {
+                recentFiles.Add(new FileEntry
+                {
+                    NodeId = reference.NodeId,
+                    Line = reference.Line,
+                    Column = reference.Column,
+                    Where = reference.ObjectName.Length > 0 ? reference.ObjectName + "." + reference.NodeName : reference.NodeName,
+                    Position = (reference.Line >= 0
+                        ? Localizer.Translate("analyzer.position", reference.Line + 1, reference.Column + 1)
+                        : "0x" + reference.Address.ToString("X8")) + "  " + reference.Text
+                });
+            }
+            SymbolListBox.ItemsSource = recentFiles.ToList();
+            string what = request.SymbolId.Length > 0 ? response.Kind : workspace?.Name ?? request.NodeId;
+            CodeHeader.Text = Localizer.Translate("analyzer.title", what, recentFiles.Count, CompletenessLabel(response.Coverage.Complete));
+            ListHeader.Text = CoverageMessageFormatter.DescribeCoverage(response.Coverage, request.SymbolId.Length == 0);
+            AppendOutput(Localizer.Translate("log.references", what, recentFiles.Count));
         }
     }
 }

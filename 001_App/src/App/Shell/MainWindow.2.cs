@@ -10,8 +10,9 @@ using JallaNex.Decompiler.Service.Contract.Dto;
 using App.Core;
 using App.Icons;
 using Bookmarks;
-using b;
-using c;
+using static Bookmarks.PathHelpers;
+using Sessions;
+using Prompts;
 
 namespace App.Shell;
 
@@ -49,27 +50,28 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     {
         InitializeComponent(true);
         decompilerService = new EngineSettings(true, "https://engine.service.example").CreateService(null, null);
-        Title = Localizer.A("title.product", new object[] { Localizer.A("title.tier.free") });
+        Title = Localizer.Translate("title.product", new object[] { Localizer.Translate("title.tier.free") });
         isInitializing = false;
         CodeEditor.TextArea.TextView.LineTransformers.Add(segmentColorizer);
         CodeEditor.TextArea.TextView.ElementGenerators.Add(segmentGenerator);
-        LeftSidebar.A(decompilerService, this);
-        SymbolListPanel.A(decompilerService, this);
-        SearchPanel.ais(decompilerService, this);
-        ObjectBrowserPanel.A(decompilerService);
-        ApiBrowserPanel.A(decompilerService);
-        ApiBrowserPanel.A(OnSessionUpdated);
-        ApiBrowserPanel.B(OnOpenedAsync);
-        ObjectBrowserPanel.A(OnSessionChanged);
-        ObjectBrowserPanel.B(OnFormLoaded);
-        SearchPanel.ais(OnSessionChanged);
-        SearchPanel.B(OnFormClosing);
+        LeftSidebar.AttachServices(decompilerService, this);
+        SymbolListPanel.AttachServices(decompilerService, this);
+        SearchPanel.AttachServices(decompilerService, this);
+        ObjectBrowserPanel.AttachServices(decompilerService);
+        ApiBrowserPanel.SetDecompiler(decompilerService);
+        ApiBrowserPanel.SaveRequested += OnSessionUpdated;
+        ApiBrowserPanel.SaveAllRequested += OnOpenedAsync;
+        ObjectBrowserPanel.AddCommittedHandler(OnSessionChanged);
+        ObjectBrowserPanel.AddPendingChangedHandler(OnFormLoaded);
+        SearchPanel.AddCommittedHandler(OnSessionChanged);
+        SearchPanel.AddPendingChangedHandler(OnFormClosing);
+        SaveMenuItem.Click += OnSessionChanged;
         BuildViewMenu();
         UpdateViewAvailability(null);
         // Tunnel routing lets the window see pointer presses before the editor handles them.
         CodeEditor.AddHandler(InputElement.PointerPressedEvent, OnEditorPointerPressed, RoutingStrategies.Tunnel, false);
         engineInfo = new BookmarkMargin();
-        engineInfo.AddLineClicked(OnLineSelected);
+        engineInfo.LineClicked += OnLineSelected;
         // Index 0 puts the bookmark margin left of any other margin.
         CodeEditor.TextArea.LeftMargins.Insert(0, engineInfo);
         BindKey(Key.O, KeyModifiers.Control, RaiseOpenClick);
@@ -96,9 +98,51 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         KeyDown += OnPreviewKeyDown;
         ResetDocumentView();
         ResetAnalyzerView();
-        Language2.A(OnLanguageChanged);
+        Language2.Subscribe(OnLanguageChanged);
         Closed += OnWindowClosed;
         Opened += OnActivatedAsync;
+    }
+
+    /// <summary>
+    /// The window's start: engine, language, recent files, bookmarks, licence, the engine's
+    /// handshake, then the file and the start-up options given on the command line.
+    /// </summary>
+    private async void OnActivatedAsync(object? sender, EventArgs e)
+    {
+        ConfigureEngine();
+        LoadLanguage();
+        LoadRecent();
+        OpenBookmarkStore();
+        CheckLicence();
+        await HandshakeAsync();
+        if (!string.IsNullOrEmpty(InitialPath))
+            await OpenFileAsync(InitialPath);
+        if (ShowViewMenuOnStart)
+            OpenViewMenu();
+        if (!string.IsNullOrEmpty(PickView))
+            SelectView(PickView);
+        if (!string.IsNullOrEmpty(InitialAnalyze))
+            await NavigateToSymbolAsync(InitialAnalyze);
+        if (InitialOpenRef >= 1 && InitialOpenRef <= recentFiles.Count)
+            await SelectItemAsync(recentFiles[InitialOpenRef - 1]);
+        if (ShowSymbolListOnStart)
+            await OpenSymbolListAsync(SymbolListScope, SymbolListFilter);
+        if (!string.IsNullOrEmpty(InitialGotoAddress))
+            await GotoAddressAsync(InitialGotoAddress);
+        if (ShowSearchOnStart)
+            await OpenSearchAsync(SearchQuery, SearchAreasOption);
+        if (ShowObjectBrowserOnStart)
+            await OpenObjectBrowserAsync(ObjectBrowserLibrary, ObjectBrowserSearch);
+        if (ShowApiBrowserOnStart)
+            await OpenApiBrowserAsync(ApiBrowserCatalog, ApiBrowserSearch);
+        if (ShowControlFlowOnStart)
+            await ShowControlFlowAsync();
+        if (ShowCallGraphOnStart)
+            await ShowCallGraphAsync();
+        if (ShowOptionsOnStart)
+            await SetProgressAsync(OptionsIndent, OptionsWith, OptionsColor, ApplyOptionsOnStart);
+        if (ShowAboutOnStart)
+            OnHelpClickedAsync(this, new RoutedEventArgs());
     }
 
     private static ViewKind? ParseViewKind(string text)
@@ -221,7 +265,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             {
                 // Unavailable views stay in the menu so they can still be picked, but are dimmed
                 // to 0.6 opacity and labelled as not served.
-                item.Header = view.IsAvailable ? view.Label : view.Label + "   " + Localizer.A("view.notserved");
+                item.Header = view.IsAvailable ? view.Label : view.Label + "   " + Localizer.Translate("view.notserved");
                 item.Opacity = view.IsAvailable ? 1d : 0.6;
             }
         }
@@ -229,8 +273,8 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // The title text only appears when no view at all is available for the node.
         TitleText.IsVisible = !anyAvailable;
         TitleText.Text = node == null
-            ? Localizer.A("view.none.nonode")
-            : Localizer.A("view.none.node", new object[] { node.Name });
+            ? Localizer.Translate("view.none.nonode")
+            : Localizer.Translate("view.none.node", new object[] { node.Name });
     }
 
     private bool IsViewAvailable(string viewId, TreeNode node)
@@ -372,7 +416,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // even for the heading shown before.
         lastHeadingKey = "";
         lastHeadingValue = "";
-        ShowWelcome(Localizer.A("welcome.body"));
+        ShowWelcome(Localizer.Translate("welcome.body"));
         CodeEditor.ScrollToHome();
     }
 
@@ -382,7 +426,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // Segments are cleared before the text is replaced, so old colouring and inline elements
         // are not applied to the welcome text.
         segmentColorizer.SetSegments(null);
-        segmentGenerator.A((CodeSegmentDto[])null);
+        segmentGenerator.SetSegments(null);
         CodeEditor.Text = text;
     }
 
@@ -417,13 +461,13 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // fields set before this runs.
         if (!string.IsNullOrEmpty(EngineOverrideRefusal))
         {
-            AppendOutput(Localizer.A(EngineOverrideRefusal, new object[] { EngineOverrideDetail ?? "" }));
+            AppendOutput(Localizer.Translate(EngineOverrideRefusal, new object[] { EngineOverrideDetail ?? "" }));
         }
         else if (EngineOverride != null)
         {
             AppendOutput(EngineOverride.IsRemote
-                ? Localizer.A("log.engine.arg.remote", new object[] { EngineOverride.Url })
-                : Localizer.A("log.engine.arg.local"));
+                ? Localizer.Translate("log.engine.arg.remote", new object[] { EngineOverride.Url })
+                : Localizer.Translate("log.engine.arg.local"));
         }
         // A local service is only created when licence keys are present; a remote engine keeps the
         // service built in the constructor.
@@ -446,20 +490,20 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // Without public keys no licence check runs and the product is treated as unrestricted.
         if (!EngineSettings.HasPublicKeys(ClesDeLicence))
         {
-            AppendOutput(Localizer.A("log.licence.unrestricted"));
+            AppendOutput(Localizer.Translate("log.licence.unrestricted"));
             return;
         }
-        AppendOutput(Localizer.A(global::App.Core.D.A(Licence.Status)));
-        ShowLicenceStatus();
+        AppendOutput(Localizer.Translate(Licence.StatusKey(Licence.Status)));
+        RefreshLicenceView();
     }
 
     private void BindViewSources()
     {
-        LeftSidebar.A(decompilerService, this);
-        SymbolListPanel.A(decompilerService, this);
-        SearchPanel.ais(decompilerService, this);
-        ObjectBrowserPanel.A(decompilerService);
-        ApiBrowserPanel.A(decompilerService);
+        LeftSidebar.AttachServices(decompilerService, this);
+        SymbolListPanel.AttachServices(decompilerService, this);
+        SearchPanel.AttachServices(decompilerService, this);
+        ObjectBrowserPanel.AttachServices(decompilerService);
+        ApiBrowserPanel.SetDecompiler(decompilerService);
     }
 
     internal (bool, string, string) MoteurCourant => (!isInitializing, engine.Url, engineDescription);
@@ -489,7 +533,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // built.
         if (language.Length != 0)
         {
-            Language2.a(language);
+            Language2.TrySetCurrent(language);
         }
         BuildLanguageMenu();
     }
@@ -513,7 +557,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         EnglishMenuItem.Items.Add(new Separator());
         EnglishMenuItem.Items.Add(new MenuItem
         {
-            Header = Localizer.A("language.note"),
+            Header = Localizer.Translate("language.note"),
             IsEnabled = false,
             MaxWidth = 420d
         });
@@ -522,7 +566,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     private void ApplyLanguage(string language)
     {
         // When the language cannot be applied, nothing is saved or logged.
-        if (!Language2.a(language))
+        if (!Language2.TrySetCurrent(language))
         {
             return;
         }
@@ -530,9 +574,9 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // A failed save is logged but the language still stays applied for this session.
         if (error.Length != 0)
         {
-            AppendOutput(Localizer.A("log.language.savefailed", new object[] { error }));
+            AppendOutput(Localizer.Translate("log.language.savefailed", new object[] { error }));
         }
-        AppendOutput(Localizer.A("log.language", new object[] { Language2.Current.DisplayName }));
+        AppendOutput(Localizer.Translate("log.language", new object[] { Language2.Current.DisplayName }));
     }
 
     private void OnLanguageChanged(Language2 language)
@@ -550,8 +594,8 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         {
             group.RefreshAll();
         }
-        SearchPanel.G();
-        ObjectBrowserPanel.B();
+        SearchPanel.RefreshView();
+        ObjectBrowserPanel.RefreshView();
         UpdateViewAvailability(workspace);
         SyncViewChecks();
         // The welcome text is only refreshed when no file and no workspace are open, so a language
@@ -559,7 +603,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         if (currentFilePath == null && workspace == null)
         {
             ResetDocumentView();
-            StatusText = Localizer.A("status.ready");
+            StatusText = Localizer.Translate("status.ready");
         }
         if (recentFiles.Count == 0)
         {
@@ -570,24 +614,24 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     private void LoadRecent()
     {
         recentStore2 = new RecentStore(OpenSource(RecentStorePath, "recent"));
-        recentStore2.a();
+        recentStore2.Load();
         RebuildRecentMenu();
     }
 
     private void AddRecent(string path)
     {
-        recentStore2.A(path);
-        string error = recentStore2.C();
+        recentStore2.Add(path);
+        string error = recentStore2.Save();
         if (error.Length != 0)
         {
-            AppendOutput(Localizer.A("log.recent.savefailed", new object[] { error }));
+            AppendOutput(Localizer.Translate("log.recent.savefailed", new object[] { error }));
         }
         RebuildRecentMenu();
     }
 
     private void RebuildRecentMenu()
     {
-        IReadOnlyList<RecentItem> recentItems = recentStore2.A();
+        IReadOnlyList<RecentItem> recentItems = recentStore2.GetItems();
         FileMenu.Items.Clear();
         // The recent menu is hidden when empty; the clear and purge items are only added when
         // there is at least one entry.
@@ -609,12 +653,12 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             string path = recent.Path;
             MenuItem item = new MenuItem
             {
-                Header = recent.A(number++),
+                Header = recent.GetHeader(number++),
                 Opacity = recent.Exists ? 1d : 0.6
             };
             // The path is copied into a local so each handler opens its own entry rather than the
             // last one in the loop.
-            item.Click += async (_, _) => await OpenFileAsync(path);
+            item.Click += async (_, _) => await OpenRecentAsync(path);
             FileMenu.Items.Add(item);
         }
         FileMenu.Items.Add(new Separator());
@@ -652,8 +696,8 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
 
     private void ShowBusy(string view, string node)
     {
-        SearchHeader.Text = Localizer.A("busy.view", new object[] { view, node });
-        ObjectBrowserHeader.Text = Localizer.A("busy.hint");
+        SearchHeader.Text = Localizer.Translate("busy.view", new object[] { view, node });
+        ObjectBrowserHeader.Text = Localizer.Translate("busy.hint");
         SearchBorder.IsVisible = true;
     }
 

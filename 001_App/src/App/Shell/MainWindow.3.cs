@@ -15,7 +15,7 @@ using JallaNex.Decompiler.Service.Contract.Dto;
 
 namespace App.Shell;
 
-public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.IStatusReporter, IAddressNavigator, ISearchable, IFolderHost
+public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, Sessions.IStatusReporter, IAddressNavigator, ISearchable, IFolderHost
 {
     /// <summary>
     /// Splits text into VB comment lines, each starting with "' ", wrapping at word boundaries so a
@@ -55,8 +55,8 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
 
     private void UpdateSegmentControlsEnabled()
     {
-        bool segmentsReady = isRefreshing && sourceProject != null
-            && sourceProject.SegmentsComplete;
+        bool segmentsReady = isRefreshing && currentCode != null
+            && currentCode.SegmentsComplete;
         ExitMenuItem.IsEnabled = segmentsReady;
         CopyAddressMenuItem.IsEnabled = segmentsReady;
     }
@@ -88,7 +88,7 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
         {
             // The navigation is posted instead of run inline, so it happens after the editor has
             // finished handling this pointer event.
-            Dispatcher.UIThread.Post(() => NavigateToAddress(segment.Address));
+            Dispatcher.UIThread.Post(() => TryNavigateToAddressAsync(segment.Address));
             return;
         }
         Dispatcher.UIThread.Post(() => RevealLocation(line, column));
@@ -102,9 +102,9 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
 
     private CodeSegmentDto FindSegmentAt(int zeroBasedLine, int column)
     {
-        if (sourceProject == null || column < 0)
+        if (currentCode == null || column < 0)
             return null;
-        foreach (var seg in sourceProject.Segments)
+        foreach (var seg in currentCode.Segments)
         {
             // The segment range is half-open: Start is inside it and Start + Length is not. The
             // first match in list order wins.
@@ -125,7 +125,7 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
 
     private void OnRefreshClicked(object sender, RoutedEventArgs e)
     {
-        RefreshAsync();
+        _ = RefreshViewAsync();
     }
 
     private static string CompletenessLabel(bool? complete)
@@ -137,7 +137,7 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
             key = "completeness.no";
         else
             key = "completeness.unknown";
-        return Localizer.A(key);
+        return Localizer.Translate(key);
     }
 
     private void OnItemTapped(object sender, TappedEventArgs e)
@@ -152,8 +152,8 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
     {
         recentFiles.Clear();
         SymbolListBox.ItemsSource = null;
-        CodeHeader.Text = Localizer.A("analyzer.idle.title");
-        ListHeader.Text = Localizer.A("analyzer.idle.note");
+        CodeHeader.Text = Localizer.Translate("analyzer.idle.title");
+        ListHeader.Text = Localizer.Translate("analyzer.idle.note");
     }
 
     private void UpdateMenuEnabled()
@@ -244,7 +244,7 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
                     (bookmark.Enabled ? enabledLines : disabledLines).Add(line);
             }
         }
-        engineInfo.A(enabledLines, disabledLines);
+        engineInfo.SetLines(enabledLines, disabledLines);
     }
 
     private int FindLineByAddress(ulong address)
@@ -277,7 +277,7 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
         string error = sessionStore.Save();
         // An empty error string means the save worked. Any other value is reported but not thrown.
         if (error.Length != 0)
-            AppendOutput(Localizer.A("log.bookmark.notsaved", sessionStore.StorePath, error));
+            AppendOutput(Localizer.Translate("log.bookmark.notsaved", sessionStore.StorePath, error));
     }
 
     private Task ShowBookmarkWindow()
@@ -300,7 +300,7 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
                 optionStore = null;
         };
         window.Show(this);
-        AppendOutput(Localizer.A("log.bookmark.opened", sessionStore.FindByDocument(searchText).Count));
+        AppendOutput(Localizer.Translate("log.bookmark.opened", sessionStore.FindByDocument(searchText).Count));
         return Task.CompletedTask;
     }
 
@@ -312,7 +312,7 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
 
     private string GetDocumentTitle()
     {
-        return currentDocument?.Name ?? Localizer.A("document.unnamed");
+        return currentDocument?.Name ?? Localizer.Translate("document.unnamed");
     }
 
     private void OnVbFindClicked(object sender, RoutedEventArgs e)
@@ -327,12 +327,12 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
         logWriter = new LogWriter(decompilerService, this);
         logWriter.Closed += ClearPendingSelection;
         logWriter.Show(this);
-        AppendOutput(Localizer.A("log.vbfind.opened"));
+        AppendOutput(Localizer.Translate("log.vbfind.opened"));
     }
 
     public Task LookupAsync(string documentId)
     {
-        return RunCommandAsync(documentId);
+        return OpenFileAsync(documentId);
     }
 
     private void PushNavigationHistory()
@@ -345,13 +345,13 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
         // Moving within the same node and view overwrites the current entry with the new caret
         // line instead of adding a step, so the caret position is kept without growing the
         // history.
-        if (navigationHistoryPosition >= 0
-            && navigationHistoryPosition < openedDocuments.Count)
+        if (pendingIndex >= 0
+            && pendingIndex < openedDocuments.Count)
         {
-            var current = openedDocuments[navigationHistoryPosition];
+            var current = openedDocuments[pendingIndex];
             if (current.NodeId == location.NodeId && current.View == location.View)
             {
-                openedDocuments[navigationHistoryPosition] = location;
+                openedDocuments[pendingIndex] = location;
                 UpdateHistoryButtons();
                 return;
             }
@@ -359,19 +359,19 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
         // Going to a new place after stepping back drops all forward entries, as a browser history
         // does. For example, with 5 entries at position 1, entries 2 to 4 are removed before the
         // new one is added.
-        if (navigationHistoryPosition < openedDocuments.Count - 1)
+        if (pendingIndex < openedDocuments.Count - 1)
             openedDocuments.RemoveRange(
-                navigationHistoryPosition + 1,
-                openedDocuments.Count - navigationHistoryPosition - 1);
+                pendingIndex + 1,
+                openedDocuments.Count - pendingIndex - 1);
         openedDocuments.Add(location);
-        navigationHistoryPosition = openedDocuments.Count - 1;
+        pendingIndex = openedDocuments.Count - 1;
         UpdateHistoryButtons();
     }
 
     private void ClearNavigationHistory()
     {
         openedDocuments.Clear();
-        navigationHistoryPosition = -1;
+        pendingIndex = -1;
         UpdateHistoryButtons();
     }
 
@@ -379,9 +379,9 @@ public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.ISta
     {
         // Back needs an entry before the current one. Forward needs a valid position with at least
         // one entry after it. Position -1 means the history is empty and disables both.
-        ControlFlowMenuItem.IsEnabled = navigationHistoryPosition > 0;
-        CallGraphMenuItem.IsEnabled = navigationHistoryPosition >= 0
-            && navigationHistoryPosition < openedDocuments.Count - 1;
+        ControlFlowMenuItem.IsEnabled = pendingIndex > 0;
+        CallGraphMenuItem.IsEnabled = pendingIndex >= 0
+            && pendingIndex < openedDocuments.Count - 1;
     }
 
     private void OnBackClicked(object sender, RoutedEventArgs e)

@@ -11,8 +11,8 @@ using AvaloniaEdit;
 using App.Core;
 using App.Icons;
 using Bookmarks;
-using b;
-using c;
+using Sessions;
+using Prompts;
 using JallaNex.Decompiler.Service.Contract;
 using JallaNex.Decompiler.Service.Contract.Dto;
 
@@ -115,7 +115,7 @@ namespace App.Shell
         internal IDecompilerService ServiceForTests { get { return decompilerService; } }
         internal EngineSettings EngineChoiceForTests { get { return engine; } }
         internal bool EngineIsLocalForTests { get { return isInitializing; } }
-        internal Task LoadSourceAsync(string path) { return RunCommandAsync(path); }
+        internal Task LoadSourceAsync(string path) { return OpenFileAsync(path); }
         internal string DocumentIdForTests { get { return currentFilePath; } }
 
         private void UpdateTitle()
@@ -125,13 +125,13 @@ namespace App.Shell
             {
                 // The pro tier needs both a non-empty licence id and no refusal from the engine;
                 // any exception while reading the licence falls back to the free tier.
-                tier = Licence.LicenceId.Length > 0 && !gestureHistory.RefuseParLeMoteur ? Localizer.A("title.tier.pro") : Localizer.A("title.tier.free");
+                tier = Licence.LicenceId.Length > 0 && !gestureHistory.RefuseParLeMoteur ? Localizer.Translate("title.tier.pro") : Localizer.Translate("title.tier.free");
             }
             catch
             {
-                tier = Localizer.A("title.tier.free");
+                tier = Localizer.Translate("title.tier.free");
             }
-            Title = Localizer.A("title.product", new object[] { tier });
+            Title = Localizer.Translate("title.product", new object[] { tier });
         }
 
         private static bool IsLicenceBlockReason(string reason)
@@ -182,10 +182,10 @@ namespace App.Shell
             {
                 return;
             }
-            string engineText = engine.IsRemote ? engine.Url + "   (" + Localizer.A("licence.engine.remote") + ")" : Localizer.A("licence.engine.local");
+            string engineText = engine.IsRemote ? engine.Url + "   (" + Localizer.Translate("licence.engine.remote") + ")" : Localizer.Translate("licence.engine.local");
             // The reason text is appended only when it is not empty, to avoid a trailing
             // separator.
-            CodeTextBlock.Text = Localizer.A("banner.licence.engine", new object[] { engineText }) + (gestureHistory.Motif.Length != 0 ? "   —   " + gestureHistory.Motif : "");
+            CodeTextBlock.Text = Localizer.Translate("banner.licence.engine", new object[] { engineText }) + (gestureHistory.Motif.Length != 0 ? "   —   " + gestureHistory.Motif : "");
         }
 
         private void OnExitClicked(object sender, RoutedEventArgs e)
@@ -287,7 +287,7 @@ namespace App.Shell
 
         private void RaiseOpenClick()
         {
-            OnToolbarActionAsync(this, new RoutedEventArgs());
+            OnOpenClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseSaveClick()
@@ -302,47 +302,47 @@ namespace App.Shell
 
         private void RaisePatchClick()
         {
-            OnCompareClicked(this, new RoutedEventArgs());
+            OnSessionChanged(this, new RoutedEventArgs());
         }
 
         private void RaiseRenameClick()
         {
-            OnOpenFolderClicked(this, new RoutedEventArgs());
+            OnCaretPositionRequested(this, new RoutedEventArgs());
         }
 
         private void RaiseAnalyzeClick()
         {
-            OnStepClicked(this, new RoutedEventArgs());
+            OnAnalyzeClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseSearchClick()
         {
-            OnSecondaryActionClicked(this, new RoutedEventArgs());
+            OnSearchClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseOptionsClick()
         {
-            OnDetailsClicked(this, new RoutedEventArgs());
+            OnOptionsClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseObjectBrowserClick()
         {
-            OnExportClicked(this, new RoutedEventArgs());
+            OnObjectBrowserClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseApiBrowserClick()
         {
-            OnHistoryActionClicked(this, new RoutedEventArgs());
+            RefreshApiBrowserAsync(this, new RoutedEventArgs());
         }
 
         private void RaiseLibraryFinderClick()
         {
-            OnCopyClickedAsync(this, new RoutedEventArgs());
+            OnLibraryFinderClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseProgramFinderClick()
         {
-            OnExtraActionClicked(this, new RoutedEventArgs());
+            OnVbFindClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseSymbolListClick()
@@ -352,27 +352,27 @@ namespace App.Shell
 
         private void RaiseGotoAddressClick()
         {
-            OnNavigateBackClicked(this, new RoutedEventArgs());
+            OnGotoAddressClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseShowBytesClick()
         {
-            OnFindClicked(this, new RoutedEventArgs());
+            OnBytesClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseControlFlowClick()
         {
-            OnBookmarkToggled(this, new RoutedEventArgs());
+            ShowControlGraphAsync(this, new RoutedEventArgs());
         }
 
         private void RaiseCallGraphClick()
         {
-            OnBookmarkNavigate(this, new RoutedEventArgs());
+            OnCallGraphClickedAsync(this, new RoutedEventArgs());
         }
 
         private void RaiseToggleBookmarkClick()
         {
-            OnTreeActionClicked(this, new RoutedEventArgs());
+            OnBookmarksClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseNextBookmarkClick()
@@ -394,17 +394,17 @@ namespace App.Shell
             {
                 return;
             }
-            if (LeftSidebar.IsVisible && LeftSidebar.A(e.Key))
+            if (LeftSidebar.IsVisible && LeftSidebar.HandleKey(e.Key))
             {
                 e.Handled = true;
                 return;
             }
-            if (SymbolListPanel.IsVisible && SymbolListPanel.A(e.Key))
+            if (SymbolListPanel.IsVisible && SymbolListPanel.HandleKey(e.Key))
             {
                 e.Handled = true;
                 return;
             }
-            if (ObjectBrowserPanel.IsVisible && ObjectBrowserPanel.A(e.Key))
+            if (ObjectBrowserPanel.IsVisible && ObjectBrowserPanel.HandleKey(e.Key))
             {
                 e.Handled = true;
             }
@@ -414,7 +414,7 @@ namespace App.Shell
         {
             // Unsubscribe from language changes before clearing, so a closed window no longer
             // receives them.
-            Language2.a(new Action<Language2>(OnLanguageChanged));
+            Language2.Unsubscribe(new Action<Language2>(OnLanguageChanged));
             ClearDocument();
         }
 
@@ -435,7 +435,7 @@ namespace App.Shell
 
         private void OnSettingsChanged(object sender, EventArgs e)
         {
-            CheckLicenceAsync();
+            CheckLicence();
         }
 
         private void OnRefreshTimerStopped(object sender, EventArgs e)
@@ -452,26 +452,26 @@ namespace App.Shell
 
         private void ApplyViewState(EditorOptions options)
         {
-            ApplyMarginAsync(options);
+            ApplyOptionsAsync(options);
         }
 
         private void OnPurgeRecentClicked(object sender, RoutedEventArgs e)
         {
             // The count is taken before the change is saved, so the log can report how many
             // entries were purged.
-            int purged = recentStore2.b();
-            recentStore2.C();
+            int purged = recentStore2.Purge();
+            recentStore2.Save();
             RebuildRecentMenu();
-            AppendOutput(Localizer.A("log.recent.purged", new object[] { purged }));
+            AppendOutput(Localizer.Translate("log.recent.purged", new object[] { purged }));
         }
 
         private void OnClearRecentClicked(object sender, RoutedEventArgs e)
         {
             // The recent menu is rebuilt after saving so that it shows the stored list.
-            recentStore2.B();
-            recentStore2.C();
+            recentStore2.Clear();
+            recentStore2.Save();
             RebuildRecentMenu();
-            AppendOutput(Localizer.A("log.recent.cleared"));
+            AppendOutput(Localizer.Translate("log.recent.cleared"));
         }
 
         private bool IsPendingBookmark(ViewItem item)

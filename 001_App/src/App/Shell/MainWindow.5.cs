@@ -8,8 +8,8 @@ using JallaNex.Decompiler.Service.Contract.Dto;
 using App.Core;
 using App.Icons;
 using Bookmarks;
-using b;
-using c;
+using Sessions;
+using Prompts;
 
 namespace App.Shell;
 
@@ -42,29 +42,29 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // entry and a notice.
         if (response.Error != "" || response.Layout is null)
         {
-            this.StatusText = Localizer.A("status.formimage.refused", response.Error);
-            this.AppendOutput(Localizer.A("log.formimage.refused", node.Name, response.Error, response.Message));
-            await this.ShowNoticeAsync(Localizer.A("formimage.refused.title"), response.Message);
+            this.StatusText = Localizer.Translate("status.formimage.refused", response.Error);
+            this.AppendOutput(Localizer.Translate("log.formimage.refused", node.Name, response.Error, response.Message));
+            await this.ShowNoticeAsync(Localizer.Translate("formimage.refused.title"), response.Message);
             return;
         }
 
         // The layout can still fail to render; that case is reported with the reader's note, not
         // the service error.
-        LayoutReader.LayoutResult layout = LayoutReader.A(response.Layout);
+        LayoutReader.LayoutResult layout = LayoutReader.Render(response.Layout);
         if (!layout.Ok)
         {
-            this.StatusText = Localizer.A("status.formimage.empty");
-            this.AppendOutput(Localizer.A("log.formimage.empty", node.Name, layout.Note));
-            await this.ShowNoticeAsync(Localizer.A("formimage.refused.title"), layout.Note);
+            this.StatusText = Localizer.Translate("status.formimage.empty");
+            this.AppendOutput(Localizer.Translate("log.formimage.empty", node.Name, layout.Note));
+            await this.ShowNoticeAsync(Localizer.Translate("formimage.refused.title"), layout.Note);
             return;
         }
 
-        string? path = await this.SaveImageAsync(MainWindow.ToFileName(node.Name));
+        string? path = await this.ChooseSaveTargetAsync(MainWindow.ToFileName(node.Name));
         // A null path means the save dialog was dismissed, which is reported only in the status
         // bar.
         if (path is null)
         {
-            this.StatusText = Localizer.A("status.formimage.canceled");
+            this.StatusText = Localizer.Translate("status.formimage.canceled");
             return;
         }
 
@@ -75,21 +75,21 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         }
         catch (Exception ex)
         {
-            this.StatusText = Localizer.A("status.formimage.failed");
-            this.AppendOutput(Localizer.A("log.formimage.failed", path, ex.Message));
-            await this.ShowNoticeAsync(Localizer.A("formimage.failed.title"), Localizer.A("patch.failed.body", path, ex.Message));
+            this.StatusText = Localizer.Translate("status.formimage.failed");
+            this.AppendOutput(Localizer.Translate("log.formimage.failed", path, ex.Message));
+            await this.ShowNoticeAsync(Localizer.Translate("formimage.failed.title"), Localizer.Translate("patch.failed.body", path, ex.Message));
             return;
         }
 
-        this.StatusText = Localizer.A("status.formimage.done", node.Name, layout.Size.Width, layout.Size.Height, Path.GetFileName(path));
-        this.AppendOutput(Localizer.A("log.formimage.done", layout.Png.Length, path));
+        this.StatusText = Localizer.Translate("status.formimage.done", node.Name, layout.Size.Width, layout.Size.Height, Path.GetFileName(path));
+        this.AppendOutput(Localizer.Translate("log.formimage.done", layout.Png.Length, path));
         this.AppendOutput("      " + layout.Note);
 
         // A partial render is still saved; the notice comes after the file is written and carries
         // the reader's note.
         if (!layout.Complete)
-            await this.ShowNoticeAsync(Localizer.A("formimage.partial.title"),
-                Localizer.A("formimage.partial.body", node.Name) + "\n\n" + layout.Note);
+            await this.ShowNoticeAsync(Localizer.Translate("formimage.partial.title"),
+                Localizer.Translate("formimage.partial.body", node.Name) + "\n\n" + layout.Note);
     }
 
     /// <summary>
@@ -100,12 +100,12 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     {
         try
         {
-            await this.WriteSettingAsync(null, null);
+            await this.OpenSearchAsync(null, null);
         }
         catch (Exception ex)
         {
-            this.AppendOutput(Localizer.A("log.search.failed", ex.GetType().Name, ex.Message));
-            await NoticeDialog.ShowNotice(this, Localizer.A("notice.search.failed"), ex.ToString());
+            this.AppendOutput(Localizer.Translate("log.search.failed", ex.GetType().Name, ex.Message));
+            await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.search.failed"), ex.ToString());
         }
     }
 
@@ -113,12 +113,12 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     {
         try
         {
-            await this.LoadHistoryAsync();
+            await this.ShowBytesAsync();
         }
         catch (Exception ex)
         {
-            this.AppendOutput(Localizer.A("log.bytes.failed", ex.GetType().Name, ex.Message));
-            await NoticeDialog.ShowNotice(this, Localizer.A("notice.bytes.failed"), ex.ToString());
+            this.AppendOutput(Localizer.Translate("log.bytes.failed", ex.GetType().Name, ex.Message));
+            await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.bytes.failed"), ex.ToString());
         }
     }
 
@@ -126,12 +126,12 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     {
         try
         {
-            await this.SaveSettingAsync(null, null);
+            await this.OpenSymbolListAsync(null, null);
         }
         catch (Exception ex)
         {
-            this.AppendOutput(Localizer.A("log.symbols.failed", ex.GetType().Name, ex.Message));
-            await NoticeDialog.ShowNotice(this, Localizer.A("notice.symbols.failed"), ex.ToString());
+            this.AppendOutput(Localizer.Translate("log.symbols.failed", ex.GetType().Name, ex.Message));
+            await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.symbols.failed"), ex.ToString());
         }
     }
 
@@ -139,12 +139,12 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     {
         try
         {
-            await this.CommitEditsAsync();
+            await this.SetBookmarkAsync();
         }
         catch (Exception ex)
         {
-            this.AppendOutput(Localizer.A("log.bookmark.failed", ex.GetType().Name, ex.Message));
-            await NoticeDialog.ShowNotice(this, Localizer.A("notice.bookmark.failed"), ex.ToString());
+            this.AppendOutput(Localizer.Translate("log.bookmark.failed", ex.GetType().Name, ex.Message));
+            await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.bookmark.failed"), ex.ToString());
         }
     }
 
@@ -179,11 +179,11 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
                 string text = this.contractViews.FirstOrDefault((ViewItem v) => v.Id == this.selectedView)?.Label ?? this.selectedView;
                 this.selectedView = list[0].Id;
                 SyncViewChecks();
-                this.AppendOutput(Localizer.A("log.view.switched", mNode.Name, text, this.contractViews.FirstOrDefault((ViewItem v) => v.Id == this.selectedView)?.Label ?? this.selectedView));
+                this.AppendOutput(Localizer.Translate("log.view.switched", mNode.Name, text, this.contractViews.FirstOrDefault((ViewItem v) => v.Id == this.selectedView)?.Label ?? this.selectedView));
             }
         }
         // The document is reloaded after the view is settled, so it opens in the chosen view.
-        await this.ReloadDocumentAsync();
+        await this.RefreshViewAsync();
         this.PushNavigationHistory();
     }
 }

@@ -9,7 +9,7 @@ using Bookmarks;
 
 namespace App.Shell
 {
-    public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.IStatusReporter, IAddressNavigator, ISearchable, IFolderHost
+    public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, Sessions.IStatusReporter, IAddressNavigator, ISearchable, IFolderHost
     {
         /// <summary>
         /// An async void handler, so failures are caught here; an exception escaping would not
@@ -20,19 +20,19 @@ namespace App.Shell
         {
             try
             {
-                await this.RevealLocationAsync(line, column);
+                await this.RenameSelectedAsync(line, column);
             }
             catch (Exception ex)
             {
-                this.AppendOutput(Localizer.A("log.rename.failed", new object[] { ex.GetType().Name, ex.Message }));
-                await NoticeDialog.ShowNotice(this, Localizer.A("notice.rename.failed"), ex.ToString());
+                this.AppendOutput(Localizer.Translate("log.rename.failed", new object[] { ex.GetType().Name, ex.Message }));
+                await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.rename.failed"), ex.ToString());
             }
         }
         private async Task OpenApiBrowserAsync(string typeName, string memberName)
         {
             if (!this.isStartupComplete)
             {
-                await NoticeDialog.ShowNotice(this, Localizer.ApiBrowserUnavailableTitle, Localizer.A("notice.apibrowser.unavailable.body", new object[] { "api-browser" }));
+                await NoticeDialog.ShowNotice(this, Localizer.ApiBrowserUnavailableTitle, Localizer.Translate("notice.apibrowser.unavailable.body", new object[] { "api-browser" }));
                 return;
             }
             // If a browser is already open it is reused: activated, then the type is selected and
@@ -56,7 +56,7 @@ namespace App.Shell
             this.settingsStore = browser;
             browser.Closed += (sender, e) => this.settingsStore = null;
             browser.Show(this);
-            this.AppendOutput(Localizer.A("log.apibrowser.opened"));
+            this.AppendOutput(Localizer.Translate("log.apibrowser.opened"));
         }
         /// <summary>
         /// Checks run in order and stop at the first failure: no document, then the required flags,
@@ -68,16 +68,16 @@ namespace App.Shell
             {
                 if (this.currentFilePath == null)
                 {
-                    await NoticeDialog.ShowNotice(this, Localizer.A("notice.nodocument.title"), Localizer.A("notice.bytes.nodoc.body"));
+                    await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.nodocument.title"), Localizer.Translate("notice.bytes.nodoc.body"));
                 }
                 else if (!this.isExporting || !this.isDirty)
                 {
                     // Continues only when both isExporting and isDirty are set.
-                    await NoticeDialog.ShowNotice(this, Localizer.A("notice.bytes.unavailable.title"), Localizer.A("notice.bytes.unavailable.body", new object[] { "hex", "address-lookup" }));
+                    await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.bytes.unavailable.title"), Localizer.Translate("notice.bytes.unavailable.body", new object[] { "hex", "address-lookup" }));
                 }
                 else if (this.workspace?.Address == null)
                 {
-                    await NoticeDialog.ShowNotice(this, Localizer.A("notice.bytes.noaddress.title"), Localizer.A("notice.bytes.noaddress.body", new object[] { this.workspace?.Name ?? "" }));
+                    await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.bytes.noaddress.title"), Localizer.Translate("notice.bytes.noaddress.body", new object[] { this.workspace?.Name ?? "" }));
                 }
                 else
                 {
@@ -92,13 +92,13 @@ namespace App.Shell
                     // it was.
                     if (resolveAddressResponse.Error != "")
                     {
-                        this.AppendOutput(Localizer.A("log.address.refused", new object[] { address.ToString("X8"), resolveAddressResponse.Error, resolveAddressResponse.Message }));
+                        this.AppendOutput(Localizer.Translate("log.address.refused", new object[] { address.ToString("X8"), resolveAddressResponse.Error, resolveAddressResponse.Message }));
                         this.StatusText = resolveAddressResponse.Message;
                     }
                     else if (!resolveAddressResponse.FileOffset.HasValue)
                     {
-                        this.AppendOutput(Localizer.A("log.bytes.nooffset", new object[] { address.ToString("X8"), resolveAddressResponse.Message }));
-                        this.StatusText = Localizer.A("status.bytes.nooffset", new object[] { address.ToString("X8") });
+                        this.AppendOutput(Localizer.Translate("log.bytes.nooffset", new object[] { address.ToString("X8"), resolveAddressResponse.Message }));
+                        this.StatusText = Localizer.Translate("status.bytes.nooffset", new object[] { address.ToString("X8") });
                     }
                     else
                     {
@@ -107,9 +107,9 @@ namespace App.Shell
                         this.selectedView = this.requestedView = "client:hex";
                         this.SyncViewChecks();
                         await this.RefreshViewAsync();
-                        await this.SearchPanel.ais(resolveAddressResponse.FileOffset.Value);
-                        this.StatusText = Localizer.A("status.bytes.reached", new object[] { this.workspace.Name, address.ToString("X8"), resolveAddressResponse.FileOffset.Value.ToString("X8"), resolveAddressResponse.SectionName });
-                        this.AppendOutput(Localizer.A("log.bytes.reached", new object[] { this.workspace.Name, address.ToString("X8"), resolveAddressResponse.FileOffset.Value.ToString("X8"), resolveAddressResponse.SectionName }));
+                        await this.SearchPanel.SelectOffsetAsync(resolveAddressResponse.FileOffset.Value);
+                        this.StatusText = Localizer.Translate("status.bytes.reached", new object[] { this.workspace.Name, address.ToString("X8"), resolveAddressResponse.FileOffset.Value.ToString("X8"), resolveAddressResponse.SectionName });
+                        this.AppendOutput(Localizer.Translate("log.bytes.reached", new object[] { this.workspace.Name, address.ToString("X8"), resolveAddressResponse.FileOffset.Value.ToString("X8"), resolveAddressResponse.SectionName }));
                     }
                 }
             }
@@ -124,7 +124,7 @@ namespace App.Shell
             // The call graph needs at least one of isExpanded or isAnalyzing.
             if (!this.isExpanded && !this.isAnalyzing)
             {
-                await NoticeDialog.ShowNotice(this, Localizer.CallGraphUnavailableTitle, Localizer.A("notice.callgraph.unavailable.body", new object[] { "xrefs" }));
+                await NoticeDialog.ShowNotice(this, Localizer.CallGraphUnavailableTitle, Localizer.Translate("notice.callgraph.unavailable.body", new object[] { "xrefs" }));
                 return;
             }
             if (!this.IsTreeNodeEnabled(this.workspace))
@@ -138,18 +138,18 @@ namespace App.Shell
             this.selectedView = this.requestedView = "client:graph";
             this.SyncViewChecks();
             await this.RefreshViewAsync();
-            this.AppendOutput(Localizer.A("log.callgraph.shown", new object[] { this.FindOwningGroupName(this.workspace), this.workspace.Name }));
+            this.AppendOutput(Localizer.Translate("log.callgraph.shown", new object[] { this.FindOwningGroupName(this.workspace), this.workspace.Name }));
         }
         private async Task ShowControlFlowAsync()
         {
             if (this.currentFilePath == null)
             {
-                await NoticeDialog.ShowNotice(this, Localizer.A("notice.nodocument.title"), Localizer.A("notice.controlflow.nodoc.body"));
+                await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.nodocument.title"), Localizer.Translate("notice.controlflow.nodoc.body"));
                 return;
             }
             if (!this.isNavigating)
             {
-                await NoticeDialog.ShowNotice(this, Localizer.A("notice.controlflow.unavailable.title"), Localizer.A("notice.controlflow.unavailable.body", new object[] { "control-flow" }));
+                await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.controlflow.unavailable.title"), Localizer.Translate("notice.controlflow.unavailable.body", new object[] { "control-flow" }));
                 return;
             }
             // The control flow view needs a selected node whose Kind is a procedure; a null
@@ -165,18 +165,18 @@ namespace App.Shell
             this.selectedView = this.requestedView = "client:graph";
             this.SyncViewChecks();
             await this.RefreshViewAsync();
-            this.AppendOutput(Localizer.A("log.controlflow.shown", new object[] { this.workspace.Name }));
+            this.AppendOutput(Localizer.Translate("log.controlflow.shown", new object[] { this.workspace.Name }));
         }
-        private async Task LookupAsync(string target)
+        private async Task GotoAddressAsync(string target)
         {
             if (this.currentFilePath == null)
             {
-                await NoticeDialog.ShowNotice(this, Localizer.A("notice.nodocument.title"), Localizer.A("notice.goto.nodoc.body"));
+                await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.nodocument.title"), Localizer.Translate("notice.goto.nodoc.body"));
                 return;
             }
             if (!this.isDirty)
             {
-                await NoticeDialog.ShowNotice(this, Localizer.A("notice.goto.unavailable.title"), Localizer.A("notice.goto.unavailable.body", new object[] { "address-lookup" }));
+                await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.goto.unavailable.title"), Localizer.Translate("notice.goto.unavailable.body", new object[] { "address-lookup" }));
                 return;
             }
             SearchDialog dialog = new SearchDialog(this.decompilerService, this.currentFilePath, target);
@@ -184,7 +184,7 @@ namespace App.Shell
             // given.
             if (!string.IsNullOrEmpty(target))
             {
-                dialog.Opened += (sender, e) => dialog.FocusSearch();
+                dialog.Opened += (sender, e) => dialog.Address.Focus();
             }
             // An address is applied only when the dialog returns true and also has a non-null
             // Result; cancelling does nothing.

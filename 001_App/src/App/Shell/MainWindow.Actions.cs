@@ -15,7 +15,7 @@ using JallaNex.Decompiler.Service.Contract.Dto;
 
 namespace App.Shell;
 
-public partial class MainWindow : Window, global::c.IDocumentHost, ILicenceAware, global::b.IStatusReporter, IAddressNavigator, ISearchable, IFolderHost
+public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenceAware, global::Sessions.IStatusReporter, IAddressNavigator, ISearchable, IFolderHost
 {
     internal async Task AnalyzeCaretAsync()
     {
@@ -25,10 +25,10 @@ public partial class MainWindow : Window, global::c.IDocumentHost, ILicenceAware
         }
         if (!isExpanded)
         {
-            await NoticeDialog.ShowNotice(this, Localizer.A("notice.xrefs.unavailable.title"), Localizer.A("notice.xrefs.unavailable.body"));
+            await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.xrefs.unavailable.title"), Localizer.Translate("notice.xrefs.unavailable.body"));
             return;
         }
-        if (this.app != null && this.app.SegmentsComplete)
+        if (this.currentCode != null && this.currentCode.SegmentsComplete)
         {
             Caret caret = this.CodeEditor.TextArea.Caret;
             // Looks up the segment at the caret, then one column to the left, so a caret just past
@@ -54,7 +54,7 @@ public partial class MainWindow : Window, global::c.IDocumentHost, ILicenceAware
             });
             return;
         }
-        await NoticeDialog.ShowNotice(this, Localizer.A("notice.analyze.nothing.title"), Localizer.A("notice.analyze.nothing.body"));
+        await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.analyze.nothing.title"), Localizer.Translate("notice.analyze.nothing.body"));
     }
 
     private async Task NavigateToSymbolAsync(string symbolSpec)
@@ -75,10 +75,10 @@ public partial class MainWindow : Window, global::c.IDocumentHost, ILicenceAware
         // scope is empty.
         string scope = ((!resolvedName.Contains('.')) ? "" : resolvedName.Substring(0, resolvedName.IndexOf('.')));
         string member = (resolvedName.Contains('.') ? resolvedName.Substring(resolvedName.IndexOf('.') + 1) : resolvedName);
-        TreeNode? foundNode = await ResolveMemberAsync(this.currentDocument, scope, member, null);
+        TreeNode? foundNode = await ResolveMemberAsync(this.currentDocument, null, member, scope);
         if (foundNode == null)
         {
-            AppendOutput(Localizer.A("log.analyze.notfound", resolvedName));
+            AppendOutput(Localizer.Translate("log.analyze.notfound", resolvedName));
             return;
         }
         this.NodeTree.SelectedItem = foundNode;
@@ -86,7 +86,7 @@ public partial class MainWindow : Window, global::c.IDocumentHost, ILicenceAware
         UpdateViewAvailability(foundNode);
         // The document must be reloaded for the new node before the caret is placed, because line
         // numbers refer to the reloaded text.
-        await ReloadDocumentAsync();
+        await RefreshViewAsync();
         if (num >= 0)
         {
             // The line number is 0-based here and 1-based in GetLineByNumber, so it has to be less
@@ -97,7 +97,7 @@ public partial class MainWindow : Window, global::c.IDocumentHost, ILicenceAware
                 DocumentLine lineByNumber = this.CodeEditor.Document.GetLineByNumber(num + 1);
                 this.CodeEditor.CaretOffset = lineByNumber.Offset + Math.Min(num2, lineByNumber.Length);
             }
-            await LoadSessionAsync();
+            await AnalyzeCaretAsync();
         }
         else
         {
@@ -171,35 +171,30 @@ public partial class MainWindow : Window, global::c.IDocumentHost, ILicenceAware
         }
         // Both changes are detected before the new values overwrite the current settings, since
         // the comparison needs the old state.
-        bool renderChanged = !options.Render.A(this.renderPreferences);
+        bool renderChanged = !options.Render.IsEqualTo(this.renderPreferences);
         // A change between local and remote always counts as an engine change. The URL is
         // compared, ignoring case, only when the new engine is remote.
         bool engineChanged = options.Engine.IsRemote != this.engine.IsRemote || (options.Engine.IsRemote && !string.Equals(options.Engine.Url, this.engine.Url, StringComparison.OrdinalIgnoreCase));
         this.renderPreferences = options.Render;
-        this.renderPreferences.a(this.settingsStore2);
+        this.renderPreferences.WriteTo(this.settingsStore2);
         ColorSettings.SetColorOverrides(this.settingsStore2, options.Colors);
-        options.Engine.a(this.settingsStore2);
+        options.Engine.WriteTo(this.settingsStore2);
         // A non-empty result means saving the settings failed. This is logged, but the options are
         // still applied.
-        string text = this.settingsStore2.B();
+        string text = this.settingsStore2.Save();
         if (text.Length != 0)
         {
-            AppendOutput(Localizer.A("log.options.savefailed", text));
+            AppendOutput(Localizer.Translate("log.options.savefailed", text));
         }
         ColorPalette.Apply(ColorSettings.GetColorScheme(this.settingsStore2));
         this.CodeEditor.TextArea.TextView.Redraw();
         if (!string.Equals(options.Language, Language2.Current.Language, StringComparison.OrdinalIgnoreCase))
         {
-            LanguageChange languageChange = new LanguageChange
-            {
-                aut = this,
-                auu = options.Language
-            };
             // The language switch is posted to the UI thread to run later, not applied inline
             // while the options are being handled.
-            Dispatcher.UIThread.Post(languageChange.A);
+            Dispatcher.UIThread.Post(() => ApplyLanguage(options.Language));
         }
-        AppendOutput(Localizer.A("log.options.applied", this.renderPreferences.IndentSize, Localizer.A(this.renderPreferences.ReconstructWith ? "options.on" : "options.off")));
+        AppendOutput(Localizer.Translate("log.options.applied", this.renderPreferences.IndentSize, Localizer.Translate(this.renderPreferences.ReconstructWith ? "options.on" : "options.off")));
         // An engine switch takes precedence over a render-only reload, so at most one of the two
         // runs.
         if (engineChanged)
@@ -208,14 +203,14 @@ public partial class MainWindow : Window, global::c.IDocumentHost, ILicenceAware
         }
         else if (renderChanged)
         {
-            await ReloadDocumentAsync();
+            await RefreshViewAsync();
         }
     }
 
     private async Task<IReadOnlyList<SymbolListItem>> BuildSymbolScopesAsync()
     {
         List<SymbolListItem> items = new List<SymbolListItem>();
-        items.Add(new SymbolListItem("root", Localizer.A("symlist.scope.all", GetDocumentTitle())));
+        items.Add(new SymbolListItem("root", Localizer.Translate("symlist.scope.all", GetDocumentTitle())));
         if (currentFilePath != null && this.currentDocument != null)
         {
             // The children are copied before iterating, because loading a node with a() can change
@@ -226,7 +221,7 @@ public partial class MainWindow : Window, global::c.IDocumentHost, ILicenceAware
                 {
                     continue;
                 }
-                await item.a();
+                await item.LoadChildrenAsync();
                 foreach (TreeNode item2 in item.Children.ToList())
                 {
                     string kind = item2.Kind;
@@ -234,7 +229,7 @@ public partial class MainWindow : Window, global::c.IDocumentHost, ILicenceAware
                     // labelled with its parent's name.
                     if (kind == "form" || kind == "class" || kind == "module" || kind == "usercontrol")
                     {
-                        items.Add(new SymbolListItem(item2.Id, Localizer.A("symlist.scope.item", item.Name, item2.Name)));
+                        items.Add(new SymbolListItem(item2.Id, Localizer.Translate("symlist.scope.item", item.Name, item2.Name), item2));
                     }
                 }
             }
@@ -251,7 +246,7 @@ public partial class MainWindow : Window, global::c.IDocumentHost, ILicenceAware
         }
         IReadOnlyList<IStorageFolder> storageFolders = await this.StorageProvider!.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
-            Title = Localizer.A("resource.saveall.title"),
+            Title = Localizer.Translate("resource.saveall.title"),
             AllowMultiple = false
         });
         // Returns null when the picker is cancelled, because no folder is returned.
@@ -266,13 +261,13 @@ public partial class MainWindow : Window, global::c.IDocumentHost, ILicenceAware
         }
         IStorageFile? storageFile = await this.StorageProvider!.SaveFilePickerAsync(new FilePickerSaveOptions
         {
-            Title = Localizer.A("formimage.save.title"),
+            Title = Localizer.Translate("formimage.save.title"),
             SuggestedFileName = fileName,
             DefaultExtension = "png",
             ShowOverwritePrompt = true,
             FileTypeChoices = new FilePickerFileType[1]
             {
-                new FilePickerFileType(Localizer.A("formimage.filter"))
+                new FilePickerFileType(Localizer.Translate("formimage.filter"))
                 {
                     Patterns = new string[1] { "*.png" }
                 }

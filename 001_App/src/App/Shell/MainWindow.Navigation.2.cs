@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using App.Core;
@@ -9,7 +10,7 @@ using JallaNex.Decompiler.Service.Contract.Dto;
 
 namespace App.Shell
 {
-    public partial class MainWindow : Window, c.IDocumentHost, ILicenceAware, b.IStatusReporter, IAddressNavigator, ISearchable, IFolderHost
+    public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, Sessions.IStatusReporter, IAddressNavigator, ISearchable, IFolderHost
     {
         /// <summary>Follows a reference: switch to the source view if this node carries one, scroll the line into view and put the caret on the referenced place. Without a source view only the place goes to the status line.</summary>
         private async Task SelectItemAsync(FileEntry r)
@@ -23,7 +24,7 @@ namespace App.Shell
                 // already loaded; if it can't be found, the document is left as it is.
                 if (workspace?.Id != r.NodeId && !(await ResolveNodeAsync(currentDocument, r.NodeId)))
                 {
-                    AppendOutput(Localizer.T("log.node.notintree", r.NodeId));
+                    AppendOutput(Localizer.Translate("log.node.notintree", r.NodeId));
                     return;
                 }
                 // Only a node that offers a "source" view can take a caret position; otherwise the
@@ -32,17 +33,17 @@ namespace App.Shell
                 if (machine && selectedView != "source") { selectedView = requestedView = "source"; SyncViewChecks(); }
                 // Reloads after the view switch, so the editor text matches the view the
                 // reference's line and column refer to.
-                await ReloadDocumentAsync();
+                await RefreshViewAsync();
                 // A negative line marks a reference with no place in the source text.
                 if (r.Line < 0 || !machine)
                 {
-                    StatusText = Localizer.T("status.reference.machine", r.Where, r.Position.Length > 0 ? " — " + r.Position : "");
+                    StatusText = Localizer.Translate("status.reference.machine", r.Where, r.Position.Length > 0 ? " — " + r.Position : "");
                     return;
                 }
                 // Reference lines count from zero and editor lines from one. A line at or past the
                 // count means the text has changed since the reference was found.
                 var lines = CodeEditor.Document.LineCount;
-                if (r.Line >= lines) { StatusText = Localizer.T("status.reference.stale", r.Where); return; }
+                if (r.Line >= lines) { StatusText = Localizer.Translate("status.reference.stale", r.Where); return; }
                 var line = CodeEditor.Document.GetLineByNumber(r.Line + 1);
                 // The column and length are clamped to the line. For a 10-character line, column
                 // 12 puts the caret at the end, and column 8 with length 5 selects only 2
@@ -65,34 +66,34 @@ namespace App.Shell
             ServiceInfo? info = null;
             string? why = null;
             try { info = await decompilerService.GetInfoAsync(); }
-            catch (Exception ex) { why = ex.GetType().Name + " — " + ex.Message; AppendOutput(Localizer.T("log.about.noanswer", why)); }
+            catch (Exception ex) { why = ex.GetType().Name + " — " + ex.Message; AppendOutput(Localizer.Translate("log.about.noanswer", why)); }
             // A failure to show the dialog goes to both the log and the status line. Trim removes
             // surrounding whitespace that the localized text may carry.
             try { await new AboutWindow(info, why, ShowLicenseTextsOnStart).ShowDialog(this); }
-            catch (Exception ex) { AppendOutput(Localizer.T("log.about.failed", ex.GetType().Name, ex.Message)); StatusText = Localizer.T("log.about.failed", ex.GetType().Name, ex.Message).Trim(); }
+            catch (Exception ex) { AppendOutput(Localizer.Translate("log.about.failed", ex.GetType().Name, ex.Message)); StatusText = Localizer.Translate("log.about.failed", ex.GetType().Name, ex.Message).Trim(); }
         }
 
         /// <summary>
         /// These handlers are async void, so an exception not caught here would escape to the UI
         /// dispatcher. Each one turns it into a log line and a notice.
         /// </summary>
-        private async void RefreshApiBrowserAsync()
+        private async void RefreshApiBrowserAsync(object? sender, RoutedEventArgs e)
         {
-            try { await PersistValueAsync(null, null); }
+            try { await OpenApiBrowserAsync(null, null); }
             catch (Exception ex)
             {
-                AppendOutput(Localizer.T("log.apibrowser.failed", ex.GetType().Name, ex.Message));
-                await NoticeDialog.ShowNotice(this, Localizer.T("notice.apibrowser.failed"), ex.ToString());
+                AppendOutput(Localizer.Translate("log.apibrowser.failed", ex.GetType().Name, ex.Message));
+                await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.apibrowser.failed"), ex.ToString());
             }
         }
 
-        private async void BookmarkCurrentLineAsync()
+        private async void BookmarkCurrentLineAsync(object? sender, RoutedEventArgs e)
         {
             try { await ShowBookmarkWindow(); }
             catch (Exception ex)
             {
-                AppendOutput(Localizer.T("log.bookmark.failed", ex.GetType().Name, ex.Message));
-                await NoticeDialog.ShowNotice(this, Localizer.T("notice.bookmark.failed"), ex.ToString());
+                AppendOutput(Localizer.Translate("log.bookmark.failed", ex.GetType().Name, ex.Message));
+                await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.bookmark.failed"), ex.ToString());
             }
         }
 
@@ -103,18 +104,18 @@ namespace App.Shell
                 // Line is 1-based here. Values outside the document leave the caret where it is,
                 // but edits are still committed.
                 if (line >= 1 && line <= CodeEditor.Document.LineCount) CodeEditor.CaretOffset = CodeEditor.Document.GetLineByNumber(line).Offset;
-                await CommitEditsAsync();
+                await SetBookmarkAsync();
             }
-            catch (Exception ex) { AppendOutput(Localizer.T("log.bookmark.failed", ex.GetType().Name, ex.Message)); }
+            catch (Exception ex) { AppendOutput(Localizer.Translate("log.bookmark.failed", ex.GetType().Name, ex.Message)); }
         }
 
-        private async void ShowCallGraphAsync()
+        private async void OnCallGraphClickedAsync(object? sender, RoutedEventArgs e)
         {
-            try { await LoadTreeAsync(); }
+            try { await ShowCallGraphAsync(); }
             catch (Exception ex)
             {
-                AppendOutput(Localizer.T("log.callgraph.failed", ex.GetType().Name, ex.Message));
-                await NoticeDialog.ShowNotice(this, Localizer.T("notice.callgraph.failed"), ex.ToString());
+                AppendOutput(Localizer.Translate("log.callgraph.failed", ex.GetType().Name, ex.Message));
+                await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.callgraph.failed"), ex.ToString());
             }
         }
 
@@ -124,11 +125,11 @@ namespace App.Shell
         /// </summary>
         private async void OnMenuActionAsync(object? sender, RoutedEventArgs e)
         {
-            await InitializeAsync2();
+            await CloseDocumentAsync();
             NodeTree.ItemsSource = null;
             workspace = null;
             currentDocument = null;
-            _app = null;
+            currentCode = null;
             isLoaded = false;
             isRefreshing = false;
             isExpanded = false;
@@ -159,17 +160,198 @@ namespace App.Shell
             UpdateToolbarEnabled();
             ResetAnalyzerView();
             UpdateViewAvailability(null);
-            StatusText = Localizer.T("status.ready");
+            StatusText = Localizer.Translate("status.ready");
             ResetDocumentView();
         }
 
-        private async void ShowControlGraphAsync()
+        private async void ShowControlGraphAsync(object? sender, RoutedEventArgs e)
         {
-            try { await ReloadSelectionAsync(); }
+            try { await ShowControlFlowAsync(); }
             catch (Exception ex)
             {
-                AppendOutput(Localizer.T("log.controlflow.failed", ex.GetType().Name, ex.Message));
-                await NoticeDialog.ShowNotice(this, Localizer.T("notice.controlflow.failed"), ex.ToString());
+                AppendOutput(Localizer.Translate("log.controlflow.failed", ex.GetType().Name, ex.Message));
+                await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.controlflow.failed"), ex.ToString());
+            }
+        }
+
+        /// <summary>File ▸ Open: picks a program and opens it.</summary>
+        private async void OnOpenClicked(object? sender, RoutedEventArgs e)
+        {
+            var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+            {
+                Title = Localizer.Translate("dlg.open.title"),
+                AllowMultiple = false,
+                FileTypeFilter = new[]
+                {
+                    new Avalonia.Platform.Storage.FilePickerFileType(Localizer.Translate("dlg.open.filter.vb6")) { Patterns = new[] { "*.exe", "*.dll", "*.ocx" } },
+                    new Avalonia.Platform.Storage.FilePickerFileType(Localizer.Translate("dlg.open.filter.all")) { Patterns = new[] { "*" } },
+                }
+            });
+            string? path = files.Count > 0 ? files[0].Path.LocalPath : null;
+            if (path != null)
+                await OpenFileAsync(path);
+        }
+
+        private async void OnAnalyzeClicked(object? sender, RoutedEventArgs e) => await AnalyzeCaretAsync();
+
+        private async void OnOptionsClicked(object? sender, RoutedEventArgs e) => await SetProgressAsync();
+
+        private async void OnObjectBrowserClicked(object? sender, RoutedEventArgs e) => await OpenObjectBrowserAsync();
+
+        private async void OnGotoAddressClicked(object? sender, RoutedEventArgs e) => await GotoAddressAsync("");
+
+        private async void OnNextBookmarkClicked(object? sender, RoutedEventArgs e) => await ApplyBookmarkAsync(1);
+
+        private async void OnPreviousBookmarkClicked(object? sender, RoutedEventArgs e) => await ApplyBookmarkAsync(-1);
+
+        /// <summary>Tools ▸ Library finder: one window a document, listing the libraries the program uses.</summary>
+        private void OnLibraryFinderClicked(object? sender, RoutedEventArgs e)
+        {
+            if (currentFilePath == null || !isSelecting)
+                return;
+            if (autoSaveService != null)
+            {
+                autoSaveService.Activate();
+                return;
+            }
+            autoSaveService = new LibraryFinderWindow(decompilerService, currentFilePath, GetDocumentTitle());
+            autoSaveService.Closed += ClearPendingView;
+            autoSaveService.Show(this);
+            AppendOutput(Localizer.Translate("log.libfinder.opened"));
+        }
+        /// <summary>File ▸ Export VB project: the engine renders the project, the files go to a chosen folder.</summary>
+        private async void OnExportProjectClicked(object? sender, RoutedEventArgs e)
+        {
+            if (currentFilePath == null || !isLoaded)
+                return;
+            ExportProjectResponse response = await decompilerService.ExportProjectAsync(new ExportProjectRequest { DocumentId = currentFilePath });
+            ShowDiagnostics(response.Diagnostics);
+            if (response.Error != "")
+            {
+                ApplyLicenceState(IsLicenceBlockReason(response.Error), false, response.Message);
+                AppendOutput(Localizer.Translate("log.export.refused", response.Error, response.Message));
+                await ShowNoticeAsync(Localizer.Translate("export.refused.title"), response.Message);
+                return;
+            }
+            string? folder = await ChooseSaveFolderAsync();
+            if (folder == null)
+                return;
+            ReportWritten(ExportFileWriter.WriteExport(response.Files, folder), folder);
+        }
+
+        /// <summary>Saves the staged byte edits of the hex panel and the designer as a patched copy.</summary>
+        private async void OnSessionChanged(object? sender, EventArgs e)
+        {
+            if (currentFilePath == null || !isWaitingForInput)
+                return;
+            RawBytesEditDto[] edits = SearchPanel.GetPendingEdits().Concat(ObjectBrowserPanel.GetPendingEdits()).ToArray();
+            if (edits.Length == 0)
+                return;
+            string? path = await ChoosePatchSaveTargetAsync(System.IO.Path.GetFileName(searchText));
+            if (path == null)
+                return;
+            PatchBinaryResponse response = await decompilerService.PatchBinaryAsync(new PatchBinaryRequest { DocumentId = currentFilePath, Edits = edits, OutputPath = path });
+            ShowDiagnostics(response.Diagnostics);
+            if (response.Error != "")
+            {
+                AppendOutput(Localizer.Translate("log.patch.refused", response.Error, response.Message));
+                await ShowNoticeAsync(Localizer.Translate("patch.refused.title"), response.Message);
+                return;
+            }
+            SearchPanel.CommitPendingEdits();
+            ObjectBrowserPanel.CommitPendingEdits();
+            UpdateFindButtonEnabled();
+            StatusText = Localizer.Translate("status.patch.saved", response.Path);
+            AppendOutput(Localizer.Translate("log.patch.saved", edits.Length, response.Path));
+        }
+
+        /// <summary>The resource panel's Save: the engine extracts the selected resource, the file goes where the user says.</summary>
+        private async void OnSessionUpdated(object? sender, EventArgs e)
+        {
+            if (currentFilePath == null)
+                return;
+            ExtractResourceResponse response = await decompilerService.ExtractResourceAsync(new ExtractResourceRequest { DocumentId = currentFilePath, ResourceId = ApiBrowserPanel.SelectedResourceId });
+            if (response.Error != "")
+            {
+                AppendOutput(Localizer.Translate("log.resource.refused", response.Error, response.Message));
+                await ShowNoticeAsync(Localizer.Translate("resource.refused.title"), response.Message);
+                return;
+            }
+            string? path = await ChooseResourceSaveTargetAsync(response.FileName);
+            if (path == null)
+                return;
+            try
+            {
+                System.IO.File.WriteAllBytes(path, response.Bytes);
+            }
+            catch (Exception ex)
+            {
+                await ShowNoticeAsync(Localizer.Translate("resource.refused.title"), Localizer.Translate("patch.failed.body", path, ex.Message));
+                return;
+            }
+            StatusText = Localizer.Translate("status.resource.saved", path);
+            AppendOutput(Localizer.Translate("status.resource.saved", path));
+        }
+
+        /// <summary>The resource panel's Save all: every resource into a chosen folder.</summary>
+        private async void OnOpenedAsync(object? sender, EventArgs e)
+        {
+            if (currentFilePath == null)
+                return;
+            ExtractAllResourcesResponse response = await decompilerService.ExtractAllResourcesAsync(new ExtractAllResourcesRequest { DocumentId = currentFilePath });
+            if (response.Error != "")
+            {
+                AppendOutput(Localizer.Translate("log.resource.refused", response.Error, response.Message));
+                await ShowNoticeAsync(Localizer.Translate("resource.refused.title"), response.Message);
+                return;
+            }
+            string? folder = await ChooseSaveFolderAsync();
+            if (folder != null)
+                ReportWritten(ExportFileWriter.WriteExport(response.Files, folder), folder);
+        }
+
+        private void ReportWritten(ExportResult result, string folder)
+        {
+            string text = result.Written ? Localizer.Translate("log.written", result.FileCount, folder)
+                : result.Blocked.Count > 0 ? Localizer.Translate("log.written.blocked", string.Join(", ", result.Blocked))
+                : Localizer.Translate("log.written.failed", result.Failure ?? "");
+            StatusText = text;
+            AppendOutput(text);
+        }
+
+        /// <summary>Gives the focus back to the tree when a tool window closes.</summary>
+        private void DocumentTreeFocusObject() => NodeTree.Focus();
+
+        /// <summary>Back (-1) or forward (+1) in the visited places: node, view and caret line.</summary>
+        private async Task MoveHistoryAsync(int step)
+        {
+            int target = pendingIndex + step;
+            if (currentDocument == null || target < 0 || target >= openedDocuments.Count)
+                return;
+            NodeLocation location = openedDocuments[target];
+            // While moving, the visited places are not recorded again.
+            isEngineOverridden = true;
+            try
+            {
+                pendingIndex = target;
+                UpdateHistoryButtons();
+                selectedView = requestedView = location.View;
+                SyncViewChecks();
+                if (workspace?.Id != location.NodeId && !await ResolveNodeAsync(currentDocument, location.NodeId))
+                {
+                    AppendOutput(Localizer.Translate("log.node.notintree", location.NodeId));
+                    return;
+                }
+                await RefreshViewAsync();
+                if (location.Line >= 0 && location.Line < CodeEditor.Document.LineCount)
+                {
+                    CodeEditor.CaretOffset = CodeEditor.Document.GetLineByNumber(location.Line + 1).Offset;
+                    CodeEditor.ScrollToLine(location.Line + 1);
+                }
+            }
+            finally
+            {
+                isEngineOverridden = false;
             }
         }
     }

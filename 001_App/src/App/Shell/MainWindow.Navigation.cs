@@ -25,13 +25,13 @@ public partial class MainWindow : Window
 		IStorageProvider storageProvider = StorageProvider;
 		IStorageFile? file = await storageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
 		{
-			Title = Localizer.A("resource.save.title"),
+			Title = Localizer.Translate("resource.save.title"),
 			SuggestedFileName = fileName,
 			DefaultExtension = Path.GetExtension(fileName).TrimStart('.'),
 			ShowOverwritePrompt = true,
 			FileTypeChoices = new FilePickerFileType[1]
 			{
-				new FilePickerFileType(Localizer.A("dlg.open.filter.all"))
+				new FilePickerFileType(Localizer.Translate("dlg.open.filter.all"))
 				{
 					Patterns = new string[1] { "*" }
 				}
@@ -49,17 +49,17 @@ public partial class MainWindow : Window
 		IStorageProvider storageProvider = StorageProvider;
 		IStorageFile? file = await storageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
 		{
-			Title = Localizer.A("patch.save.title"),
+			Title = Localizer.Translate("patch.save.title"),
 			SuggestedFileName = fileName,
 			DefaultExtension = Path.GetExtension(fileName).TrimStart('.'),
 			ShowOverwritePrompt = true,
 			FileTypeChoices = new FilePickerFileType[2]
 			{
-				new FilePickerFileType(Localizer.A("dlg.open.filter.vb6"))
+				new FilePickerFileType(Localizer.Translate("dlg.open.filter.vb6"))
 				{
 					Patterns = new string[3] { "*.exe", "*.dll", "*.ocx" }
 				},
-				new FilePickerFileType(Localizer.A("dlg.open.filter.all"))
+				new FilePickerFileType(Localizer.Translate("dlg.open.filter.all"))
 				{
 					Patterns = new string[1] { "*" }
 				}
@@ -77,15 +77,15 @@ public partial class MainWindow : Window
 		bookmarkStore = null;
 		autoSaveService?.Close();
 		autoSaveService = null;
-		LeftSidebar.A();
-		SymbolListPanel.b();
-		SearchPanel.B();
-		ObjectBrowserPanel.A();
-		ApiBrowserPanel.A();
+		LeftSidebar.Reset();
+		SymbolListPanel.Reset();
+		SearchPanel.ResetDocument();
+		ObjectBrowserPanel.Reset();
+		ApiBrowserPanel.Reset();
 		ShowSurface("");
 		searchText = "";
-		engineInfo?.A(Array.Empty<int>(), Array.Empty<int>());
-		optionStore?.A("", "");
+		engineInfo?.SetLines(Array.Empty<int>(), Array.Empty<int>());
+		optionStore?.SetDocument("", "");
 		// The path is cleared before the awaited close, so code that runs meanwhile already sees
 		// no open document.
 		if (currentFilePath != null)
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
 			{
 				DocumentId = documentId
 			});
-			AppendOutput(Localizer.A("log.closed"));
+			AppendOutput(Localizer.Translate("log.closed"));
 		}
 	}
 
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
 	/// </summary>
 	private async Task<TreeNode?> ResolveMemberAsync(TreeNode node, string? groupName, string searchName, string scopeName)
 	{
-		await node.a();
+		await node.LoadChildrenAsync();
 		bool isMemberGroup = NodeKinds.IsMemberGroup(node.Kind);
 		string currentScope = isMemberGroup ? (groupName ?? "") : node.Name;
 		// Iterates over a copy of the children, since the collection may change while the awaits
@@ -125,10 +125,9 @@ public partial class MainWindow : Window
 			// Format nodes are never searched, even when they have children.
 			if (child.HasChildren && !NodeKinds.IsFormat(child.Kind))
 			{
-				// The arguments are passed in a different order than the parameters (scopeName as
-				// groupName, currentScope as scopeName), so the scope checked one level down is
-				// the one computed here.
-				TreeNode? found = await ResolveMemberAsync(child, scopeName, searchName, currentScope);
+				// The scope computed here becomes the group scope one level down; the wanted scope
+				// is passed on unchanged.
+				TreeNode? found = await ResolveMemberAsync(child, currentScope, searchName, scopeName);
 				if (found != null)
 				{
 					node.IsExpanded = true;
@@ -158,14 +157,14 @@ public partial class MainWindow : Window
 			// the log and the status bar, and nothing is navigated.
 			if (result.Error != "")
 			{
-				AppendOutput(Localizer.A("log.address.refused", address.ToString("X8"), result.Error, result.Message));
+				AppendOutput(Localizer.Translate("log.address.refused", address.ToString("X8"), result.Error, result.Message));
 				StatusText = result.Message;
 				return;
 			}
 			// An empty node id means the address lies outside every known node.
 			if (result.NodeId.Length == 0)
 			{
-				AppendOutput(Localizer.A("log.address.outside", address.ToString("X8"), result.Target, result.Message));
+				AppendOutput(Localizer.Translate("log.address.outside", address.ToString("X8"), result.Target, result.Message));
 				StatusText = result.Message;
 				return;
 			}
@@ -175,11 +174,6 @@ public partial class MainWindow : Window
 
 	private async Task ApplyResolvedAddressAsync(ResolveAddressResponse response)
 	{
-		NavigationContext context = new NavigationContext
-		{
-			Owner = this,
-			Response = response
-		};
 		using (CreateTraceScope())
 		{
 			if (currentDocument == null || response.NodeId.Length == 0)
@@ -194,7 +188,7 @@ public partial class MainWindow : Window
 			}
 			if (notFound)
 			{
-				AppendOutput(Localizer.A("log.node.notintree", response.NodeId));
+				AppendOutput(Localizer.Translate("log.node.notintree", response.NodeId));
 				return;
 			}
 			// The requested view is adopted only if the workspace offers it; otherwise the current
@@ -204,7 +198,7 @@ public partial class MainWindow : Window
 				selectedView = (requestedView = response.View);
 				SyncViewChecks();
 			}
-			await ReloadDocumentAsync();
+			await RefreshViewAsync();
 			// Line is zero-based while AvaloniaEdit line numbers start at 1, so line 0 maps to
 			// GetLineByNumber(1). Out-of-range lines, including -1, leave the caret where it is.
 			if (response.Line >= 0 && response.Line < CodeEditor.Document.LineCount)
@@ -213,14 +207,14 @@ public partial class MainWindow : Window
 				CodeEditor.CaretOffset = lineByNumber.Offset;
 				CodeEditor.Select(lineByNumber.Offset, lineByNumber.Length);
 				// Posted so it runs after the editor has handled the new selection.
-				Dispatcher.UIThread.Post(context.Run);
-				StatusText = Localizer.A("status.address.reached", response.Address.ToString("X8"), response.NodeName, response.Line + 1);
+				Dispatcher.UIThread.Post(() => CodeEditor.ScrollToLine(response.Line + 1));
+				StatusText = Localizer.Translate("status.address.reached", response.Address.ToString("X8"), response.NodeName, response.Line + 1);
 			}
 			else
 			{
-				StatusText = Localizer.A("status.address.nocaret", response.Address.ToString("X8"), response.NodeName);
+				StatusText = Localizer.Translate("status.address.nocaret", response.Address.ToString("X8"), response.NodeName);
 			}
-			AppendOutput(Localizer.A("log.address.reached", response.Address.ToString("X8"), response.NodeName, response.Offset, response.View, (response.Line >= 0) ? Localizer.A("log.address.line", response.Line + 1) : Localizer.A("log.address.nocaret")));
+			AppendOutput(Localizer.Translate("log.address.reached", response.Address.ToString("X8"), response.NodeName, response.Offset, response.View, (response.Line >= 0) ? Localizer.Translate("log.address.line", response.Line + 1) : Localizer.Translate("log.address.nocaret")));
 			PushNavigationHistory();
 		}
 	}
@@ -249,8 +243,8 @@ public partial class MainWindow : Window
 			}
 			if (notFound)
 			{
-				AppendOutput(Localizer.A("log.bookmark.unresolved", bookmark.Label, bookmark.NodeId));
-				StatusText = Localizer.A("status.bookmark.unresolved", bookmark.Label);
+				AppendOutput(Localizer.Translate("log.bookmark.unresolved", bookmark.Label, bookmark.NodeId));
+				StatusText = Localizer.Translate("status.bookmark.unresolved", bookmark.Label);
 				return;
 			}
 			if (bookmark.View.Length != 0 && selectedView != bookmark.View && workspace != null && workspace.Views.Contains(bookmark.View))
@@ -258,7 +252,7 @@ public partial class MainWindow : Window
 				selectedView = (requestedView = bookmark.View);
 				SyncViewChecks();
 			}
-			await ReloadDocumentAsync();
+			await RefreshViewAsync();
 			PushNavigationHistory();
 		}
 	}

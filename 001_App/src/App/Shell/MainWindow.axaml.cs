@@ -6,8 +6,8 @@ using Avalonia.Controls;
 using App.Core;
 using App.Icons;
 using Bookmarks;
-using b;
-using c;
+using Sessions;
+using Prompts;
 using JallaNex.Decompiler.Service.Contract.Dto;
 
 namespace App.Shell;
@@ -38,8 +38,8 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
 
             if (notFound)
             {
-                AppendOutput(Localizer.Get("log.node.notintree", hit.NodeId));
-                StatusText = Localizer.Get("status.node.notfound");
+                AppendOutput(Localizer.Translate("log.node.notintree", hit.NodeId));
+                StatusText = Localizer.Translate("status.node.notfound");
                 return;
             }
 
@@ -52,10 +52,10 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
                 SyncViewChecks();
             }
 
-            await ReloadDocumentAsync();
+            await RefreshViewAsync();
             if (!hasView)
             {
-                StatusText = Localizer.Get("status.search.noview", hit.ViewId, workspace?.Name ?? "");
+                StatusText = Localizer.Translate("status.search.noview", hit.ViewId, workspace?.Name ?? "");
                 return;
             }
 
@@ -64,7 +64,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             // since the search.
             if (hit.Line < 0 || hit.Line >= CodeEditor.Document.LineCount)
             {
-                StatusText = Localizer.Get("status.search.stale", hit.NodeName);
+                StatusText = Localizer.Translate("status.search.stale", hit.NodeName);
                 return;
             }
 
@@ -74,7 +74,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             // wrong code.
             if (!string.Equals(CodeEditor.Document.GetText(line.Offset, line.Length).Trim(), hit.Text, StringComparison.Ordinal))
             {
-                StatusText = Localizer.Get("status.search.stale", hit.NodeName);
+                StatusText = Localizer.Translate("status.search.stale", hit.NodeName);
                 return;
             }
 
@@ -91,7 +91,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
 
             CodeEditor.ScrollToLine(hit.Line + 1);
             CodeEditor.Focus();
-            StatusText = Localizer.Get("status.search.reached", hit.NodeName, hit.LineText);
+            StatusText = Localizer.Translate("status.search.reached", hit.NodeName, hit.LineText);
         }
     }
 
@@ -122,7 +122,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // the file's bytes.
         if (response.Error != "" || !response.FileOffset.HasValue)
         {
-            AppendOutput(Localizer.Get("log.bytes.nooffset", address.ToString("X8"), response.Message));
+            AppendOutput(Localizer.Translate("log.bytes.nooffset", address.ToString("X8"), response.Message));
             return;
         }
 
@@ -186,8 +186,8 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
 
         if (!await ResolveNodeAsync(currentDocument, nodeId))
         {
-            AppendOutput(Localizer.Get("log.node.notintree", nodeId));
-            StatusText = Localizer.Get("status.node.notfound");
+            AppendOutput(Localizer.Translate("log.node.notintree", nodeId));
+            StatusText = Localizer.Translate("status.node.notfound");
             return;
         }
 
@@ -219,7 +219,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
 
         if (response.Error != "" || response.Regions.Length == 0)
         {
-            AppendOutput(Localizer.Get("log.structure.norange", node.Name, response.Error, response.Message));
+            AppendOutput(Localizer.Translate("log.structure.norange", node.Name, response.Error, response.Message));
             return;
         }
 
@@ -245,7 +245,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             }, CancellationToken.None);
             if (response.Error != "")
             {
-                AppendOutput(Localizer.Get("log.address.refused", address.ToString("X8"), response.Error, response.Message));
+                AppendOutput(Localizer.Translate("log.address.refused", address.ToString("X8"), response.Error, response.Message));
                 StatusText = response.Message;
                 return false;
             }
@@ -253,8 +253,8 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             // An empty node id means the engine accepted the address but no tree node contains it.
             if (response.NodeId.Length == 0)
             {
-                AppendOutput(Localizer.Get("log.address.nonode", address.ToString("X8"), response.Message));
-                StatusText = Localizer.Get("status.address.nonode", address.ToString("X8"));
+                AppendOutput(Localizer.Translate("log.address.nonode", address.ToString("X8"), response.Message));
+                StatusText = Localizer.Translate("status.address.nonode", address.ToString("X8"));
                 return false;
             }
 
@@ -282,7 +282,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // children; the error code is also passed on to update the licence state.
         if (response.Error != "")
         {
-            AppendOutput(Localizer.Get("log.children.failed", nodeId, response.Error, response.Message));
+            AppendOutput(Localizer.Translate("log.children.failed", nodeId, response.Error, response.Message));
             ApplyLicenceState(IsLicenceBlockReason(response.Error), false, response.Message);
             return Array.Empty<TreeNodeDto>();
         }
@@ -298,7 +298,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         try
         {
             var info = await decompilerService.GetInfoAsync(CancellationToken.None);
-            engineVersion = info.EngineVersion ?? "";
+            engineDescription = info.EngineVersion ?? "";
             isStartupComplete = info.Capabilities.Contains("api-browser");
             isUpdatingTree = info.Capabilities.Contains("program-finder");
         }
@@ -308,7 +308,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             // engine's capabilities are unknown.
             isStartupComplete = false;
             isUpdatingTree = false;
-            AppendOutput(Localizer.Get("log.handshake.failed", ex.GetType().Name, ex.Message));
+            AppendOutput(Localizer.Translate("log.handshake.failed", ex.GetType().Name, ex.Message));
         }
 
         // The menu items are updated after the try block so they always reflect the last handshake

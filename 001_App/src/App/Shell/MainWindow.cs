@@ -6,8 +6,8 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using Bookmarks;
 using App.Core;
-using b;
-using c;
+using Sessions;
+using Prompts;
 using JallaNex.Decompiler.Service.Contract;
 using JallaNex.Decompiler.Service.Contract.Dto;
 
@@ -26,7 +26,7 @@ public partial class MainWindow : Window,
     IFolderHost
 {
     private IDecompilerService decompilerService;
-    private string currentFilePath = "";
+    private string? currentFilePath;
     private CancellationTokenSource? cancellationSource;
     private TreeNode? workspace;
     private bool isLoaded;
@@ -493,4 +493,18 @@ public partial class MainWindow : Window,
         get => busyCount;
         set => busyCount = value;
     }
+
+    Task ILicenceAware.SendText(string text) => SelectNodeAsync(text);
+
+    Task IDocumentHost.Notify(string message) => FindSymbolReferencesAsync(message);
+
+    Task IStatusReporter.HandleId(ulong id) => ResolveAddressAsync(id);
+
+    Task ISearchable.HandleRequest(SearchHit request) => HandleRequestAsync(request);
+
+    Task IFolderHost.HandleText(string text) => LookupAsync(text);
+
+    Task IAddressNavigator.SubmitAsync(Bookmark bookmark) => ToggleBookmarkAsync(bookmark);
+
+    void IAddressNavigator.Reset() => SaveAndRefreshBookmarks();
 }

@@ -82,14 +82,15 @@ namespace JallaNex.Decompiler.Service.Contract.Dto
 	{
 		public string DocumentId { get; set; } = "";
 		public RawBytesEditDto[] Edits { get; set; } = Array.Empty<RawBytesEditDto>();
+		public string OutputPath { get; set; } = "";	// where the patched copy goes; empty = beside the input
 	}
 
-	// The client writes Bytes to the file it chose.
+	// The service writes the patched copy, never the input, and answers where.
 	public sealed class PatchBinaryResponse
 	{
 		public string Error { get; set; } = "";	// wire error code, empty on success
 		public string Message { get; set; } = "";
-		public byte[] Bytes { get; set; } = Array.Empty<byte>();	// the whole patched file
+		public string Path { get; set; } = "";
 		public DiagnosticDto[] Diagnostics { get; set; } = Array.Empty<DiagnosticDto>();
 	}
 }

@@ -1,0 +1,97 @@
+using System.Text.RegularExpressions;
+using App.Core;
+using App.Icons;
+
+namespace Tests;
+
+public class LocalisationTests
+{
+    private static Language2 Of(string code) => Language2.Available.Single(l => l.Language == code);
+
+    private static string RepositoryRoot([System.Runtime.CompilerServices.CallerFilePath] string file = "")
+        => Path.GetDirectoryName(Path.GetDirectoryName(file))!;
+
+    [Fact]
+    public void EveryLiteralKeyInTheCodeHasATextInBothLanguages()
+    {
+        // The first argument of each lookup, up to its first ',' or ')': a literal key or a
+        // condition choosing between literal keys.
+        var lookup = new Regex(@"\b(?:Localizer|language|catalog|current)\.Translate\(([^,)]*)");
+        var literal = new Regex("\"([a-z][a-z0-9-]*(?:\\.[a-z0-9:-]+)+)\"");
+        var keys = new SortedSet<string>(StringComparer.Ordinal);
+        foreach (string file in Directory.EnumerateFiles(Path.Combine(RepositoryRoot(), "001_App", "src"), "*.cs", SearchOption.AllDirectories))
+            foreach (Match call in lookup.Matches(File.ReadAllText(file)))
+                foreach (Match key in literal.Matches(call.Groups[1].Value))
+                    keys.Add(key.Groups[1].Value);
+
+        Assert.True(keys.Count > 300, "only " + keys.Count + " keys found");
+        foreach (string code in new[] { "en", "fr" })
+        {
+            var texts = Of(code).Keys.ToHashSet(StringComparer.Ordinal);
+            Assert.Empty(keys.Where(k => !texts.Contains(k)).Select(k => code + ": " + k));
+        }
+    }
+
+    [Fact]
+    public void LookupFormatsOnlyWhenGivenArguments()
+    {
+        Language2 english = Of("en"), french = Of("fr");
+
+        Assert.Equal("{0} symbols", english.Translate("symlist.count"));
+        Assert.Equal("3 symbols", english.Translate("symlist.count", 3));
+        Assert.Equal("3 symboles sur 40", french.Translate("symlist.count.filtered", new object[] { 3, 40 }));
+        Assert.Equal("no.such.key", french.Translate("no.such.key"));
+        Assert.Equal(Language2.Current.Translate("symlist.count", 5), Localizer.Translate("symlist.count", 5));
+    }
+
+    [Fact]
+    public void SettingTheLanguageRefusesAnUnknownCodeAndNotifiesOnAKnownOne()
+    {
+        Language2 before = Language2.Current;
+        var seen = new List<string>();
+        Action<Language2> handler = l => seen.Add(l.Language);
+        Language2.Subscribe(handler);
+        try
+        {
+            Assert.False(Language2.TrySetCurrent("xx"));
+            Assert.Same(before, Language2.Current);
+            Assert.True(Language2.TrySetCurrent("fr"));
+            Assert.Equal("Prêt", Localizer.Translate("status.ready"));
+            Assert.Equal(new[] { "fr" }, seen);
+        }
+        finally
+        {
+            Language2.Unsubscribe(handler);
+            Language2.TrySetCurrent(before.Language);
+        }
+        Assert.Single(seen);
+    }
+
+    [Fact]
+    public void LanguageFileReadsTheFirstLanguageLineAndRewritesItInPlace()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "lang-" + Guid.NewGuid().ToString("N"), "settings.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        try
+        {
+            var file = new LanguageFile(path);
+            Assert.Equal("", file.ReadLanguage());
+
+            File.WriteAllLines(path, new[] { "# chosen by hand", "fr", "other=1", "Language = de" });
+            Assert.Equal("fr", file.ReadLanguage());
+
+            Assert.Equal("", file.WriteLanguage(" en "));
+            Assert.Equal(new[] { "# chosen by hand", "language=en", "other=1" }, File.ReadAllLines(path));
+            Assert.Equal("en", file.ReadLanguage());
+
+            File.WriteAllLines(path, new[] { "# only a comment" });
+            Assert.Equal("", file.ReadLanguage());
+            file.WriteLanguage("fr");
+            Assert.Equal(new[] { "# only a comment", "language=fr" }, File.ReadAllLines(path));
+        }
+        finally
+        {
+            Directory.Delete(Path.GetDirectoryName(path)!, true);
+        }
+    }
+}
