@@ -38,12 +38,6 @@ public partial class DesignerView : UserControl
 
     public bool IsEditable => _editable;
     public int PendingCount => 0;
-    public RawBytesEditDto[] GetPendingEdits() => Array.Empty<RawBytesEditDto>();
-
-    /// <summary>Nothing is staged, so there is nothing to clear.</summary>
-    public void CommitPendingEdits()
-    {
-    }
 
     public async Task<GetDesignerLayoutResponse?> LoadAsync(string documentId, string nodeId, int codePage)
     {

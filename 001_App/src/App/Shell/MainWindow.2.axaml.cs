@@ -256,10 +256,10 @@ public partial class MainWindow
                 // One view shows either the control flow of a procedure or the call graph.
                 bool controlFlow = CanRunOnNode(node);
                 ShowSurface(controlFlow ? ClientViewKinds.ControlFlow : ClientViewKinds.CallGraph);
-                if (controlFlow)
-                    await LeftSidebar.LoadAsync(documentId, node.Id, node.Name);
-                else
-                    await SymbolListPanel.LoadAsync(documentId, node.Id, node.Name);
+                string error = controlFlow
+                    ? (await LeftSidebar.LoadAsync(documentId, node.Id, node.Name))?.Error ?? ""
+                    : (await SymbolListPanel.LoadAsync(documentId, node.Id, node.Name))?.Error ?? "";
+                ApplyLicenceState(IsLicenceBlockReason(error), false, "");
                 return;
             case ClientViewKinds.Hex:
                 ShowSurface(view);

@@ -136,9 +136,19 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         if (ShowApiBrowserOnStart)
             await OpenApiBrowserAsync(ApiBrowserCatalog, ApiBrowserSearch);
         if (ShowControlFlowOnStart)
+        {
+            LeftSidebar.BlockMode = ControlFlowShapeOnly ? ViewKind.Shape : ParseViewKind(ControlFlowRender ?? "") ?? LeftSidebar.BlockMode;
             await ShowControlFlowAsync();
+            if (ControlFlowBlock >= 0)
+                LeftSidebar.SelectBlock(ControlFlowBlock);
+        }
         if (ShowCallGraphOnStart)
+        {
+            SymbolListPanel.Direction = ParseCallDirection(CallGraphDirection) ?? CallDirection.Both;
+            if (CallGraphDepth > 0)
+                SymbolListPanel.Depth = CallGraphDepth;
             await ShowCallGraphAsync();
+        }
         if (ShowOptionsOnStart)
             await SetProgressAsync(OptionsIndent, OptionsWith, OptionsColor, ApplyOptionsOnStart);
         if (ShowAboutOnStart)

@@ -244,7 +244,7 @@ namespace App.Shell
         {
             if (currentFilePath == null || !isWaitingForInput)
                 return;
-            RawBytesEditDto[] edits = SearchPanel.GetPendingEdits().Concat(ObjectBrowserPanel.GetPendingEdits()).ToArray();
+            RawBytesEditDto[] edits = SearchPanel.GetPendingEdits();
             if (edits.Length == 0)
                 return;
             string? path = await ChoosePatchSaveTargetAsync(System.IO.Path.GetFileName(searchText));
@@ -259,7 +259,6 @@ namespace App.Shell
                 return;
             }
             SearchPanel.CommitPendingEdits();
-            ObjectBrowserPanel.CommitPendingEdits();
             UpdateFindButtonEnabled();
             StatusText = Localizer.Translate("status.patch.saved", response.Path);
             AppendOutput(Localizer.Translate("log.patch.saved", edits.Length, response.Path));
