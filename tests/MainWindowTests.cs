@@ -33,4 +33,45 @@ public class MainWindowTests
         Assert.Contains("réservées à la licence", window.CodeEditor.Text.Split('\n').Last());
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task RecentFilesAreKeptAcrossARestartAndAMissingOneIsDropped()
+    {
+        string sample = TestApp.Sample();
+        string module = Path.Combine(Path.GetDirectoryName(sample)!, "Module1.bas");
+        var first = await OpenAsync(sample);
+        await first.LoadSourceAsync(module);
+        first.Close();
+
+        var second = new MainWindow();
+        second.Show();
+        await TestApp.Until(() => second.FileMenu.IsVisible, "the recent menu");
+        var entries = second.FileMenu.Items.OfType<MenuItem>().Take(2).Select(i => (string)i.Header!).ToList();
+        Assert.Equal(new[] { "_1  " + module, "_2  " + sample }, entries);
+
+        // A recent file that is gone is dropped from the list when chosen, with a notice.
+        File.Delete(module);
+        TestApp.Click(second.FileMenu.Items.OfType<MenuItem>().First());
+        await TestApp.Until(() => second.OwnedWindows.OfType<NoticeDialog>().Any(), "the notice");
+        second.OwnedWindows.OfType<NoticeDialog>().Single().Close();
+        await TestApp.Until(() => !second.FileMenu.Items.OfType<MenuItem>().Any(i => ((string)i.Header!).EndsWith(module)), "the list without it");
+        Assert.DoesNotContain(module, File.ReadAllText(Path.Combine(Path.GetDirectoryName(sample)!, "settings.txt")));
+        second.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ALicensedViewRefusedByTheGateRaisesTheLicenceBanner()
+    {
+        var window = await OpenAsync(TestApp.Sample(), w => { w.InitialNodeId = "o|Form1"; w.InitialView = "designer"; });
+        await TestApp.Until(() => window.CodeEditor.Text.Contains("Begin VB.Form"), "the designer view");
+        Assert.False(window.ContentBorder.IsVisible);
+
+        // The structure view is neither anonymous nor a preview view: without a licence it is refused.
+        TestApp.Click(window.LanguageMenu.Items.OfType<MenuItem>().Single(i => ((string?)i.Header)!.StartsWith("Structure")));
+        await TestApp.Until(() => window.ContentBorder.IsVisible, "the licence banner");
+        Assert.Contains("Jeton de licence absent", window.CodeTextBlock.Text);
+        Assert.Contains("licence", window.CodeEditor.Text);
+        Assert.EndsWith("free", window.Title);
+        window.Close();
+    }
 }

@@ -479,17 +479,17 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
                 ? Localizer.Translate("log.engine.arg.remote", new object[] { EngineOverride.Url })
                 : Localizer.Translate("log.engine.arg.local"));
         }
-        // A local service is only created when licence keys are present; a remote engine keeps the
-        // service built in the constructor.
-        if (!engine.IsRemote && EngineSettings.HasPublicKeys(ClesDeLicence))
+        // The service follows the chosen engine; a local service is only created when licence keys
+        // are present.
+        if (engine.IsRemote || EngineSettings.HasPublicKeys(ClesDeLicence))
         {
             // The old service is kept until the panels have been rebound to the new one, and only
             // then disposed, so no panel is left holding a disposed service.
             IDecompilerService previousService = decompilerService;
             decompilerService = engine.CreateService(GetLicenceToken, ClesDeLicence);
-            // This sets the flag back to true after the constructor cleared it, so MoteurCourant
-            // reports false for its first item once a local service is in use.
-            isInitializing = true;
+            // The flag is true for a local service, so MoteurCourant reports false for its first
+            // item once a local service is in use.
+            isInitializing = !engine.IsRemote;
             BindViewSources();
             (previousService as IDisposable)?.Dispose();
         }
