@@ -1,10 +1,12 @@
 using System.IO.Compression;
 using System.Net;
 using System.Text;
+using System.Text.Json;
 using Api.Auth;
 using JallaNex.Decompiler.Service.AspNetCore;
 using JallaNex.Decompiler.Service.Contract.Access;
 using JallaNex.Decompiler.Service.Contract.Dto;
+using JallaNex.Decompiler.Service.Json;
 using JallaNex.Decompiler.Service.Remote;
 
 namespace Tests;
@@ -77,6 +79,29 @@ public class ServiceTests
         byte[] packed = TransportJson.Gzip(raw);
         Assert.Equal(raw, TransportJson.Gunzip(new MemoryStream(packed), 10_000));
         Assert.Throws<InvalidOperationException>(() => TransportJson.Gunzip(new MemoryStream(packed), 9_999));
+    }
+
+    [Fact]
+    public async Task JsonRoundTripKeepsEveryValueOfTheEngineAnswers()
+    {
+        string sample = TestApp.Sample();
+        using var engine = new Stubs.Engine.SourceEngine();
+        var tripped = new JsonRoundTripDecompilerService(engine);
+        OpenDocumentResponse opened = await tripped.OpenDocumentAsync(new OpenDocumentRequest { Path = sample });
+        Assert.Equal("", opened.Error);
+        // Fields too: a value the JSON contract drops shows up as a difference.
+        var all = new JsonSerializerOptions { IncludeFields = true };
+        var children = new GetChildrenRequest { DocumentId = opened.DocumentId, NodeId = "o|Form1" };
+        GetChildrenResponse nodes = await tripped.GetChildrenAsync(children);
+        Assert.Contains(nodes.Nodes, n => n.Name == "Bump");
+        Assert.Equal(JsonSerializer.Serialize(await engine.GetChildrenAsync(children), all), JsonSerializer.Serialize(nodes, all));
+        foreach (var node in nodes.Nodes.Where(n => n.Views.Length > 0).Prepend(new TreeNodeDto { Id = "o|Form1" }))
+        {
+            var decompile = new DecompileRequest { DocumentId = opened.DocumentId, NodeId = node.Id };
+            DecompileResponse code = await tripped.DecompileAsync(decompile);
+            Assert.NotEmpty(code.Code!.Lines);
+            Assert.Equal(JsonSerializer.Serialize(await engine.DecompileAsync(decompile), all), JsonSerializer.Serialize(code, all));
+        }
     }
 
     [Fact]

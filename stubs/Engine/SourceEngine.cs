@@ -85,7 +85,7 @@ public sealed class SourceEngine : IDecompilerService, IDisposable
                 for (int at = text.IndexOf(request.Query, comparison); at >= 0; at = text.IndexOf(request.Query, at + 1, comparison))
                 {
                     if (hits.Count >= max) { limited = true; return; }
-                    hits.Add(new SearchHitDto { Area = area, NodeId = node.Dto.Id, NodeName = name, ObjectName = doc.Name, ViewId = view, Line = line, Column = at, Length = request.Query.Length, Text = text });
+                    hits.Add(new SearchHitDto { Area = area, NodeId = node.Dto.Id, NodeName = name, ObjectName = doc.Name, ViewId = view, Line = line, Column = at, Length = request.Query.Length, Text = text.Trim() });
                 }
             }
             var objectNode = doc.Nodes[doc.ObjectNodeId];

@@ -145,7 +145,7 @@ public sealed class HexViewControl : Control
             try
             {
                 var sample = new FormattedText("0", System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
-                    new Typeface(new FontFamily("Cascadia Mono,Consolas,monospace")), FontSize, HexBrush);
+                    new Typeface(new FontFamily("Cascadia Mono,Consolas,DejaVu Sans Mono,monospace")), FontSize, HexBrush);
                 if (sample.Width > 0 && sample.Height > 0)
                 {
                     charWidth = sample.Width;
@@ -244,7 +244,7 @@ public sealed class HexViewControl : Control
         PaintedRows = 0;
         if (rows.Count == 0)
             return;
-        var typeface = new Typeface(new FontFamily("Cascadia Mono,Consolas,monospace"));
+        var typeface = new Typeface(new FontFamily("Cascadia Mono,Consolas,DejaVu Sans Mono,monospace"));
         var separatorPen = new Pen(SeparatorBrush, 1);
         var selectionPen = new Pen(SelectionBrush, 1.5);
         context.DrawLine(separatorPen, new(hexColumnX - charWidth / 2, 0), new(hexColumnX - charWidth / 2, Bounds.Height));

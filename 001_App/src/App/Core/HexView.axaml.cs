@@ -461,6 +461,7 @@ public partial class HexEditor : UserControl
         _book.ClearEdits();
         Canvas.PendingBytes = _book.Bytes;
         RenderLists();
+        if (_selectedOffset >= 0) ShowSelection(_selectedOffset);
     }
 
     private void UpdateEditControls()

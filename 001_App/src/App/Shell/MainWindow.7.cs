@@ -136,6 +136,8 @@ public partial class MainWindow
 
     private async Task SwitchEngineAsync(EngineSettings settings)
     {
+        // The open program is opened again on the new engine, so the window keeps working.
+        string reopen = searchText;
         await CloseDocumentAsync();
         var previous = decompilerService;
         // Ownership is read before isInitializing is overwritten. Only a local engine, where
@@ -152,6 +154,8 @@ public partial class MainWindow
         UpdateLicenceBanner();
         UpdateTitle();
         AppendOutput(settings.IsRemote ? App.Icons.Localizer.Translate("log.engine.remote", settings.Url) : App.Icons.Localizer.Translate("log.engine.local"));
+        if (reopen.Length > 0)
+            await OpenFileAsync(reopen);
     }
 
     /// <summary>Sets or clears a bookmark on the current node.</summary>
