@@ -183,7 +183,7 @@ public class WindowJobsTests
         // The object must match: Bump is not in Module1's scope of Form1.frm.
         var elsewhere = await OpenAsync(sample, w => w.InitialAnalyze = "Module1.Bump");
         await TestApp.Until(() => elsewhere.SearchBox.Text.Contains("Not found: Module1.Bump"), "the log line");
-        Assert.Equal("No program open", elsewhere.CodeHeader.Text);
+        Assert.Equal("No references listed", elsewhere.CodeHeader.Text);
         Assert.Equal("", At(elsewhere));
         elsewhere.Close();
     }

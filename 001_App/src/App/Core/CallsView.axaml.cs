@@ -121,23 +121,10 @@ public partial class CallsView : UserControl
     /// <summary>Plus and minus zoom the graph, 0 restores its size.</summary>
     public bool HandleKey(Key key)
     {
-        switch (key)
-        {
-            case Key.Add:
-            case Key.OemPlus:
-                Canvas.Zoom *= 1.25;
-                return true;
-            case Key.Subtract:
-            case Key.OemMinus:
-                Canvas.Zoom /= 1.25;
-                return true;
-            case Key.D0:
-            case Key.NumPad0:
-                Canvas.Zoom = 1.0;
-                return true;
-            default:
-                return false;
-        }
+        double? zoom = ZoomKeys.Apply(key, Canvas.Zoom);
+        if (zoom != null)
+            Canvas.Zoom = zoom.Value;
+        return zoom != null;
     }
 
     private async void OnNodeActivated(object? sender, CallGraphNode node)
