@@ -66,7 +66,8 @@ public sealed class EngineSettings
     /// <summary>The device identity sent with each call: the hashed machine id.</summary>
     internal static string Device() => PosteHash.ComputeHash(MachineIdentity.GetMachineId(PathHelpers.Dossier));
 
-    private static EngineSettings? Parse(string value)
+    /// <summary>"local", or an http(s) URL for a remote engine; null for anything else.</summary>
+    internal static EngineSettings? Parse(string value)
     {
         if (string.Equals(value, Local, StringComparison.OrdinalIgnoreCase))
             return new EngineSettings(false, "");

@@ -64,7 +64,8 @@ public partial class LayoutState : Window
     {
         bool remote = RemoteEngine.IsChecked == true;
         string url = (EngineUrl.Text ?? "").Trim();
-        if (remote && !(Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)))
+        EngineSettings? engine = remote ? EngineSettings.Parse(url) : new EngineSettings(false, "");
+        if (engine == null || engine.IsRemote != remote)
         {
             Message.Text = Localizer.Translate("options.engine.invalid", url);
             Message.IsVisible = true;
@@ -73,7 +74,7 @@ public partial class LayoutState : Window
         Message.IsVisible = false;
         var render = new RenderOptions { IndentSize = indentSize, ReconstructWith = With.IsChecked == true, CodePage = codePage };
         string language = Language.SelectedIndex >= 0 ? Language2.Available[Language.SelectedIndex].Language : Language2.Current.Language;
-        Applied?.Invoke(new EditorOptions(render, new EngineSettings(remote, remote ? url : ""), slots.ToDictionary(s => s.Role, s => s.Hex), language));
+        Applied?.Invoke(new EditorOptions(render, engine, slots.ToDictionary(s => s.Role, s => s.Hex), language));
     }
 
     private void OnIndentChanged(object? sender, SelectionChangedEventArgs e)
