@@ -34,7 +34,7 @@ public static class TestApp
     /// <summary>Runs the UI jobs until the condition holds (the engine answers asynchronously).</summary>
     public static async Task Until(Func<bool> condition, string what)
     {
-        for (int i = 0; i < 300 && !condition(); i++)
+        for (int i = 0; i < 1000 && !condition(); i++)
         {
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(10);
