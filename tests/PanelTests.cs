@@ -71,6 +71,12 @@ public class PanelTests
         // The button sits at its twips (120, 360) inside the frame: 15 twips a unit.
         Rect frame = canvas.GetControlBounds(2)!.Value, button = canvas.GetControlBounds(3)!.Value;
         Assert.Equal(new Vector(8, 24), button.TopLeft - frame.TopLeft);
+        // Controls without their own Font or ForeColor get the form's font (here the VB6 default) and their class's fore colour.
+        var looks = canvas.Layout!.Controls.ToDictionary(control => control.Name, control => control.Look!);
+        Assert.Equal(("MS Sans Serif", 8.25m, false), (looks["fraOptions"].Font!.Name, looks["fraOptions"].Font!.SizePoints, looks["fraOptions"].Font!.Bold));
+        Assert.Equal((true, 18), (looks["fraOptions"].ForeColor!.IsSystemColor, looks["fraOptions"].ForeColor!.SystemIndex));
+        Assert.Equal((8, 255), (looks["lstColors"].ForeColor!.SystemIndex, looks["txtNotes"].ForeColor!.Red));
+        Assert.True(looks["cmdGo"].Font!.Bold);
 
         string target = Path.Combine(Path.GetDirectoryName(sample)!, "form.png");
         window.SaveTargetChooser = _ => Task.FromResult<string?>(target);

@@ -13,6 +13,16 @@ internal static class Designer
         "VB.Timer", "MSComDlg.CommonDialog", "MSWinsockLib.Winsock", "MSCommLib.MSComm", "InetCtlsObjects.Inet", "MSComctlLib.ImageList",
     };
 
+    // VB6 class defaults of the values the designer canvas reads, for a control whose own lines leave them out
+    // (system colours: &H80000012 button text, &H80000008 window text).
+    private static readonly Dictionary<string, (string? ForeColor, int? BorderStyle)> ClassDefaults = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["VB.Label"] = ("&H80000012&", 0), ["VB.Frame"] = ("&H80000012&", 1), ["VB.CheckBox"] = ("&H80000012&", null), ["VB.OptionButton"] = ("&H80000012&", null),
+        ["VB.TextBox"] = ("&H80000008&", 1), ["VB.ComboBox"] = ("&H80000008&", null), ["VB.ListBox"] = ("&H80000008&", null),
+        ["VB.DriveListBox"] = ("&H80000008&", null), ["VB.DirListBox"] = ("&H80000008&", null), ["VB.FileListBox"] = ("&H80000008&", null),
+        ["VB.PictureBox"] = (null, 1), ["VB.Image"] = (null, 0),
+    };
+
     public static DesignerControlDto Control(VbDocument doc, VbControl c)
     {
         int? Int(string name) => int.TryParse(c.Get(name), NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) ? value : null;
@@ -44,16 +54,20 @@ internal static class Designer
             : doc.Resources.FirstOrDefault(r => r.Key == key + name) is { } blob ? string.Join("\r\n", blob.TextLines) : VbDocument.Unquote(value);
         int? Int(string name) => int.TryParse(c.Get(name), NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) ? value : null;
         bool? Bool(string name) => c.Get(name) switch { "-1" or "True" => true, "0" or "False" => false, _ => null };
-        DesignerColorDto? Color(string name)
+        ClassDefaults.TryGetValue(c.ClassName, out var defaults);
+        DesignerColorDto? Color(string name, string? classDefault = null)
         {
-            string? value = c.Get(name);
+            string? value = c.Get(name) ?? classDefault;
             if (value == null || !uint.TryParse(value.StartsWith("&H", StringComparison.OrdinalIgnoreCase) ? value[2..].TrimEnd('&') : value,
                     value.StartsWith("&H", StringComparison.OrdinalIgnoreCase) ? NumberStyles.HexNumber : NumberStyles.Integer, CultureInfo.InvariantCulture, out uint v)) return null;
             return (v & 0x80000000) != 0 ? new DesignerColorDto { IsSystemColor = true, SystemIndex = (int)(v & 0xFF) }
                 : new DesignerColorDto { Red = (int)(v & 0xFF), Green = (int)(v >> 8 & 0xFF), Blue = (int)(v >> 16 & 0xFF) };
         }
-        DesignerFontDto? font = null;
-        if (c.Groups.TryGetValue("Font", out var group))
+        // A control without its own Font block shows its container's, up to the form, else the VB6 default.
+        var owner = c;
+        while (owner.Parent != null && !owner.Groups.ContainsKey("Font")) owner = owner.Parent;
+        var font = new DesignerFontDto { Name = "MS Sans Serif", SizePoints = 8.25m };
+        if (owner.Groups.TryGetValue("Font", out var group))
         {
             string Get(string name) => group.LastOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase))?.Value ?? "";
             font = new DesignerFontDto
@@ -69,8 +83,8 @@ internal static class Designer
         }).ToArray();
         return new DesignerLookDto
         {
-            Caption = Text("Caption"), Text = Text("Text"), Font = font, BackColor = Color("BackColor"), ForeColor = Color("ForeColor"), BorderColor = Color("BorderColor"),
-            BorderStyle = Int("BorderStyle"), BorderWidth = Int("BorderWidth"), BackStyle = Int("BackStyle"), Appearance = Int("Appearance"), Alignment = Int("Alignment"), Value = Int("Value"),
+            Caption = Text("Caption"), Text = Text("Text"), Font = font, BackColor = Color("BackColor"), ForeColor = Color("ForeColor", defaults.ForeColor), BorderColor = Color("BorderColor"),
+            BorderStyle = Int("BorderStyle") ?? defaults.BorderStyle, BorderWidth = Int("BorderWidth"), BackStyle = Int("BackStyle"), Appearance = Int("Appearance"), Alignment = Int("Alignment"), Value = Int("Value"),
             Enabled = Bool("Enabled"), Visible = Bool("Visible"), ControlBox = Bool("ControlBox"), MinButton = Bool("MinButton"), MaxButton = Bool("MaxButton"),
             MultiLine = Bool("MultiLine"), AutoSize = Bool("AutoSize"), Stretch = Bool("Stretch"), Images = images.Length > 0 ? images : null,
         };
