@@ -72,6 +72,13 @@ public class MainWindowTests
         Assert.Contains("Jeton de licence absent", window.CodeTextBlock.Text);
         Assert.Contains("licence", window.CodeEditor.Text);
         Assert.EndsWith("free", window.Title);
+
+        // A node that does not offer the selected view switches to the first view it offers.
+        var form = (TreeNode)window.NodeTree.SelectedItem!;
+        await form.LoadChildrenAsync();
+        window.NodeTree.SelectedItem = form.Children.Single(child => child.Name == "Form_Load");
+        await TestApp.Until(() => window.SearchBox.Text!.Contains("Form_Load: Structure is not served, showing Source."), "the view switch");
+        await TestApp.Until(() => window.CodeEditor.Text.Contains("Sub Form_Load"), "the procedure's source");
         window.Close();
     }
 }

@@ -347,7 +347,7 @@ namespace App.Shell
 
         private void RaiseSymbolListClick()
         {
-            OnVbFindClicked(this, new RoutedEventArgs());
+            OnSymbolsClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseGotoAddressClick()

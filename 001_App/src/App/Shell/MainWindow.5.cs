@@ -161,8 +161,8 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         this.workspace = mNode;
         UpdateViewAvailability(mNode);
         UpdateMenuEnabled();
-        // Only views with a label count as available for this node.
-        List<ViewItem> list = this.contractViews.Where((ViewItem x) => x.Label != null).ToList();
+        // Only the views this node offers count as available.
+        List<ViewItem> list = this.contractViews.Where((ViewItem x) => x.IsAvailable).ToList();
         if (list.Count > 0)
         {
             // A view the user asked for earlier is restored as soon as the new node supports it
