@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
-using App.Icons;
 using Bookmarks;
 using JallaNex.Decompiler.Service.Contract;
 using JallaNex.Decompiler.Service.Contract.Dto;
@@ -55,11 +54,8 @@ public partial class CallsView : UserControl
         if (response.Error != "")
         {
             Canvas.Graph = null;
-            // Same texts as the hex view's licence refusals; any other error shows the service's
-            // message.
-            Note.Text = response.Error == "licence_on_other_device"
-                ? Localizer.Translate("licence.autreposte.body")
-                : response.Error == "licence_required" ? Localizer.Translate("calls.licence") : response.Message;
+            // Same texts as the hex view's licence refusals.
+            Note.Text = HexEditor.RefusalNote(response.Error, response.Message, "calls.licence");
             return response;
         }
 

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
-using App.Icons;
 using Bookmarks;
 using JallaNex.Decompiler.Service.Contract;
 using JallaNex.Decompiler.Service.Contract.Dto;
@@ -47,11 +46,8 @@ public partial class GraphView : UserControl
         if (response.Error != "" || response.Graph is null)
         {
             Canvas.Graph = null;
-            // Same texts as the hex view's licence refusals; any other error shows the service's
-            // message.
-            Note.Text = response.Error == "licence_on_other_device"
-                ? Localizer.Translate("licence.autreposte.body")
-                : response.Error == "licence_required" ? Localizer.Translate("cfg.licence") : response.Message;
+            // Same texts as the hex view's licence refusals.
+            Note.Text = HexEditor.RefusalNote(response.Error, response.Message, "cfg.licence");
             return response;
         }
 

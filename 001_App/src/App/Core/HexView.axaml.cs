@@ -121,17 +121,22 @@ public partial class HexEditor : UserControl
             TotalRegions = 0;
             CoveredBytes = 0;
             Sections = Array.Empty<FormatSectionDto>();
-            // Two licence error codes get their own localized text. Any other error shows the
-            // service's message.
-            Note.Text = map.Error == "licence_on_other_device"
-                ? Localizer.Translate("licence.autreposte.body")
-                : map.Error == "licence_required" ? Localizer.Translate("hex.format.licence") : map.Message;
+            Note.Text = RefusalNote(map.Error, map.Message, "hex.format.licence");
         }
         Size.Text = Localizer.Translate("hex.size", new object[] { _totalSize, _totalSize.ToString("X", CultureInfo.InvariantCulture) });
         Bar.Value = 0;
         ShowNoSelection();
         await RefreshWindowAsync();
     }
+
+    /// <summary>
+    /// A panel's note for a refused read: two licence error codes get their own localized text
+    /// (the second with the panel's key); any other error shows the service's message.
+    /// </summary>
+    internal static string RefusalNote(string error, string message, string licenceKey) =>
+        error == "licence_on_other_device"
+            ? Localizer.Translate("licence.autreposte.body")
+            : error == "licence_required" ? Localizer.Translate(licenceKey) : message;
 
     public void ResetDocument()
     {
