@@ -65,12 +65,15 @@ public class CliTests
         string sample = TestApp.Sample();
         var (code, text) = Run("xref", sample, "--at", "Form1.Bump:3:9");
         Assert.Equal(0, code);
-        string[] refused = text.Split('\n').Where(l => l.StartsWith("  ! ")).ToArray();
+        string[] refused = text.Split('\n').Where(l => l.StartsWith("  ! Form1.")).ToArray();
         Assert.Equal(5, refused.Length);
         Assert.All(refused, l => Assert.Contains(" : licence_required — Jeton de licence absent", l));
         Assert.Contains("→ 0 méthode(s) sur 5 ont AU MOINS un appelant direct.", text);
         // --at reads the previewed source to find the token under the position.
         Assert.Contains("segment      : « i »  rôle=symbol  SymbolId=s|", text);
+        // The refused query under the token shows its reason, not empty fields.
+        Assert.Contains("|DB6\n  ! licence_required — Jeton de licence absent", text);
+        Assert.DoesNotContain("Couverture   :", text);
     }
 
     [Fact]

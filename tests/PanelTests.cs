@@ -77,6 +77,17 @@ public class PanelTests
         Assert.Equal((true, 18), (looks["fraOptions"].ForeColor!.IsSystemColor, looks["fraOptions"].ForeColor!.SystemIndex));
         Assert.Equal((8, 255), (looks["lstColors"].ForeColor!.SystemIndex, looks["txtNotes"].ForeColor!.Red));
         Assert.True(looks["cmdGo"].Font!.Bold);
+        // A look without a font is still captioned, in the fallback families at 11 pixels.
+        using (var label = new Avalonia.Media.Imaging.RenderTargetBitmap(new PixelSize(60, 20)))
+        {
+            using (var context = label.CreateDrawingContext())
+                App.Icons.ClassicChrome.DrawLabel(context, new Rect(0, 0, 60, 20), "Label1", new DesignerLookDto(), Avalonia.Media.Brushes.Black, Avalonia.Media.TextAlignment.Left, true);
+            var pixels = new byte[60 * 20 * 4];
+            var buffer = System.Runtime.InteropServices.GCHandle.Alloc(pixels, System.Runtime.InteropServices.GCHandleType.Pinned);
+            label.CopyPixels(new PixelRect(0, 0, 60, 20), buffer.AddrOfPinnedObject(), pixels.Length, 60 * 4);
+            buffer.Free();
+            Assert.Contains(pixels, value => value != 0);
+        }
 
         string target = Path.Combine(Path.GetDirectoryName(sample)!, "form.png");
         window.SaveTargetChooser = _ => Task.FromResult<string?>(target);

@@ -45,6 +45,9 @@ public class ToolWindowTests
         await TestApp.Until(() => window.CodeEditor.SelectedText == "mCount", "the hit selected in the code");
         Assert.Equal("o|Form1", ((TreeNode)window.NodeTree.SelectedItem!).Id);
         Assert.Equal("Private mCount As Long", window.CodeEditor.Document.GetText(window.CodeEditor.Document.GetLineByOffset(window.CodeEditor.CaretOffset)));
+        // A hit in the root document, which is not among its own children, is reached as well.
+        await ((ISearchable)window).HandleRequest(new SearchHit(new JallaNex.Decompiler.Service.Contract.Dto.SearchHitDto { NodeId = Root(window).Id }));
+        Assert.Same(Root(window), window.NodeTree.SelectedItem);
 
         // Without an area the run button is off and the window asks for one.
         search.InCode.IsChecked = false;

@@ -224,6 +224,14 @@ public class WindowJobsTests
         await TestApp.Until(() => notices.Count == 2 && window.ContentBorder.IsVisible, "the remote refusal");
         Assert.Contains(server.Url, window.CodeTextBlock.Text);
         window.Close();
+
+        // A settings file that could not be read is not overwritten by the next save.
+        string kept = Settings(sample);
+        var store = new SettingsStore(Path.Combine(Path.GetDirectoryName(sample)!, "settings.txt"));
+        using (new FileStream(store.StorePath, FileMode.Open, FileAccess.Read, FileShare.None))
+            store.SetValue(SettingsStore.GeneralSection, "indent", "8");
+        Assert.StartsWith("IOException — ", store.Save());
+        Assert.Equal(kept, Settings(sample));
     }
 
     [AvaloniaFact]

@@ -152,6 +152,11 @@ public partial class ApiBrowserWindow : Window
 			Groups.ItemsSource = null;
 			Entries.ItemsSource = null;
 			BrowseApiResponse detail = await _service!.BrowseApiAsync(new BrowseApiRequest { CatalogId = dto.Id });
+			// A catalog picked while the service answered wins; this late answer is dropped.
+			if (CatalogPicker.SelectedItem != item)
+			{
+				return;
+			}
 			if (detail.Error != "")
 			{
 				Summary.Text = Localizer.Translate("api.failed.catalog", detail.Error, detail.Message);

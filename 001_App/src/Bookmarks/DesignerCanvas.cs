@@ -212,7 +212,9 @@ public sealed class DesignerCanvas : Control
         placedById.Clear();
         bandById.Clear();
         // Bitmaps are cached per image object, so the cache is emptied with the layout that owns
-        // those images.
+        // those images; their pixel buffers are released with it.
+        foreach (Bitmap? cachedBitmap in bitmapCache.Values)
+            cachedBitmap?.Dispose();
         bitmapCache.Clear();
         extent = default;
         surfaceClient = default;

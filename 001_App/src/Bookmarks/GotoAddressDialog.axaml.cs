@@ -70,11 +70,14 @@ namespace Bookmarks
 
         private async Task<ResolveAddressResponse> ReadAddressAsync()
         {
+            string text = Address.Text ?? "";
             ResolveAddressResponse resolved = await _decompiler.ResolveAddressAsync(new ResolveAddressRequest
             {
                 DocumentId = _documentId,
-                Text = Address.Text ?? ""
+                Text = text
             });
+            // An answer for text edited meanwhile is dropped, so it arms no target.
+            if ((Address.Text ?? "") != text) return resolved;
 
             ResultBox.IsVisible = true;
             // Any earlier target is dropped first, so Go never acts on a stale result.

@@ -52,6 +52,9 @@ public sealed class NodeExpander
         async Task Expand(int level)
         {
             var frontier = new List<string> { rootId };
+            // Each direction keeps its own visited set, so in Both mode a node already reached as
+            // a caller is still walked for its callees.
+            var walked = new HashSet<string>(StringComparer.Ordinal) { rootId };
             for (int depth = 1; depth <= maxDepth && frontier.Count > 0; depth++)
             {
                 var next = new List<string>();
@@ -93,8 +96,8 @@ public sealed class NodeExpander
                             // Depth is signed: with level -1 at depth 2 a caller gets -2, so
                             // sorting puts callers before the root and callees after.
                             nodes[r.NodeId] = new CallGraphNode(r.NodeId, r.Label, r.ObjectName, level * depth, "", false, false, null);
-                            next.Add(r.NodeId);
                         }
+                        if (walked.Add(r.NodeId)) next.Add(r.NodeId);
                     }
                 }
                 frontier = next;

@@ -137,6 +137,7 @@ internal static class ReportRunner
                 if (nodeId is null)
                 {
                     Line($"procédure « {of} » introuvable.");
+                    await decompiler.CloseDocumentAsync(new CloseDocumentRequest { DocumentId = opened.DocumentId });
                     return WriteReport(report.ToString(), target, 1);
                 }
             }
@@ -167,6 +168,7 @@ internal static class ReportRunner
             if (nodeId is null)
             {
                 Line("aucune procédure localisée.");
+                await decompiler.CloseDocumentAsync(new CloseDocumentRequest { DocumentId = opened.DocumentId });
                 return WriteReport(report.ToString(), target, 1);
             }
 
@@ -174,6 +176,7 @@ internal static class ReportRunner
             if (response.Error != "" || response.Graph is null)
             {
                 Line($"ÉCHEC {response.Error} : {response.Message}");
+                await decompiler.CloseDocumentAsync(new CloseDocumentRequest { DocumentId = opened.DocumentId });
                 return WriteReport(report.ToString(), target, 1);
             }
 

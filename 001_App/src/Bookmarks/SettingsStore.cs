@@ -26,6 +26,11 @@ public sealed class SettingsStore
     /// </summary>
     private readonly List<string> _ordre_ = new();
     private bool _charge_;
+    /// <summary>
+    /// Why the existing file could not be read, or "". Save then refuses, so the file is not
+    /// overwritten with an empty store.
+    /// </summary>
+    private string _echecLecture_ = "";
 
     public SettingsStore(string cheminStore)
     {
@@ -46,6 +51,7 @@ public sealed class SettingsStore
         // The store is marked loaded before reading. Accessors then never reload, even when the
         // read fails.
         _charge_ = true;
+        _echecLecture_ = "";
         _contenuI_uN_.Clear();
         _ordre_.Clear();
 
@@ -61,7 +67,7 @@ public sealed class SettingsStore
 
         string[] lignes;
         try { lignes = File.ReadAllLines(StorePath, Encoding.UTF8); }
-        catch (Exception) { return; }
+        catch (Exception ex) { _echecLecture_ = ex.GetType().Name + " — " + ex.Message; return; }
 
         var sectionCourante = "";
         foreach (var ligneBrute in lignes)
@@ -141,6 +147,7 @@ public sealed class SettingsStore
 
     public string Save()
     {
+        if (_echecLecture_.Length > 0) { return _echecLecture_; }
         // This first line comes before any section header, so Load skips it.
         var sortie = new List<string> { "# JallaNex" };
         foreach (var nom in _ordre_)

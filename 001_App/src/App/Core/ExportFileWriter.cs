@@ -96,7 +96,9 @@ internal static class ExportFileWriter
   private static string DescribeUnencodable(string text, EncoderFallbackException error, Language2 language)
   {
     int index = error.Index;
-    char character = error.CharUnknown;
+    // A character outside the basic plane comes as a surrogate pair, with CharUnknown left at zero.
+    string character = error.IsUnknownSurrogate() ? $"{error.CharUnknownHigh}{error.CharUnknownLow}" : error.CharUnknown.ToString();
+    int code = error.IsUnknownSurrogate() ? char.ConvertToUtf32(error.CharUnknownHigh, error.CharUnknownLow) : error.CharUnknown;
 
     int line = 1;
     int lineStart = 0;
@@ -107,7 +109,7 @@ internal static class ExportFileWriter
     if (lineEnd < 0) lineEnd = System.Math.Min(text.Length, lineStart + 120);
     string excerpt = text.Substring(lineStart, System.Math.Max(0, System.Math.Min(lineEnd - lineStart, 160)));
 
-    return language.Translate("export.write.unencodable", character.ToString(), ((int)character).ToString("X4"), line.ToString(System.Globalization.CultureInfo.InvariantCulture), excerpt);
+    return language.Translate("export.write.unencodable", character, code.ToString("X4"), line.ToString(System.Globalization.CultureInfo.InvariantCulture), excerpt);
   }
 }
 

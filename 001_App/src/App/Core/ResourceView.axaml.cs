@@ -84,7 +84,8 @@ namespace App.Core
 
             if (decompiler is null || documentId.Length == 0)
             {
-                ShowIdle();
+                // Reset also drops the rows and content of an earlier document.
+                Reset();
                 return;
             }
 
@@ -138,6 +139,8 @@ namespace App.Core
         public void Reset()
         {
             loadCancellation?.Cancel();
+            // Cleared, so a load still awaiting the service sees that it is stale.
+            loadCancellation = null;
             documentId = "";
             nodeId = "";
             Rows = Array.Empty<ResourceEntry>();

@@ -98,13 +98,22 @@ public partial class SearchWindow : Window
         List.ItemsSource = null;
         // The list is cleared before the await so hits from an earlier query never stay visible
         // while a new search is running.
-        var response = await _decompiler.SearchAsync(new SearchRequest
+        SearchResponse response;
+        try
         {
-            DocumentId = _documentId,
-            Query = Query.Text ?? "",
-            MatchCase = MatchCase.IsChecked == true,
-            Areas = areas.ToArray()
-        });
+            response = await _decompiler.SearchAsync(new SearchRequest
+            {
+                DocumentId = _documentId,
+                Query = Query.Text ?? "",
+                MatchCase = MatchCase.IsChecked == true,
+                Areas = areas.ToArray()
+            });
+        }
+        catch (Exception exception)
+        {
+            // A call that throws is reported as a failed search, like an error answer.
+            response = new SearchResponse { Error = exception.GetType().Name, Message = exception.Message };
+        }
         _diagnostics = response.Diagnostics ?? [];
         // Any non-empty error counts as failure; the list gets an empty collection rather than
         // null, and stale coverage is dropped so nothing from a previous run is shown.

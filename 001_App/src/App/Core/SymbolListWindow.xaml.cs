@@ -129,12 +129,23 @@ public partial class SymbolListWindow : Window
         // previous scope or kind.
         Coverage.Text = Localizer.Translate("symlist.loading");
         List.ItemsSource = null;
-        var list = await _daemon.ListSymbolsAsync(new JallaNex.Decompiler.Service.Contract.Dto.ListSymbolsRequest
+        Dtos.ListSymbolsResponse list;
+        try
         {
-            DocumentId = _documentId,
-            NodeId = scope?.NodeId ?? "root",
-            Kinds = string.IsNullOrEmpty(kind?.Kind) ? Array.Empty<string>() : new[] { kind!.Kind },
-        });
+            list = await _daemon.ListSymbolsAsync(new JallaNex.Decompiler.Service.Contract.Dto.ListSymbolsRequest
+            {
+                DocumentId = _documentId,
+                NodeId = scope?.NodeId ?? "root",
+                Kinds = string.IsNullOrEmpty(kind?.Kind) ? Array.Empty<string>() : new[] { kind!.Kind },
+            });
+        }
+        catch (Exception exception)
+        {
+            // A call that throws is reported as a failed load, like an error answer.
+            list = new Dtos.ListSymbolsResponse { Error = exception.GetType().Name, Message = exception.Message };
+        }
+        // A reply for a scope or kind no longer selected is dropped; the newer load shows its own.
+        if (ScopePicker.SelectedItem != scope || KindPicker.SelectedItem != kind) return;
         // Any Error other than the empty string, including null, counts as a failure.
         if (list.Error is not "")
         {

@@ -280,10 +280,10 @@ namespace App.Icons
             if (string.IsNullOrEmpty(text) || brush is null || bounds.Width < 4 || bounds.Height < 4)
                 return;
             Typeface typeface = ToTypeface(look?.Font);
-            // A null font gives the default typeface, whose family is null; the label is then
-            // skipped.
+            // A null font gives the default typeface, whose family is null; the label then uses
+            // the fallback families of ToTypeface.
             if (typeface.FontFamily == null!)
-                return;
+                typeface = new Typeface(new FontFamily("Segoe UI,sans-serif"));
 
             // Sizes are in points and converted to pixels; with no font, 11 pixels is used.
             double size = look?.Font is null ? 11 : PointsToPixels(look.Font.SizePoints);

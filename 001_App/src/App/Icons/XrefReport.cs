@@ -264,6 +264,12 @@ internal static class XrefReport
 
     private static void Dump(Action<string> line, GetReferencesResponse refs)
     {
+        // A refused or failed query has no fields to show, only its reason.
+        if (refs.Error != "")
+        {
+            line($"  ! {refs.Error} — {refs.Message}");
+            return;
+        }
         line("SymbolId     : " + refs.SymbolId);
         line("Kind         : " + refs.Kind);
         line("OwnerNodeId  : " + refs.OwnerNodeId);

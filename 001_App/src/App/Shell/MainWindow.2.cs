@@ -92,7 +92,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         BindKey(Key.F8, KeyModifiers.Shift, RaiseControlFlowClick);
         BindKey(Key.F2, KeyModifiers.Control | KeyModifiers.Shift, RaiseCallGraphClick);
         BindKey(Key.A, KeyModifiers.Control | KeyModifiers.Shift, RaiseToggleBookmarkClick);
-        // Alt+Left is bound to "next" and Alt+Right to "previous" bookmark.
+        // Alt+Left goes back in the history and Alt+Right forward (RaiseNextBookmarkClick raises Back).
         BindKey(Key.Left, KeyModifiers.Alt, RaiseNextBookmarkClick);
         BindKey(Key.Right, KeyModifiers.Alt, RaisePreviousBookmarkClick);
         KeyDown += OnPreviewKeyDown;

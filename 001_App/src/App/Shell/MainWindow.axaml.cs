@@ -31,6 +31,13 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             // When the hit's node is already the open workspace, the tree search is skipped;
             // otherwise the tree is expanded until the node is found.
             var notFound = workspace?.Id != hit.NodeId;
+            // The root document is not among its own children, so it is selected directly.
+            if (notFound && hit.NodeId == currentDocument.Id)
+            {
+                NodeTree.SelectedItem = currentDocument;
+                notFound = false;
+            }
+
             if (notFound)
             {
                 notFound = !await ResolveNodeAsync(currentDocument, hit.NodeId);
@@ -181,6 +188,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         if (nodeId == currentDocument.Id)
         {
             NodeTree.SelectedItem = currentDocument;
+            Activate();
             return;
         }
 
