@@ -31,13 +31,6 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             // When the hit's node is already the open workspace, the tree search is skipped;
             // otherwise the tree is expanded until the node is found.
             var notFound = workspace?.Id != hit.NodeId;
-            // The root document is not among its own children, so it is selected directly.
-            if (notFound && hit.NodeId == currentDocument.Id)
-            {
-                NodeTree.SelectedItem = currentDocument;
-                notFound = false;
-            }
-
             if (notFound)
             {
                 notFound = !await ResolveNodeAsync(currentDocument, hit.NodeId);
@@ -142,6 +135,14 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     /// </summary>
     private async Task<bool> ResolveNodeAsync(TreeNode parent, string nodeId)
     {
+        // The root document is not among its own children, so it is matched here; below it each
+        // child is matched before it is descended into.
+        if (parent.Id == nodeId)
+        {
+            NodeTree.SelectedItem = parent;
+            return true;
+        }
+
         await parent.LoadChildrenAsync();
         // The children are copied first because the recursive loads below can change child
         // collections while this loop runs.
