@@ -15,7 +15,7 @@ public class PanelTests
     {
         var window = new MainWindow { InitialPath = path, InitialNodeId = nodeId, InitialView = view, NoticeHandler = (_, _) => { } };
         window.Show();
-        await TestApp.Until(() => window.NodeTree.SelectedItem is TreeNode node && node.Id == nodeId, "the start node");
+        await TestApp.Until(() => window.Tree.SelectedItem is TreeNode node && node.Id == nodeId, "the start node");
         return window;
     }
 
@@ -32,10 +32,10 @@ public class PanelTests
         byte[] original = File.ReadAllBytes(sample);
         long formAt = Encoding.Latin1.GetString(original).IndexOf("Begin VB.Form", StringComparison.Ordinal);
         var window = await OpenAsync(sample, "o|Form1");
-        var hex = window.SearchPanel;
+        var hex = window.Hex;
 
         // Show bytes: the hex panel comes up on the form's first byte; the file map is refused.
-        TestApp.Click(window.OptionsMenuItem);
+        TestApp.Click(window.ShowBytesMenu);
         await TestApp.Until(() => hex.IsVisible && hex.SelectedOffset == formAt, "the form's bytes");
         Assert.Equal("42", hex.Canvas.CellAt(formAt)!.HexText);
         Assert.Equal("The file map needs a licence.", hex.Note.Text);
@@ -45,15 +45,15 @@ public class PanelTests
         window.SaveTargetChooser = _ => Task.FromResult<string?>(target);
         hex.EditBox.Text = "62";
         TestApp.Click(hex.ApplyButton);
-        await TestApp.Until(() => window.SaveMenuItem.IsEnabled, "the patch menu");
-        TestApp.Click(window.SaveMenuItem);
+        await TestApp.Until(() => window.PatchMenu.IsEnabled, "the patch menu");
+        TestApp.Click(window.PatchMenu);
         await TestApp.Until(() => File.Exists(target) && hex.PendingCount == 0, "the patched copy");
         byte[] patched = File.ReadAllBytes(target);
         Assert.Equal((byte)'b', patched[formAt]);
         patched[formAt] = (byte)'B';
         Assert.Equal(original, patched);
         Assert.Equal(original, File.ReadAllBytes(sample));
-        Assert.False(window.SaveMenuItem.IsEnabled);
+        Assert.False(window.PatchMenu.IsEnabled);
         Assert.DoesNotContain("→", hex.Selection.Text);
         window.Close();
     }
@@ -63,8 +63,8 @@ public class PanelTests
     {
         string sample = TestApp.Sample();
         var window = await OpenAsync(sample, "o|Form1", "client:designer-surface");
-        var canvas = window.ObjectBrowserPanel.Canvas;
-        await TestApp.Until(() => window.ObjectBrowserPanel.IsVisible && canvas.PlacedCount > 0, "the form");
+        var canvas = window.Designer.Canvas;
+        await TestApp.Until(() => window.Designer.IsVisible && canvas.PlacedCount > 0, "the form");
         // Surface, frame, button, text box, list box and line are drawn; the timer and the two menus go to the band.
         Assert.Equal(6, canvas.PlacedCount);
         Assert.True(canvas.HasBand(1) && canvas.HasBand(7) && canvas.HasBand(8));
@@ -91,7 +91,7 @@ public class PanelTests
 
         string target = Path.Combine(Path.GetDirectoryName(sample)!, "form.png");
         window.SaveTargetChooser = _ => Task.FromResult<string?>(target);
-        TestApp.Click(window.SaveAsMenuItem);
+        TestApp.Click(window.FormImageMenu);
         await TestApp.Until(() => File.Exists(target) && new FileInfo(target).Length > 8, "the form image");
         Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, File.ReadAllBytes(target)[..8]);
         window.Close();
@@ -103,7 +103,7 @@ public class PanelTests
         string sample = TestApp.Sample();
         string folder = Path.Combine(Path.GetDirectoryName(sample)!, "out");
         var window = await OpenAsync(sample, "R", "client:resources");
-        var panel = window.ApiBrowserPanel;
+        var panel = window.ResourcesPanel;
         await TestApp.Until(() => panel.IsVisible && panel.Rows.Count == 3, "the resource list");
         Assert.Equal(new[] { "Form1.Picture", "txtNotes.Text", "lstColors.List" }, panel.Rows.Select(row => row.Label));
 
@@ -114,7 +114,7 @@ public class PanelTests
         // One resource selected in the tree: shown in the panel, saved where the chooser says.
         string target = Path.Combine(folder, "notes.txt");
         window.SaveTargetChooser = _ => Task.FromResult<string?>(target);
-        window.NodeTree.SelectedItem = await ChildAsync((TreeNode)window.NodeTree.SelectedItem!, "txtNotes.Text");
+        window.Tree.SelectedItem = await ChildAsync((TreeNode)window.Tree.SelectedItem!, "txtNotes.Text");
         await TestApp.Until(() => panel.BodyText.Contains("Ligne deux") && panel.SaveButton.IsVisible, "the resource");
         TestApp.Click(panel.SaveButton);
         await TestApp.Until(() => File.Exists(target), "the saved resource");
@@ -126,22 +126,22 @@ public class PanelTests
     public async Task GraphsShowTheLicenceRefusal()
     {
         var window = await OpenAsync(TestApp.Sample(), "o|Form1");
-        var form = (TreeNode)window.NodeTree.SelectedItem!;
-        window.NodeTree.SelectedItem = await ChildAsync(form, "Form_Load");
-        await TestApp.Until(() => window.HelpMenu.IsEnabled, "the control-flow menu");
-        Assert.False(window.ContentBorder.IsVisible);
+        var form = (TreeNode)window.Tree.SelectedItem!;
+        window.Tree.SelectedItem = await ChildAsync(form, "Form_Load");
+        await TestApp.Until(() => window.ControlFlowMenu.IsEnabled, "the control-flow menu");
+        Assert.False(window.LicenceBanner.IsVisible);
 
-        TestApp.Click(window.HelpMenu);
-        await TestApp.Until(() => window.LeftSidebar.IsVisible && window.LeftSidebar.Note.Text is { Length: > 0 }, "the control-flow panel");
-        Assert.Equal("The control-flow graph needs a licence.", window.LeftSidebar.Note.Text);
-        Assert.Equal(0, window.LeftSidebar.Canvas.PlacedBlocks);
-        Assert.True(window.ContentBorder.IsVisible);
+        TestApp.Click(window.ControlFlowMenu);
+        await TestApp.Until(() => window.Graph.IsVisible && window.Graph.Note.Text is { Length: > 0 }, "the control-flow panel");
+        Assert.Equal("The control-flow graph needs a licence.", window.Graph.Note.Text);
+        Assert.Equal(0, window.Graph.Canvas.PlacedBlocks);
+        Assert.True(window.LicenceBanner.IsVisible);
 
-        TestApp.Click(window.AboutMenuItem);
-        await TestApp.Until(() => window.SymbolListPanel.IsVisible && window.SymbolListPanel.Note.Text is { Length: > 0 }, "the call-graph panel");
-        Assert.Equal("The call graph needs a licence.", window.SymbolListPanel.Note.Text);
-        Assert.False(window.LeftSidebar.IsVisible);
-        Assert.True(window.ContentBorder.IsVisible);
+        TestApp.Click(window.CallGraphMenu);
+        await TestApp.Until(() => window.Calls.IsVisible && window.Calls.Note.Text is { Length: > 0 }, "the call-graph panel");
+        Assert.Equal("The call graph needs a licence.", window.Calls.Note.Text);
+        Assert.False(window.Graph.IsVisible);
+        Assert.True(window.LicenceBanner.IsVisible);
         window.Close();
     }
 

@@ -14,7 +14,7 @@ public class ToolWindowTests
         var window = new MainWindow { InitialPath = sample };
         options?.Invoke(window);
         window.Show();
-        await TestApp.Until(() => window.NodeTree.ItemsSource is IEnumerable<TreeNode> roots && roots.First().Children.Count > 0, "the tree");
+        await TestApp.Until(() => window.Tree.ItemsSource is IEnumerable<TreeNode> roots && roots.First().Children.Count > 0, "the tree");
         return window;
     }
 
@@ -24,7 +24,7 @@ public class ToolWindowTests
         return window.OwnedWindows.OfType<T>().Single();
     }
 
-    private static TreeNode Root(MainWindow window) => ((IEnumerable<TreeNode>)window.NodeTree.ItemsSource!).Single();
+    private static TreeNode Root(MainWindow window) => ((IEnumerable<TreeNode>)window.Tree.ItemsSource!).Single();
 
     [AvaloniaFact]
     public async Task SearchListsTheHitsAndTheMainWindowGoesToTheOneActivated()
@@ -33,7 +33,7 @@ public class ToolWindowTests
         var window = await OpenAsync(TestApp.Sample(), w => { w.ShowSearchOnStart = true; w.SearchQuery = "mCount"; w.SearchAreasOption = "code;bogus"; });
         var search = await OwnedAsync<SearchWindow>(window);
         await TestApp.Until(() => search.List.ItemCount > 0, "the hits");
-        Assert.Contains("Unknown search area: bogus", window.SearchBox.Text);
+        Assert.Contains("Unknown search area: bogus", window.Output.Text);
         Assert.False(search.InDesigner.IsChecked);
         var hits = search.List.Items.Cast<SearchHit>().ToList();
         Assert.Equal(6, hits.Count);
@@ -42,12 +42,12 @@ public class ToolWindowTests
         // The first hit is selected, shown 1-based, and Go hands it to the main window.
         Assert.Equal("Form1  ·  code  ·  7", search.Selected.Text);
         TestApp.Click(search.GoButton);
-        await TestApp.Until(() => window.CodeEditor.SelectedText == "mCount", "the hit selected in the code");
-        Assert.Equal("o|Form1", ((TreeNode)window.NodeTree.SelectedItem!).Id);
-        Assert.Equal("Private mCount As Long", window.CodeEditor.Document.GetText(window.CodeEditor.Document.GetLineByOffset(window.CodeEditor.CaretOffset)));
+        await TestApp.Until(() => window.Editor.SelectedText == "mCount", "the hit selected in the code");
+        Assert.Equal("o|Form1", ((TreeNode)window.Tree.SelectedItem!).Id);
+        Assert.Equal("Private mCount As Long", window.Editor.Document.GetText(window.Editor.Document.GetLineByOffset(window.Editor.CaretOffset)));
         // A hit in the root document, which is not among its own children, is reached as well.
         await ((ISearchable)window).HandleRequest(new SearchHit(new JallaNex.Decompiler.Service.Contract.Dto.SearchHitDto { NodeId = Root(window).Id }));
-        Assert.Same(Root(window), window.NodeTree.SelectedItem);
+        Assert.Same(Root(window), window.Tree.SelectedItem);
 
         // Without an area the run button is off and the window asks for one.
         search.InCode.IsChecked = false;
@@ -80,14 +80,14 @@ public class ToolWindowTests
         var formLoad = form1.Children.Single(node => node.Name == "Form_Load");
         string address = formLoad.Address!.Value.ToString("X8");
 
-        TestApp.Click(window.ToolsMenu);  // Edit ▸ Go to address
+        TestApp.Click(window.GotoAddressMenu);  // Edit ▸ Go to address
         var dialog = await OwnedAsync<SearchDialog>(window);
         var resolved = await dialog.ResolveAsync(address);
         Assert.Equal(formLoad.Id, resolved.NodeId);
         Assert.Equal("0x" + address + ": Form1.Form_Load +0", dialog.ResultTitle.Text);
         TestApp.Click(dialog.GoButton);
-        await TestApp.Until(() => window.NodeTree.SelectedItem is TreeNode { Name: "Form_Load" }, "Form_Load selected");
-        await TestApp.Until(() => window.StatusText2.Text == "0x" + address + " in Form_Load, line 1", "the status");
+        await TestApp.Until(() => window.Tree.SelectedItem is TreeNode { Name: "Form_Load" }, "Form_Load selected");
+        await TestApp.Until(() => window.Status.Text == "0x" + address + " in Form_Load, line 1", "the status");
         Assert.DoesNotContain(dialog, window.OwnedWindows);
         window.Close();
     }
@@ -120,7 +120,7 @@ public class ToolWindowTests
         string sample = TestApp.Sample();
         File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(sample)!, "user32.dll"), new byte[1]);
         var window = await OpenAsync(sample);
-        TestApp.Click(window.ZoomInMenuItem);  // Tools ▸ Library finder
+        TestApp.Click(window.LibraryFinderMenu);  // Tools ▸ Library finder
         var finder = await OwnedAsync<LibraryFinderWindow>(window);
         await TestApp.Until(() => finder.Rows.Count > 0, "the libraries");
         Assert.Equal(new[] { "MSCOMCTL.OCX  ·  missing", "kernel32.dll  ·  missing", "user32.dll  ·  beside the program" }, finder.Rows.Select(row => row.Note));
@@ -137,7 +137,7 @@ public class ToolWindowTests
     {
         string sample = TestApp.Sample();
         var window = await OpenAsync(sample);
-        TestApp.Click(window.ZoomOutMenuItem);  // Tools ▸ Program finder
+        TestApp.Click(window.ProgramFinderMenu);  // Tools ▸ Program finder
         var finder = await OwnedAsync<LogWriter>(window);
         finder.Folder.Text = Path.GetDirectoryName(sample);
         await finder.FindProgramsAsync();

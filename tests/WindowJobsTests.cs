@@ -24,15 +24,15 @@ public class WindowJobsTests
         return window;
     }
 
-    private static TreeNode? Root(MainWindow window) => (window.NodeTree.ItemsSource as IEnumerable<TreeNode>)?.Single();
+    private static TreeNode? Root(MainWindow window) => (window.Tree.ItemsSource as IEnumerable<TreeNode>)?.Single();
 
-    private static string At(MainWindow window) => (window.NodeTree.SelectedItem as TreeNode)?.Id ?? "";
+    private static string At(MainWindow window) => (window.Tree.SelectedItem as TreeNode)?.Id ?? "";
 
     /// <summary>Selects a node in the tree as a click does, and waits for its view.</summary>
     private static async Task SelectAsync(MainWindow window, string id, string text)
     {
-        window.NodeTree.SelectedItem = await FindAsync(Root(window)!, id);
-        await TestApp.Until(() => window.CodeEditor.Text.Contains(text), text);
+        window.Tree.SelectedItem = await FindAsync(Root(window)!, id);
+        await TestApp.Until(() => window.Editor.Text.Contains(text), text);
     }
 
     private static async Task<TreeNode?> FindAsync(TreeNode node, string id)
@@ -52,12 +52,12 @@ public class WindowJobsTests
     public async Task RenameReferencesAndExportAreRefusedWithoutALicence()
     {
         var window = await OpenAsync(TestApp.Sample(), w => { w.InitialNodeId = GoClick; w.InitialView = "disassembly"; });
-        await TestApp.Until(() => window.CodeEditor.Text.Contains("mCount"), "the disassembly");
-        window.CodeEditor.CaretOffset = window.CodeEditor.Text.IndexOf("mCount") + 2;
+        await TestApp.Until(() => window.Editor.Text.Contains("mCount"), "the disassembly");
+        window.Editor.CaretOffset = window.Editor.Text.IndexOf("mCount") + 2;
 
         // Rename (F2): the engine refuses the symbol's details; the notice gives its reason.
-        Assert.True(window.ExitMenuItem.IsEnabled);
-        TestApp.Click(window.ExitMenuItem);
+        Assert.True(window.RenameMenu.IsEnabled);
+        TestApp.Click(window.RenameMenu);
         await TestApp.Until(() => window.OwnedWindows.OfType<NoticeDialog>().Any(), "the rename notice");
         var notice = window.OwnedWindows.OfType<NoticeDialog>().Single();
         Assert.Equal("Symbol not found", notice.Head.Text);
@@ -65,24 +65,24 @@ public class WindowJobsTests
         notice.Close();
 
         // Cross-references (Ctrl+G): the analyzer tab says refused and the licence banner goes up.
-        TestApp.Click(window.EditMenu);
-        await TestApp.Until(() => window.CodeHeader.Text == "References refused", "the refused analysis");
-        Assert.Same(window.CodeTab, window.MainTabs.SelectedItem);
-        Assert.True(window.ContentBorder.IsVisible);
-        Assert.Empty(window.SymbolListBox.Items);
+        TestApp.Click(window.AnalyzeMenu);
+        await TestApp.Until(() => window.AnalyzerTitle.Text == "References refused", "the refused analysis");
+        Assert.Same(window.AnalyzerTab, window.ToolTabs.SelectedItem);
+        Assert.True(window.LicenceBanner.IsVisible);
+        Assert.Empty(window.AnalyzerList.Items);
 
         // Export: a notice and an output line.
         var notices = new List<string>();
         window.NoticeHandler = (title, _) => notices.Add(title);
-        TestApp.Click(window.OpenFileMenuItem);
+        TestApp.Click(window.ExportMenu);
         await TestApp.Until(() => notices.Count == 1, "the export notice");
         Assert.Equal("Export refused", notices[0]);
-        Assert.Contains("Export refused: licence_required", window.SearchBox.Text);
+        Assert.Contains("Export refused: licence_required", window.Output.Text);
 
         // A view served without a licence says nothing about the licence: the banner stays.
-        TestApp.Click(window.LanguageMenu.Items.OfType<MenuItem>().Single(i => (string?)i.Header == "Source"));
-        await TestApp.Until(() => window.CodeEditor.Text.Contains("Private Sub cmdGo_Click"), "the source");
-        Assert.True(window.ContentBorder.IsVisible);
+        TestApp.Click(window.ViewMenu.Items.OfType<MenuItem>().Single(i => (string?)i.Header == "Source"));
+        await TestApp.Until(() => window.Editor.Text.Contains("Private Sub cmdGo_Click"), "the source");
+        Assert.True(window.LicenceBanner.IsVisible);
         window.Close();
     }
 
@@ -91,35 +91,35 @@ public class WindowJobsTests
     {
         string sample = TestApp.Sample();
         var window = await OpenAsync(sample, w => { w.InitialNodeId = FormLoad; w.InitialView = "source"; });
-        await TestApp.Until(() => window.CodeEditor.Text.Contains("Form_Load"), "Form_Load");
-        TestApp.Click(window.ApiBrowserMenuItem);
+        await TestApp.Until(() => window.Editor.Text.Contains("Form_Load"), "Form_Load");
+        TestApp.Click(window.NextBookmarkMenu);
         await TestApp.Until(() => window.StatusTrace.LastOrDefault() == "No bookmarks.", "no bookmarks");
 
-        TestApp.Click(window.LicenseMenuItem);
+        TestApp.Click(window.ToggleBookmarkMenu);
         await TestApp.Until(() => window.StatusTrace.Last().StartsWith("Bookmark set: Form1.Form_Load"), "the first bookmark");
         await SelectAsync(window, Bump, "Function Bump");
-        TestApp.Click(window.LicenseMenuItem);
+        TestApp.Click(window.ToggleBookmarkMenu);
         await TestApp.Until(() => window.StatusTrace.Last().StartsWith("Bookmark set: Form1.Bump"), "the second bookmark");
 
-        TestApp.Click(window.SymbolListMenuItem);
+        TestApp.Click(window.BookmarkListMenu);
         await TestApp.Until(() => window.OwnedWindows.OfType<BookmarkWindow>().Any(), "the bookmark list");
         var list = window.OwnedWindows.OfType<BookmarkWindow>().Single();
         Assert.Equal(new[] { "Form1.Bump", "Form1.Form_Load" }, list.Rows.Select(r => r.Label));
 
         // Next from the last one wraps to the first, and previous from the first to the last.
-        TestApp.Click(window.ApiBrowserMenuItem);
+        TestApp.Click(window.NextBookmarkMenu);
         await TestApp.Until(() => At(window) == FormLoad, "the next bookmark");
-        TestApp.Click(window.ApiBrowserMenuItem);
+        TestApp.Click(window.NextBookmarkMenu);
         await TestApp.Until(() => At(window) == Bump, "the wrap to the first");
         Assert.Matches(@"^Form1\.Bump \(.*\), 1 of 2$", window.StatusTrace.Last());
-        TestApp.Click(window.ObjectBrowserMenuItem);
+        TestApp.Click(window.PreviousBookmarkMenu);
         await TestApp.Until(() => At(window) == FormLoad, "the wrap back to the last");
         window.Close();
 
         // A new window reads them back from the settings store.
         Assert.Contains("[bookmarks]", Settings(sample));
         var second = await OpenAsync(sample);
-        TestApp.Click(second.ApiBrowserMenuItem);
+        TestApp.Click(second.NextBookmarkMenu);
         await TestApp.Until(() => At(second) == Bump, "the stored bookmark");
         second.Close();
     }
@@ -128,16 +128,16 @@ public class WindowJobsTests
     public async Task BackAndForwardReturnToTheVisitedNodes()
     {
         var window = await OpenAsync(TestApp.Sample(), w => { w.InitialNodeId = FormLoad; w.InitialView = "source"; });
-        await TestApp.Until(() => window.CodeEditor.Text.Contains("Form_Load"), "Form_Load");
+        await TestApp.Until(() => window.Editor.Text.Contains("Form_Load"), "Form_Load");
         await SelectAsync(window, Bump, "Function Bump");
-        Assert.True(window.ControlFlowMenuItem.IsEnabled);
-        Assert.False(window.CallGraphMenuItem.IsEnabled);
+        Assert.True(window.BackMenu.IsEnabled);
+        Assert.False(window.ForwardMenu.IsEnabled);
 
-        TestApp.Click(window.ControlFlowMenuItem);
-        await TestApp.Until(() => At(window) == FormLoad && window.CodeEditor.Text.Contains("Form_Load"), "back");
-        Assert.True(window.CallGraphMenuItem.IsEnabled);
-        TestApp.Click(window.CallGraphMenuItem);
-        await TestApp.Until(() => At(window) == Bump && window.CodeEditor.Text.Contains("Function Bump"), "forward");
+        TestApp.Click(window.BackMenu);
+        await TestApp.Until(() => At(window) == FormLoad && window.Editor.Text.Contains("Form_Load"), "back");
+        Assert.True(window.ForwardMenu.IsEnabled);
+        TestApp.Click(window.ForwardMenu);
+        await TestApp.Until(() => At(window) == Bump && window.Editor.Text.Contains("Function Bump"), "forward");
         window.Close();
     }
 
@@ -145,22 +145,22 @@ public class WindowJobsTests
     public async Task HistoryDropsTheForwardStepsAndOverwritesTheSamePlace()
     {
         var window = await OpenAsync(TestApp.Sample(), w => { w.InitialNodeId = FormLoad; w.InitialView = "source"; });
-        await TestApp.Until(() => window.CodeEditor.Text.Contains("Form_Load"), "Form_Load");
+        await TestApp.Until(() => window.Editor.Text.Contains("Form_Load"), "Form_Load");
         await SelectAsync(window, Bump, "Function Bump");
-        TestApp.Click(window.ControlFlowMenuItem);
+        TestApp.Click(window.BackMenu);
         await TestApp.Until(() => At(window) == FormLoad, "back");
 
         // A new place after a step back drops Bump from the history.
         await SelectAsync(window, GoClick, "cmdGo_Click");
-        Assert.False(window.CallGraphMenuItem.IsEnabled);
+        Assert.False(window.ForwardMenu.IsEnabled);
         // Coming to the same place again (a bookmark on it) takes no new step.
-        TestApp.Click(window.LicenseMenuItem);
+        TestApp.Click(window.ToggleBookmarkMenu);
         await TestApp.Until(() => window.StatusTrace.Last().StartsWith("Bookmark set"), "the bookmark");
-        TestApp.Click(window.ApiBrowserMenuItem);
+        TestApp.Click(window.NextBookmarkMenu);
         await TestApp.Until(() => window.StatusTrace.Last().EndsWith("1 of 1"), "the step to it");
-        TestApp.Click(window.ControlFlowMenuItem);
-        await TestApp.Until(() => At(window) == FormLoad && window.CodeEditor.Text.Contains("Form_Load"), "back to the first place");
-        Assert.False(window.ControlFlowMenuItem.IsEnabled);
+        TestApp.Click(window.BackMenu);
+        await TestApp.Until(() => At(window) == FormLoad && window.Editor.Text.Contains("Form_Load"), "back to the first place");
+        Assert.False(window.BackMenu.IsEnabled);
         window.Close();
     }
 
@@ -170,20 +170,20 @@ public class WindowJobsTests
         string sample = TestApp.Sample();
         // Obj.Proc: the procedure is selected and its callers asked for.
         var byName = await OpenAsync(sample, w => w.InitialAnalyze = "Form1.cmdGo_Click");
-        await TestApp.Until(() => byName.CodeHeader.Text == "References refused", "the analysis");
+        await TestApp.Until(() => byName.AnalyzerTitle.Text == "References refused", "the analysis");
         Assert.Equal(GoClick, At(byName));
         byName.Close();
 
         // Obj.Proc:line:col puts the caret there first (0-based).
         var atCaret = await OpenAsync(sample, w => w.InitialAnalyze = "Form1.Bump:1:4");
-        await TestApp.Until(() => atCaret.CodeHeader.Text == "References refused", "the analysis at the caret");
-        Assert.Equal((2, 5), (atCaret.CodeEditor.TextArea.Caret.Line, atCaret.CodeEditor.TextArea.Caret.Column));
+        await TestApp.Until(() => atCaret.AnalyzerTitle.Text == "References refused", "the analysis at the caret");
+        Assert.Equal((2, 5), (atCaret.Editor.TextArea.Caret.Line, atCaret.Editor.TextArea.Caret.Column));
         atCaret.Close();
 
         // The object must match: Bump is not in Module1's scope of Form1.frm.
         var elsewhere = await OpenAsync(sample, w => w.InitialAnalyze = "Module1.Bump");
-        await TestApp.Until(() => elsewhere.SearchBox.Text.Contains("Not found: Module1.Bump"), "the log line");
-        Assert.Equal("No references listed", elsewhere.CodeHeader.Text);
+        await TestApp.Until(() => elsewhere.Output.Text.Contains("Not found: Module1.Bump"), "the log line");
+        Assert.Equal("No references listed", elsewhere.AnalyzerTitle.Text);
         Assert.Equal("", At(elsewhere));
         elsewhere.Close();
     }
@@ -198,8 +198,8 @@ public class WindowJobsTests
         var options = window.OptionsWindowForTests;
         var notices = new List<string>();
         window.NoticeHandler = (title, _) => notices.Add(title);
-        TestApp.Click(window.OpenFileMenuItem);
-        await TestApp.Until(() => window.ContentBorder.IsVisible, "the licence banner");
+        TestApp.Click(window.ExportMenu);
+        await TestApp.Until(() => window.LicenceBanner.IsVisible, "the licence banner");
 
         // A remote engine needs an http(s) address: nothing is applied.
         options.RemoteEngine.IsChecked = true;
@@ -218,11 +218,11 @@ public class WindowJobsTests
             Assert.Contains(line, settings);
         Assert.Equal(2, window.RenderPreferencesForTests.IndentSize);
         // The switch forgets the local engine's refusal.
-        Assert.False(window.ContentBorder.IsVisible);
+        Assert.False(window.LicenceBanner.IsVisible);
 
-        TestApp.Click(window.OpenFileMenuItem);
-        await TestApp.Until(() => notices.Count == 2 && window.ContentBorder.IsVisible, "the remote refusal");
-        Assert.Contains(server.Url, window.CodeTextBlock.Text);
+        TestApp.Click(window.ExportMenu);
+        await TestApp.Until(() => notices.Count == 2 && window.LicenceBanner.IsVisible, "the remote refusal");
+        Assert.Contains(server.Url, window.LicenceBannerEngine.Text);
         window.Close();
 
         // A settings file that could not be read is not overwritten by the next save.
@@ -241,17 +241,17 @@ public class WindowJobsTests
         {
             string sample = TestApp.Sample();
             var window = await OpenAsync(sample);
-            TestApp.Click(window.EnglishMenuItem.Items.OfType<MenuItem>().Single(i => (string?)i.Header == "Français"));
-            await TestApp.Until(() => (string?)window.LanguageMenu.Header == "_Affichage", "the French menus");
+            TestApp.Click(window.LanguageMenu.Items.OfType<MenuItem>().Single(i => (string?)i.Header == "Français"));
+            await TestApp.Until(() => (string?)window.ViewMenu.Header == "_Affichage", "the French menus");
             Assert.Matches(@"\[general\][^\[]*language=fr", Settings(sample));
             window.Close();
 
             // --lang fr, with no stored language.
             Language2.TrySetCurrent("en");
             var french = await OpenAsync(TestApp.Sample(), w => w.InitialLanguage = "fr");
-            Assert.Equal("_Affichage", french.LanguageMenu.Header);
+            Assert.Equal("_Affichage", french.ViewMenu.Header);
             Assert.StartsWith("Décompilateur", french.Title);
-            Assert.Contains("Ouverture", french.SearchBox.Text);
+            Assert.Contains("Ouverture", french.Output.Text);
             french.Close();
         }
         finally

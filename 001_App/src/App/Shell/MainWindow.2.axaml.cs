@@ -29,55 +29,55 @@ public partial class MainWindow
         // views and welcome text are reset so nothing from an earlier document stays usable.
         if (response.Error != "")
         {
-            NodeTree.ItemsSource   = null;
+            Tree.ItemsSource   = null;
             StatusText             = Localizer.Translate("status.open.failed", response.Error);
             ShowWelcome("' " + response.Message + "\n");
             UpdateViewAvailability(null);
             AppendOutput(Localizer.Translate("log.open.refused", response.Error, response.Message));
             return;
         }
-        currentFilePath = response.DocumentId;
+        currentDocumentId = response.DocumentId;
         // The full path is the key for stored options; if it cannot be resolved the path is used
         // as given, so an odd path still opens.
-        try   { searchText = System.IO.Path.GetFullPath(path); }
-        catch { searchText = path; }
-        optionStore?.SetDocument(searchText, System.IO.Path.GetFileName(searchText));
+        try   { documentPath = System.IO.Path.GetFullPath(path); }
+        catch { documentPath = path; }
+        bookmarkWindow?.SetDocument(documentPath, System.IO.Path.GetFileName(documentPath));
         AddRecent(path);
         // Each tool is enabled only when its capability name appears in the response, so a
         // document of another code kind shows just what the service can do for it.
-        isLoaded                    = response.Capabilities.Contains("vbp-export");
-        OpenFileMenuItem.IsEnabled  = isLoaded;
-        isRefreshing                = response.Capabilities.Contains("rename");
+        canExportProject                    = response.Capabilities.Contains("vbp-export");
+        ExportMenu.IsEnabled  = canExportProject;
+        canRename                = response.Capabilities.Contains("rename");
         UpdateSegmentControlsEnabled();
-        isExpanded                  = response.Capabilities.Contains("xrefs");
+        canFindReferences                  = response.Capabilities.Contains("xrefs");
         UpdateToolbarEnabled();
-        isSearching                 = response.Capabilities.Contains("symbol-list");
-        isSyncing                   = response.Capabilities.Contains("search");
-        emptyPaths                  = response.SymbolKinds ?? Array.Empty<string>();
-        isDirty                     = response.Capabilities.Contains("address-lookup");
-        isClosing                   = response.Capabilities.Contains("object-browser");
-        isNavigating                = response.Capabilities.Contains("control-flow");
-        isAnalyzing                 = response.Capabilities.Contains("call-graph");
-        isExporting                 = response.Capabilities.Contains("hex");
-        isShowingDialog             = response.Capabilities.Contains("designer-layout");
-        isFiltering                 = response.Capabilities.Contains("resources");
-        ApiBrowserPanel.Reset();
-        isSelecting                 = response.Capabilities.Contains("library-finder");
-        ZoomInMenuItem.IsEnabled    = isSelecting;
-        isWaitingForInput           = response.Capabilities.Contains("binary-patch");
-        ObjectBrowserPanel.SetEnabled(isWaitingForInput);
-        ObjectBrowserPanel.Reset();
+        canListSymbols                 = response.Capabilities.Contains("symbol-list");
+        canSearch                   = response.Capabilities.Contains("search");
+        symbolKinds                  = response.SymbolKinds ?? Array.Empty<string>();
+        canResolveAddress                     = response.Capabilities.Contains("address-lookup");
+        canBrowseObjects                   = response.Capabilities.Contains("object-browser");
+        canShowControlFlow                = response.Capabilities.Contains("control-flow");
+        canShowCallGraph                 = response.Capabilities.Contains("call-graph");
+        canShowHex                 = response.Capabilities.Contains("hex");
+        canShowDesignerLayout             = response.Capabilities.Contains("designer-layout");
+        canShowResources                 = response.Capabilities.Contains("resources");
+        ResourcesPanel.Reset();
+        canFindLibraries                 = response.Capabilities.Contains("library-finder");
+        LibraryFinderMenu.IsEnabled    = canFindLibraries;
+        canPatchBinary           = response.Capabilities.Contains("binary-patch");
+        Designer.SetEnabled(canPatchBinary);
+        Designer.Reset();
         UpdateFindButtonEnabled();
         // The hex panel loads only when the "hex" capability is present; otherwise it is cleared
         // so it shows nothing from a previous file.
-        if (isExporting)
-            await SearchPanel.LoadDocumentAsync(response.DocumentId, response.DisplayName, isDirty, isWaitingForInput);
+        if (canShowHex)
+            await Hex.LoadDocumentAsync(response.DocumentId, response.DisplayName, canResolveAddress, canPatchBinary);
         else
-            SearchPanel.ResetDocument();
-        ResetZoomMenuItem.IsEnabled = isSearching;
-        CopyMenuItem.IsEnabled      = isSyncing;
-        ToolsMenu.IsEnabled         = isDirty;
-        FindMenuItem.IsEnabled      = isClosing;
+            Hex.ResetDocument();
+        SymbolListMenu.IsEnabled = canListSymbols;
+        SearchMenu.IsEnabled      = canSearch;
+        GotoAddressMenu.IsEnabled         = canResolveAddress;
+        ObjectBrowserMenu.IsEnabled      = canBrowseObjects;
         UpdateMenuEnabled();
         ClearNavigationHistory();
         ResetAnalyzerView();
@@ -95,8 +95,8 @@ public partial class MainWindow
         // GetChildrenAsync, and the list is awaited before expanding so the child count logged
         // below is already filled.
         var rootVm = new TreeNode(root, GetChildrenAsync);
-        currentDocument = rootVm;
-        NodeTree.ItemsSource = new List<TreeNode> { rootVm };
+        rootNode = rootVm;
+        Tree.ItemsSource = new List<TreeNode> { rootVm };
         await rootVm.LoadChildrenAsync();
         rootVm.IsExpanded = true;
         StatusText = Localizer.Translate("status.opened", response.DisplayName, response.CodeKind);
@@ -145,8 +145,8 @@ public partial class MainWindow
     // ------------------------------------------------------------------
     private async Task RenameSelectedAsync(int offset, int length)
     {
-        if (currentFilePath == null || workspace == null) return;
-        if (!isRefreshing)
+        if (currentDocumentId == null || selectedNode == null) return;
+        if (!canRename)
         {
             await NoticeDialog.ShowNotice(this,
                 Localizer.Translate("notice.rename.unavailable.title"),
@@ -184,10 +184,10 @@ public partial class MainWindow
     /// <summary>يطلب تفاصيل الرمز لتبني النافذة قائمة خياراته، ثم يستدعي الخادوم بما اختاره المستخدم.</summary>
     private async Task<bool> PromptConfirmationAsync(string symbolId, Avalonia.Controls.Window owner)
     {
-        if (currentFilePath == null || string.IsNullOrEmpty(symbolId)) return false;
+        if (currentDocumentId == null || string.IsNullOrEmpty(symbolId)) return false;
         var info = await decompilerService.GetSymbolAsync(new SymbolInfoRequest
         {
-            DocumentId = currentFilePath,
+            DocumentId = currentDocumentId,
             SymbolId   = symbolId
         });
         if (info.Error != "")
@@ -199,25 +199,25 @@ public partial class MainWindow
         AppendOutput(Localizer.Translate("log.rename.info", info.Kind, info.Name, info.DefaultName, info.Suggestions.Length));
         // The document id is captured now so the rename callback targets the document open when
         // the dialog was shown.
-        var documentId = currentFilePath;
+        var documentId = currentDocumentId;
         var win = new RenameDialog(info,
-            info.OwnerName.Length > 0 ? info.OwnerName : workspace?.Name ?? "",   // فارغ من الخادوم ⟹ العقدة المحدَّدة
+            info.OwnerName.Length > 0 ? info.OwnerName : selectedNode?.Name ?? "",   // فارغ من الخادوم ⟹ العقدة المحدَّدة
             newName => decompilerService.RenameSymbolAsync(new RenameSymbolRequest { DocumentId = documentId, SymbolId = symbolId, NewName = newName }));
         var done = await win.ShowDialog<bool>(owner);
         if (!done) return false;
         AppendOutput(Localizer.Translate("log.rename.done", info.Kind, info.Name, win.Result));
         // After a rename the tree, the document and the stored state are reloaded in this order so
         // the new name shows everywhere.
-        if (currentDocument != null) await currentDocument.ReloadAsync();
+        if (rootNode != null) await rootNode.ReloadAsync();
         await RefreshViewAsync();
-        if (recentStore != null) await recentStore.LoadSymbolsAsync();
+        if (symbolListWindow != null) await symbolListWindow.LoadSymbolsAsync();
         return true;
     }
 
     private async Task RefreshViewAsync()
     {
-        if (currentFilePath == null || workspace == null) return;
-        var node = workspace;
+        if (currentDocumentId == null || selectedNode == null) return;
+        var node = selectedNode;
         var view = selectedView;
         // Cancels any render still in flight so only the latest selection's output reaches the
         // view; the new source is stored before awaiting so later calls can cancel it in turn.
@@ -249,7 +249,7 @@ public partial class MainWindow
     /// </summary>
     private async Task ExecuteAnalysisAsync(TreeNode node, string view, string label, CancellationTokenSource cancellation)
     {
-        string documentId = currentFilePath!;
+        string documentId = currentDocumentId!;
         switch (view)
         {
             case ClientViewKinds.Graph:
@@ -257,8 +257,8 @@ public partial class MainWindow
                 bool controlFlow = CanRunOnNode(node);
                 ShowSurface(controlFlow ? ClientViewKinds.ControlFlow : ClientViewKinds.CallGraph);
                 string error = controlFlow
-                    ? (await LeftSidebar.LoadAsync(documentId, node.Id, node.Name))?.Error ?? ""
-                    : (await SymbolListPanel.LoadAsync(documentId, node.Id, node.Name))?.Error ?? "";
+                    ? (await Graph.LoadAsync(documentId, node.Id, node.Name))?.Error ?? ""
+                    : (await Calls.LoadAsync(documentId, node.Id, node.Name))?.Error ?? "";
                 ApplyLicenceState(IsLicenceBlockReason(error), false, "");
                 return;
             case ClientViewKinds.Hex:
@@ -270,11 +270,11 @@ public partial class MainWindow
                 return;
             case ClientViewKinds.DesignerSurface:
                 ShowSurface(view);
-                await ObjectBrowserPanel.LoadAsync(documentId, node.Id, renderPreferences.CodePage);
+                await Designer.LoadAsync(documentId, node.Id, renderPreferences.CodePage);
                 return;
             case ClientViewKinds.Resources:
                 ShowSurface(view);
-                await ApiBrowserPanel.LoadAsync(documentId, node.Id, node.Name, node.Kind);
+                await ResourcesPanel.LoadAsync(documentId, node.Id, node.Name, node.Kind);
                 return;
         }
         ShowSurface("");
@@ -309,7 +309,7 @@ public partial class MainWindow
         ApplyLicenceState(false, false, "");
         segmentColorizer.SetSegments(code.Segments);
         segmentGenerator.SetSegments(code.Segments);
-        CodeEditor.Text = string.Join("\n", code.Lines);
+        Editor.Text = string.Join("\n", code.Lines);
         ScrollToHeading(node.Id, view);
         UpdateSegmentControlsEnabled();
         ApplyBookmarkDecorations();
@@ -324,18 +324,18 @@ public partial class MainWindow
             var response = await decompilerService.GetReferencesAsync(request);
             ShowDiagnostics(response.Diagnostics);
             ResetAnalyzerView();
-            MainTabs.SelectedItem = CodeTab;
+            ToolTabs.SelectedItem = AnalyzerTab;
             if (response.Error != "")
             {
                 ApplyLicenceState(IsLicenceBlockReason(response.Error), false, response.Message);
-                CodeHeader.Text = Localizer.Translate("analyzer.refused.title");
-                ListHeader.Text = response.Message;
+                AnalyzerTitle.Text = Localizer.Translate("analyzer.refused.title");
+                AnalyzerNote.Text = response.Message;
                 AppendOutput(Localizer.Translate("log.references.refused", response.Error, response.Message));
                 return;
             }
             foreach (var reference in response.References)
             {
-                recentFiles.Add(new FileEntry
+                analyzerEntries.Add(new FileEntry
                 {
                     NodeId = reference.NodeId,
                     Line = reference.Line,
@@ -346,11 +346,11 @@ public partial class MainWindow
                         : "0x" + reference.Address.ToString("X8")) + "  " + reference.Text
                 });
             }
-            SymbolListBox.ItemsSource = recentFiles.ToList();
-            string what = request.SymbolId.Length > 0 ? response.Kind : workspace?.Name ?? request.NodeId;
-            CodeHeader.Text = Localizer.Translate("analyzer.title", what, recentFiles.Count, CompletenessLabel(response.Coverage.Complete));
-            ListHeader.Text = CoverageMessageFormatter.DescribeCoverage(response.Coverage, request.SymbolId.Length == 0);
-            AppendOutput(Localizer.Translate("log.references", what, recentFiles.Count));
+            AnalyzerList.ItemsSource = analyzerEntries.ToList();
+            string what = request.SymbolId.Length > 0 ? response.Kind : selectedNode?.Name ?? request.NodeId;
+            AnalyzerTitle.Text = Localizer.Translate("analyzer.title", what, analyzerEntries.Count, CompletenessLabel(response.Coverage.Complete));
+            AnalyzerNote.Text = CoverageMessageFormatter.DescribeCoverage(response.Coverage, request.SymbolId.Length == 0);
+            AppendOutput(Localizer.Translate("log.references", what, analyzerEntries.Count));
         }
     }
 }

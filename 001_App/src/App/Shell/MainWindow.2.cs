@@ -18,7 +18,7 @@ namespace App.Shell;
 
 public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusReporter, IAddressNavigator, ISearchable, IFolderHost
 {
-    private bool isInitializing = true;
+    private bool isLocalEngine = true;
     private readonly SegmentColorizer segmentColorizer = new SegmentColorizer();
     private readonly ElementGenerator segmentGenerator = new ElementGenerator();
     private readonly List<ViewItem> contractViews = new List<ViewItem>();
@@ -28,52 +28,52 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     private string requestedView = "source";
     private string lastHeadingKey = "";
     private string lastHeadingValue = "";
-    private string[] emptyPaths = Array.Empty<string>();
+    private string[] symbolKinds = Array.Empty<string>();
     private readonly List<NodeLocation> openedDocuments = new List<NodeLocation>();
-    private BookmarkManager sessionStore = new BookmarkManager(BookmarkManager.DefaultStorePath);
+    private BookmarkManager bookmarkManager = new BookmarkManager(BookmarkManager.DefaultStorePath);
     private int lastSelectedIndex = -1;
-    private string searchText = "";
+    private string documentPath = "";
     private int pendingIndex = -1;
-    private List<FileEntry> recentFiles = new List<FileEntry>();
+    private List<FileEntry> analyzerEntries = new List<FileEntry>();
     private RecentStore recentStore2 = new RecentStore(RecentStore.DefaultStorePath);
     private LanguageFile languageStore2 = new LanguageFile(LanguageFile.DefaultStorePath);
     private SettingsStore settingsStore2 = new SettingsStore(SettingsStore.DefaultStorePath);
     private RenderOptions renderPreferences = new RenderOptions();
     private int optionsIndent = -1;
-    private int busyCount = -1;
+    private int controlFlowBlock = -1;
     private EngineSettings engine = new EngineSettings(false, "https://engine.service.example");
     private string engineDescription = "";
     private readonly List<string> statusLog = new List<string>();
-    private readonly RefusalState gestureHistory = new RefusalState();
+    private readonly RefusalState refusalState = new RefusalState();
 
     public MainWindow()
     {
         InitializeComponent(true);
         decompilerService = new EngineSettings(true, "https://engine.service.example").CreateService(null, null);
         Title = Localizer.Translate("title.product", new object[] { Localizer.Translate("title.tier.free") });
-        isInitializing = false;
-        CodeEditor.TextArea.TextView.LineTransformers.Add(segmentColorizer);
-        CodeEditor.TextArea.TextView.ElementGenerators.Add(segmentGenerator);
-        LeftSidebar.AttachServices(decompilerService, this);
-        SymbolListPanel.AttachServices(decompilerService, this);
-        SearchPanel.AttachServices(decompilerService, this);
-        ObjectBrowserPanel.AttachServices(decompilerService);
-        ApiBrowserPanel.SetDecompiler(decompilerService);
-        ApiBrowserPanel.SaveRequested += OnSessionUpdated;
-        ApiBrowserPanel.SaveAllRequested += OnOpenedAsync;
-        ObjectBrowserPanel.AddCommittedHandler(OnSessionChanged);
-        ObjectBrowserPanel.AddPendingChangedHandler(OnFormLoaded);
-        SearchPanel.AddCommittedHandler(OnSessionChanged);
-        SearchPanel.AddPendingChangedHandler(OnFormClosing);
-        SaveMenuItem.Click += OnSessionChanged;
+        isLocalEngine = false;
+        Editor.TextArea.TextView.LineTransformers.Add(segmentColorizer);
+        Editor.TextArea.TextView.ElementGenerators.Add(segmentGenerator);
+        Graph.AttachServices(decompilerService, this);
+        Calls.AttachServices(decompilerService, this);
+        Hex.AttachServices(decompilerService, this);
+        Designer.AttachServices(decompilerService);
+        ResourcesPanel.SetDecompiler(decompilerService);
+        ResourcesPanel.SaveRequested += OnSessionUpdated;
+        ResourcesPanel.SaveAllRequested += OnOpenedAsync;
+        Designer.AddCommittedHandler(OnSessionChanged);
+        Designer.AddPendingChangedHandler(OnFormLoaded);
+        Hex.AddCommittedHandler(OnSessionChanged);
+        Hex.AddPendingChangedHandler(OnFormClosing);
+        PatchMenu.Click += OnSessionChanged;
         BuildViewMenu();
         UpdateViewAvailability(null);
         // Tunnel routing lets the window see pointer presses before the editor handles them.
-        CodeEditor.AddHandler(InputElement.PointerPressedEvent, OnEditorPointerPressed, RoutingStrategies.Tunnel, false);
-        engineInfo = new BookmarkMargin();
-        engineInfo.LineClicked += OnLineSelected;
+        Editor.AddHandler(InputElement.PointerPressedEvent, OnEditorPointerPressed, RoutingStrategies.Tunnel, false);
+        bookmarkMargin = new BookmarkMargin();
+        bookmarkMargin.LineClicked += OnLineSelected;
         // Index 0 puts the bookmark margin left of any other margin.
-        CodeEditor.TextArea.LeftMargins.Insert(0, engineInfo);
+        Editor.TextArea.LeftMargins.Insert(0, bookmarkMargin);
         BindKey(Key.O, KeyModifiers.Control, RaiseOpenClick);
         BindKey(Key.F2, KeyModifiers.None, RaiseSaveClick);
         BindKey(Key.F12, KeyModifiers.Shift, RaiseExportClick);
@@ -123,8 +123,8 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             SelectView(PickView);
         if (!string.IsNullOrEmpty(InitialAnalyze))
             await NavigateToSymbolAsync(InitialAnalyze);
-        if (InitialOpenRef >= 1 && InitialOpenRef <= recentFiles.Count)
-            await SelectItemAsync(recentFiles[InitialOpenRef - 1]);
+        if (InitialOpenRef >= 1 && InitialOpenRef <= analyzerEntries.Count)
+            await SelectItemAsync(analyzerEntries[InitialOpenRef - 1]);
         if (ShowSymbolListOnStart)
             await OpenSymbolListAsync(SymbolListScope, SymbolListFilter);
         if (!string.IsNullOrEmpty(InitialGotoAddress))
@@ -137,16 +137,16 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             await OpenApiBrowserAsync(ApiBrowserCatalog, ApiBrowserSearch);
         if (ShowControlFlowOnStart)
         {
-            LeftSidebar.BlockMode = ControlFlowShapeOnly ? ViewKind.Shape : ParseViewKind(ControlFlowRender ?? "") ?? LeftSidebar.BlockMode;
+            Graph.BlockMode = ControlFlowShapeOnly ? ViewKind.Shape : ParseViewKind(ControlFlowRender ?? "") ?? Graph.BlockMode;
             await ShowControlFlowAsync();
             if (ControlFlowBlock >= 0)
-                LeftSidebar.SelectBlock(ControlFlowBlock);
+                Graph.SelectBlock(ControlFlowBlock);
         }
         if (ShowCallGraphOnStart)
         {
-            SymbolListPanel.Direction = ParseCallDirection(CallGraphDirection) ?? CallDirection.Both;
+            Calls.Direction = ParseCallDirection(CallGraphDirection) ?? CallDirection.Both;
             if (CallGraphDepth > 0)
-                SymbolListPanel.Depth = CallGraphDepth;
+                Calls.Depth = CallGraphDepth;
             await ShowCallGraphAsync();
         }
         if (ShowOptionsOnStart)
@@ -221,7 +221,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             // A separator goes before each family group except the first.
             if (!group.IsFirst)
             {
-                LanguageMenu.Items.Add(new Separator());
+                ViewMenu.Items.Add(new Separator());
             }
             foreach (ViewItem view in group.Views)
             {
@@ -236,10 +236,10 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
                 };
                 item.Click += (_, _) => SelectView(viewId);
                 viewMenuItems[viewId] = item;
-                LanguageMenu.Items.Add(item);
+                ViewMenu.Items.Add(item);
             }
         }
-        ItemsHost.ItemsSource = viewGroups;
+        ViewSelector.ItemsSource = viewGroups;
         SyncViewChecks();
     }
 
@@ -281,8 +281,8 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         }
         bool anyAvailable = contractViews.Any(view => view.IsAvailable);
         // The title text only appears when no view at all is available for the node.
-        TitleText.IsVisible = !anyAvailable;
-        TitleText.Text = node == null
+        NoViewsNotice.IsVisible = !anyAvailable;
+        NoViewsNotice.Text = node == null
             ? Localizer.Translate("view.none.nonode")
             : Localizer.Translate("view.none.node", new object[] { node.Name });
     }
@@ -290,7 +290,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     private bool IsViewAvailable(string viewId, TreeNode node)
     {
         // No client view is offered before a file is open.
-        if (currentFilePath == null)
+        if (currentDocumentId == null)
         {
             return false;
         }
@@ -298,7 +298,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         {
             // Under this flag the graph view is offered for any procedure node, without the
             // tree-node check below.
-            if (isNavigating && NodeKinds.IsProcedure(node?.Kind ?? ""))
+            if (canShowControlFlow && NodeKinds.IsProcedure(node?.Kind ?? ""))
             {
                 return true;
             }
@@ -306,15 +306,15 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         }
         if (viewId == "client:hex")
         {
-            return isExporting && SearchPanel.TotalSize > 0L;
+            return canShowHex && Hex.TotalSize > 0L;
         }
         if (viewId == "client:resources")
         {
-            return isFiltering && (node?.Kind == "resources" || node?.Kind == "resource");
+            return canShowResources && (node?.Kind == "resources" || node?.Kind == "resource");
         }
         if (viewId == "client:designer-surface")
         {
-            return isShowingDialog && node != null && node.Views.Contains("designer");
+            return canShowDesignerLayout && node != null && node.Views.Contains("designer");
         }
         return false;
     }
@@ -324,16 +324,16 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         string kind = node?.Kind ?? "";
         if (NodeKinds.IsProcedure(kind))
         {
-            return isExpanded;
+            return canFindReferences;
         }
         if (kind == "project")
         {
-            return isAnalyzing;
+            return canShowCallGraph;
         }
         // Container nodes only count as enabled when they have children to show.
         if (kind == "form" || kind == "class" || kind == "module" || kind == "usercontrol")
         {
-            return isAnalyzing && (node?.HasChildren ?? false);
+            return canShowCallGraph && (node?.HasChildren ?? false);
         }
         return false;
     }
@@ -344,13 +344,13 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         {
             return false;
         }
-        if (!isNavigating)
+        if (!canShowControlFlow)
         {
             return false;
         }
         // Returns true for a procedure node only while navigating, and then only when not ready or
         // when the tree node itself is not enabled.
-        return !isReady || !IsTreeNodeEnabled(node);
+        return !showsCallGraph || !IsTreeNodeEnabled(node);
     }
 
     private void ShowControlFlow(bool show)
@@ -372,51 +372,51 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // switching.
         if (!controlFlow)
         {
-            LeftSidebar.IsVisible = false;
+            Graph.IsVisible = false;
         }
         if (!callGraph)
         {
-            SymbolListPanel.IsVisible = false;
+            Calls.IsVisible = false;
         }
         if (!hex)
         {
-            SearchPanel.IsVisible = false;
+            Hex.IsVisible = false;
         }
         if (!designer)
         {
-            ObjectBrowserPanel.IsVisible = false;
+            Designer.IsVisible = false;
         }
         if (!resources)
         {
-            ApiBrowserPanel.IsVisible = false;
+            ResourcesPanel.IsVisible = false;
         }
         if (!editor)
         {
-            CodeEditor.IsVisible = false;
+            Editor.IsVisible = false;
         }
         if (controlFlow)
         {
-            LeftSidebar.IsVisible = true;
+            Graph.IsVisible = true;
         }
         if (callGraph)
         {
-            SymbolListPanel.IsVisible = true;
+            Calls.IsVisible = true;
         }
         if (hex)
         {
-            SearchPanel.IsVisible = true;
+            Hex.IsVisible = true;
         }
         if (designer)
         {
-            ObjectBrowserPanel.IsVisible = true;
+            Designer.IsVisible = true;
         }
         if (resources)
         {
-            ApiBrowserPanel.IsVisible = true;
+            ResourcesPanel.IsVisible = true;
         }
         if (editor)
         {
-            CodeEditor.IsVisible = true;
+            Editor.IsVisible = true;
         }
     }
 
@@ -427,7 +427,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         lastHeadingKey = "";
         lastHeadingValue = "";
         ShowWelcome(Localizer.Translate("welcome.body"));
-        CodeEditor.ScrollToHome();
+        Editor.ScrollToHome();
     }
 
     private void ShowWelcome(string text)
@@ -437,7 +437,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // are not applied to the welcome text.
         segmentColorizer.SetSegments(null);
         segmentGenerator.SetSegments(null);
-        CodeEditor.Text = text;
+        Editor.Text = text;
     }
 
     private void ScrollToHeading(string key, string value)
@@ -450,12 +450,12 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         }
         lastHeadingKey = key;
         lastHeadingValue = value;
-        CodeEditor.ScrollToHome();
+        Editor.ScrollToHome();
     }
 
     private bool SelectTreeNode(TreeNode node)
     {
-        NodeTree.SelectedItem = node;
+        Tree.SelectedItem = node;
         return true;
     }
 
@@ -489,7 +489,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             decompilerService = engine.CreateService(GetLicenceToken, ClesDeLicence);
             // The flag is true for a local service, so MoteurCourant reports false for its first
             // item once a local service is in use.
-            isInitializing = !engine.IsRemote;
+            isLocalEngine = !engine.IsRemote;
             BindViewSources();
             (previousService as IDisposable)?.Dispose();
         }
@@ -509,14 +509,14 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
 
     private void BindViewSources()
     {
-        LeftSidebar.AttachServices(decompilerService, this);
-        SymbolListPanel.AttachServices(decompilerService, this);
-        SearchPanel.AttachServices(decompilerService, this);
-        ObjectBrowserPanel.AttachServices(decompilerService);
-        ApiBrowserPanel.SetDecompiler(decompilerService);
+        Graph.AttachServices(decompilerService, this);
+        Calls.AttachServices(decompilerService, this);
+        Hex.AttachServices(decompilerService, this);
+        Designer.AttachServices(decompilerService);
+        ResourcesPanel.SetDecompiler(decompilerService);
     }
 
-    internal (bool, string, string) MoteurCourant => (!isInitializing, engine.Url, engineDescription);
+    internal (bool, string, string) MoteurCourant => (!isLocalEngine, engine.Url, engineDescription);
 
     private DocumentSource OpenSource(string injectedPath, string section)
     {
@@ -530,7 +530,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         return settingsStore2.GetSectionStore(section);
     }
 
-    internal LayoutState OptionsWindowForTests => layoutState;
+    internal LayoutState OptionsWindowForTests => optionsWindow;
 
     internal RenderOptions RenderPreferencesForTests => renderPreferences;
 
@@ -550,7 +550,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
 
     private void BuildLanguageMenu()
     {
-        EnglishMenuItem.Items.Clear();
+        LanguageMenu.Items.Clear();
         foreach (Language2 available in Language2.Available)
         {
             string language = available.Language;
@@ -562,10 +562,10 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
                 IsChecked = language == Language2.Current.Language
             };
             item.Click += (_, _) => ApplyLanguage(language);
-            EnglishMenuItem.Items.Add(item);
+            LanguageMenu.Items.Add(item);
         }
-        EnglishMenuItem.Items.Add(new Separator());
-        EnglishMenuItem.Items.Add(new MenuItem
+        LanguageMenu.Items.Add(new Separator());
+        LanguageMenu.Items.Add(new MenuItem
         {
             Header = Localizer.Translate("language.note"),
             IsEnabled = false,
@@ -604,18 +604,18 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         {
             group.RefreshAll();
         }
-        SearchPanel.RefreshView();
-        ObjectBrowserPanel.RefreshView();
-        UpdateViewAvailability(workspace);
+        Hex.RefreshView();
+        Designer.RefreshView();
+        UpdateViewAvailability(selectedNode);
         SyncViewChecks();
-        // The welcome text is only refreshed when no file and no workspace are open, so a language
+        // The welcome text is only refreshed when no file and no node are open, so a language
         // switch never wipes a loaded document.
-        if (currentFilePath == null && workspace == null)
+        if (currentDocumentId == null && selectedNode == null)
         {
             ResetDocumentView();
             StatusText = Localizer.Translate("status.ready");
         }
-        if (recentFiles.Count == 0)
+        if (analyzerEntries.Count == 0)
         {
             ResetAnalyzerView();
         }
@@ -642,11 +642,11 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     private void RebuildRecentMenu()
     {
         IReadOnlyList<RecentItem> recentItems = recentStore2.GetItems();
-        FileMenu.Items.Clear();
+        RecentMenu.Items.Clear();
         // The recent menu is hidden when empty; the clear and purge items are only added when
         // there is at least one entry.
-        FileMenu.IsVisible = recentItems.Count > 0;
-        FileMenu.Header = Localizer.RecentMenuHeader;
+        RecentMenu.IsVisible = recentItems.Count > 0;
+        RecentMenu.Header = Localizer.RecentMenuHeader;
         if (recentItems.Count == 0)
         {
             return;
@@ -669,22 +669,22 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             // The path is copied into a local so each handler opens its own entry rather than the
             // last one in the loop.
             item.Click += async (_, _) => await OpenRecentAsync(path);
-            FileMenu.Items.Add(item);
+            RecentMenu.Items.Add(item);
         }
-        FileMenu.Items.Add(new Separator());
+        RecentMenu.Items.Add(new Separator());
         MenuItem purgeItem = new MenuItem
         {
             Header = Localizer.RecentPurge,
             IsEnabled = missing > 0
         };
         purgeItem.Click += OnPurgeRecentClicked;
-        FileMenu.Items.Add(purgeItem);
+        RecentMenu.Items.Add(purgeItem);
         MenuItem clearItem = new MenuItem
         {
             Header = Localizer.RecentClear
         };
         clearItem.Click += OnClearRecentClicked;
-        FileMenu.Items.Add(clearItem);
+        RecentMenu.Items.Add(clearItem);
     }
 
     private void OnViewMenuClicked(object sender, RoutedEventArgs e)
@@ -706,17 +706,17 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
 
     private void ShowBusy(string view, string node)
     {
-        SearchHeader.Text = Localizer.Translate("busy.view", new object[] { view, node });
-        ObjectBrowserHeader.Text = Localizer.Translate("busy.hint");
-        SearchBorder.IsVisible = true;
+        ViewBusyText.Text = Localizer.Translate("busy.view", new object[] { view, node });
+        ViewBusyHint.Text = Localizer.Translate("busy.hint");
+        ViewBusy.IsVisible = true;
     }
 
     private void HideBusy()
     {
-        SearchBorder.IsVisible = false;
+        ViewBusy.IsVisible = false;
     }
 
-    public bool IsViewBusy => SearchBorder.IsVisible;
+    public bool IsViewBusy => ViewBusy.IsVisible;
 
     public IReadOnlyList<string> StatusTrace => statusLog;
 
@@ -762,7 +762,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
 
     private void AppendStatus(string text)
     {
-        StatusText2.Text = text;
+        Status.Text = text;
         statusLog.Add(text ?? "");
         // The trace keeps at most the 200 newest entries, dropping the oldest first; a null status
         // is stored as an empty string.

@@ -55,15 +55,15 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
 
     private void UpdateSegmentControlsEnabled()
     {
-        bool segmentsReady = isRefreshing && currentCode != null
+        bool segmentsReady = canRename && currentCode != null
             && currentCode.SegmentsComplete;
-        ExitMenuItem.IsEnabled = segmentsReady;
-        CopyAddressMenuItem.IsEnabled = segmentsReady;
+        RenameMenu.IsEnabled = segmentsReady;
+        RenameContextItem.IsEnabled = segmentsReady;
     }
 
     private void OnEditorPointerPressed(object sender, PointerPressedEventArgs e)
     {
-        var editor = CodeEditor;
+        var editor = Editor;
         PointerPointProperties props = e.GetCurrentPoint(editor).Properties;
         var position = editor.GetPositionFromPoint(e.GetPosition(editor));
         if (position == null) return;
@@ -96,7 +96,7 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
 
     private void OnCaretPositionRequested(object sender, RoutedEventArgs e)
     {
-        var caret = CodeEditor.TextArea.Caret;
+        var caret = Editor.TextArea.Caret;
         RevealLocation(caret.Line - 1, caret.Column - 1);
     }
 
@@ -118,9 +118,9 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
 
     private void UpdateToolbarEnabled()
     {
-        bool editReady = isExpanded && currentFilePath != null;
-        EditMenu.IsEnabled = editReady;
-        GotoMenuItem.IsEnabled = editReady;
+        bool editReady = canFindReferences && currentDocumentId != null;
+        AnalyzeMenu.IsEnabled = editReady;
+        AnalyzeContextItem.IsEnabled = editReady;
     }
 
     private void OnRefreshClicked(object sender, RoutedEventArgs e)
@@ -144,28 +144,28 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
     {
         // The selection is started without awaiting it, so a failure there does not reach this
         // handler.
-        if (SymbolListBox.SelectedItem is FileEntry item)
+        if (AnalyzerList.SelectedItem is FileEntry item)
             _ = SelectItemAsync(item);
     }
 
     private void ResetAnalyzerView()
     {
-        recentFiles.Clear();
-        SymbolListBox.ItemsSource = null;
-        CodeHeader.Text = Localizer.Translate("analyzer.idle.title");
-        ListHeader.Text = Localizer.Translate("analyzer.idle.note");
+        analyzerEntries.Clear();
+        AnalyzerList.ItemsSource = null;
+        AnalyzerTitle.Text = Localizer.Translate("analyzer.idle.title");
+        AnalyzerNote.Text = Localizer.Translate("analyzer.idle.note");
     }
 
     private void UpdateMenuEnabled()
     {
-        HelpMenu.IsEnabled = isNavigating && currentFilePath != null
-            && NodeKinds.IsProcedure(workspace?.Kind ?? "");
-        AboutMenuItem.IsEnabled = currentFilePath != null && IsTreeNodeEnabled(workspace);
-        OptionsMenuItem.IsEnabled = isExporting && isDirty && currentFilePath != null
-            && workspace != null && workspace.Address.HasValue
-            && SearchPanel.TotalSize > 0L;
-        SaveAsMenuItem.IsEnabled = isShowingDialog && currentFilePath != null
-            && workspace != null && workspace.Views.Contains("designer");
+        ControlFlowMenu.IsEnabled = canShowControlFlow && currentDocumentId != null
+            && NodeKinds.IsProcedure(selectedNode?.Kind ?? "");
+        CallGraphMenu.IsEnabled = currentDocumentId != null && IsTreeNodeEnabled(selectedNode);
+        ShowBytesMenu.IsEnabled = canShowHex && canResolveAddress && currentDocumentId != null
+            && selectedNode != null && selectedNode.Address.HasValue
+            && Hex.TotalSize > 0L;
+        FormImageMenu.IsEnabled = canShowDesignerLayout && currentDocumentId != null
+            && selectedNode != null && selectedNode.Views.Contains("designer");
     }
 
     private string FindOwningGroupName(TreeNode node)
@@ -173,9 +173,9 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
         // Returns the name of the group at the second level under a root, both for a direct child
         // of that group and for a member inside one of its member-group children. An unmatched
         // node gives "".
-        if (currentDocument == null)
+        if (rootNode == null)
             return "";
-        foreach (TreeNode root in currentDocument.Children)
+        foreach (TreeNode root in rootNode.Children)
         {
             foreach (TreeNode group in root.Children)
             {
@@ -215,7 +215,7 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
     {
         for (int index = 0; index < bookmarks.Count; index++)
         {
-            if (workspace != null && bookmarks[index].NodeId == workspace.Id)
+            if (selectedNode != null && bookmarks[index].NodeId == selectedNode.Id)
                 return index;
         }
         return -1;
@@ -223,16 +223,16 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
 
     private void ApplyBookmarkDecorations()
     {
-        // Without engineInfo there is nowhere to draw markers, so nothing is computed.
-        if (engineInfo == null)
+        // Without bookmarkMargin there is nowhere to draw markers, so nothing is computed.
+        if (bookmarkMargin == null)
             return;
         var enabledLines = new List<int>();
         var disabledLines = new List<int>();
-        if (workspace != null && searchText.Length != 0)
+        if (selectedNode != null && documentPath.Length != 0)
         {
-            foreach (Bookmark bookmark in sessionStore.FindByDocument(searchText))
+            foreach (Bookmark bookmark in bookmarkManager.FindByDocument(documentPath))
             {
-                if (bookmark.NodeId != workspace.Id || bookmark.View != selectedView)
+                if (bookmark.NodeId != selectedNode.Id || bookmark.View != selectedView)
                     continue;
                 // Bookmarks anchored by address are placed on the first line that starts with that
                 // address. Every other anchor goes on line 1. A result of -1 (address not found or
@@ -244,7 +244,7 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
                     (bookmark.Enabled ? enabledLines : disabledLines).Add(line);
             }
         }
-        engineInfo.SetLines(enabledLines, disabledLines);
+        bookmarkMargin.SetLines(enabledLines, disabledLines);
     }
 
     private int FindLineByAddress(ulong address)
@@ -253,7 +253,7 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
         // 8 uppercase hex digits, for example 0x401A2C gives "00401A2C". An address wider than 32
         // bits gives more than 8 digits and cannot match.
         string prefix = address.ToString("X8");
-        TextDocument document = CodeEditor.Document;
+        TextDocument document = Editor.Document;
         if (document == null)
             return -1;
         for (int lineNumber = 1; lineNumber <= document.LineCount; lineNumber++)
@@ -268,39 +268,39 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
 
     private void OpenBookmarkStore()
     {
-        sessionStore = new BookmarkManager(OpenSource(BookmarkStorePath, "bookmarks"));
-        sessionStore.Load();
+        bookmarkManager = new BookmarkManager(OpenSource(BookmarkStorePath, "bookmarks"));
+        bookmarkManager.Load();
     }
 
     private void SaveBookmarks()
     {
-        string error = sessionStore.Save();
+        string error = bookmarkManager.Save();
         // An empty error string means the save worked. Any other value is reported but not thrown.
         if (error.Length != 0)
-            AppendOutput(Localizer.Translate("log.bookmark.notsaved", sessionStore.StorePath, error));
+            AppendOutput(Localizer.Translate("log.bookmark.notsaved", bookmarkManager.StorePath, error));
     }
 
     private Task ShowBookmarkWindow()
     {
         // Only one bookmark window is kept. A second request brings it to the front and reloads
         // its rows.
-        if (optionStore != null)
+        if (bookmarkWindow != null)
         {
-            optionStore.Activate();
-            optionStore.RefreshRows();
+            bookmarkWindow.Activate();
+            bookmarkWindow.RefreshRows();
             return Task.CompletedTask;
         }
-        var window = new BookmarkWindow(sessionStore, this, searchText, GetDocumentTitle());
-        optionStore = window;
+        var window = new BookmarkWindow(bookmarkManager, this, documentPath, GetDocumentTitle());
+        bookmarkWindow = window;
         window.Closed += (_, _) =>
         {
             // The window is cleared only if it is still the one held, so a late Closed event from
             // an older window cannot drop a newer one.
-            if (ReferenceEquals(optionStore, window))
-                optionStore = null;
+            if (ReferenceEquals(bookmarkWindow, window))
+                bookmarkWindow = null;
         };
         window.Show(this);
-        AppendOutput(Localizer.Translate("log.bookmark.opened", sessionStore.FindByDocument(searchText).Count));
+        AppendOutput(Localizer.Translate("log.bookmark.opened", bookmarkManager.FindByDocument(documentPath).Count));
         return Task.CompletedTask;
     }
 
@@ -312,21 +312,21 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
 
     private string GetDocumentTitle()
     {
-        return currentDocument?.Name ?? Localizer.Translate("document.unnamed");
+        return rootNode?.Name ?? Localizer.Translate("document.unnamed");
     }
 
     private void OnVbFindClicked(object sender, RoutedEventArgs e)
     {
-        if (!isUpdatingTree)
+        if (!canFindPrograms)
             return;
-        if (logWriter != null)
+        if (programFinder != null)
         {
-            logWriter.Activate();
+            programFinder.Activate();
             return;
         }
-        logWriter = new LogWriter(decompilerService, this);
-        logWriter.Closed += ClearPendingSelection;
-        logWriter.Show(this);
+        programFinder = new LogWriter(decompilerService, this);
+        programFinder.Closed += ClearPendingSelection;
+        programFinder.Show(this);
         AppendOutput(Localizer.Translate("log.vbfind.opened"));
     }
 
@@ -337,11 +337,11 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
 
     private void PushNavigationHistory()
     {
-        // Nothing is recorded while isEngineOverridden is set, or when no node is open.
-        if (isEngineOverridden || workspace == null)
+        // Nothing is recorded while isMovingThroughHistory is set, or when no node is open.
+        if (isMovingThroughHistory || selectedNode == null)
             return;
-        int line = CodeEditor.TextArea.Caret.Line - 1;
-        var location = new NodeLocation(workspace.Id, selectedView, line);
+        int line = Editor.TextArea.Caret.Line - 1;
+        var location = new NodeLocation(selectedNode.Id, selectedView, line);
         // Moving within the same node and view overwrites the current entry with the new caret
         // line instead of adding a step, so the caret position is kept without growing the
         // history.
@@ -379,8 +379,8 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
     {
         // Back needs an entry before the current one. Forward needs a valid position with at least
         // one entry after it. Position -1 means the history is empty and disables both.
-        ControlFlowMenuItem.IsEnabled = pendingIndex > 0;
-        CallGraphMenuItem.IsEnabled = pendingIndex >= 0
+        BackMenu.IsEnabled = pendingIndex > 0;
+        ForwardMenu.IsEnabled = pendingIndex >= 0
             && pendingIndex < openedDocuments.Count - 1;
     }
 
@@ -401,8 +401,8 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
 
     private void UpdateFindButtonEnabled()
     {
-        SaveMenuItem.IsEnabled = currentFilePath != null && isWaitingForInput
-            && (ObjectBrowserPanel.PendingCount > 0 || SearchPanel.PendingCount > 0);
+        PatchMenu.IsEnabled = currentDocumentId != null && canPatchBinary
+            && (Designer.PendingCount > 0 || Hex.PendingCount > 0);
     }
 
     private void OnWindowClosed(object sender, RoutedEventArgs e)

@@ -89,12 +89,12 @@ namespace App.Shell
             // Cancel any running work before the path is dropped, so nothing still in progress
             // reports against a document that is no longer current.
             cancellationSource?.Cancel();
-            string documentId = currentFilePath;
-            currentFilePath = null;
+            string documentId = currentDocumentId;
+            currentDocumentId = null;
             // On the local engine the whole service is disposed instead of closing one document;
             // the early return skips the close request, which would otherwise go to a disposed
             // service.
-            if (isInitializing)
+            if (isLocalEngine)
             {
                 IDisposable disposable = decompilerService as IDisposable;
                 if (disposable != null)
@@ -114,9 +114,9 @@ namespace App.Shell
 
         internal IDecompilerService ServiceForTests { get { return decompilerService; } }
         internal EngineSettings EngineChoiceForTests { get { return engine; } }
-        internal bool EngineIsLocalForTests { get { return isInitializing; } }
+        internal bool EngineIsLocalForTests { get { return isLocalEngine; } }
         internal Task LoadSourceAsync(string path) { return OpenFileAsync(path); }
-        internal string DocumentIdForTests { get { return currentFilePath; } }
+        internal string DocumentIdForTests { get { return currentDocumentId; } }
 
         private void UpdateTitle()
         {
@@ -125,7 +125,7 @@ namespace App.Shell
             {
                 // The pro tier needs both a non-empty licence id and no refusal from the engine;
                 // any exception while reading the licence falls back to the free tier.
-                tier = Licence.LicenceId.Length > 0 && !gestureHistory.RefuseParLeMoteur ? Localizer.Translate("title.tier.pro") : Localizer.Translate("title.tier.free");
+                tier = Licence.LicenceId.Length > 0 && !refusalState.RefuseParLeMoteur ? Localizer.Translate("title.tier.pro") : Localizer.Translate("title.tier.free");
             }
             catch
             {
@@ -154,7 +154,7 @@ namespace App.Shell
                 return;
             }
             // Banner and title are refreshed only when the refusal state reports a change.
-            if (!gestureHistory.UpdateState(hasLicence, refused, retryable, reason))
+            if (!refusalState.UpdateState(hasLicence, refused, retryable, reason))
             {
                 return;
             }
@@ -162,7 +162,7 @@ namespace App.Shell
             UpdateTitle();
         }
 
-        internal RefusalState ObservationPourTests { get { return gestureHistory; } }
+        internal RefusalState ObservationPourTests { get { return refusalState; } }
 
         internal void RefreshLicenceView()
         {
@@ -173,19 +173,19 @@ namespace App.Shell
         private void UpdateLicenceBanner()
         {
             // The banner may not exist yet when this runs before the named controls are bound.
-            if (ContentBorder == null)
+            if (LicenceBanner == null)
             {
                 return;
             }
-            ContentBorder.IsVisible = gestureHistory.RefuseParLeMoteur;
-            if (!gestureHistory.RefuseParLeMoteur)
+            LicenceBanner.IsVisible = refusalState.RefuseParLeMoteur;
+            if (!refusalState.RefuseParLeMoteur)
             {
                 return;
             }
             string engineText = engine.IsRemote ? engine.Url + "   (" + Localizer.Translate("licence.engine.remote") + ")" : Localizer.Translate("licence.engine.local");
             // The reason text is appended only when it is not empty, to avoid a trailing
             // separator.
-            CodeTextBlock.Text = Localizer.Translate("banner.licence.engine", new object[] { engineText }) + (gestureHistory.Motif.Length != 0 ? "   —   " + gestureHistory.Motif : "");
+            LicenceBannerEngine.Text = Localizer.Translate("banner.licence.engine", new object[] { engineText }) + (refusalState.Motif.Length != 0 ? "   —   " + refusalState.Motif : "");
         }
 
         private void OnExitClicked(object sender, RoutedEventArgs e)
@@ -197,7 +197,7 @@ namespace App.Shell
         {
             // Each output entry gets a local HH:mm:ss stamp and ends with a newline, so entries
             // accumulate line by line.
-            SearchBox.Text += $"[{DateTime.Now:HH:mm:ss}] {message}\n";
+            Output.Text += $"[{DateTime.Now:HH:mm:ss}] {message}\n";
         }
 
         private void ShowDiagnostics(DiagnosticDto[] diagnostics)
@@ -206,7 +206,7 @@ namespace App.Shell
             // on screen.
             if (diagnostics == null || diagnostics.Length == 0)
             {
-                FilterBox.Text = "";
+                Diagnostics.Text = "";
                 return;
             }
             StringBuilder builder = new StringBuilder();
@@ -214,7 +214,7 @@ namespace App.Shell
             {
                 builder.Append('[').Append(diagnostic.Severity).Append("] ").Append(diagnostic.Code).Append(" — ").Append(diagnostic.Message).Append('\n');
             }
-            FilterBox.Text = builder.ToString();
+            Diagnostics.Text = builder.ToString();
         }
 
         public void InitializeComponent(bool loadXaml = true)
@@ -224,55 +224,55 @@ namespace App.Shell
                 AvaloniaXamlLoader.Load(this);
             }
             INameScope scope = this.FindNameScope();
-            FileMenu = scope?.Find<MenuItem>("RecentMenu");
-            OpenFileMenuItem = scope?.Find<MenuItem>("ExportMenu");
-            SaveMenuItem = scope?.Find<MenuItem>("PatchMenu");
-            SaveAsMenuItem = scope?.Find<MenuItem>("FormImageMenu");
-            ExitMenuItem = scope?.Find<MenuItem>("RenameMenu");
-            EditMenu = scope?.Find<MenuItem>("AnalyzeMenu");
-            CopyMenuItem = scope?.Find<MenuItem>("SearchMenu");
-            SelectAllMenuItem = scope?.Find<MenuItem>("OptionsMenu");
-            FindMenuItem = scope?.Find<MenuItem>("ObjectBrowserMenu");
-            ViewMenu = scope?.Find<MenuItem>("ApiBrowserMenu");
-            ZoomInMenuItem = scope?.Find<MenuItem>("LibraryFinderMenu");
-            ZoomOutMenuItem = scope?.Find<MenuItem>("ProgramFinderMenu");
-            ResetZoomMenuItem = scope?.Find<MenuItem>("SymbolListMenu");
-            ToolsMenu = scope?.Find<MenuItem>("GotoAddressMenu");
-            OptionsMenuItem = scope?.Find<MenuItem>("ShowBytesMenu");
-            HelpMenu = scope?.Find<MenuItem>("ControlFlowMenu");
-            AboutMenuItem = scope?.Find<MenuItem>("CallGraphMenu");
-            LicenseMenuItem = scope?.Find<MenuItem>("ToggleBookmarkMenu");
-            ApiBrowserMenuItem = scope?.Find<MenuItem>("NextBookmarkMenu");
-            ObjectBrowserMenuItem = scope?.Find<MenuItem>("PreviousBookmarkMenu");
-            SymbolListMenuItem = scope?.Find<MenuItem>("BookmarkListMenu");
-            ControlFlowMenuItem = scope?.Find<MenuItem>("BackMenu");
-            CallGraphMenuItem = scope?.Find<MenuItem>("ForwardMenu");
-            LanguageMenu = scope?.Find<MenuItem>("ViewMenu");
-            EnglishMenuItem = scope?.Find<MenuItem>("LanguageMenu");
-            ContentBorder = scope?.Find<Border>("LicenceBanner");
-            CodeTextBlock = scope?.Find<SelectableTextBlock>("LicenceBannerEngine");
-            StatusText2 = scope?.Find<TextBlock>("Status");
-            NodeTree = scope?.Find<TreeView>("Tree");
-            TitleText = scope?.Find<TextBlock>("NoViewsNotice");
-            ItemsHost = scope?.Find<ItemsControl>("ViewSelector");
-            CodeEditor = scope?.Find<TextEditor>("Editor");
-            CopyAddressMenuItem = scope?.Find<MenuItem>("RenameContextItem");
-            GotoMenuItem = scope?.Find<MenuItem>("AnalyzeContextItem");
-            LeftSidebar = scope?.Find<GraphView>("Graph");
-            SymbolListPanel = scope?.Find<CallsView>("Calls");
-            SearchPanel = scope?.Find<HexEditor>("Hex");
-            ObjectBrowserPanel = scope?.Find<DesignerView>("Designer");
-            ApiBrowserPanel = scope?.Find<ResourceView>("Resources");
-            SearchBorder = scope?.Find<Border>("ViewBusy");
-            SearchHeader = scope?.Find<TextBlock>("ViewBusyText");
-            ObjectBrowserHeader = scope?.Find<TextBlock>("ViewBusyHint");
-            MainTabs = scope?.Find<TabControl>("ToolTabs");
-            SearchBox = scope?.Find<TextBox>("Output");
-            FilterBox = scope?.Find<TextBox>("Diagnostics");
-            CodeTab = scope?.Find<TabItem>("AnalyzerTab");
-            CodeHeader = scope?.Find<TextBlock>("AnalyzerTitle");
-            ListHeader = scope?.Find<TextBlock>("AnalyzerNote");
-            SymbolListBox = scope?.Find<ListBox>("AnalyzerList");
+            RecentMenu = scope?.Find<MenuItem>("RecentMenu");
+            ExportMenu = scope?.Find<MenuItem>("ExportMenu");
+            PatchMenu = scope?.Find<MenuItem>("PatchMenu");
+            FormImageMenu = scope?.Find<MenuItem>("FormImageMenu");
+            RenameMenu = scope?.Find<MenuItem>("RenameMenu");
+            AnalyzeMenu = scope?.Find<MenuItem>("AnalyzeMenu");
+            SearchMenu = scope?.Find<MenuItem>("SearchMenu");
+            OptionsMenu = scope?.Find<MenuItem>("OptionsMenu");
+            ObjectBrowserMenu = scope?.Find<MenuItem>("ObjectBrowserMenu");
+            ApiBrowserMenu = scope?.Find<MenuItem>("ApiBrowserMenu");
+            LibraryFinderMenu = scope?.Find<MenuItem>("LibraryFinderMenu");
+            ProgramFinderMenu = scope?.Find<MenuItem>("ProgramFinderMenu");
+            SymbolListMenu = scope?.Find<MenuItem>("SymbolListMenu");
+            GotoAddressMenu = scope?.Find<MenuItem>("GotoAddressMenu");
+            ShowBytesMenu = scope?.Find<MenuItem>("ShowBytesMenu");
+            ControlFlowMenu = scope?.Find<MenuItem>("ControlFlowMenu");
+            CallGraphMenu = scope?.Find<MenuItem>("CallGraphMenu");
+            ToggleBookmarkMenu = scope?.Find<MenuItem>("ToggleBookmarkMenu");
+            NextBookmarkMenu = scope?.Find<MenuItem>("NextBookmarkMenu");
+            PreviousBookmarkMenu = scope?.Find<MenuItem>("PreviousBookmarkMenu");
+            BookmarkListMenu = scope?.Find<MenuItem>("BookmarkListMenu");
+            BackMenu = scope?.Find<MenuItem>("BackMenu");
+            ForwardMenu = scope?.Find<MenuItem>("ForwardMenu");
+            ViewMenu = scope?.Find<MenuItem>("ViewMenu");
+            LanguageMenu = scope?.Find<MenuItem>("LanguageMenu");
+            LicenceBanner = scope?.Find<Border>("LicenceBanner");
+            LicenceBannerEngine = scope?.Find<SelectableTextBlock>("LicenceBannerEngine");
+            Status = scope?.Find<TextBlock>("Status");
+            Tree = scope?.Find<TreeView>("Tree");
+            NoViewsNotice = scope?.Find<TextBlock>("NoViewsNotice");
+            ViewSelector = scope?.Find<ItemsControl>("ViewSelector");
+            Editor = scope?.Find<TextEditor>("Editor");
+            RenameContextItem = scope?.Find<MenuItem>("RenameContextItem");
+            AnalyzeContextItem = scope?.Find<MenuItem>("AnalyzeContextItem");
+            Graph = scope?.Find<GraphView>("Graph");
+            Calls = scope?.Find<CallsView>("Calls");
+            Hex = scope?.Find<HexEditor>("Hex");
+            Designer = scope?.Find<DesignerView>("Designer");
+            ResourcesPanel = scope?.Find<ResourceView>("Resources");
+            ViewBusy = scope?.Find<Border>("ViewBusy");
+            ViewBusyText = scope?.Find<TextBlock>("ViewBusyText");
+            ViewBusyHint = scope?.Find<TextBlock>("ViewBusyHint");
+            ToolTabs = scope?.Find<TabControl>("ToolTabs");
+            Output = scope?.Find<TextBox>("Output");
+            Diagnostics = scope?.Find<TextBox>("Diagnostics");
+            AnalyzerTab = scope?.Find<TabItem>("AnalyzerTab");
+            AnalyzerTitle = scope?.Find<TextBlock>("AnalyzerTitle");
+            AnalyzerNote = scope?.Find<TextBlock>("AnalyzerNote");
+            AnalyzerList = scope?.Find<ListBox>("AnalyzerList");
         }
 
         private void OnFormLoaded(object sender, EventArgs e)
@@ -394,17 +394,17 @@ namespace App.Shell
             {
                 return;
             }
-            if (LeftSidebar.IsVisible && LeftSidebar.HandleKey(e.Key))
+            if (Graph.IsVisible && Graph.HandleKey(e.Key))
             {
                 e.Handled = true;
                 return;
             }
-            if (SymbolListPanel.IsVisible && SymbolListPanel.HandleKey(e.Key))
+            if (Calls.IsVisible && Calls.HandleKey(e.Key))
             {
                 e.Handled = true;
                 return;
             }
-            if (ObjectBrowserPanel.IsVisible && ObjectBrowserPanel.HandleKey(e.Key))
+            if (Designer.IsVisible && Designer.HandleKey(e.Key))
             {
                 e.Handled = true;
             }
@@ -425,7 +425,7 @@ namespace App.Shell
 
         private void OpenViewMenu()
         {
-            LanguageMenu.Open();
+            ViewMenu.Open();
         }
 
         private string GetLicenceToken()
@@ -496,12 +496,12 @@ namespace App.Shell
 
         private void ClearPendingView(object sender, EventArgs e)
         {
-            autoSaveService = null;
+            libraryFinderWindow = null;
         }
 
         private void ClearPendingSelection(object sender, EventArgs e)
         {
-            logWriter = null;
+            programFinder = null;
         }
 
         private sealed class AddressResolverScope : IDisposable

@@ -19,18 +19,18 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     private async void OnExportFormImageClicked(object? sender, RoutedEventArgs e)
     {
         using AddressResolverScope scope = this.CreateTraceScope();
-        // Export runs only with a document open and while isShowingDialog is set; otherwise the
+        // Export runs only with a document open and while canShowDesignerLayout is set; otherwise the
         // click does nothing.
-        if (this.currentFilePath == null || !this.isShowingDialog)
+        if (this.currentDocumentId == null || !this.canShowDesignerLayout)
             return;
-        TreeNode? node = this.workspace;
-        // The layout is requested only for the node kept in workspace, and only if that node
+        TreeNode? node = this.selectedNode;
+        // The layout is requested only for the node kept in selectedNode, and only if that node
         // offers the designer view.
         if (node == null || !node.Views.Contains("designer"))
             return;
         GetDesignerLayoutRequest request = new()
         {
-            DocumentId = this.currentFilePath,
+            DocumentId = this.currentDocumentId,
             NodeId = node.Id,
             CodePage = this.renderPreferences.CodePage
         };
@@ -151,14 +151,14 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     /// <summary>Project pane — follow the selected document node.</summary>
     private async void OnSelectionChangedAsync(object? sender, SelectionChangedEventArgs e)
     {
-        if (this.currentFilePath == null)
+        if (this.currentDocumentId == null)
             return;
-        TreeNode? mNode = this.NodeTree.SelectedItem as TreeNode;
+        TreeNode? mNode = this.Tree.SelectedItem as TreeNode;
         if (mNode == null)
             return;
         // The selected node is stored before the view checks, so the export handler sees it as
-        // workspace.
-        this.workspace = mNode;
+        // selectedNode.
+        this.selectedNode = mNode;
         UpdateViewAvailability(mNode);
         UpdateMenuEnabled();
         // Only the views this node offers count as available.

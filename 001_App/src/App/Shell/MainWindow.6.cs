@@ -30,31 +30,31 @@ namespace App.Shell
         }
         private async Task OpenApiBrowserAsync(string typeName, string memberName)
         {
-            if (!this.isStartupComplete)
+            if (!this.canBrowseApi)
             {
                 await NoticeDialog.ShowNotice(this, Localizer.ApiBrowserUnavailableTitle, Localizer.Translate("notice.apibrowser.unavailable.body", new object[] { "api-browser" }));
                 return;
             }
             // If a browser is already open it is reused: activated, then the type is selected and
             // the member set as search text, each only when non-empty.
-            if (this.settingsStore != null)
+            if (this.apiBrowserWindow != null)
             {
-                this.settingsStore.Activate();
+                this.apiBrowserWindow.Activate();
                 if (!string.IsNullOrEmpty(typeName))
                 {
-                    await this.settingsStore.SelectEntryByIdAsync(typeName);
+                    await this.apiBrowserWindow.SelectEntryByIdAsync(typeName);
                 }
                 if (!string.IsNullOrEmpty(memberName))
                 {
-                    this.settingsStore.SetSearchText(memberName);
+                    this.apiBrowserWindow.SetSearchText(memberName);
                 }
                 return;
             }
-            // Only one browser is kept; its Closed handler clears settingsStore so the next call
+            // Only one browser is kept; its Closed handler clears apiBrowserWindow so the next call
             // opens a new window instead of activating a closed one.
             ApiBrowserWindow browser = new ApiBrowserWindow(this.decompilerService, typeName, memberName);
-            this.settingsStore = browser;
-            browser.Closed += (sender, e) => this.settingsStore = null;
+            this.apiBrowserWindow = browser;
+            browser.Closed += (sender, e) => this.apiBrowserWindow = null;
             browser.Show(this);
             this.AppendOutput(Localizer.Translate("log.apibrowser.opened"));
         }
@@ -66,25 +66,25 @@ namespace App.Shell
         {
             using (this.CreateTraceScope())
             {
-                if (this.currentFilePath == null)
+                if (this.currentDocumentId == null)
                 {
                     await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.nodocument.title"), Localizer.Translate("notice.bytes.nodoc.body"));
                 }
-                else if (!this.isExporting || !this.isDirty)
+                else if (!this.canShowHex || !this.canResolveAddress)
                 {
-                    // Continues only when both isExporting and isDirty are set.
+                    // Continues only when both canShowHex and canResolveAddress are set.
                     await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.bytes.unavailable.title"), Localizer.Translate("notice.bytes.unavailable.body", new object[] { "hex", "address-lookup" }));
                 }
-                else if (this.workspace?.Address == null)
+                else if (this.selectedNode?.Address == null)
                 {
-                    await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.bytes.noaddress.title"), Localizer.Translate("notice.bytes.noaddress.body", new object[] { this.workspace?.Name ?? "" }));
+                    await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.bytes.noaddress.title"), Localizer.Translate("notice.bytes.noaddress.body", new object[] { this.selectedNode?.Name ?? "" }));
                 }
                 else
                 {
-                    ulong address = this.workspace.Address.Value;
+                    ulong address = this.selectedNode.Address.Value;
                     ResolveAddressResponse resolveAddressResponse = await this.decompilerService.ResolveAddressAsync(new ResolveAddressRequest
                     {
-                        DocumentId = this.currentFilePath,
+                        DocumentId = this.currentDocumentId,
                         Address = address
                     });
                     // Any non-empty Error means the service refused the address; the service
@@ -107,79 +107,79 @@ namespace App.Shell
                         this.selectedView = this.requestedView = "client:hex";
                         this.SyncViewChecks();
                         await this.RefreshViewAsync();
-                        await this.SearchPanel.SelectOffsetAsync(resolveAddressResponse.FileOffset.Value);
-                        this.StatusText = Localizer.Translate("status.bytes.reached", new object[] { this.workspace.Name, address.ToString("X8"), resolveAddressResponse.FileOffset.Value.ToString("X8"), resolveAddressResponse.SectionName });
-                        this.AppendOutput(Localizer.Translate("log.bytes.reached", new object[] { this.workspace.Name, address.ToString("X8"), resolveAddressResponse.FileOffset.Value.ToString("X8"), resolveAddressResponse.SectionName }));
+                        await this.Hex.SelectOffsetAsync(resolveAddressResponse.FileOffset.Value);
+                        this.StatusText = Localizer.Translate("status.bytes.reached", new object[] { this.selectedNode.Name, address.ToString("X8"), resolveAddressResponse.FileOffset.Value.ToString("X8"), resolveAddressResponse.SectionName });
+                        this.AppendOutput(Localizer.Translate("log.bytes.reached", new object[] { this.selectedNode.Name, address.ToString("X8"), resolveAddressResponse.FileOffset.Value.ToString("X8"), resolveAddressResponse.SectionName }));
                     }
                 }
             }
         }
         private async Task ShowCallGraphAsync()
         {
-            if (this.currentFilePath == null)
+            if (this.currentDocumentId == null)
             {
                 await NoticeDialog.ShowNotice(this, Localizer.CallGraphNoDocumentTitle, Localizer.CallGraphNoDocumentBody);
                 return;
             }
-            // The call graph needs at least one of isExpanded or isAnalyzing.
-            if (!this.isExpanded && !this.isAnalyzing)
+            // The call graph needs at least one of canFindReferences or canShowCallGraph.
+            if (!this.canFindReferences && !this.canShowCallGraph)
             {
                 await NoticeDialog.ShowNotice(this, Localizer.CallGraphUnavailableTitle, Localizer.Translate("notice.callgraph.unavailable.body", new object[] { "xrefs" }));
                 return;
             }
-            if (!this.IsTreeNodeEnabled(this.workspace))
+            if (!this.IsTreeNodeEnabled(this.selectedNode))
             {
                 await NoticeDialog.ShowNotice(this, Localizer.CallGraphNoProcedureTitle, Localizer.CallGraphNoProcedureBody);
                 return;
             }
             // This flag, true here and false in ShowControlFlowAsync, is the only difference
             // between the two actions before the shared "client:graph" view is refreshed.
-            this.isReady = true;
+            this.showsCallGraph = true;
             this.selectedView = this.requestedView = "client:graph";
             this.SyncViewChecks();
             await this.RefreshViewAsync();
-            this.AppendOutput(Localizer.Translate("log.callgraph.shown", new object[] { this.FindOwningGroupName(this.workspace), this.workspace.Name }));
+            this.AppendOutput(Localizer.Translate("log.callgraph.shown", new object[] { this.FindOwningGroupName(this.selectedNode), this.selectedNode.Name }));
         }
         private async Task ShowControlFlowAsync()
         {
-            if (this.currentFilePath == null)
+            if (this.currentDocumentId == null)
             {
                 await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.nodocument.title"), Localizer.Translate("notice.controlflow.nodoc.body"));
                 return;
             }
-            if (!this.isNavigating)
+            if (!this.canShowControlFlow)
             {
                 await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.controlflow.unavailable.title"), Localizer.Translate("notice.controlflow.unavailable.body", new object[] { "control-flow" }));
                 return;
             }
             // The control flow view needs a selected node whose Kind is a procedure; a null
             // selection gets the same notice.
-            if (this.workspace == null || !NodeKinds.IsProcedure(this.workspace.Kind))
+            if (this.selectedNode == null || !NodeKinds.IsProcedure(this.selectedNode.Kind))
             {
                 await NoticeDialog.ShowNotice(this, Localizer.GraphNoProcedureTitle, Localizer.GraphNoProcedureBody);
                 return;
             }
             // Cleared so the shared "client:graph" view renders control flow rather than the call
             // graph.
-            this.isReady = false;
+            this.showsCallGraph = false;
             this.selectedView = this.requestedView = "client:graph";
             this.SyncViewChecks();
             await this.RefreshViewAsync();
-            this.AppendOutput(Localizer.Translate("log.controlflow.shown", new object[] { this.workspace.Name }));
+            this.AppendOutput(Localizer.Translate("log.controlflow.shown", new object[] { this.selectedNode.Name }));
         }
         private async Task GotoAddressAsync(string target)
         {
-            if (this.currentFilePath == null)
+            if (this.currentDocumentId == null)
             {
                 await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.nodocument.title"), Localizer.Translate("notice.goto.nodoc.body"));
                 return;
             }
-            if (!this.isDirty)
+            if (!this.canResolveAddress)
             {
                 await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.goto.unavailable.title"), Localizer.Translate("notice.goto.unavailable.body", new object[] { "address-lookup" }));
                 return;
             }
-            SearchDialog dialog = new SearchDialog(this.decompilerService, this.currentFilePath, target);
+            SearchDialog dialog = new SearchDialog(this.decompilerService, this.currentDocumentId, target);
             // The search box is focused only once the dialog has opened and only when a target was
             // given.
             if (!string.IsNullOrEmpty(target))

@@ -19,18 +19,18 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
 {
     internal async Task AnalyzeCaretAsync()
     {
-        if (currentFilePath == null)
+        if (currentDocumentId == null)
         {
             return;
         }
-        if (!isExpanded)
+        if (!canFindReferences)
         {
             await NoticeDialog.ShowNotice(this, Localizer.Translate("notice.xrefs.unavailable.title"), Localizer.Translate("notice.xrefs.unavailable.body"));
             return;
         }
         if (this.currentCode != null && this.currentCode.SegmentsComplete)
         {
-            Caret caret = this.CodeEditor.TextArea.Caret;
+            Caret caret = this.Editor.TextArea.Caret;
             // Looks up the segment at the caret, then one column to the left, so a caret just past
             // the end of a symbol still hits it. Caret line and column are 1-based, while segment
             // lookup is 0-based.
@@ -39,18 +39,18 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
             {
                 await FindReferencesAsync(new GetReferencesRequest
                 {
-                    DocumentId = currentFilePath,
+                    DocumentId = currentDocumentId,
                     SymbolId = codeSegmentDto.SymbolId
                 });
                 return;
             }
         }
-        if (this.workspace != null && NodeKinds.IsProcedure(this.workspace.Kind))
+        if (this.selectedNode != null && NodeKinds.IsProcedure(this.selectedNode.Kind))
         {
             await FindReferencesAsync(new GetReferencesRequest
             {
-                DocumentId = currentFilePath,
-                NodeId = this.workspace.Id
+                DocumentId = currentDocumentId,
+                NodeId = this.selectedNode.Id
             });
             return;
         }
@@ -59,7 +59,7 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
 
     private async Task NavigateToSymbolAsync(string symbolSpec)
     {
-        if (currentFilePath == null || this.currentDocument == null)
+        if (currentDocumentId == null || this.rootNode == null)
         {
             return;
         }
@@ -75,14 +75,14 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
         // scope is empty.
         string scope = ((!resolvedName.Contains('.')) ? "" : resolvedName.Substring(0, resolvedName.IndexOf('.')));
         string member = (resolvedName.Contains('.') ? resolvedName.Substring(resolvedName.IndexOf('.') + 1) : resolvedName);
-        TreeNode? foundNode = await ResolveMemberAsync(this.currentDocument, null, member, scope);
+        TreeNode? foundNode = await ResolveMemberAsync(this.rootNode, null, member, scope);
         if (foundNode == null)
         {
             AppendOutput(Localizer.Translate("log.analyze.notfound", resolvedName));
             return;
         }
-        this.NodeTree.SelectedItem = foundNode;
-        this.workspace = foundNode;
+        this.Tree.SelectedItem = foundNode;
+        this.selectedNode = foundNode;
         UpdateViewAvailability(foundNode);
         // The document must be reloaded for the new node before the caret is placed, because line
         // numbers refer to the reloaded text.
@@ -92,10 +92,10 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
             // The line number is 0-based here and 1-based in GetLineByNumber, so it has to be less
             // than LineCount. The column is clamped to the line length, so an overlong column
             // lands at the end of the line.
-            if (num < this.CodeEditor.Document.LineCount)
+            if (num < this.Editor.Document.LineCount)
             {
-                DocumentLine lineByNumber = this.CodeEditor.Document.GetLineByNumber(num + 1);
-                this.CodeEditor.CaretOffset = lineByNumber.Offset + Math.Min(num2, lineByNumber.Length);
+                DocumentLine lineByNumber = this.Editor.Document.GetLineByNumber(num + 1);
+                this.Editor.CaretOffset = lineByNumber.Offset + Math.Min(num2, lineByNumber.Length);
             }
             await AnalyzeCaretAsync();
         }
@@ -103,7 +103,7 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
         {
             await FindReferencesAsync(new GetReferencesRequest
             {
-                DocumentId = currentFilePath,
+                DocumentId = currentDocumentId,
                 NodeId = foundNode.Id
             });
         }
@@ -111,12 +111,12 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
 
     private async Task FindSymbolReferencesAsync(string symbolId)
     {
-        if (currentFilePath != null && !string.IsNullOrEmpty(symbolId))
+        if (currentDocumentId != null && !string.IsNullOrEmpty(symbolId))
         {
             Activate();
             await FindReferencesAsync(new GetReferencesRequest
             {
-                DocumentId = currentFilePath,
+                DocumentId = currentDocumentId,
                 SymbolId = symbolId
             });
         }
@@ -126,7 +126,7 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
     {
         // Only a disassembly view that is visible and marked dirty can yield an address. Every
         // other case falls back to ("procedure", 0).
-        if (!this.isDirty || currentFilePath == null || this.selectedView != "disassembly" || !this.CodeEditor.IsVisible)
+        if (!this.canResolveAddress || currentDocumentId == null || this.selectedView != "disassembly" || !this.Editor.IsVisible)
         {
             return ("procedure", 0ul);
         }
@@ -134,8 +134,8 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
         string text;
         try
         {
-            lineByNumber = this.CodeEditor.Document.GetLineByNumber(this.CodeEditor.TextArea.Caret.Line);
-            text = this.CodeEditor.Document.GetText(lineByNumber);
+            lineByNumber = this.Editor.Document.GetLineByNumber(this.Editor.TextArea.Caret.Line);
+            text = this.Editor.Document.GetText(lineByNumber);
         }
         catch (Exception)
         {
@@ -151,7 +151,7 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
         }
         ResolveAddressResponse resolveAddressResponse = await this.decompilerService.ResolveAddressAsync(new ResolveAddressRequest
         {
-            DocumentId = currentFilePath,
+            DocumentId = currentDocumentId,
             Text = text2
         });
         // Only a result with no error whose target is "method" counts. Any other target falls back
@@ -187,7 +187,7 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
             AppendOutput(Localizer.Translate("log.options.savefailed", text));
         }
         ColorPalette.Apply(ColorSettings.GetColorScheme(this.settingsStore2));
-        this.CodeEditor.TextArea.TextView.Redraw();
+        this.Editor.TextArea.TextView.Redraw();
         if (!string.Equals(options.Language, Language2.Current.Language, StringComparison.OrdinalIgnoreCase))
         {
             // The language switch is posted to the UI thread to run later, not applied inline
@@ -211,11 +211,11 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
     {
         List<SymbolListItem> items = new List<SymbolListItem>();
         items.Add(new SymbolListItem("root", Localizer.Translate("symlist.scope.all", GetDocumentTitle())));
-        if (currentFilePath != null && this.currentDocument != null)
+        if (currentDocumentId != null && this.rootNode != null)
         {
             // The children are copied before iterating, because loading a node with a() can change
             // the collections.
-            foreach (TreeNode item in this.currentDocument.Children.ToList())
+            foreach (TreeNode item in this.rootNode.Children.ToList())
             {
                 if (NodeKinds.IsFormat(item.Kind))
                 {

@@ -19,17 +19,17 @@ namespace App.Shell
             // close it.
             using (CreateTraceScope())
             {
-                if (currentFilePath is null || currentDocument is null) return;
+                if (currentDocumentId is null || rootNode is null) return;
                 // A lookup only happens when the reference points at a node other than the one
                 // already loaded; if it can't be found, the document is left as it is.
-                if (workspace?.Id != r.NodeId && !(await ResolveNodeAsync(currentDocument, r.NodeId)))
+                if (selectedNode?.Id != r.NodeId && !(await ResolveNodeAsync(rootNode, r.NodeId)))
                 {
                     AppendOutput(Localizer.Translate("log.node.notintree", r.NodeId));
                     return;
                 }
                 // Only a node that offers a "source" view can take a caret position; otherwise the
                 // reference is reported as a place in the status line.
-                var machine = workspace?.Views?.Contains("source") == true;
+                var machine = selectedNode?.Views?.Contains("source") == true;
                 if (machine && selectedView != "source") { selectedView = requestedView = "source"; SyncViewChecks(); }
                 // Reloads after the view switch, so the editor text matches the view the
                 // reference's line and column refer to.
@@ -42,19 +42,19 @@ namespace App.Shell
                 }
                 // Reference lines count from zero and editor lines from one. A line at or past the
                 // count means the text has changed since the reference was found.
-                var lines = CodeEditor.Document.LineCount;
+                var lines = Editor.Document.LineCount;
                 if (r.Line >= lines) { StatusText = Localizer.Translate("status.reference.stale", r.Where); return; }
-                var line = CodeEditor.Document.GetLineByNumber(r.Line + 1);
+                var line = Editor.Document.GetLineByNumber(r.Line + 1);
                 // The column and length are clamped to the line. For a 10-character line, column
                 // 12 puts the caret at the end, and column 8 with length 5 selects only 2
                 // characters.
                 var start = line.Offset + Math.Min(r.Column, line.Length);
                 var length = Math.Min(r.Length, line.EndOffset - start);
-                CodeEditor.CaretOffset = start;
+                Editor.CaretOffset = start;
                 // An empty or clamped-away span leaves just the caret, with no selection.
-                if (length > 0) CodeEditor.Select(start, length);
-                CodeEditor.ScrollToLine(r.Line + 1);
-                CodeEditor.Focus();
+                if (length > 0) Editor.Select(start, length);
+                Editor.ScrollToLine(r.Line + 1);
+                Editor.Focus();
                 StatusText = r.Where + " — " + r.Position;
             }
         }
@@ -103,7 +103,7 @@ namespace App.Shell
             {
                 // Line is 1-based here. Values outside the document leave the caret where it is,
                 // but edits are still committed.
-                if (line >= 1 && line <= CodeEditor.Document.LineCount) CodeEditor.CaretOffset = CodeEditor.Document.GetLineByNumber(line).Offset;
+                if (line >= 1 && line <= Editor.Document.LineCount) Editor.CaretOffset = Editor.Document.GetLineByNumber(line).Offset;
                 await SetBookmarkAsync();
             }
             catch (Exception ex) { AppendOutput(Localizer.Translate("log.bookmark.failed", ex.GetType().Name, ex.Message)); }
@@ -126,34 +126,34 @@ namespace App.Shell
         private async void OnMenuActionAsync(object? sender, RoutedEventArgs e)
         {
             await CloseDocumentAsync();
-            NodeTree.ItemsSource = null;
-            workspace = null;
-            currentDocument = null;
+            Tree.ItemsSource = null;
+            selectedNode = null;
+            rootNode = null;
             currentCode = null;
-            isLoaded = false;
-            isRefreshing = false;
-            isExpanded = false;
-            isSearching = false;
-            isSyncing = false;
-            emptyPaths = Array.Empty<string>();
-            isDirty = false;
-            isClosing = false;
-            isNavigating = false;
-            isAnalyzing = false;
-            isExporting = false;
-            isShowingDialog = false;
-            SaveAsMenuItem.IsEnabled = false;
-            isFiltering = false;
-            isSelecting = false;
-            ZoomInMenuItem.IsEnabled = false;
-            isWaitingForInput = false;
-            ObjectBrowserPanel.SetEnabled(false);
+            canExportProject = false;
+            canRename = false;
+            canFindReferences = false;
+            canListSymbols = false;
+            canSearch = false;
+            symbolKinds = Array.Empty<string>();
+            canResolveAddress = false;
+            canBrowseObjects = false;
+            canShowControlFlow = false;
+            canShowCallGraph = false;
+            canShowHex = false;
+            canShowDesignerLayout = false;
+            FormImageMenu.IsEnabled = false;
+            canShowResources = false;
+            canFindLibraries = false;
+            LibraryFinderMenu.IsEnabled = false;
+            canPatchBinary = false;
+            Designer.SetEnabled(false);
             UpdateFindButtonEnabled();
-            OpenFileMenuItem.IsEnabled = false;
-            ResetZoomMenuItem.IsEnabled = false;
-            CopyMenuItem.IsEnabled = false;
-            ToolsMenu.IsEnabled = false;
-            FindMenuItem.IsEnabled = false;
+            ExportMenu.IsEnabled = false;
+            SymbolListMenu.IsEnabled = false;
+            SearchMenu.IsEnabled = false;
+            GotoAddressMenu.IsEnabled = false;
+            ObjectBrowserMenu.IsEnabled = false;
             UpdateMenuEnabled();
             ClearNavigationHistory();
             UpdateSegmentControlsEnabled();
@@ -207,24 +207,24 @@ namespace App.Shell
         /// <summary>Tools ▸ Library finder: one window a document, listing the libraries the program uses.</summary>
         private void OnLibraryFinderClicked(object? sender, RoutedEventArgs e)
         {
-            if (currentFilePath == null || !isSelecting)
+            if (currentDocumentId == null || !canFindLibraries)
                 return;
-            if (autoSaveService != null)
+            if (libraryFinderWindow != null)
             {
-                autoSaveService.Activate();
+                libraryFinderWindow.Activate();
                 return;
             }
-            autoSaveService = new LibraryFinderWindow(decompilerService, currentFilePath, GetDocumentTitle());
-            autoSaveService.Closed += ClearPendingView;
-            autoSaveService.Show(this);
+            libraryFinderWindow = new LibraryFinderWindow(decompilerService, currentDocumentId, GetDocumentTitle());
+            libraryFinderWindow.Closed += ClearPendingView;
+            libraryFinderWindow.Show(this);
             AppendOutput(Localizer.Translate("log.libfinder.opened"));
         }
         /// <summary>File ▸ Export VB project: the engine renders the project, the files go to a chosen folder.</summary>
         private async void OnExportProjectClicked(object? sender, RoutedEventArgs e)
         {
-            if (currentFilePath == null || !isLoaded)
+            if (currentDocumentId == null || !canExportProject)
                 return;
-            ExportProjectResponse response = await decompilerService.ExportProjectAsync(new ExportProjectRequest { DocumentId = currentFilePath });
+            ExportProjectResponse response = await decompilerService.ExportProjectAsync(new ExportProjectRequest { DocumentId = currentDocumentId });
             ShowDiagnostics(response.Diagnostics);
             if (response.Error != "")
             {
@@ -242,15 +242,15 @@ namespace App.Shell
         /// <summary>Saves the staged byte edits of the hex panel and the designer as a patched copy.</summary>
         private async void OnSessionChanged(object? sender, EventArgs e)
         {
-            if (currentFilePath == null || !isWaitingForInput)
+            if (currentDocumentId == null || !canPatchBinary)
                 return;
-            RawBytesEditDto[] edits = SearchPanel.GetPendingEdits();
+            RawBytesEditDto[] edits = Hex.GetPendingEdits();
             if (edits.Length == 0)
                 return;
-            string? path = await ChoosePatchSaveTargetAsync(System.IO.Path.GetFileName(searchText));
+            string? path = await ChoosePatchSaveTargetAsync(System.IO.Path.GetFileName(documentPath));
             if (path == null)
                 return;
-            PatchBinaryResponse response = await decompilerService.PatchBinaryAsync(new PatchBinaryRequest { DocumentId = currentFilePath, Edits = edits, OutputPath = path });
+            PatchBinaryResponse response = await decompilerService.PatchBinaryAsync(new PatchBinaryRequest { DocumentId = currentDocumentId, Edits = edits, OutputPath = path });
             ShowDiagnostics(response.Diagnostics);
             if (response.Error != "")
             {
@@ -258,7 +258,7 @@ namespace App.Shell
                 await ShowNoticeAsync(Localizer.Translate("patch.refused.title"), response.Message);
                 return;
             }
-            SearchPanel.CommitPendingEdits();
+            Hex.CommitPendingEdits();
             UpdateFindButtonEnabled();
             StatusText = Localizer.Translate("status.patch.saved", response.Path);
             AppendOutput(Localizer.Translate("log.patch.saved", edits.Length, response.Path));
@@ -267,9 +267,9 @@ namespace App.Shell
         /// <summary>The resource panel's Save: the engine extracts the selected resource, the file goes where the user says.</summary>
         private async void OnSessionUpdated(object? sender, EventArgs e)
         {
-            if (currentFilePath == null)
+            if (currentDocumentId == null)
                 return;
-            ExtractResourceResponse response = await decompilerService.ExtractResourceAsync(new ExtractResourceRequest { DocumentId = currentFilePath, ResourceId = ApiBrowserPanel.SelectedResourceId });
+            ExtractResourceResponse response = await decompilerService.ExtractResourceAsync(new ExtractResourceRequest { DocumentId = currentDocumentId, ResourceId = ResourcesPanel.SelectedResourceId });
             if (response.Error != "")
             {
                 AppendOutput(Localizer.Translate("log.resource.refused", response.Error, response.Message));
@@ -295,9 +295,9 @@ namespace App.Shell
         /// <summary>The resource panel's Save all: every resource into a chosen folder.</summary>
         private async void OnOpenedAsync(object? sender, EventArgs e)
         {
-            if (currentFilePath == null)
+            if (currentDocumentId == null)
                 return;
-            ExtractAllResourcesResponse response = await decompilerService.ExtractAllResourcesAsync(new ExtractAllResourcesRequest { DocumentId = currentFilePath });
+            ExtractAllResourcesResponse response = await decompilerService.ExtractAllResourcesAsync(new ExtractAllResourcesRequest { DocumentId = currentDocumentId });
             if (response.Error != "")
             {
                 AppendOutput(Localizer.Translate("log.resource.refused", response.Error, response.Message));
@@ -319,38 +319,38 @@ namespace App.Shell
         }
 
         /// <summary>Gives the focus back to the tree when a tool window closes.</summary>
-        private void DocumentTreeFocusObject() => NodeTree.Focus();
+        private void DocumentTreeFocusObject() => Tree.Focus();
 
         /// <summary>Back (-1) or forward (+1) in the visited places: node, view and caret line.</summary>
         private async Task MoveHistoryAsync(int step)
         {
             int target = pendingIndex + step;
-            if (currentDocument == null || target < 0 || target >= openedDocuments.Count)
+            if (rootNode == null || target < 0 || target >= openedDocuments.Count)
                 return;
             NodeLocation location = openedDocuments[target];
             // While moving, the visited places are not recorded again.
-            isEngineOverridden = true;
+            isMovingThroughHistory = true;
             try
             {
                 pendingIndex = target;
                 UpdateHistoryButtons();
                 selectedView = requestedView = location.View;
                 SyncViewChecks();
-                if (workspace?.Id != location.NodeId && !await ResolveNodeAsync(currentDocument, location.NodeId))
+                if (selectedNode?.Id != location.NodeId && !await ResolveNodeAsync(rootNode, location.NodeId))
                 {
                     AppendOutput(Localizer.Translate("log.node.notintree", location.NodeId));
                     return;
                 }
                 await RefreshViewAsync();
-                if (location.Line >= 0 && location.Line < CodeEditor.Document.LineCount)
+                if (location.Line >= 0 && location.Line < Editor.Document.LineCount)
                 {
-                    CodeEditor.CaretOffset = CodeEditor.Document.GetLineByNumber(location.Line + 1).Offset;
-                    CodeEditor.ScrollToLine(location.Line + 1);
+                    Editor.CaretOffset = Editor.Document.GetLineByNumber(location.Line + 1).Offset;
+                    Editor.ScrollToLine(location.Line + 1);
                 }
             }
             finally
             {
-                isEngineOverridden = false;
+                isMovingThroughHistory = false;
             }
         }
     }

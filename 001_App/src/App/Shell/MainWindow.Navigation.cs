@@ -71,27 +71,27 @@ public partial class MainWindow : Window
 	private async Task CloseDocumentAsync()
 	{
 		// Each store is closed and then set to null, so closing a second time does nothing.
-		recentStore?.Close();
-		recentStore = null;
-		bookmarkStore?.Close();
-		bookmarkStore = null;
-		autoSaveService?.Close();
-		autoSaveService = null;
-		LeftSidebar.Reset();
-		SymbolListPanel.Reset();
-		SearchPanel.ResetDocument();
-		ObjectBrowserPanel.Reset();
-		ApiBrowserPanel.Reset();
+		symbolListWindow?.Close();
+		symbolListWindow = null;
+		searchWindow?.Close();
+		searchWindow = null;
+		libraryFinderWindow?.Close();
+		libraryFinderWindow = null;
+		Graph.Reset();
+		Calls.Reset();
+		Hex.ResetDocument();
+		Designer.Reset();
+		ResourcesPanel.Reset();
 		ShowSurface("");
-		searchText = "";
-		engineInfo?.SetLines(Array.Empty<int>(), Array.Empty<int>());
-		optionStore?.SetDocument("", "");
+		documentPath = "";
+		bookmarkMargin?.SetLines(Array.Empty<int>(), Array.Empty<int>());
+		bookmarkWindow?.SetDocument("", "");
 		// The path is cleared before the awaited close, so code that runs meanwhile already sees
 		// no open document.
-		if (currentFilePath != null)
+		if (currentDocumentId != null)
 		{
-			string documentId = currentFilePath;
-			currentFilePath = null;
+			string documentId = currentDocumentId;
+			currentDocumentId = null;
 			await decompilerService.CloseDocumentAsync(new CloseDocumentRequest
 			{
 				DocumentId = documentId
@@ -143,14 +143,14 @@ public partial class MainWindow : Window
 	{
 		using (CreateTraceScope())
 		{
-			if (currentFilePath == null)
+			if (currentDocumentId == null)
 			{
 				return;
 			}
 			Activate();
 			ResolveAddressResponse result = await decompilerService.ResolveAddressAsync(new ResolveAddressRequest
 			{
-				DocumentId = currentFilePath,
+				DocumentId = currentDocumentId,
 				Address = address
 			});
 			// Any non-empty error means the service refused the address; the message goes to both
@@ -176,24 +176,24 @@ public partial class MainWindow : Window
 	{
 		using (CreateTraceScope())
 		{
-			if (currentDocument == null || response.NodeId.Length == 0)
+			if (rootNode == null || response.NodeId.Length == 0)
 			{
 				return;
 			}
-			// Loads the target node only when it is not already the one in the workspace.
-			bool notFound = workspace?.Id != response.NodeId;
+			// Loads the target node only when it is not already the one in selectedNode.
+			bool notFound = selectedNode?.Id != response.NodeId;
 			if (notFound)
 			{
-				notFound = !await ResolveNodeAsync(currentDocument, response.NodeId);
+				notFound = !await ResolveNodeAsync(rootNode, response.NodeId);
 			}
 			if (notFound)
 			{
 				AppendOutput(Localizer.Translate("log.node.notintree", response.NodeId));
 				return;
 			}
-			// The requested view is adopted only if the workspace offers it; otherwise the current
+			// The requested view is adopted only if selectedNode offers it; otherwise the current
 			// view is kept.
-			if (response.View.Length != 0 && selectedView != response.View && workspace != null && workspace.Views.Contains(response.View))
+			if (response.View.Length != 0 && selectedView != response.View && selectedNode != null && selectedNode.Views.Contains(response.View))
 			{
 				selectedView = (requestedView = response.View);
 				SyncViewChecks();
@@ -201,13 +201,13 @@ public partial class MainWindow : Window
 			await RefreshViewAsync();
 			// Line is zero-based while AvaloniaEdit line numbers start at 1, so line 0 maps to
 			// GetLineByNumber(1). Out-of-range lines, including -1, leave the caret where it is.
-			if (response.Line >= 0 && response.Line < CodeEditor.Document.LineCount)
+			if (response.Line >= 0 && response.Line < Editor.Document.LineCount)
 			{
-				DocumentLine lineByNumber = CodeEditor.Document.GetLineByNumber(response.Line + 1);
-				CodeEditor.CaretOffset = lineByNumber.Offset;
-				CodeEditor.Select(lineByNumber.Offset, lineByNumber.Length);
+				DocumentLine lineByNumber = Editor.Document.GetLineByNumber(response.Line + 1);
+				Editor.CaretOffset = lineByNumber.Offset;
+				Editor.Select(lineByNumber.Offset, lineByNumber.Length);
 				// Posted so it runs after the editor has handled the new selection.
-				Dispatcher.UIThread.Post(() => CodeEditor.ScrollToLine(response.Line + 1));
+				Dispatcher.UIThread.Post(() => Editor.ScrollToLine(response.Line + 1));
 				StatusText = Localizer.Translate("status.address.reached", response.Address.ToString("X8"), response.NodeName, response.Line + 1);
 			}
 			else
@@ -223,23 +223,23 @@ public partial class MainWindow : Window
 	{
 		using (CreateTraceScope())
 		{
-			if (bookmark == null || currentFilePath == null || currentDocument == null)
+			if (bookmark == null || currentDocumentId == null || rootNode == null)
 			{
 				return;
 			}
 			Activate();
 			// When the document is dirty, an address-anchored bookmark is found again through its
 			// address rather than its stored node id.
-			if (bookmark.Anchor == "address" && isDirty)
+			if (bookmark.Anchor == "address" && canResolveAddress)
 			{
 				await ResolveAddressAsync(bookmark.Address);
 				ApplyBookmarkDecorations();
 				return;
 			}
-			bool notFound = workspace?.Id != bookmark.NodeId;
+			bool notFound = selectedNode?.Id != bookmark.NodeId;
 			if (notFound)
 			{
-				notFound = !await ResolveNodeAsync(currentDocument, bookmark.NodeId);
+				notFound = !await ResolveNodeAsync(rootNode, bookmark.NodeId);
 			}
 			if (notFound)
 			{
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
 				StatusText = Localizer.Translate("status.bookmark.unresolved", bookmark.Label);
 				return;
 			}
-			if (bookmark.View.Length != 0 && selectedView != bookmark.View && workspace != null && workspace.Views.Contains(bookmark.View))
+			if (bookmark.View.Length != 0 && selectedView != bookmark.View && selectedNode != null && selectedNode.Views.Contains(bookmark.View))
 			{
 				selectedView = (requestedView = bookmark.View);
 				SyncViewChecks();

@@ -22,18 +22,18 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     {
         using (CreateTraceScope())
         {
-            if (currentFilePath == null || currentDocument == null || hit == null)
+            if (currentDocumentId == null || rootNode == null || hit == null)
             {
                 return;
             }
 
             Activate();
-            // When the hit's node is already the open workspace, the tree search is skipped;
+            // When the hit's node is already open in selectedNode, the tree search is skipped;
             // otherwise the tree is expanded until the node is found.
-            var notFound = workspace?.Id != hit.NodeId;
+            var notFound = selectedNode?.Id != hit.NodeId;
             if (notFound)
             {
-                notFound = !await ResolveNodeAsync(currentDocument, hit.NodeId);
+                notFound = !await ResolveNodeAsync(rootNode, hit.NodeId);
             }
 
             if (notFound)
@@ -45,7 +45,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
 
             // The view is checked before reloading so that the document still reloads for the node
             // even when the hit's view no longer exists for it.
-            var hasView = workspace != null && workspace.Views.Contains(hit.ViewId);
+            var hasView = selectedNode != null && selectedNode.Views.Contains(hit.ViewId);
             if (hasView && selectedView != hit.ViewId)
             {
                 selectedView = requestedView = hit.ViewId;
@@ -55,24 +55,24 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             await RefreshViewAsync();
             if (!hasView)
             {
-                StatusText = Localizer.Translate("status.search.noview", hit.ViewId, workspace?.Name ?? "");
+                StatusText = Localizer.Translate("status.search.noview", hit.ViewId, selectedNode?.Name ?? "");
                 return;
             }
 
             // The hit line is zero-based while the editor's lines are one-based, so valid values
             // run from 0 to LineCount - 1; a line outside that range means the document changed
             // since the search.
-            if (hit.Line < 0 || hit.Line >= CodeEditor.Document.LineCount)
+            if (hit.Line < 0 || hit.Line >= Editor.Document.LineCount)
             {
                 StatusText = Localizer.Translate("status.search.stale", hit.NodeName);
                 return;
             }
 
-            var line = CodeEditor.Document.GetLineByNumber(hit.Line + 1);
+            var line = Editor.Document.GetLineByNumber(hit.Line + 1);
             // The line text is trimmed and compared ordinally with the hit text; any difference
             // means the hit is stale, and the selection is skipped rather than landing on the
             // wrong code.
-            if (!string.Equals(CodeEditor.Document.GetText(line.Offset, line.Length).Trim(), hit.Text, StringComparison.Ordinal))
+            if (!string.Equals(Editor.Document.GetText(line.Offset, line.Length).Trim(), hit.Text, StringComparison.Ordinal))
             {
                 StatusText = Localizer.Translate("status.search.stale", hit.NodeName);
                 return;
@@ -83,14 +83,14 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             // line selects 4 characters.
             var start = line.Offset + Math.Min(hit.Column, line.Length);
             var length = Math.Min(hit.Length, line.EndOffset - start);
-            CodeEditor.CaretOffset = start;
+            Editor.CaretOffset = start;
             if (length > 0)
             {
-                CodeEditor.Select(start, length);
+                Editor.Select(start, length);
             }
 
-            CodeEditor.ScrollToLine(hit.Line + 1);
-            CodeEditor.Focus();
+            Editor.ScrollToLine(hit.Line + 1);
+            Editor.Focus();
             StatusText = Localizer.Translate("status.search.reached", hit.NodeName, hit.LineText);
         }
     }
@@ -100,7 +100,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     /// </summary>
     private async Task RunNodeAsync(TreeNode node, CancellationTokenSource cancellation)
     {
-        if (!isDirty || currentFilePath == null || !node.Address.HasValue)
+        if (!canResolveAddress || currentDocumentId == null || !node.Address.HasValue)
         {
             return;
         }
@@ -108,7 +108,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         var address = node.Address.Value;
         var response = await decompilerService.ResolveAddressAsync(new ResolveAddressRequest
         {
-            DocumentId = currentFilePath,
+            DocumentId = currentDocumentId,
             Address = address
         }, CancellationToken.None);
         // A newer navigation replaced the token source while the engine call ran; dropping this
@@ -126,7 +126,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             return;
         }
 
-        await SearchPanel.SelectOffsetAsync(response.FileOffset.Value);
+        await Hex.SelectOffsetAsync(response.FileOffset.Value);
     }
 
     /// <summary>
@@ -139,7 +139,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // child is matched before it is descended into.
         if (parent.Id == nodeId)
         {
-            NodeTree.SelectedItem = parent;
+            Tree.SelectedItem = parent;
             return true;
         }
 
@@ -153,7 +153,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
                 // Only the ancestors are expanded; the matching node is selected but left
                 // collapsed.
                 parent.IsExpanded = true;
-                NodeTree.SelectedItem = child;
+                Tree.SelectedItem = child;
                 return true;
             }
 
@@ -179,21 +179,21 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     /// </summary>
     private async Task SelectNodeAsync(string nodeId)
     {
-        if (currentFilePath == null || currentDocument == null || string.IsNullOrEmpty(nodeId))
+        if (currentDocumentId == null || rootNode == null || string.IsNullOrEmpty(nodeId))
         {
             return;
         }
 
         // The root document is not among its own children, so it is matched directly here before
         // the tree search.
-        if (nodeId == currentDocument.Id)
+        if (nodeId == rootNode.Id)
         {
-            NodeTree.SelectedItem = currentDocument;
+            Tree.SelectedItem = rootNode;
             Activate();
             return;
         }
 
-        if (!await ResolveNodeAsync(currentDocument, nodeId))
+        if (!await ResolveNodeAsync(rootNode, nodeId))
         {
             AppendOutput(Localizer.Translate("log.node.notintree", nodeId));
             StatusText = Localizer.Translate("status.node.notfound");
@@ -208,14 +208,14 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     /// </summary>
     private async Task StartNodeAsync(TreeNode node, CancellationTokenSource cancellation)
     {
-        if (decompilerService == null || currentFilePath == null)
+        if (decompilerService == null || currentDocumentId == null)
         {
             return;
         }
 
         var response = await decompilerService.GetFormatMapAsync(new GetFormatMapRequest
         {
-            DocumentId = currentFilePath,
+            DocumentId = currentDocumentId,
             NodeId = node.Id
         }, CancellationToken.None);
         // The engine call is not cancellable here, so this check decides whether the result still
@@ -232,7 +232,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             return;
         }
 
-        await SearchPanel.SelectOffsetAsync(response.Regions[0].Offset);
+        await Hex.SelectOffsetAsync(response.Regions[0].Offset);
     }
 
     /// <summary>
@@ -242,14 +242,14 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     {
         using (CreateTraceScope())
         {
-            if (currentFilePath == null || !isDirty)
+            if (currentDocumentId == null || !canResolveAddress)
             {
                 return false;
             }
 
             var response = await decompilerService.ResolveAddressAsync(new ResolveAddressRequest
             {
-                DocumentId = currentFilePath,
+                DocumentId = currentDocumentId,
                 Address = address
             }, CancellationToken.None);
             if (response.Error != "")
@@ -277,14 +277,14 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     /// </summary>
     private async Task<TreeNodeDto[]> GetChildrenAsync(string nodeId)
     {
-        if (currentFilePath == null)
+        if (currentDocumentId == null)
         {
             return Array.Empty<TreeNodeDto>();
         }
 
         var response = await decompilerService.GetChildrenAsync(new GetChildrenRequest
         {
-            DocumentId = currentFilePath,
+            DocumentId = currentDocumentId,
             NodeId = nodeId
         }, CancellationToken.None);
         // Failures return an empty list rather than throwing, so a tree expansion shows no
@@ -308,21 +308,21 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         {
             var info = await decompilerService.GetInfoAsync(CancellationToken.None);
             engineDescription = info.EngineVersion ?? "";
-            isStartupComplete = info.Capabilities.Contains("api-browser");
-            isUpdatingTree = info.Capabilities.Contains("program-finder");
+            canBrowseApi = info.Capabilities.Contains("api-browser");
+            canFindPrograms = info.Capabilities.Contains("program-finder");
         }
         catch (Exception ex)
         {
             // Both flags are cleared on failure so the menu items below are disabled when the
             // engine's capabilities are unknown.
-            isStartupComplete = false;
-            isUpdatingTree = false;
+            canBrowseApi = false;
+            canFindPrograms = false;
             AppendOutput(Localizer.Translate("log.handshake.failed", ex.GetType().Name, ex.Message));
         }
 
         // The menu items are updated after the try block so they always reflect the last handshake
         // result, success or failure.
-        ViewMenu.IsEnabled = isStartupComplete;
-        ZoomOutMenuItem.IsEnabled = isUpdatingTree;
+        ApiBrowserMenu.IsEnabled = canBrowseApi;
+        ProgramFinderMenu.IsEnabled = canFindPrograms;
     }
 }

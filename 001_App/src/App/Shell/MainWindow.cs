@@ -26,38 +26,38 @@ public partial class MainWindow : Window,
     IFolderHost
 {
     private IDecompilerService decompilerService;
-    private string? currentFilePath;
+    private string? currentDocumentId;
     private CancellationTokenSource? cancellationSource;
-    private TreeNode? workspace;
-    private bool isLoaded;
-    private bool isRefreshing;
-    private bool isExpanded;
-    private bool isSearching;
-    private bool isSyncing;
-    private bool isDirty;
-    private bool isClosing;
-    private bool isNavigating;
-    private bool isAnalyzing;
-    private bool isExporting;
-    private bool isFiltering;
-    private bool isSelecting;
-    private bool isUpdatingTree;
-    private bool isShowingDialog;
-    private bool isWaitingForInput;
+    private TreeNode? selectedNode;
+    private bool canExportProject;
+    private bool canRename;
+    private bool canFindReferences;
+    private bool canListSymbols;
+    private bool canSearch;
+    private bool canResolveAddress;
+    private bool canBrowseObjects;
+    private bool canShowControlFlow;
+    private bool canShowCallGraph;
+    private bool canShowHex;
+    private bool canShowResources;
+    private bool canFindLibraries;
+    private bool canFindPrograms;
+    private bool canShowDesignerLayout;
+    private bool canPatchBinary;
     private Func<string, Task<string?>>? saveTargetChooser;
     private Func<Task<string?>>? saveFolderChooser;
     private Func<string, string, Task<bool>>? confirmHandler;
     private Action<string, string>? noticeHandler;
-    private BookmarkMargin? engineInfo;
-    private BookmarkWindow? optionStore;
-    private bool isEngineOverridden;
-    private SymbolListWindow? recentStore;
-    private SearchWindow? bookmarkStore;
-    private LanguageStore? languageStore;
-    private ApiBrowserWindow? settingsStore;
-    private bool isStartupComplete;
+    private BookmarkMargin? bookmarkMargin;
+    private BookmarkWindow? bookmarkWindow;
+    private bool isMovingThroughHistory;
+    private SymbolListWindow? symbolListWindow;
+    private SearchWindow? searchWindow;
+    private LanguageStore? objectBrowser;
+    private ApiBrowserWindow? apiBrowserWindow;
+    private bool canBrowseApi;
     private CodeDto? currentCode;
-    private TreeNode? currentDocument;
+    private TreeNode? rootNode;
     private string? recentStorePath;
     private string? bookmarkStorePath;
     private string? languageStorePath;
@@ -99,116 +99,116 @@ public partial class MainWindow : Window,
     private string? callGraphDirection;
     private int callGraphDepth;
     private string? controlFlowRender;
-    private bool isReady;
+    private bool showsCallGraph;
     private IReadOnlyList<string>? availableViews;
     private DispatcherTimer? refreshTimer;
-    private LayoutState? layoutState;
+    private LayoutState? optionsWindow;
     private int pendingCount;
     private int selectedIndex;
     private int historyPosition;
     private int retryCount;
-    private LibraryFinderWindow? autoSaveService;
-    private LogWriter? logWriter;
+    private LibraryFinderWindow? libraryFinderWindow;
+    private LogWriter? programFinder;
     internal const string ProductKey = "jallanex";
 
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem FileMenu;
+    internal Avalonia.Controls.MenuItem RecentMenu;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem OpenFileMenuItem;
+    internal Avalonia.Controls.MenuItem ExportMenu;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem SaveMenuItem;
+    internal Avalonia.Controls.MenuItem PatchMenu;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem SaveAsMenuItem;
+    internal Avalonia.Controls.MenuItem FormImageMenu;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem ExitMenuItem;
+    internal Avalonia.Controls.MenuItem RenameMenu;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem EditMenu;
+    internal Avalonia.Controls.MenuItem AnalyzeMenu;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem CopyMenuItem;
+    internal Avalonia.Controls.MenuItem SearchMenu;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem SelectAllMenuItem;
+    internal Avalonia.Controls.MenuItem OptionsMenu;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem FindMenuItem;
+    internal Avalonia.Controls.MenuItem ObjectBrowserMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem ApiBrowserMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem LibraryFinderMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem ProgramFinderMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem SymbolListMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem GotoAddressMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem ShowBytesMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem ControlFlowMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem CallGraphMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem ToggleBookmarkMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem NextBookmarkMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem PreviousBookmarkMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem BookmarkListMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem BackMenu;
+    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
+    internal Avalonia.Controls.MenuItem ForwardMenu;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
     internal Avalonia.Controls.MenuItem ViewMenu;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem ZoomInMenuItem;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem ZoomOutMenuItem;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem ResetZoomMenuItem;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem ToolsMenu;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem OptionsMenuItem;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem HelpMenu;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem AboutMenuItem;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem LicenseMenuItem;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem ApiBrowserMenuItem;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem ObjectBrowserMenuItem;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem SymbolListMenuItem;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem ControlFlowMenuItem;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem CallGraphMenuItem;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
     internal Avalonia.Controls.MenuItem LanguageMenu;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem EnglishMenuItem;
+    internal Avalonia.Controls.Border LicenceBanner;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.Border ContentBorder;
+    internal Avalonia.Controls.SelectableTextBlock LicenceBannerEngine;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.SelectableTextBlock CodeTextBlock;
+    internal Avalonia.Controls.TextBlock Status;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.TextBlock StatusText2;
+    internal Avalonia.Controls.TreeView Tree;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.TreeView NodeTree;
+    internal Avalonia.Controls.TextBlock NoViewsNotice;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.TextBlock TitleText;
+    internal Avalonia.Controls.ItemsControl ViewSelector;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.ItemsControl ItemsHost;
+    internal AvaloniaEdit.TextEditor Editor;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal AvaloniaEdit.TextEditor CodeEditor;
+    internal Avalonia.Controls.MenuItem RenameContextItem;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem CopyAddressMenuItem;
+    internal Avalonia.Controls.MenuItem AnalyzeContextItem;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.MenuItem GotoMenuItem;
+    internal GraphView Graph;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal GraphView LeftSidebar;
+    internal CallsView Calls;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal CallsView SymbolListPanel;
+    internal HexEditor Hex;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal HexEditor SearchPanel;
+    internal DesignerView Designer;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal DesignerView ObjectBrowserPanel;
+    internal ResourceView ResourcesPanel;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal ResourceView ApiBrowserPanel;
+    internal Avalonia.Controls.Border ViewBusy;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.Border SearchBorder;
+    internal Avalonia.Controls.TextBlock ViewBusyText;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.TextBlock SearchHeader;
+    internal Avalonia.Controls.TextBlock ViewBusyHint;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.TextBlock ObjectBrowserHeader;
+    internal Avalonia.Controls.TabControl ToolTabs;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.TabControl MainTabs;
+    internal Avalonia.Controls.TextBox Output;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.TextBox SearchBox;
+    internal Avalonia.Controls.TextBox Diagnostics;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.TextBox FilterBox;
+    internal Avalonia.Controls.TabItem AnalyzerTab;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.TabItem CodeTab;
+    internal Avalonia.Controls.TextBlock AnalyzerTitle;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.TextBlock CodeHeader;
+    internal Avalonia.Controls.TextBlock AnalyzerNote;
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.TextBlock ListHeader;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    internal Avalonia.Controls.ListBox SymbolListBox;
+    internal Avalonia.Controls.ListBox AnalyzerList;
 
     private static Action<object>? UiDispatch;
 
@@ -490,8 +490,8 @@ public partial class MainWindow : Window,
 
     public int ControlFlowBlock
     {
-        get => busyCount;
-        set => busyCount = value;
+        get => controlFlowBlock;
+        set => controlFlowBlock = value;
     }
 
     Task ILicenceAware.SendText(string text) => SelectNodeAsync(text);
