@@ -141,7 +141,7 @@ public class CliTests
         // No licence file: no licence, and the local engine's gate refuses the licensed operations.
         Assert.Null(Licence.Status);
         Assert.Equal("", Licence.LicenceId);
-        var english = Language2.Available.Single(l => l.Language == "en").Keys.ToHashSet();
+        var english = LanguageCatalog.Available.Single(l => l.Language == "en").Keys.ToHashSet();
         Assert.All(Enum.GetValues<LicenceFailure>().Select(f => (LicenceFailure?)f).Append(null), s => Assert.Contains(Licence.StatusKey(s), english));
         using var local = Assert.IsType<GatedDecompilerService>(new EngineSettings(false, "").CreateService(null, null));
         OpenDocumentResponse opened = await local.OpenDocumentAsync(new OpenDocumentRequest { Path = sample });

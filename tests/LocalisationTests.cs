@@ -6,7 +6,7 @@ namespace Tests;
 
 public class LocalisationTests
 {
-    private static Language2 Of(string code) => Language2.Available.Single(l => l.Language == code);
+    private static LanguageCatalog Of(string code) => LanguageCatalog.Available.Single(l => l.Language == code);
 
     private static string RepositoryRoot([System.Runtime.CompilerServices.CallerFilePath] string file = "")
         => Path.GetDirectoryName(Path.GetDirectoryName(file))!;
@@ -35,34 +35,34 @@ public class LocalisationTests
     [Fact]
     public void LookupFormatsOnlyWhenGivenArguments()
     {
-        Language2 english = Of("en"), french = Of("fr");
+        LanguageCatalog english = Of("en"), french = Of("fr");
 
         Assert.Equal("{0} symbols", english.Translate("symlist.count"));
         Assert.Equal("3 symbols", english.Translate("symlist.count", 3));
         Assert.Equal("3 symboles sur 40", french.Translate("symlist.count.filtered", new object[] { 3, 40 }));
         Assert.Equal("no.such.key", french.Translate("no.such.key"));
-        Assert.Equal(Language2.Current.Translate("symlist.count", 5), Localizer.Translate("symlist.count", 5));
+        Assert.Equal(LanguageCatalog.Current.Translate("symlist.count", 5), Localizer.Translate("symlist.count", 5));
     }
 
     [Fact]
     public void SettingTheLanguageRefusesAnUnknownCodeAndNotifiesOnAKnownOne()
     {
-        Language2 before = Language2.Current;
+        LanguageCatalog before = LanguageCatalog.Current;
         var seen = new List<string>();
-        Action<Language2> handler = l => seen.Add(l.Language);
-        Language2.Subscribe(handler);
+        Action<LanguageCatalog> handler = l => seen.Add(l.Language);
+        LanguageCatalog.Subscribe(handler);
         try
         {
-            Assert.False(Language2.TrySetCurrent("xx"));
-            Assert.Same(before, Language2.Current);
-            Assert.True(Language2.TrySetCurrent("fr"));
+            Assert.False(LanguageCatalog.TrySetCurrent("xx"));
+            Assert.Same(before, LanguageCatalog.Current);
+            Assert.True(LanguageCatalog.TrySetCurrent("fr"));
             Assert.Equal("Prêt", Localizer.Translate("status.ready"));
             Assert.Equal(new[] { "fr" }, seen);
         }
         finally
         {
-            Language2.Unsubscribe(handler);
-            Language2.TrySetCurrent(before.Language);
+            LanguageCatalog.Unsubscribe(handler);
+            LanguageCatalog.TrySetCurrent(before.Language);
         }
         Assert.Single(seen);
     }

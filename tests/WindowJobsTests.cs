@@ -247,7 +247,7 @@ public class WindowJobsTests
             window.Close();
 
             // --lang fr, with no stored language.
-            Language2.TrySetCurrent("en");
+            LanguageCatalog.TrySetCurrent("en");
             var french = await OpenAsync(TestApp.Sample(), w => w.InitialLanguage = "fr");
             Assert.Equal("_Affichage", french.ViewMenu.Header);
             Assert.StartsWith("Décompilateur", french.Title);
@@ -256,7 +256,7 @@ public class WindowJobsTests
         }
         finally
         {
-            Language2.TrySetCurrent("en");
+            LanguageCatalog.TrySetCurrent("en");
         }
     }
 

@@ -9,9 +9,9 @@ namespace Bookmarks
 	/// </summary>
 	internal static class CoverageMessageFormatter
 	{
-		public static string DescribeCoverage(ReferenceCoverageDto coverage, bool forCallers, Language2? language = null)
+		public static string DescribeCoverage(ReferenceCoverageDto coverage, bool forCallers, LanguageCatalog? language = null)
 		{
-			language ??= Language2.Current;
+			language ??= LanguageCatalog.Current;
 			if (forCallers)
 			{
 				// Any method other than "rendered-call-sites" takes the byte-scan wording, so an
@@ -39,7 +39,7 @@ namespace Bookmarks
 			return language.Translate("coverage.local.incomplete", coverage.Unidentified, DescribeUnidentifiedSpellings(coverage, language));
 		}
 
-		private static string DescribeUnidentifiedSpellings(ReferenceCoverageDto coverage, Language2 language)
+		private static string DescribeUnidentifiedSpellings(ReferenceCoverageDto coverage, LanguageCatalog language)
 		{
 			// A null or empty list gets the "written unknown" wording rather than an empty join.
 			if (coverage.UnidentifiedSpellings != null && coverage.UnidentifiedSpellings.Length != 0)

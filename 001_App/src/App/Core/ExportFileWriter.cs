@@ -74,9 +74,9 @@ internal static class ExportFileWriter
   }
 
   // Encodes text as CP1252. False (with why) names the offending character rather than letting it become '?'.
-  private static bool TryEncode(string text, out byte[] bytes, out string why, Language2? language = null)
+  private static bool TryEncode(string text, out byte[] bytes, out string why, LanguageCatalog? language = null)
   {
-    language ??= Language2.Current;
+    language ??= LanguageCatalog.Current;
     bytes = System.Array.Empty<byte>();
     Encoding? encoding = ExportFileWriter.Vb6Encoding;
     if (encoding == null) { why = language.Translate("export.write.nopage"); return false; }
@@ -93,7 +93,7 @@ internal static class ExportFileWriter
     }
   }
 
-  private static string DescribeUnencodable(string text, EncoderFallbackException error, Language2 language)
+  private static string DescribeUnencodable(string text, EncoderFallbackException error, LanguageCatalog language)
   {
     int index = error.Index;
     // A character outside the basic plane comes as a surrogate pair, with CharUnknown left at zero.

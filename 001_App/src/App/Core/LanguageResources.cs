@@ -23,7 +23,7 @@ internal static class LanguageResources
         // Subscribes only once, so repeated Apply calls do not stack change handlers.
         if (!subscribed)
         {
-            Language2.Subscribe(delegate(Language2 language) { LanguageResources.Refresh(); });
+            LanguageCatalog.Subscribe(delegate(LanguageCatalog language) { LanguageResources.Refresh(); });
             subscribed = true;
         }
 
@@ -41,7 +41,7 @@ internal static class LanguageResources
         }
 
         ResourceDictionary dictionary = published;
-        Language2 current = Language2.Current;
+        LanguageCatalog current = LanguageCatalog.Current;
 
         if (dictionary == null)
             return;

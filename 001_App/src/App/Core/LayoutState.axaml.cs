@@ -30,8 +30,8 @@ public partial class LayoutState : Window
         foreach (KeyValuePair<string, string> role in ColorPalette.DefaultColors)
             slots.Add(new ColorSlot(role.Key, role.Key, colors.TryGetValue(role.Key, out string? hex) ? hex : role.Value));
         Colors.ItemsSource = slots;
-        Language.ItemsSource = Language2.Available.Select(l => l.DisplayName).ToList();
-        Language.SelectedIndex = Language2.Available.ToList().FindIndex(l => string.Equals(l.Language, language, StringComparison.OrdinalIgnoreCase));
+        Language.ItemsSource = LanguageCatalog.Available.Select(l => l.DisplayName).ToList();
+        Language.SelectedIndex = LanguageCatalog.Available.ToList().FindIndex(l => string.Equals(l.Language, language, StringComparison.OrdinalIgnoreCase));
         LocalEngine.IsChecked = !engine.IsRemote;
         RemoteEngine.IsChecked = engine.IsRemote;
         EngineUrl.Text = engine.Url;
@@ -73,7 +73,7 @@ public partial class LayoutState : Window
         }
         Message.IsVisible = false;
         var render = new RenderOptions { IndentSize = indentSize, ReconstructWith = With.IsChecked == true, CodePage = codePage };
-        string language = Language.SelectedIndex >= 0 ? Language2.Available[Language.SelectedIndex].Language : Language2.Current.Language;
+        string language = Language.SelectedIndex >= 0 ? LanguageCatalog.Available[Language.SelectedIndex].Language : LanguageCatalog.Current.Language;
         Applied?.Invoke(new EditorOptions(render, engine, slots.ToDictionary(s => s.Role, s => s.Hex), language));
     }
 

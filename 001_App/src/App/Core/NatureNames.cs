@@ -2,9 +2,9 @@ namespace App.Core;
 
 public static class NatureNames
 {
-    public static string DescribeNature(string? kind, Language2? catalog = null)
+    public static string DescribeNature(string? kind, LanguageCatalog? catalog = null)
     {
-        catalog ??= Language2.Current;
+        catalog ??= LanguageCatalog.Current;
         // Matching is exact and case-sensitive; any other kind, including null, falls back to the
         // unknown label.
         return kind switch

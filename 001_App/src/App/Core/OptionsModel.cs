@@ -93,7 +93,7 @@ namespace App.Core
             renderOptionsDto.IndentSize = this.IndentSize;
             renderOptionsDto.ReconstructWith = this.ReconstructWith;
             renderOptionsDto.CodePage = this.CodePage;
-            renderOptionsDto.Language = Language2.Current.Language;
+            renderOptionsDto.Language = LanguageCatalog.Current.Language;
             renderOptionsDto.Fragments = true;
             renderOptionsDto.Segments = false;
             renderOptionsDto.Lines = false;

@@ -9,7 +9,7 @@ namespace App.Icons;
 public static class Localizer
 {
     /// <summary>The text of a key; without arguments it is returned unformatted.</summary>
-    public static string Translate(string key, params object[] args) => Language2.Current.Translate(key, args);
+    public static string Translate(string key, params object[] args) => LanguageCatalog.Current.Translate(key, args);
 
     public static string ApiBrowserTitle => Translate("api.title");
 

@@ -188,7 +188,7 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
         }
         ColorPalette.Apply(ColorSettings.GetColorScheme(this.settingsStore2));
         this.Editor.TextArea.TextView.Redraw();
-        if (!string.Equals(options.Language, Language2.Current.Language, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(options.Language, LanguageCatalog.Current.Language, StringComparison.OrdinalIgnoreCase))
         {
             // The language switch is posted to the UI thread to run later, not applied inline
             // while the options are being handled.

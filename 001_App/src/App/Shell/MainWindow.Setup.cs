@@ -98,7 +98,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         KeyDown += OnPreviewKeyDown;
         ResetDocumentView();
         ResetAnalyzerView();
-        Language2.Subscribe(OnLanguageChanged);
+        LanguageCatalog.Subscribe(OnLanguageChanged);
         Closed += OnWindowClosed;
         Opened += OnActivatedAsync;
     }
@@ -543,7 +543,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // built.
         if (language.Length != 0)
         {
-            Language2.TrySetCurrent(language);
+            LanguageCatalog.TrySetCurrent(language);
         }
         BuildLanguageMenu();
     }
@@ -551,7 +551,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     private void BuildLanguageMenu()
     {
         LanguageMenu.Items.Clear();
-        foreach (Language2 available in Language2.Available)
+        foreach (LanguageCatalog available in LanguageCatalog.Available)
         {
             string language = available.Language;
             MenuItem item = new MenuItem
@@ -559,7 +559,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
                 Header = available.DisplayName,
                 ToggleType = MenuItemToggleType.Radio,
                 GroupName = "language",
-                IsChecked = language == Language2.Current.Language
+                IsChecked = language == LanguageCatalog.Current.Language
             };
             item.Click += (_, _) => ApplyLanguage(language);
             LanguageMenu.Items.Add(item);
@@ -576,7 +576,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     private void ApplyLanguage(string language)
     {
         // When the language cannot be applied, nothing is saved or logged.
-        if (!Language2.TrySetCurrent(language))
+        if (!LanguageCatalog.TrySetCurrent(language))
         {
             return;
         }
@@ -586,10 +586,10 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         {
             AppendOutput(Localizer.Translate("log.language.savefailed", new object[] { error }));
         }
-        AppendOutput(Localizer.Translate("log.language", new object[] { Language2.Current.DisplayName }));
+        AppendOutput(Localizer.Translate("log.language", new object[] { LanguageCatalog.Current.DisplayName }));
     }
 
-    private void OnLanguageChanged(Language2 language)
+    private void OnLanguageChanged(LanguageCatalog language)
     {
         // Language changes may be raised from a worker thread; the handler re-posts itself to the
         // UI thread because menus and panels may only be touched there.

@@ -8,24 +8,24 @@ namespace App.Core;
 /// One language of the program: its texts by key, read from the embedded "Strings.&lt;code&gt;.txt"
 /// (key=value lines, '#' comments, "@name=" for the display name, "\n" for a newline).
 /// </summary>
-public sealed class Language2
+public sealed class LanguageCatalog
 {
-    private static readonly Language2 English = new Language2("en", null);
+    private static readonly LanguageCatalog English = new LanguageCatalog("en", null);
 
-    private static readonly Language2[] all = { English, new Language2("fr", English) };
+    private static readonly LanguageCatalog[] all = { English, new LanguageCatalog("fr", English) };
 
-    private static Action<Language2>? changed;
+    private static Action<LanguageCatalog>? changed;
 
     private readonly Dictionary<string, string> texts = new Dictionary<string, string>(StringComparer.Ordinal);
 
-    private readonly Language2? fallback;
+    private readonly LanguageCatalog? fallback;
 
-    private Language2(string code, Language2? fallback)
+    private LanguageCatalog(string code, LanguageCatalog? fallback)
     {
         Language = code;
         DisplayName = code;
         this.fallback = fallback;
-        using Stream? stream = typeof(Language2).Assembly.GetManifestResourceStream("Strings." + code + ".txt");
+        using Stream? stream = typeof(LanguageCatalog).Assembly.GetManifestResourceStream("Strings." + code + ".txt");
         if (stream == null)
             return;
         using StreamReader reader = new StreamReader(stream);
@@ -45,9 +45,9 @@ public sealed class Language2
     }
 
     /// <summary>The language in use; English until another one is set.</summary>
-    public static Language2 Current { get; private set; } = English;
+    public static LanguageCatalog Current { get; private set; } = English;
 
-    public static IReadOnlyList<Language2> Available => all;
+    public static IReadOnlyList<LanguageCatalog> Available => all;
 
     /// <summary>The language code, such as "en" or "fr".</summary>
     public string Language { get; }
@@ -67,14 +67,14 @@ public sealed class Language2
         return fallback != null ? fallback.Translate(key, args) : key;
     }
 
-    public static void Subscribe(Action<Language2> handler) => changed += handler;
+    public static void Subscribe(Action<LanguageCatalog> handler) => changed += handler;
 
-    public static void Unsubscribe(Action<Language2> handler) => changed -= handler;
+    public static void Unsubscribe(Action<LanguageCatalog> handler) => changed -= handler;
 
     /// <summary>Makes the language with this code current and tells the subscribers; false for an unknown code.</summary>
     public static bool TrySetCurrent(string code)
     {
-        foreach (Language2 language in all)
+        foreach (LanguageCatalog language in all)
         {
             if (string.Equals(language.Language, code, StringComparison.OrdinalIgnoreCase))
             {

@@ -414,7 +414,7 @@ namespace App.Shell
         {
             // Unsubscribe from language changes before clearing, so a closed window no longer
             // receives them.
-            Language2.Unsubscribe(new Action<Language2>(OnLanguageChanged));
+            LanguageCatalog.Unsubscribe(new Action<LanguageCatalog>(OnLanguageChanged));
             ClearDocument();
         }
 
