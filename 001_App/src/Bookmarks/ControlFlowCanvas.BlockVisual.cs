@@ -7,7 +7,7 @@ using JallaNex.Decompiler.Service.Contract.Dto;
 
 namespace Bookmarks
 {
-public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
+public sealed partial class ControlFlowCanvas {
 /// <summary>
 /// Layout and draw state for one block; Bounds hold unzoomed canvas coordinates and are set only
 /// after ranks and order are known.
@@ -24,7 +24,7 @@ private sealed class BlockVisual
 	public int Order;
 }
 
-	private static IBrush _BrushHex(string hex) =>
+	private static IBrush BrushFromHex(string hex) =>
 		new SolidColorBrush(Color.Parse(hex)).ToImmutable();
 }
 }

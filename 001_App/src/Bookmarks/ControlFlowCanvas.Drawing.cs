@@ -9,15 +9,15 @@ using JallaNex.Decompiler.Service.Contract.Dto;
 
 namespace Bookmarks
 {
-public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
+public sealed partial class ControlFlowCanvas {
     private void DrawUnreachableSeparator(DrawingContext dc, Typeface tf)
     {
-        var dashPen = new Pen(_CFGcode, 1.0, new DashStyle([4, 4], 0));
-        dc.DrawLine(dashPen, new Point(26, unreachableSeparatorY), new Point(extent.Width - 26, unreachableSeparatorY));
+        var dashPen = new Pen(UnreachableBrush, 1.0, new DashStyle([4, 4], 0));
+        dc.DrawLine(dashPen, new Point(MarginX, unreachableSeparatorY), new Point(extent.Width - MarginX, unreachableSeparatorY));
 
         var lbl = new FormattedText(Localizer.Translate("cfg.canvas.unreachable"), global::System.Globalization.CultureInfo.CurrentCulture,
-            FlowDirection.LeftToRight, tf, 11, _CFGcode);
-        dc.DrawText(lbl, new Point(26, unreachableSeparatorY + 4));
+            FlowDirection.LeftToRight, tf, 11, UnreachableBrush);
+        dc.DrawText(lbl, new Point(MarginX, unreachableSeparatorY + 4));
     }
 
     private void DrawBlock(DrawingContext dc, BlockVisual node, Typeface tf)
@@ -26,51 +26,51 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
 
         // Reachability takes priority over entry, and entry over loop header, when picking the
         // border colour.
-        var borderBrush = !dto.Reachable ? _CFGcode
-                        : dto.IsEntry ? _CFGgreen
-                        : dto.IsLoopHeader ? _CFGviolet
-                        : _CFGborder;
+        var borderBrush = !dto.Reachable ? UnreachableBrush
+                        : dto.IsEntry ? EntryBorderBrush
+                        : dto.IsLoopHeader ? LoopHeaderBorderBrush
+                        : BlockBorderBrush;
 
         // A selected block always gets the thicker accent pen, even when unreachable.
         var pen = dto.Id == selectedBlockId
-            ? new Pen(_CFGaccent, 2.5)
+            ? new Pen(SelectedBorderBrush, 2.5)
             : !dto.Reachable
                 ? new Pen(borderBrush, 1.4, new DashStyle([4, 3], 0))
                 : new Pen(borderBrush, 1.4);
 
-        dc.DrawRectangle(_CFGbackground, pen, node.Bounds, 3, 3);
+        dc.DrawRectangle(BlockFillBrush, pen, node.Bounds, 3, 3);
 
-        double tx = node.Bounds.X + 8;
-        double ty = node.Bounds.Y + 8 - 2;
+        double tx = node.Bounds.X + BlockPadding;
+        double ty = node.Bounds.Y + BlockPadding - 2;
 
         var ccName = new FormattedText(node.Title, global::System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
-            new Typeface(tf.FontFamily, weight: FontWeight.SemiBold), 12, _CFGmacro);
+            new Typeface(tf.FontFamily, weight: FontWeight.SemiBold), FontSize, TitleBrush);
         dc.DrawText(ccName, new Point(tx, ty));
 
         if (node.AddressText.Length > 0)
         {
             var addr = new FormattedText(node.AddressText, global::System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
-                tf, 11, _CFGtextSub);
-            dc.DrawText(addr, new Point(node.Bounds.Right - 8 - addr.Width, ty + 1));
+                tf, 11, AddressBrush);
+            dc.DrawText(addr, new Point(node.Bounds.Right - BlockPadding - addr.Width, ty + 1));
         }
 
-        ty += 17.4;
+        ty += LineH;
 
-        dc.DrawLine(new Pen(_CFGborder),
+        dc.DrawLine(new Pen(BlockBorderBrush),
             new Point(node.Bounds.X + 1, ty - 2),
             new Point(node.Bounds.Right - 1, ty - 2));
         ty += 2;
 
         foreach (var ln in node.BodyLines)
         {
-            var t = new FormattedText(ln, global::System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, tf, 12, _CFGkey);
+            var t = new FormattedText(ln, global::System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, tf, FontSize, BodyTextBrush);
             dc.DrawText(t, new Point(tx, ty));
-            ty += 17.4;
+            ty += LineH;
         }
 
         if (node.ConditionText.Length > 0)
         {
-            var underline = new FormattedText(node.ConditionText, global::System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, tf, 12, _CFGtext);
+            var underline = new FormattedText(node.ConditionText, global::System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, tf, FontSize, ConditionBrush);
             dc.DrawText(underline, new Point(tx, ty));
         }
     }
@@ -111,7 +111,7 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
 
         // Long edges leave 16.1 below the source, run down their own lane on the left, and come
         // back in 16.1 above the target.
-        double xBus = downLaneX + col * 13;
+        double xBus = downLaneX + col * LaneWidth;
         var start = EdgeStart(g, e, ix, src);
         double yOut = src.Bounds.Bottom + 16.1;
         double yEnt = dst.Bounds.Top - 16.1;
@@ -131,8 +131,8 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
 
     private void DrawBackEdge(DrawingContext dc, BlockVisual from, BlockVisual ent, int col)
     {
-        var pen = new Pen(_CFGteal, 1.5, new DashStyle([5, 3], 0));
-        double xBus = backLaneX + col * 13;
+        var pen = new Pen(BackEdgeBrush, 1.5, new DashStyle([5, 3], 0));
+        double xBus = backLaneX + col * LaneWidth;
         double yOut = from.Bounds.Bottom + 16.1;
         // Clamped at 2 so a loop to a block at the top stays inside the canvas.
         double yRe  = Math.Max(2, ent.Bounds.Top - 16.1);
@@ -145,14 +145,14 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
         dc.DrawLine(pen, new Point(xBus, yRe), new Point(entry.X, yRe));
         dc.DrawLine(pen, new Point(entry.X, yRe), entry);
 
-        DrawArrowHead(dc, _CFGteal, entry, 0, 1);
+        DrawArrowHead(dc, BackEdgeBrush, entry, 0, 1);
     }
 
     private static IBrush EdgeBrush(ControlFlowEdgeDto e) => e.Kind switch
     {
-        "true"  => _CFGsuccess,
-        "false" => _CFGnumber,
-        _       => _CFGstring,
+        "true"  => TrueEdgeBrush,
+        "false" => FalseEdgeBrush,
+        _       => OtherEdgeBrush,
     };
 
     /// <summary>

@@ -10,7 +10,7 @@ using JallaNex.Decompiler.Service.Contract.Dto;
 
 namespace Bookmarks
 {
-public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
+public sealed partial class ControlFlowCanvas {
     /// <summary>
     /// Rebuilds all visuals from the graph; layout runs in fixed order: ranks, order within ranks,
     /// lanes, then placement, as each step reads the previous one's results.
@@ -21,7 +21,7 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
         blocksById.Clear();
         edgeLanes.Clear();
         unreachableSeparatorY = -1;
-        bandLeft = 26;
+        bandLeft = MarginX;
         extent = new Size();
 
         var g = graph;
@@ -55,7 +55,7 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
             // Width is at least 150; height is a title line plus one line per body or condition
             // line, with 16 padding and 4 for the divider, e.g. 3 lines give 17.4 + 52.2 + 20 =
             // 89.6.
-            node.Bounds = new Rect(0, 0, Math.Max(150, w + 2 * 8), LineH + lineCount * LineH + 16 + 4);
+            node.Bounds = new Rect(0, 0, Math.Max(150, w + 2 * BlockPadding), LineH + lineCount * LineH + 16 + 4);
             blocks.Add(node);
             blocksById[b.Id] = node;
         }
@@ -188,10 +188,10 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
                 edgeLanes[i] = downN++;
         }
 
-        downLaneX = 26;
+        downLaneX = MarginX;
         // The block area starts past the down lanes plus a 16-unit gap, e.g. 2 long edges give 26
         // + 26 + 16 = 68.
-        bandLeft = 26 + downN * 13 + (downN > 0 ? 16 : 0);
+        bandLeft = MarginX + downN * LaneWidth + (downN > 0 ? 16 : 0);
     }
 
     private void PlaceBlocks(ControlFlowGraphDto g)
@@ -232,7 +232,7 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
             if (unreachableSeparatorY < 0 && band.All(n => !n.Block.Reachable) && blocks.Any(n => n.Block.Reachable))
                 unreachableSeparatorY = y - 23;
 
-            y += h + 46;
+            y += h + GapY;
         }
 
         double mainRight = blocks.Count == 0 ? 0 : blocks.Max(n => n.Bounds.Right);
@@ -242,9 +242,9 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
         double sideX = mainRight + 18;
         backLaneX = sideX;
 
-        double width  = sideX + entryEdgeCount * 13 + 26;
+        double width  = sideX + entryEdgeCount * LaneWidth + MarginX;
         // Removes the gap added after the last rank and adds the bottom margin.
-        double height = y - 46 + 26;
+        double height = y - GapY + 26;
         extent = new Size(width, height);
     }
 
@@ -278,7 +278,7 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
             return Array.Empty<string>();
         // Up to 14 lines are kept; longer lists keep 13 and a line counting the rest, e.g. 20
         // lines show 13 plus "7 more".
-        if (lines.Count <= 14)
+        if (lines.Count <= MaxLinesPerBlock)
             return lines.Select(Truncate).ToArray();
 
         var head = lines.Take(13).Select(Truncate).ToList();
@@ -296,7 +296,7 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
     private static string Truncate(string text)
     {
         // Texts over 68 chars become 67 chars plus an ellipsis, so they stay at 68.
-        if (text.Length > 68)
+        if (text.Length > TruncateLength)
             return text.Substring(0, 67) + "…";
         return text;
     }
@@ -309,7 +309,7 @@ public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
     private static double MeasureWidth(string? text, Typeface tf, bool bold)
     {
         var ft = new FormattedText(text ?? "", global::System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
-            bold ? new Typeface(tf.FontFamily, FontStyle.Normal, FontWeight.SemiBold, FontStretch.Normal) : tf, 12, _CFGkey);
+            bold ? new Typeface(tf.FontFamily, FontStyle.Normal, FontWeight.SemiBold, FontStretch.Normal) : tf, FontSize, BodyTextBrush);
         return ft.Width;
     }
 }

@@ -8,7 +8,7 @@ using JallaNex.Decompiler.Service.Contract.Dto;
 
 namespace Bookmarks
 {
-public sealed partial class ControlFlowCanvas { // ControlFlowCanvas
+public sealed partial class ControlFlowCanvas {
     protected override Size MeasureOverride(Size availableSize)
     {
         return new Size(extent.Width * zoom, extent.Height * zoom);

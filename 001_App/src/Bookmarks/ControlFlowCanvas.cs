@@ -9,7 +9,7 @@ using JallaNex.Decompiler.Service.Contract.Dto;
 
 namespace Bookmarks
 {
-public sealed partial class ControlFlowCanvas : Control { // ControlFlowCanvas
+public sealed partial class ControlFlowCanvas : Control {
 /// <summary>
 /// Blocks in creation order; hit testing walks this list and returns the first match, and drawing
 /// follows the same order.
@@ -22,7 +22,7 @@ private readonly Dictionary<int, BlockVisual> blocksById = new();
 /// </summary>
 private readonly Dictionary<int, int> edgeLanes = new();
 
-private double bandLeft = 26;
+private double bandLeft = MarginX;
 	private double zoom = 1.0;
 	private ViewKind blockMode = ViewKind.Pseudocode;
 	private IReadOnlyDictionary<int, string[]>? rawSlices;
@@ -36,29 +36,29 @@ private double bandLeft = 26;
 	private double downLaneX;
 	private double backLaneX;
 
-	private static readonly IBrush _CFGbackground = _BrushHex("#252526");
-	private static readonly IBrush _CFGkey       = _BrushHex("#D4D4D4");
-	private static readonly IBrush _CFGmacro   = _BrushHex("#9CDCFE");
-	private static readonly IBrush _CFGtextSub        = _BrushHex("#5A6B7A");
-	private static readonly IBrush _CFGtext     = _BrushHex("#C586C0");
-	private static readonly IBrush _CFGstring    = _BrushHex("#7A7A7A");
-	private static readonly IBrush _CFGsuccess       = _BrushHex("#6A9955");
-	private static readonly IBrush _CFGnumber      = _BrushHex("#CE9178");
-	private static readonly IBrush _CFGteal      = _BrushHex("#C586C0");
-	private static readonly IBrush _CFGborder     = _BrushHex("#3F3F46");
-	private static readonly IBrush _CFGgreen  = _BrushHex("#4EC9B0");
-	private static readonly IBrush _CFGviolet = _BrushHex("#C586C0");
-	private static readonly IBrush _CFGcode  = _BrushHex("#D7BA7D");
-	private static readonly IBrush _CFGaccent     = _BrushHex("#007ACC");
+	private static readonly IBrush BlockFillBrush = BrushFromHex("#252526");
+	private static readonly IBrush BodyTextBrush       = BrushFromHex("#D4D4D4");
+	private static readonly IBrush TitleBrush   = BrushFromHex("#9CDCFE");
+	private static readonly IBrush AddressBrush        = BrushFromHex("#5A6B7A");
+	private static readonly IBrush ConditionBrush     = BrushFromHex("#C586C0");
+	private static readonly IBrush OtherEdgeBrush    = BrushFromHex("#7A7A7A");
+	private static readonly IBrush TrueEdgeBrush       = BrushFromHex("#6A9955");
+	private static readonly IBrush FalseEdgeBrush      = BrushFromHex("#CE9178");
+	private static readonly IBrush BackEdgeBrush      = BrushFromHex("#C586C0");
+	private static readonly IBrush BlockBorderBrush     = BrushFromHex("#3F3F46");
+	private static readonly IBrush EntryBorderBrush  = BrushFromHex("#4EC9B0");
+	private static readonly IBrush LoopHeaderBorderBrush = BrushFromHex("#C586C0");
+	private static readonly IBrush UnreachableBrush  = BrushFromHex("#D7BA7D");
+	private static readonly IBrush SelectedBorderBrush     = BrushFromHex("#007ACC");
 
-	private const double _CFGpadding = 8;
-	private const double _CFGmarginX = 26;
-	private const double _CFGmarginY = 34;
-	private const double _CFGgapY   = 46;
-	private const double _CFGlaneW  = 13;
-	private const double _CFGfontSize = 12;
-	private const int _CFGmaxLinesPerBlock = 14;
-	private const int _CFGtruncLen = 68;
+	private const double BlockPadding = 8;
+	private const double MarginX = 26;
+	private const double MarginY = 34;
+	private const double GapY   = 46;
+	private const double LaneWidth  = 13;
+	private const double FontSize = 12;
+	private const int MaxLinesPerBlock = 14;
+	private const int TruncateLength = 68;
 
 	public ControlFlowCanvas()
 	{

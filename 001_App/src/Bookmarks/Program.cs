@@ -6,7 +6,7 @@ using JallaNex.Decompiler.Service.Contract.Dto;
 namespace Bookmarks;
 
 /// <summary>
-/// Outil de l'étape CFG-03 : ouvre un binaire VB6 et localise ses procédures. Il vide le graphe
+/// Outil « cfg » : ouvre un binaire VB6 et localise ses procédures. Il vide le graphe
 /// de l'une d'elles (« --of NOM ») ou résume celui de toutes (« --all »).
 /// Le 2e argument positionnel est le FICHIER DE SORTIE.
 /// </summary>

@@ -20,17 +20,17 @@ public sealed class SettingsStore
     /// <summary>
     /// Section names match case-insensitively, so "[General]" and "[general]" share one list.
     /// </summary>
-    private readonly Dictionary<string, List<string>> _contenuI_uN_ = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, List<string>> sections = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Remembers the order sections were created; Save writes them in this order.
     /// </summary>
-    private readonly List<string> _ordre_ = new();
-    private bool _charge_;
+    private readonly List<string> sectionOrder = new();
+    private bool isLoaded;
     /// <summary>
     /// Why the existing file could not be read, or "". Save then refuses, so the file is not
     /// overwritten with an empty store.
     /// </summary>
-    private string _echecLecture_ = "";
+    private string readFailure = "";
 
     public SettingsStore(string cheminStore)
     {
@@ -50,10 +50,10 @@ public sealed class SettingsStore
     {
         // The store is marked loaded before reading. Accessors then never reload, even when the
         // read fails.
-        _charge_ = true;
-        _echecLecture_ = "";
-        _contenuI_uN_.Clear();
-        _ordre_.Clear();
+        isLoaded = true;
+        readFailure = "";
+        sections.Clear();
+        sectionOrder.Clear();
 
         bool existe;
         try { existe = File.Exists(StorePath); }
@@ -67,7 +67,7 @@ public sealed class SettingsStore
 
         string[] lignes;
         try { lignes = File.ReadAllLines(StorePath, Encoding.UTF8); }
-        catch (Exception ex) { _echecLecture_ = ex.GetType().Name + " — " + ex.Message; return; }
+        catch (Exception ex) { readFailure = ex.GetType().Name + " — " + ex.Message; return; }
 
         var sectionCourante = "";
         foreach (var ligneBrute in lignes)
@@ -124,7 +124,7 @@ public sealed class SettingsStore
         }
 
         // The new file is written only if something was migrated.
-        if (_ordre_.Count > 0)
+        if (sectionOrder.Count > 0)
         {
             Save();
         }
@@ -137,22 +137,22 @@ public sealed class SettingsStore
     public List<string> GetSection(string nom)
     {
         var cle = nom ?? "";
-        if (!_contenuI_uN_.TryGetValue(cle, out var lignes))
+        if (!sections.TryGetValue(cle, out var lignes))
         {
-            _contenuI_uN_[cle] = lignes = new List<string>();
-            _ordre_.Add(cle);
+            sections[cle] = lignes = new List<string>();
+            sectionOrder.Add(cle);
         }
         return lignes;
     }
 
     public string Save()
     {
-        if (_echecLecture_.Length > 0) { return _echecLecture_; }
+        if (readFailure.Length > 0) { return readFailure; }
         // This first line comes before any section header, so Load skips it.
         var sortie = new List<string> { "# JallaNex" };
-        foreach (var nom in _ordre_)
+        foreach (var nom in sectionOrder)
         {
-            var lignes = _contenuI_uN_[nom];
+            var lignes = sections[nom];
             sortie.Add("[" + nom + "]");
             sortie.AddRange(lignes);
         }
@@ -167,7 +167,7 @@ public sealed class SettingsStore
     /// </summary>
     public string GetValue(string section, string cle, string defaut = "")
     {
-        if (!_charge_) { Load(); }
+        if (!isLoaded) { Load(); }
         foreach (var brute in GetSection(section))
         {
             var ligne = (brute ?? "").Trim();
@@ -189,7 +189,7 @@ public sealed class SettingsStore
     /// </summary>
     public void SetValue(string section, string cle, string valeur)
     {
-        if (!_charge_) { Load(); }
+        if (!isLoaded) { Load(); }
         var lignes = GetSection(section);
         for (var i = 0; i < lignes.Count; i++)
         {
@@ -206,7 +206,7 @@ public sealed class SettingsStore
 
     public void RemoveValue(string section, string cle)
     {
-        if (!_charge_) { Load(); }
+        if (!isLoaded) { Load(); }
         var lignes = GetSection(section);
         // Walks backwards so RemoveAt does not shift lines still to be checked. Every matching
         // line is removed.
@@ -223,7 +223,7 @@ public sealed class SettingsStore
 
     public IReadOnlyList<KeyValuePair<string, string>> GetEntries(string section)
     {
-        if (!_charge_) { Load(); }
+        if (!isLoaded) { Load(); }
         var sortie = new List<KeyValuePair<string, string>>();
         foreach (var brute in GetSection(section))
         {
@@ -284,13 +284,13 @@ public sealed class SettingsStore
 
         public IReadOnlyList<string> GetEntries()
         {
-            if (!_reglages._charge_) { _reglages.Load(); }
+            if (!_reglages.isLoaded) { _reglages.Load(); }
             return _reglages.GetSection(_nom).ToArray();
         }
 
         public string ResolveEntries(IReadOnlyList<string> lines)
         {
-            if (!_reglages._charge_) { _reglages.Load(); }
+            if (!_reglages.isLoaded) { _reglages.Load(); }
             var cible = _reglages.GetSection(_nom);
             cible.Clear();
             if (lines is not null)

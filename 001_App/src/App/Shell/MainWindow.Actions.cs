@@ -63,13 +63,13 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
         {
             return;
         }
-        string[] array = symbolSpec.Split(':');
-        string resolvedName = array[0];
+        string[] parts = symbolSpec.Split(':');
+        string resolvedName = parts[0];
         // A line and column are read only when the spec has at least three colon-separated parts,
         // as in "Module1.Foo:12:4". Otherwise both stay -1 and references are listed instead of
         // moving the caret.
-        int num = ((array.Length >= 3 && int.TryParse(array[1], out var result)) ? result : (-1));
-        int num2 = ((array.Length >= 3 && int.TryParse(array[2], out var result2)) ? result2 : (-1));
+        int line = ((parts.Length >= 3 && int.TryParse(parts[1], out var parsedLine)) ? parsedLine : (-1));
+        int column = ((parts.Length >= 3 && int.TryParse(parts[2], out var parsedColumn)) ? parsedColumn : (-1));
         // The scope is the text before the first dot, and the member is everything after it. For
         // "Form1.Cmd.Click" the scope is "Form1" and the member is "Cmd.Click". Without a dot the
         // scope is empty.
@@ -87,15 +87,15 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
         // The document must be reloaded for the new node before the caret is placed, because line
         // numbers refer to the reloaded text.
         await RefreshViewAsync();
-        if (num >= 0)
+        if (line >= 0)
         {
             // The line number is 0-based here and 1-based in GetLineByNumber, so it has to be less
             // than LineCount. The column is clamped to the line length, so an overlong column
             // lands at the end of the line.
-            if (num < this.Editor.Document.LineCount)
+            if (line < this.Editor.Document.LineCount)
             {
-                DocumentLine lineByNumber = this.Editor.Document.GetLineByNumber(num + 1);
-                this.Editor.CaretOffset = lineByNumber.Offset + Math.Min(num2, lineByNumber.Length);
+                DocumentLine lineByNumber = this.Editor.Document.GetLineByNumber(line + 1);
+                this.Editor.CaretOffset = lineByNumber.Offset + Math.Min(column, lineByNumber.Length);
             }
             await AnalyzeCaretAsync();
         }
@@ -124,7 +124,7 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
 
     private async Task<(string, ulong)> ResolveCaretProcedureAsync()
     {
-        // Only a disassembly view that is visible and marked dirty can yield an address. Every
+        // Only a visible disassembly view, with address lookup offered, can yield an address. Every
         // other case falls back to ("procedure", 0).
         if (!this.canResolveAddress || currentDocumentId == null || this.selectedView != "disassembly" || !this.Editor.IsVisible)
         {
@@ -143,16 +143,16 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
         }
         // The first space-delimited token of the line is sent for resolving. For "00401A2C push
         // ebp" that is "00401A2C".
-        int num = text.IndexOf(' ');
-        string text2 = ((num < 0) ? text : text.Substring(0, num)).Trim();
-        if (text2.Length == 0)
+        int spaceIndex = text.IndexOf(' ');
+        string token = ((spaceIndex < 0) ? text : text.Substring(0, spaceIndex)).Trim();
+        if (token.Length == 0)
         {
             return ("procedure", 0ul);
         }
         ResolveAddressResponse resolveAddressResponse = await this.decompilerService.ResolveAddressAsync(new ResolveAddressRequest
         {
             DocumentId = currentDocumentId,
-            Text = text2
+            Text = token
         });
         // Only a result with no error whose target is "method" counts. Any other target falls back
         // to procedure mode.
@@ -176,17 +176,17 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
         // compared, ignoring case, only when the new engine is remote.
         bool engineChanged = options.Engine.IsRemote != this.engine.IsRemote || (options.Engine.IsRemote && !string.Equals(options.Engine.Url, this.engine.Url, StringComparison.OrdinalIgnoreCase));
         this.renderPreferences = options.Render;
-        this.renderPreferences.WriteTo(this.settingsStore2);
-        ColorSettings.SetColorOverrides(this.settingsStore2, options.Colors);
-        options.Engine.WriteTo(this.settingsStore2);
+        this.renderPreferences.WriteTo(this.settingsStore);
+        ColorSettings.SetColorOverrides(this.settingsStore, options.Colors);
+        options.Engine.WriteTo(this.settingsStore);
         // A non-empty result means saving the settings failed. This is logged, but the options are
         // still applied.
-        string text = this.settingsStore2.Save();
-        if (text.Length != 0)
+        string error = this.settingsStore.Save();
+        if (error.Length != 0)
         {
-            AppendOutput(Localizer.Translate("log.options.savefailed", text));
+            AppendOutput(Localizer.Translate("log.options.savefailed", error));
         }
-        ColorPalette.Apply(ColorSettings.GetColorScheme(this.settingsStore2));
+        ColorPalette.Apply(ColorSettings.GetColorScheme(this.settingsStore));
         this.Editor.TextArea.TextView.Redraw();
         if (!string.Equals(options.Language, LanguageCatalog.Current.Language, StringComparison.OrdinalIgnoreCase))
         {
@@ -213,23 +213,23 @@ public partial class MainWindow : Window, global::Prompts.IDocumentHost, ILicenc
         items.Add(new SymbolListItem("root", Localizer.Translate("symlist.scope.all", GetDocumentTitle())));
         if (currentDocumentId != null && this.rootNode != null)
         {
-            // The children are copied before iterating, because loading a node with a() can change
+            // The children are copied before iterating, because loading a node with LoadChildrenAsync() can change
             // the collections.
-            foreach (TreeNode item in this.rootNode.Children.ToList())
+            foreach (TreeNode group in this.rootNode.Children.ToList())
             {
-                if (NodeKinds.IsFormat(item.Kind))
+                if (NodeKinds.IsFormat(group.Kind))
                 {
                     continue;
                 }
-                await item.LoadChildrenAsync();
-                foreach (TreeNode item2 in item.Children.ToList())
+                await group.LoadChildrenAsync();
+                foreach (TreeNode child in group.Children.ToList())
                 {
-                    string kind = item2.Kind;
+                    string kind = child.Kind;
                     // Only forms, classes, modules and user controls become scopes. Each one is
                     // labelled with its parent's name.
                     if (kind == "form" || kind == "class" || kind == "module" || kind == "usercontrol")
                     {
-                        items.Add(new SymbolListItem(item2.Id, Localizer.Translate("symlist.scope.item", item.Name, item2.Name), item2));
+                        items.Add(new SymbolListItem(child.Id, Localizer.Translate("symlist.scope.item", group.Name, child.Name), child));
                     }
                 }
             }

@@ -459,8 +459,8 @@ namespace App.Shell
         {
             // The count is taken before the change is saved, so the log can report how many
             // entries were purged.
-            int purged = recentStore2.Purge();
-            recentStore2.Save();
+            int purged = recentStore.Purge();
+            recentStore.Save();
             RebuildRecentMenu();
             AppendOutput(Localizer.Translate("log.recent.purged", new object[] { purged }));
         }
@@ -468,8 +468,8 @@ namespace App.Shell
         private void OnClearRecentClicked(object sender, RoutedEventArgs e)
         {
             // The recent menu is rebuilt after saving so that it shows the stored list.
-            recentStore2.Clear();
-            recentStore2.Save();
+            recentStore.Clear();
+            recentStore.Save();
             RebuildRecentMenu();
             AppendOutput(Localizer.Translate("log.recent.cleared"));
         }

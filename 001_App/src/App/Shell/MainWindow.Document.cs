@@ -130,8 +130,8 @@ public partial class MainWindow
         // telling the user, so the stale entry does not appear again.
         if (!RecentStore.Exists(path))  // مُحذوف/مُحرَّك: بلّغ واستبعد من القائمة
         {
-            recentStore2.Remove(path);
-            recentStore2.Save();
+            recentStore.Remove(path);
+            recentStore.Save();
             RebuildRecentMenu();
             AppendOutput(Localizer.Translate("log.recent.gone", path));
             await NoticeDialog.ShowNotice(this, Localizer.RecentMissingTitle, Localizer.RecentMissingBody + "\n\n" + path);

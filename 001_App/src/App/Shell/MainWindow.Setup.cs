@@ -35,9 +35,9 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     private string documentPath = "";
     private int pendingIndex = -1;
     private List<FileEntry> analyzerEntries = new List<FileEntry>();
-    private RecentStore recentStore2 = new RecentStore(RecentStore.DefaultStorePath);
-    private LanguageFile languageStore2 = new LanguageFile(LanguageFile.DefaultStorePath);
-    private SettingsStore settingsStore2 = new SettingsStore(SettingsStore.DefaultStorePath);
+    private RecentStore recentStore = new RecentStore(RecentStore.DefaultStorePath);
+    private LanguageFile languageFile = new LanguageFile(LanguageFile.DefaultStorePath);
+    private SettingsStore settingsStore = new SettingsStore(SettingsStore.DefaultStorePath);
     private RenderOptions renderPreferences = new RenderOptions();
     private int optionsIndent = -1;
     private int controlFlowBlock = -1;
@@ -462,11 +462,11 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
     private void ConfigureEngine()
     {
         // An empty or null path falls back to the default settings location.
-        settingsStore2 = new SettingsStore(string.IsNullOrEmpty(SettingsStorePath) ? SettingsStore.DefaultStorePath : SettingsStorePath);
-        settingsStore2.Load();
-        renderPreferences = RenderOptions.FromIni(settingsStore2);
-        global::Bookmarks.ColorPalette.Apply(ColorSettings.GetColorScheme(settingsStore2));
-        engine = EngineOverride ?? EngineSettings.FromSettings(settingsStore2);
+        settingsStore = new SettingsStore(string.IsNullOrEmpty(SettingsStorePath) ? SettingsStore.DefaultStorePath : SettingsStorePath);
+        settingsStore.Load();
+        renderPreferences = RenderOptions.FromIni(settingsStore);
+        global::Bookmarks.ColorPalette.Apply(ColorSettings.GetColorScheme(settingsStore));
+        engine = EngineOverride ?? EngineSettings.FromSettings(settingsStore);
         // A refusal message takes precedence over logging the override; both use the override
         // fields set before this runs.
         if (!string.IsNullOrEmpty(EngineOverrideRefusal))
@@ -527,7 +527,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             DocumentSource source = new FileLineStore(injectedPath);
             return source;
         }
-        return settingsStore2.GetSectionStore(section);
+        return settingsStore.GetSectionStore(section);
     }
 
     internal LayoutState OptionsWindowForTests => optionsWindow;
@@ -536,9 +536,9 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
 
     private void LoadLanguage()
     {
-        languageStore2 = new LanguageFile(OpenSource(LanguageStorePath, "general"));
+        languageFile = new LanguageFile(OpenSource(LanguageStorePath, "general"));
         // A language given at start-up takes precedence over the stored one.
-        string language = !string.IsNullOrEmpty(InitialLanguage) ? InitialLanguage : languageStore2.ReadLanguage();
+        string language = !string.IsNullOrEmpty(InitialLanguage) ? InitialLanguage : languageFile.ReadLanguage();
         // An empty language name leaves the current language unchanged, though the menu is still
         // built.
         if (language.Length != 0)
@@ -580,7 +580,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         {
             return;
         }
-        string error = languageStore2.WriteLanguage(language);
+        string error = languageFile.WriteLanguage(language);
         // A failed save is logged but the language still stays applied for this session.
         if (error.Length != 0)
         {
@@ -623,15 +623,15 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
 
     private void LoadRecent()
     {
-        recentStore2 = new RecentStore(OpenSource(RecentStorePath, "recent"));
-        recentStore2.Load();
+        recentStore = new RecentStore(OpenSource(RecentStorePath, "recent"));
+        recentStore.Load();
         RebuildRecentMenu();
     }
 
     private void AddRecent(string path)
     {
-        recentStore2.Add(path);
-        string error = recentStore2.Save();
+        recentStore.Add(path);
+        string error = recentStore.Save();
         if (error.Length != 0)
         {
             AppendOutput(Localizer.Translate("log.recent.savefailed", new object[] { error }));
@@ -641,7 +641,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
 
     private void RebuildRecentMenu()
     {
-        IReadOnlyList<RecentItem> recentItems = recentStore2.GetItems();
+        IReadOnlyList<RecentItem> recentItems = recentStore.GetItems();
         RecentMenu.Items.Clear();
         // The recent menu is hidden when empty; the clear and purge items are only added when
         // there is at least one entry.

@@ -33,7 +33,7 @@ public partial class MainWindow
         if (optionsWindow != null) optionsWindow.Activate();
         else
         {
-            var view = new global::App.Core.LayoutState(renderPreferences.Clone(), global::App.Core.ColorSettings.GetColorOverrides(settingsStore2), global::App.Core.LanguageCatalog.Current.Language, engine);
+            var view = new global::App.Core.LayoutState(renderPreferences.Clone(), global::App.Core.ColorSettings.GetColorOverrides(settingsStore), global::App.Core.LanguageCatalog.Current.Language, engine);
             optionsWindow = view;
             view.Closed += (s, e) => { this.DocumentTreeFocusObject(); optionsWindow = null; };
             view.Applied += ApplyViewState; view.Show(this);
