@@ -345,7 +345,7 @@ namespace JallaNex.Decompiler.Service.Remote
                 HttpContent content;
                 // The threshold is strict: a payload of exactly 4096 bytes is sent uncompressed,
                 // and one of 4097 bytes is gzipped.
-                if (payload.Length > 4096)
+                if (payload.Length > TransportJson.CompressRequestsAbove)
                 {
                     content = new ByteArrayContent(TransportJson.Gzip(payload));
                     // Content-Encoding is set because the body is compressed by hand; the service
