@@ -31,7 +31,7 @@ public sealed class ColorPalette
     /// This must be declared after DefaultColors, because static initialisers run in textual order
     /// and CreateWithOverrides reads that list.
     /// </summary>
-    private static readonly ColorPalette dark = CreateWithOverrides((System.Collections.Generic.IReadOnlyList<System.Collections.Generic.KeyValuePair<string, string>>?)null);
+    private static readonly ColorPalette dark = CreateWithOverrides(null);
     /// <summary>
     /// This must follow dark; it reads it through Dark during static initialisation.
     /// </summary>

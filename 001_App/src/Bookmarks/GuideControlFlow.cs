@@ -35,14 +35,14 @@ public static class BlockSlicer
 
     public static SliceLayout BuildByAddress(ControlFlowGraphDto graph, CodeDto code)
     {
-        return Build(graph, code, static b => b.Address is { } a ? a : (ulong?)null, pcode: false);
+        return Build(graph, code, static b => b.Address is { } a ? a : null, pcode: false);
     }
 
     public static SliceLayout BuildByPcodeOffset(ControlFlowGraphDto graph, CodeDto code)
     {
         // The offset goes through uint so a negative value is not sign-extended: -1 becomes
         // 4294967295, not 2^64-1.
-        return Build(graph, code, static b => b.PcodeOffset is { } o ? (ulong)(uint)o : (ulong?)null, pcode: true);
+        return Build(graph, code, static b => b.PcodeOffset is { } o ? (uint)o : null, pcode: true);
     }
 
     private static SliceLayout Build(ControlFlowGraphDto graph, CodeDto code, System.Func<ControlFlowBlockDto, ulong?> addressOf, bool pcode)

@@ -129,7 +129,7 @@ public partial class ReFormerApp : Avalonia.Application
             var optWithIndex = System.Array.IndexOf(args, "--opt-with");
             // --opt-with takes no value. It gives true when present and null when absent, never
             // false.
-            bool? optWith = optWithIndex >= 0 ? true : (bool?)null;
+            bool? optWith = optWithIndex >= 0 ? true : null;
             var optColorIndex = System.Array.IndexOf(args, "--opt-color");
             var optColor = optColorIndex >= 0 && optColorIndex + 1 < args.Length ? args[optColorIndex + 1] : null;
             var optApply = System.Array.IndexOf(args, "--opt-apply") >= 0;

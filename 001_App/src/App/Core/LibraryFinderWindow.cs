@@ -80,7 +80,7 @@ namespace App.Core
         {
             // A cleared or null selection, such as after a failed load, falls back to the "none"
             // text.
-            if (!(((SelectingItemsControl)List).SelectedItem is FoundLibraryItem item))
+            if (!(List.SelectedItem is FoundLibraryItem item))
             {
                 Selected.Text = Localizer.Translate("libfinder.selected.none");
             }

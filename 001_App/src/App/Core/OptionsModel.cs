@@ -283,6 +283,6 @@ namespace App.Core
 
         /// <summary>The resource icon from <see cref="IconCatalog"/>.</summary>
         public Avalonia.Media.IImage? Icon
-            => (Avalonia.Media.IImage?)IconCatalog.GetIcon("resource");
+            => IconCatalog.GetIcon("resource");
     }
 }

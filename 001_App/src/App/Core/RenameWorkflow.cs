@@ -18,32 +18,32 @@ namespace App.Core;
 /// </summary>
 internal static class RenameWorkflow
 {
-    public static async Task<int> RunAsync(string[] A)
+    public static async Task<int> RunAsync(string[] Args)
     {
         StringBuilder Sortie = new();
 
         // The first argument is not read here, so options are scanned from index 2. This assumes
         // at least two arguments; with fewer, this line throws.
-        string Chemin = A[1];
+        string Chemin = Args[1];
         List<string> Montres = new();
         List<RenameRequest> Gestes = new();
         bool Suggestions = false;
         string? FichierSortie = null;
-        for (int I = 2; I < A.Length; I++)
+        for (int I = 2; I < Args.Length; I++)
         {
             // An option that needs a value is ignored when it comes last, and unknown arguments
             // are skipped silently. Only a malformed --at stops the run.
-            if (A[I] == "--show" && I + 1 < A.Length)
-                Montres.Add(A[++I]);
-            else if (A[I] == "--suggestions")
+            if (Args[I] == "--show" && I + 1 < Args.Length)
+                Montres.Add(Args[++I]);
+            else if (Args[I] == "--suggestions")
                 Suggestions = true;
-            else if (A[I] == "--out" && I + 1 < A.Length)
-                FichierSortie = A[++I];
-            else if (A[I] == "--at" && I + 1 < A.Length)
+            else if (Args[I] == "--out" && I + 1 < Args.Length)
+                FichierSortie = Args[++I];
+            else if (Args[I] == "--at" && I + 1 < Args.Length)
             {
                 // Null means the text did not parse. Exit code 2 is returned before anything else
                 // runs.
-                RenameRequest? Geste = LireGeste(A[++I]);
+                RenameRequest? Geste = LireGeste(Args[++I]);
                 if (Geste is null)
                 {
                     Console.Error.WriteLine("--at attend « Objet.Méthode:ligne:colonne=NouveauNom ».");
@@ -80,7 +80,7 @@ internal static class RenameWorkflow
         // Keys compare case-insensitively, so labels differing only in case share one entry. The
         // same holds for --show and --at paths.
         Dictionary<string, TreeNodeDto> Nodes = new(StringComparer.OrdinalIgnoreCase);
-        await ExplorateurDNud(Service, Ouvert.DocumentId, Ouvert.RootNodeId, Ouvert.DisplayName, Nodes);
+        await ExplorateurDeNoeud(Service, Ouvert.DocumentId, Ouvert.RootNodeId, Ouvert.DisplayName, Nodes);
 
         // Null means either an unknown key or a render error. The caller cannot tell these apart.
         async Task<CodeDto?> Rendre(string Cle)
@@ -252,7 +252,7 @@ internal static class RenameWorkflow
             // Un nom changé de libellé se retrouve GRÂCE À SON IDENTIFIANT, jamais par son nom.
             Dictionary<string, TreeNodeDto> Apres = new(StringComparer.OrdinalIgnoreCase);
             // The tree is walked again because a rename can change labels, and so the keys.
-            await ExplorateurDNud(Service, Ouvert.DocumentId, Ouvert.RootNodeId, Ouvert.DisplayName, Apres);
+            await ExplorateurDeNoeud(Service, Ouvert.DocumentId, Ouvert.RootNodeId, Ouvert.DisplayName, Apres);
 
             List<KeyValuePair<string, TreeNodeDto>> Changes =
                 Apres.Where(P => !Nodes.ContainsKey(P.Key)).ToList();
@@ -309,25 +309,25 @@ internal static class RenameWorkflow
     /// <c>Objet.Méthode:ligne:colonne=NouveauNom</c>. Le signe d'égalité retenu est le PREMIER : tout
     /// ce qui le suit est le nouveau nom.
     /// </summary>
-    private static RenameRequest? LireGeste(string A)
+    private static RenameRequest? LireGeste(string Texte)
     {
         // The first '=' splits target from new name, so the new name may itself contain '=' or be
         // empty. Zero or negative means no '=' at all, or an empty target.
-        int I = A.IndexOf('=');
-        if (I <= 0) return null;
+        int Egal = Texte.IndexOf('=');
+        if (Egal <= 0) return null;
 
-        string Visee = A[..I];
-        string Nouveau = A[(I + 1)..];
+        string Visee = Texte[..Egal];
+        string Nouveau = Texte[(Egal + 1)..];
 
         // Line and column come from the LAST two colons, so the path may contain colons. Example:
         // "A:B.C:12:5=X" gives path "A:B.C", line 12, column 5.
         int DeuxPoints = Visee.LastIndexOf(':');
         if (DeuxPoints <= 0) return null;
-        int DeuxPoints2 = Visee.LastIndexOf(':', DeuxPoints - 1);
+        int DeuxPointsPrecedent = Visee.LastIndexOf(':', DeuxPoints - 1);
         // Zero rejects an empty path, as in ":12:5=X".
-        if (DeuxPoints2 <= 0) return null;
+        if (DeuxPointsPrecedent <= 0) return null;
 
-        if (!int.TryParse(Visee[(DeuxPoints2 + 1)..DeuxPoints], NumberStyles.Integer, CultureInfo.InvariantCulture,
+        if (!int.TryParse(Visee[(DeuxPointsPrecedent + 1)..DeuxPoints], NumberStyles.Integer, CultureInfo.InvariantCulture,
                           out int Ligne))
             return null;
         if (!int.TryParse(Visee[(DeuxPoints + 1)..], NumberStyles.Integer, CultureInfo.InvariantCulture,
@@ -336,7 +336,7 @@ internal static class RenameWorkflow
 
         return new RenameRequest
         {
-            Path = Visee[..DeuxPoints2],
+            Path = Visee[..DeuxPointsPrecedent],
             Line = Ligne,
             Column = Colonne,
             Nouveau = Nouveau,
@@ -386,34 +386,34 @@ internal static class RenameWorkflow
     /// de leur groupe dans leur clé : deux membres de même nom dans des groupes distincts ne se
     /// heurtent donc pas.
     /// </summary>
-    private static async Task ExplorateurDNud(IDecompilerService Service, string DocumentId, string NodeId, string Chemin,
-                                         Dictionary<string, TreeNodeDto> Eu)
+    private static async Task ExplorateurDeNoeud(IDecompilerService Service, string DocumentId, string NodeId, string Chemin,
+                                         Dictionary<string, TreeNodeDto> Plat)
     {
         GetChildrenResponse Enfants = await Service.GetChildrenAsync(
             new GetChildrenRequest { DocumentId = DocumentId, NodeId = NodeId });
         if (Enfants.Error != "") return;
 
-        foreach (TreeNodeDto Eu1 in Enfants.Nodes)
+        foreach (TreeNodeDto Enfant in Enfants.Nodes)
         {
             // A procedure is keyed even if it is also a member group or has children.
-            if (NodeKinds.IsProcedure(Eu1.Kind))
-                Eu[Chemin + "." + Eu1.Name] = Eu1;
+            if (NodeKinds.IsProcedure(Enfant.Kind))
+                Plat[Chemin + "." + Enfant.Name] = Enfant;
 
             // Les membres sont sous un groupe : c'est lui qu'il faut ouvrir.
-            if (NodeKinds.IsMemberGroup(Eu1.Kind))
+            if (NodeKinds.IsMemberGroup(Enfant.Kind))
             {
                 GetChildrenResponse Membres = await Service.GetChildrenAsync(
-                    new GetChildrenRequest { DocumentId = DocumentId, NodeId = Eu1.Id });
+                    new GetChildrenRequest { DocumentId = DocumentId, NodeId = Enfant.Id });
                 // The member listing's Error is not checked. Members get the key
                 // "path.group_member", e.g. "Form1.G_M" for group G and member M in Form1.
                 foreach (TreeNodeDto Membre in Membres.Nodes)
-                    Eu[Chemin + "." + Eu1.Name + "_" + Membre.Name] = Membre;
+                    Plat[Chemin + "." + Enfant.Name + "_" + Membre.Name] = Membre;
             }
-            else if (Eu1.HasChildren)
+            else if (Enfant.HasChildren)
             {
                 // Un dossier ne compte pas dans le chemin ; tout autre nœud y met son nom.
-                await ExplorateurDNud(Service, DocumentId, Eu1.Id,
-                              Eu1.Kind == "folder" ? Chemin : Eu1.Name, Eu);
+                await ExplorateurDeNoeud(Service, DocumentId, Enfant.Id,
+                              Enfant.Kind == "folder" ? Chemin : Enfant.Name, Plat);
             }
         }
     }

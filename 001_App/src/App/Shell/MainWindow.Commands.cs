@@ -290,24 +290,24 @@ namespace App.Shell
             OnOpenClicked(this, new RoutedEventArgs());
         }
 
-        private void RaiseSaveClick()
+        private void RaiseRenameClick()
         {
-            OnCaretPositionRequested(this, new RoutedEventArgs());
+            OnRenameClicked(this, new RoutedEventArgs());
         }
 
-        private void RaiseExportClick()
+        private void RaiseRefreshClick()
         {
             OnRefreshClicked(this, new RoutedEventArgs());
         }
 
         private void RaisePatchClick()
         {
-            OnSessionChanged(this, new RoutedEventArgs());
+            OnPatchRequested(this, new RoutedEventArgs());
         }
 
-        private void RaiseRenameClick()
+        private void RaiseSecondRenameClick()
         {
-            OnCaretPositionRequested(this, new RoutedEventArgs());
+            OnRenameClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseAnalyzeClick()
@@ -332,7 +332,7 @@ namespace App.Shell
 
         private void RaiseApiBrowserClick()
         {
-            RefreshApiBrowserAsync(this, new RoutedEventArgs());
+            OnApiBrowserClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseLibraryFinderClick()
@@ -342,7 +342,7 @@ namespace App.Shell
 
         private void RaiseProgramFinderClick()
         {
-            OnVbFindClicked(this, new RoutedEventArgs());
+            OnProgramFinderClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseSymbolListClick()
@@ -362,7 +362,7 @@ namespace App.Shell
 
         private void RaiseControlFlowClick()
         {
-            ShowControlGraphAsync(this, new RoutedEventArgs());
+            OnControlFlowClicked(this, new RoutedEventArgs());
         }
 
         private void RaiseCallGraphClick()
@@ -372,15 +372,15 @@ namespace App.Shell
 
         private void RaiseToggleBookmarkClick()
         {
-            OnBookmarksClicked(this, new RoutedEventArgs());
+            OnToggleBookmarkClicked(this, new RoutedEventArgs());
         }
 
-        private void RaiseNextBookmarkClick()
+        private void RaiseBackClick()
         {
             OnBackClicked(this, new RoutedEventArgs());
         }
 
-        private void RaisePreviousBookmarkClick()
+        private void RaiseForwardClick()
         {
             OnForwardClicked(this, new RoutedEventArgs());
         }
@@ -420,7 +420,7 @@ namespace App.Shell
 
         private void RaiseHelpClick()
         {
-            OnHelpClickedAsync(this, new RoutedEventArgs());
+            OnAboutClicked(this, new RoutedEventArgs());
         }
 
         private void OpenViewMenu()

@@ -94,7 +94,7 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
         Dispatcher.UIThread.Post(() => RevealLocation(line, column));
     }
 
-    private void OnCaretPositionRequested(object sender, RoutedEventArgs e)
+    private void OnRenameClicked(object sender, RoutedEventArgs e)
     {
         var caret = Editor.TextArea.Caret;
         RevealLocation(caret.Line - 1, caret.Column - 1);
@@ -315,7 +315,7 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
         return rootNode?.Name ?? Localizer.Translate("document.unnamed");
     }
 
-    private void OnVbFindClicked(object sender, RoutedEventArgs e)
+    private void OnProgramFinderClicked(object sender, RoutedEventArgs e)
     {
         if (!canFindPrograms)
             return;
@@ -407,6 +407,6 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
 
     private void OnWindowClosed(object sender, RoutedEventArgs e)
     {
-        OnSessionChanged(sender, EventArgs.Empty);
+        OnPatchRequested(sender, EventArgs.Empty);
     }
 }

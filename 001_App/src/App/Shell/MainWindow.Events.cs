@@ -59,7 +59,7 @@ namespace App.Shell
             }
         }
 
-        private async void OnHelpClickedAsync(object? sender, RoutedEventArgs e)
+        private async void OnAboutClicked(object? sender, RoutedEventArgs e)
         {
             // A failed info request still opens the About window, with the reason passed in place
             // of the details.
@@ -77,7 +77,7 @@ namespace App.Shell
         /// These handlers are async void, so an exception not caught here would escape to the UI
         /// dispatcher. Each one turns it into a log line and a notice.
         /// </summary>
-        private async void RefreshApiBrowserAsync(object? sender, RoutedEventArgs e)
+        private async void OnApiBrowserClicked(object? sender, RoutedEventArgs e)
         {
             try { await OpenApiBrowserAsync(null, null); }
             catch (Exception ex)
@@ -87,7 +87,7 @@ namespace App.Shell
             }
         }
 
-        private async void BookmarkCurrentLineAsync(object? sender, RoutedEventArgs e)
+        private async void OnBookmarkListClicked(object? sender, RoutedEventArgs e)
         {
             try { await ShowBookmarkWindow(); }
             catch (Exception ex)
@@ -123,7 +123,7 @@ namespace App.Shell
         /// The reset is awaited first, and only then are the tree, document and flags cleared and
         /// the menus disabled, so nothing it does runs against the old state.
         /// </summary>
-        private async void OnMenuActionAsync(object? sender, RoutedEventArgs e)
+        private async void OnCloseClicked(object? sender, RoutedEventArgs e)
         {
             await CloseDocumentAsync();
             Tree.ItemsSource = null;
@@ -164,7 +164,7 @@ namespace App.Shell
             ResetDocumentView();
         }
 
-        private async void ShowControlGraphAsync(object? sender, RoutedEventArgs e)
+        private async void OnControlFlowClicked(object? sender, RoutedEventArgs e)
         {
             try { await ShowControlFlowAsync(); }
             catch (Exception ex)
@@ -194,7 +194,7 @@ namespace App.Shell
 
         private async void OnAnalyzeClicked(object? sender, RoutedEventArgs e) => await AnalyzeCaretAsync();
 
-        private async void OnOptionsClicked(object? sender, RoutedEventArgs e) => await SetProgressAsync();
+        private async void OnOptionsClicked(object? sender, RoutedEventArgs e) => await OpenOptionsAsync();
 
         private async void OnObjectBrowserClicked(object? sender, RoutedEventArgs e) => await OpenObjectBrowserAsync();
 
@@ -240,7 +240,7 @@ namespace App.Shell
         }
 
         /// <summary>Saves the staged byte edits of the hex panel and the designer as a patched copy.</summary>
-        private async void OnSessionChanged(object? sender, EventArgs e)
+        private async void OnPatchRequested(object? sender, EventArgs e)
         {
             if (currentDocumentId == null || !canPatchBinary)
                 return;
@@ -265,7 +265,7 @@ namespace App.Shell
         }
 
         /// <summary>The resource panel's Save: the engine extracts the selected resource, the file goes where the user says.</summary>
-        private async void OnSessionUpdated(object? sender, EventArgs e)
+        private async void OnResourceSaveRequested(object? sender, EventArgs e)
         {
             if (currentDocumentId == null)
                 return;
@@ -293,7 +293,7 @@ namespace App.Shell
         }
 
         /// <summary>The resource panel's Save all: every resource into a chosen folder.</summary>
-        private async void OnOpenedAsync(object? sender, EventArgs e)
+        private async void OnResourceSaveAllRequested(object? sender, EventArgs e)
         {
             if (currentDocumentId == null)
                 return;
@@ -319,7 +319,7 @@ namespace App.Shell
         }
 
         /// <summary>Gives the focus back to the tree when a tool window closes.</summary>
-        private void DocumentTreeFocusObject() => Tree.Focus();
+        private void FocusTree() => Tree.Focus();
 
         /// <summary>Back (-1) or forward (+1) in the visited places: node, view and caret line.</summary>
         private async Task MoveHistoryAsync(int step)

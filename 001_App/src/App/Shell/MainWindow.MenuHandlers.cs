@@ -135,7 +135,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         }
     }
 
-    private async void OnBookmarksClicked(object? sender, RoutedEventArgs e)
+    private async void OnToggleBookmarkClicked(object? sender, RoutedEventArgs e)
     {
         try
         {

@@ -188,7 +188,7 @@ namespace App.Shell
             }
             // An address is applied only when the dialog returns true and also has a non-null
             // Result; cancelling does nothing.
-            if (await dialog.ShowDialog<bool>(this) && (object)dialog.Result != null)
+            if (await dialog.ShowDialog<bool>(this) && dialog.Result != null)
             {
                 await this.ApplyResolvedAddressAsync(dialog.Result);
             }

@@ -59,13 +59,13 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         Hex.AttachServices(decompilerService, this);
         Designer.AttachServices(decompilerService);
         ResourcesPanel.SetDecompiler(decompilerService);
-        ResourcesPanel.SaveRequested += OnSessionUpdated;
-        ResourcesPanel.SaveAllRequested += OnOpenedAsync;
-        Designer.AddCommittedHandler(OnSessionChanged);
+        ResourcesPanel.SaveRequested += OnResourceSaveRequested;
+        ResourcesPanel.SaveAllRequested += OnResourceSaveAllRequested;
+        Designer.AddCommittedHandler(OnPatchRequested);
         Designer.AddPendingChangedHandler(OnFormLoaded);
-        Hex.AddCommittedHandler(OnSessionChanged);
+        Hex.AddCommittedHandler(OnPatchRequested);
         Hex.AddPendingChangedHandler(OnFormClosing);
-        PatchMenu.Click += OnSessionChanged;
+        PatchMenu.Click += OnPatchRequested;
         BuildViewMenu();
         UpdateViewAvailability(null);
         // Tunnel routing lets the window see pointer presses before the editor handles them.
@@ -75,10 +75,10 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // Index 0 puts the bookmark margin left of any other margin.
         Editor.TextArea.LeftMargins.Insert(0, bookmarkMargin);
         BindKey(Key.O, KeyModifiers.Control, RaiseOpenClick);
-        BindKey(Key.F2, KeyModifiers.None, RaiseSaveClick);
-        BindKey(Key.F12, KeyModifiers.Shift, RaiseExportClick);
+        BindKey(Key.F2, KeyModifiers.None, RaiseRenameClick);
+        BindKey(Key.F12, KeyModifiers.Shift, RaiseRefreshClick);
         BindKey(Key.S, KeyModifiers.Control | KeyModifiers.Shift, RaisePatchClick);
-        BindKey(Key.F, KeyModifiers.Control | KeyModifiers.Shift, RaiseRenameClick);
+        BindKey(Key.F, KeyModifiers.Control | KeyModifiers.Shift, RaiseSecondRenameClick);
         BindKey(Key.G, KeyModifiers.Control, RaiseAnalyzeClick);
         BindKey(Key.B, KeyModifiers.Control | KeyModifiers.Shift, RaiseSearchClick);
         BindKey(Key.P, KeyModifiers.Control | KeyModifiers.Shift, RaiseOptionsClick);
@@ -92,9 +92,9 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         BindKey(Key.F8, KeyModifiers.Shift, RaiseControlFlowClick);
         BindKey(Key.F2, KeyModifiers.Control | KeyModifiers.Shift, RaiseCallGraphClick);
         BindKey(Key.A, KeyModifiers.Control | KeyModifiers.Shift, RaiseToggleBookmarkClick);
-        // Alt+Left goes back in the history and Alt+Right forward (RaiseNextBookmarkClick raises Back).
-        BindKey(Key.Left, KeyModifiers.Alt, RaiseNextBookmarkClick);
-        BindKey(Key.Right, KeyModifiers.Alt, RaisePreviousBookmarkClick);
+        // Alt+Left goes back in the history and Alt+Right forward (RaiseBackClick raises Back).
+        BindKey(Key.Left, KeyModifiers.Alt, RaiseBackClick);
+        BindKey(Key.Right, KeyModifiers.Alt, RaiseForwardClick);
         KeyDown += OnPreviewKeyDown;
         ResetDocumentView();
         ResetAnalyzerView();
@@ -150,9 +150,9 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
             await ShowCallGraphAsync();
         }
         if (ShowOptionsOnStart)
-            await SetProgressAsync(OptionsIndent, OptionsWith, OptionsColor, ApplyOptionsOnStart);
+            await OpenOptionsAsync(OptionsIndent, OptionsWith, OptionsColor, ApplyOptionsOnStart);
         if (ShowAboutOnStart)
-            OnHelpClickedAsync(this, new RoutedEventArgs());
+            OnAboutClicked(this, new RoutedEventArgs());
     }
 
     private static ViewKind? ParseViewKind(string text)

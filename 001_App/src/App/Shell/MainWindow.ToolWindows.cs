@@ -12,37 +12,37 @@ public partial class MainWindow
     /// Each early return shows a modal notice and completes only after it is dismissed, so no
     /// window is opened in that case.
     /// </summary>
-    private async Task OpenObjectBrowserAsync(string? arg = null, string? nodeId = null)
+    private async Task OpenObjectBrowserAsync(string? library = null, string? nodeId = null)
     {
         if (currentDocumentId == null) { await global::App.Core.NoticeDialog.ShowNotice(this, App.Icons.Localizer.Translate("notice.nodocument.title"), App.Icons.Localizer.Translate("notice.objectbrowser.nodoc.body")); return; }
         if (!canBrowseObjects) { await global::App.Core.NoticeDialog.ShowNotice(this, App.Icons.Localizer.Translate("notice.objectbrowser.unavailable.title"), App.Icons.Localizer.Translate("notice.objectbrowser.unavailable.body", "object-browser")); return; }
-        // An open browser is reused: it is brought forward and any arg or nodeId is passed on
+        // An open browser is reused: it is brought forward and any library or nodeId is passed on
         // instead of building a second window.
-        if (objectBrowser != null) { objectBrowser.Activate(); if (!string.IsNullOrEmpty(arg)) await objectBrowser.SelectLibraryAsync(arg); if (!string.IsNullOrEmpty(nodeId)) objectBrowser.SelectNode(nodeId); return; }
-        var view = new global::App.Core.LanguageStore(decompilerService, this, currentDocumentId, GetDocumentTitle(), arg, nodeId);
+        if (objectBrowser != null) { objectBrowser.Activate(); if (!string.IsNullOrEmpty(library)) await objectBrowser.SelectLibraryAsync(library); if (!string.IsNullOrEmpty(nodeId)) objectBrowser.SelectNode(nodeId); return; }
+        var view = new global::App.Core.LanguageStore(decompilerService, this, currentDocumentId, GetDocumentTitle(), library, nodeId);
         objectBrowser = view;
         // Clearing the field on close makes the next call build a fresh window rather than
         // activating a closed one.
-        view.Closed += (s, e) => { this.DocumentTreeFocusObject(); objectBrowser = null; };
+        view.Closed += (s, e) => { this.FocusTree(); objectBrowser = null; };
         view.Show(this);
         AppendOutput(App.Icons.Localizer.Translate("log.objectbrowser.opened"));
     }
 
-    private async Task SetProgressAsync(int page = -1, bool? reset = null, string? color = null, bool deco = false)
+    private async Task OpenOptionsAsync(int indent = -1, bool? reconstructWith = null, string? color = null, bool apply = false)
     {
         if (optionsWindow != null) optionsWindow.Activate();
         else
         {
             var view = new global::App.Core.LayoutState(renderPreferences.Clone(), global::App.Core.ColorSettings.GetColorOverrides(settingsStore), global::App.Core.LanguageCatalog.Current.Language, engine);
             optionsWindow = view;
-            view.Closed += (s, e) => { this.DocumentTreeFocusObject(); optionsWindow = null; };
+            view.Closed += (s, e) => { this.FocusTree(); optionsWindow = null; };
             view.Applied += ApplyViewState; view.Show(this);
             AppendOutput(App.Icons.Localizer.Translate("log.options.opened"));
         }
         // After the branch above optionsWindow is set, which is why the null-forgiving operator
         // holds here.
-        if (page >= 0) optionsWindow!.SetIndent(page);
-        if (reset != null) optionsWindow!.SetReconstructWith(reset.Value);
+        if (indent >= 0) optionsWindow!.SetIndent(indent);
+        if (reconstructWith != null) optionsWindow!.SetReconstructWith(reconstructWith.Value);
         if (!string.IsNullOrEmpty(color))
         {
             // The color argument is "key=value", e.g. "Keyword = Blue" gives key "Keyword" and
@@ -52,20 +52,20 @@ public partial class MainWindow
             if (i > 0) optionsWindow!.SetColor(color[..i].Trim(), color[(i + 1)..].Trim());
             else AppendOutput(App.Icons.Localizer.Translate("log.options.color.unknown", color));
         }
-        if (deco) optionsWindow!.Apply();
+        if (apply) optionsWindow!.Apply();
         // Nothing else is awaited; this keeps the async signature while the method finishes
         // synchronously.
         await Task.CompletedTask;
     }
 
-    private async Task OpenSearchAsync(string? condition = null, string? area = null)
+    private async Task OpenSearchAsync(string? query = null, string? area = null)
     {
         if (currentDocumentId == null) { await global::App.Core.NoticeDialog.ShowNotice(this, App.Icons.Localizer.Translate("notice.nodocument.title"), App.Icons.Localizer.Translate("notice.search.nodoc.body")); return; }
         if (!canSearch) { await global::App.Core.NoticeDialog.ShowNotice(this, App.Icons.Localizer.Translate("notice.search.unavailable.title"), App.Icons.Localizer.Translate("notice.search.unavailable.body", "search")); return; }
-        if (searchWindow != null) { searchWindow.Activate(); if (!string.IsNullOrEmpty(condition)) { searchWindow.SetQueryText(condition); await searchWindow.RunSearchAsync(); } return; }
+        if (searchWindow != null) { searchWindow.Activate(); if (!string.IsNullOrEmpty(query)) { searchWindow.SetQueryText(query); await searchWindow.RunSearchAsync(); } return; }
         var view = new global::App.Core.SearchWindow(decompilerService, this, currentDocumentId, GetDocumentTitle());
         searchWindow = view;
-        view.Closed += (s, e) => { this.DocumentTreeFocusObject(); searchWindow = null; };
+        view.Closed += (s, e) => { this.FocusTree(); searchWindow = null; };
         if (!string.IsNullOrEmpty(area))
         {
             // Areas may be separated by commas, semicolons or spaces. Unknown names are only
@@ -78,9 +78,9 @@ public partial class MainWindow
         view.Show(this);
         AppendOutput(App.Icons.Localizer.Translate("log.search.opened"));
         // The query is set and run only after Show, so the search runs in a visible window.
-        if (!string.IsNullOrEmpty(condition))
+        if (!string.IsNullOrEmpty(query))
         {
-            view.SetQueryText(condition);
+            view.SetQueryText(query);
             await view.RunSearchAsync();
         }
     }
@@ -93,7 +93,7 @@ public partial class MainWindow
         var symbols = await BuildSymbolScopesAsync();
         var view = new global::App.Core.SymbolListWindow(decompilerService, this, currentDocumentId, GetDocumentTitle(), symbols, symbolKinds, canRename, canFindReferences);
         symbolListWindow = view;
-        view.Closed += (s, e) => { this.DocumentTreeFocusObject(); symbolListWindow = null; };
+        view.Closed += (s, e) => { this.FocusTree(); symbolListWindow = null; };
         if (!string.IsNullOrEmpty(scope))
         {
             // Symbols with no parent compare as "", which a non-empty scope never matches. The
