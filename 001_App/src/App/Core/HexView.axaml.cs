@@ -36,7 +36,7 @@ public partial class HexEditor : UserControl
     private int _resolveGen;
     private int _renderGen;
     private long _followOffset = -1;
-    private readonly BytePatchSet _book = new BytePatchSet();
+    private readonly BytePatchSet _patches = new BytePatchSet();
     private EventHandler? _committed;
     private EventHandler? _pendingChanged;
 
@@ -91,10 +91,10 @@ public partial class HexEditor : UserControl
         Canvas.SelectedOffset = -1;
         Title.Text = documentTitle ?? "";
         BuildLegend();
-        _book.ClearEdits();
+        _patches.ClearEdits();
         // The canvas is handed the patch set's bytes again after every change to the pending
         // edits, so staged values are redrawn.
-        Canvas.PendingBytes = _book.Bytes;
+        Canvas.PendingBytes = _patches.Bytes;
         EditPane.IsVisible = _editable;
         RenderLists();
         // State is reset before this check, so a missing service or id still leaves an empty,
@@ -152,8 +152,8 @@ public partial class HexEditor : UserControl
         Canvas.Bytes = Array.Empty<byte>();
         Canvas.Regions = Array.Empty<FormatRegionDto>();
         Canvas.SelectedOffset = -1;
-        _book.ClearEdits();
-        Canvas.PendingBytes = _book.Bytes;
+        _patches.ClearEdits();
+        Canvas.PendingBytes = _patches.Bytes;
         EditPane.IsVisible = false;
         RenderLists();
         ShowEmpty();
@@ -361,7 +361,7 @@ public partial class HexEditor : UserControl
         string head = Localizer.Translate("hex.at", new object[] { offset.ToString("X8", CultureInfo.InvariantCulture), offset });
         string va = DescribeVirtualAddress(offset);
         if (va.Length != 0) head = head + "   " + va;
-        if (_book.TryGetEdit(offset, out var edit))
+        if (_patches.TryGetEdit(offset, out var edit))
         {
             head = head + "   " + Localizer.Translate("hex.pending.at", new object[]
             {
@@ -455,16 +455,16 @@ public partial class HexEditor : UserControl
 
     // ----------------------------------------------------------------------------- editing
 
-    public int PendingCount => _book.Count;
-    public RawBytesEditDto[] GetPendingEdits() => _book.ToRawEdits();
+    public int PendingCount => _patches.Count;
+    public RawBytesEditDto[] GetPendingEdits() => _patches.ToRawEdits();
 
     /// <summary>Back out every pending edit — the dump returns to what the file gives there.</summary>
     public void CommitPendingEdits()
     {
         // Nothing is redrawn or announced when there are no pending edits.
-        if (_book.IsEmpty) return;
-        _book.ClearEdits();
-        Canvas.PendingBytes = _book.Bytes;
+        if (_patches.IsEmpty) return;
+        _patches.ClearEdits();
+        Canvas.PendingBytes = _patches.Bytes;
         RenderLists();
         if (_selectedOffset >= 0) ShowSelection(_selectedOffset);
     }
@@ -477,7 +477,7 @@ public partial class HexEditor : UserControl
         EditBox.IsEnabled = canEdit;
         ApplyButton.IsEnabled = canEdit;
         // Revert is only offered when the selected byte itself has a staged edit.
-        RevertButton.IsEnabled = canEdit && _book.TryGetEdit(_selectedOffset, out _);
+        RevertButton.IsEnabled = canEdit && _patches.TryGetEdit(_selectedOffset, out _);
         if (!canEdit)
         {
             EditBox.Text = "";
@@ -489,13 +489,13 @@ public partial class HexEditor : UserControl
 
     private void RenderLists()
     {
-        IReadOnlyList<string> changes = _book.DescribeChanges();
+        IReadOnlyList<string> changes = _patches.DescribeChanges();
         PendingList.Text = string.Join("\n", changes);
-        PendingHeader.Text = _book.Count == 0
+        PendingHeader.Text = _patches.Count == 0
             ? Localizer.Translate("hex.pending.none")
-            : Localizer.Translate("hex.pending.count", new object[] { _book.Count, changes.Count });
-        SaveButton.IsEnabled = _book.Count > 0;
-        ClearButton.IsEnabled = _book.Count > 0;
+            : Localizer.Translate("hex.pending.count", new object[] { _patches.Count, changes.Count });
+        SaveButton.IsEnabled = _patches.Count > 0;
+        ClearButton.IsEnabled = _patches.Count > 0;
         UpdateEditControls();
         // Listeners are told after every change to the pending set, including clears.
         _pendingChanged?.Invoke(this, EventArgs.Empty);
@@ -533,8 +533,8 @@ public partial class HexEditor : UserControl
         }
         // Multi-byte input becomes one edit per consecutive offset.
         for (int i = 0; i < values.Length; i++)
-            _book.SetEdit(offset + i, original.Bytes[i], values[i]);
-        Canvas.PendingBytes = _book.Bytes;
+            _patches.SetEdit(offset + i, original.Bytes[i], values[i]);
+        Canvas.PendingBytes = _patches.Bytes;
         RenderLists();
         ShowSelection(_selectedOffset);
     }
@@ -553,8 +553,8 @@ public partial class HexEditor : UserControl
 
     private void OnRevertClicked(object? sender, RoutedEventArgs e)
     {
-        if (_selectedOffset < 0 || !_book.RemoveEdit(_selectedOffset)) return;
-        Canvas.PendingBytes = _book.Bytes;
+        if (_selectedOffset < 0 || !_patches.RemoveEdit(_selectedOffset)) return;
+        Canvas.PendingBytes = _patches.Bytes;
         RenderLists();
         ShowSelection(_selectedOffset);
     }

@@ -275,14 +275,14 @@ namespace App.Shell
             AnalyzerList = scope?.Find<ListBox>("AnalyzerList");
         }
 
-        private void OnFormLoaded(object sender, EventArgs e)
+        private void OnDesignerPendingChanged(object sender, EventArgs e)
         {
-            UpdateFindButtonEnabled();
+            UpdatePatchMenuEnabled();
         }
 
-        private void OnFormClosing(object sender, EventArgs e)
+        private void OnHexPendingChanged(object sender, EventArgs e)
         {
-            UpdateFindButtonEnabled();
+            UpdatePatchMenuEnabled();
         }
 
         private void RaiseOpenClick()
@@ -450,7 +450,7 @@ namespace App.Shell
             return Licence.CurrentToken;
         }
 
-        private void ApplyViewState(EditorOptions options)
+        private void OnOptionsApplied(EditorOptions options)
         {
             ApplyOptionsAsync(options);
         }
@@ -494,12 +494,12 @@ namespace App.Shell
             return item.Id == selectedView;
         }
 
-        private void ClearPendingView(object sender, EventArgs e)
+        private void OnLibraryFinderClosed(object sender, EventArgs e)
         {
             libraryFinderWindow = null;
         }
 
-        private void ClearPendingSelection(object sender, EventArgs e)
+        private void OnProgramFinderClosed(object sender, EventArgs e)
         {
             programFinder = null;
         }

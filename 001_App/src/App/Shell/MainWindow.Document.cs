@@ -50,7 +50,7 @@ public partial class MainWindow
         canRename                = response.Capabilities.Contains("rename");
         UpdateSegmentControlsEnabled();
         canFindReferences                  = response.Capabilities.Contains("xrefs");
-        UpdateToolbarEnabled();
+        UpdateAnalyzeEnabled();
         canListSymbols                 = response.Capabilities.Contains("symbol-list");
         canSearch                   = response.Capabilities.Contains("search");
         symbolKinds                  = response.SymbolKinds ?? Array.Empty<string>();
@@ -67,7 +67,7 @@ public partial class MainWindow
         canPatchBinary           = response.Capabilities.Contains("binary-patch");
         Designer.SetEnabled(canPatchBinary);
         Designer.Reset();
-        UpdateFindButtonEnabled();
+        UpdatePatchMenuEnabled();
         // The hex panel loads only when the "hex" capability is present; otherwise it is cleared
         // so it shows nothing from a previous file.
         if (canShowHex)

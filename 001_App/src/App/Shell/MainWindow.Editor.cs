@@ -116,7 +116,7 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
         return null;
     }
 
-    private void UpdateToolbarEnabled()
+    private void UpdateAnalyzeEnabled()
     {
         bool editReady = canFindReferences && currentDocumentId != null;
         AnalyzeMenu.IsEnabled = editReady;
@@ -325,7 +325,7 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
             return;
         }
         programFinder = new LogWriter(decompilerService, this);
-        programFinder.Closed += ClearPendingSelection;
+        programFinder.Closed += OnProgramFinderClosed;
         programFinder.Show(this);
         AppendOutput(Localizer.Translate("log.vbfind.opened"));
     }
@@ -399,7 +399,7 @@ public partial class MainWindow : Window, Prompts.IDocumentHost, ILicenceAware, 
         return PromptConfirmationAsync(message, owner);
     }
 
-    private void UpdateFindButtonEnabled()
+    private void UpdatePatchMenuEnabled()
     {
         PatchMenu.IsEnabled = currentDocumentId != null && canPatchBinary
             && (Designer.PendingCount > 0 || Hex.PendingCount > 0);

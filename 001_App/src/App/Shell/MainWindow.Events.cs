@@ -148,7 +148,7 @@ namespace App.Shell
             LibraryFinderMenu.IsEnabled = false;
             canPatchBinary = false;
             Designer.SetEnabled(false);
-            UpdateFindButtonEnabled();
+            UpdatePatchMenuEnabled();
             ExportMenu.IsEnabled = false;
             SymbolListMenu.IsEnabled = false;
             SearchMenu.IsEnabled = false;
@@ -157,7 +157,7 @@ namespace App.Shell
             UpdateMenuEnabled();
             ClearNavigationHistory();
             UpdateSegmentControlsEnabled();
-            UpdateToolbarEnabled();
+            UpdateAnalyzeEnabled();
             ResetAnalyzerView();
             UpdateViewAvailability(null);
             StatusText = Localizer.Translate("status.ready");
@@ -215,7 +215,7 @@ namespace App.Shell
                 return;
             }
             libraryFinderWindow = new LibraryFinderWindow(decompilerService, currentDocumentId, GetDocumentTitle());
-            libraryFinderWindow.Closed += ClearPendingView;
+            libraryFinderWindow.Closed += OnLibraryFinderClosed;
             libraryFinderWindow.Show(this);
             AppendOutput(Localizer.Translate("log.libfinder.opened"));
         }
@@ -259,7 +259,7 @@ namespace App.Shell
                 return;
             }
             Hex.CommitPendingEdits();
-            UpdateFindButtonEnabled();
+            UpdatePatchMenuEnabled();
             StatusText = Localizer.Translate("status.patch.saved", response.Path);
             AppendOutput(Localizer.Translate("log.patch.saved", edits.Length, response.Path));
         }

@@ -62,9 +62,9 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         ResourcesPanel.SaveRequested += OnResourceSaveRequested;
         ResourcesPanel.SaveAllRequested += OnResourceSaveAllRequested;
         Designer.AddCommittedHandler(OnPatchRequested);
-        Designer.AddPendingChangedHandler(OnFormLoaded);
+        Designer.AddPendingChangedHandler(OnDesignerPendingChanged);
         Hex.AddCommittedHandler(OnPatchRequested);
-        Hex.AddPendingChangedHandler(OnFormClosing);
+        Hex.AddPendingChangedHandler(OnHexPendingChanged);
         PatchMenu.Click += OnPatchRequested;
         BuildViewMenu();
         UpdateViewAvailability(null);

@@ -36,7 +36,7 @@ public partial class MainWindow
             var view = new global::App.Core.LayoutState(renderPreferences.Clone(), global::App.Core.ColorSettings.GetColorOverrides(settingsStore), global::App.Core.LanguageCatalog.Current.Language, engine);
             optionsWindow = view;
             view.Closed += (s, e) => { this.FocusTree(); optionsWindow = null; };
-            view.Applied += ApplyViewState; view.Show(this);
+            view.Applied += OnOptionsApplied; view.Show(this);
             AppendOutput(App.Icons.Localizer.Translate("log.options.opened"));
         }
         // After the branch above optionsWindow is set, which is why the null-forgiving operator
