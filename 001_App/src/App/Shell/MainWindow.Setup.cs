@@ -524,8 +524,7 @@ public partial class MainWindow : Window, IDocumentHost, ILicenceAware, IStatusR
         // read from a separate file.
         if (!string.IsNullOrEmpty(injectedPath))
         {
-            DocumentSource source = new FileLineStore(injectedPath);
-            return source;
+            return new FileLineStore(injectedPath);
         }
         return settingsStore.GetSectionStore(section);
     }
